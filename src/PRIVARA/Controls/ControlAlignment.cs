@@ -1,0 +1,10 @@
+namespace PRIVARA.PRIVARAForms
+{
+	internal enum ControlAlignment
+	{
+		Near,
+		Far,
+		Center,
+		Streched
+	}
+}

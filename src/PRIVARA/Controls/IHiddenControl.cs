@@ -1,0 +1,7 @@
+namespace PRIVARA.PRIVARAForms
+{
+  internal interface IHiddenControl
+  {
+    bool IsHidden { get; set; }
+  }
+}

@@ -1,0 +1,9 @@
+namespace PRIVARA.PRIVARAForms
+{
+	internal enum ScrollMode
+	{
+		Auto,
+		None,
+		Always
+	}
+}

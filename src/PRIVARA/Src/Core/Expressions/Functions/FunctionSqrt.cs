@@ -1,0 +1,27 @@
+namespace PRIVARA.Core
+{
+    internal sealed class FunctionSqrt : FunctionExpression
+    {
+        public override ExpressionType ReturnType => ExpressionType.DOUBLE;
+
+        protected override int NumberOfArguments => 1;
+
+        internal FunctionSqrt() => Name = "sqrt";
+
+        public override void PerformPostParsingCheck()
+        {
+            base.PerformPostParsingCheck();
+            if (!argList[0].ReturnType.IsNumerical())
+            {
+                throw new InvalidOperationException("First argument of sqrt must be numerical!");
+            }
+        }
+
+        public override object? Evaluate(IExpressionValueProvider provider)
+        {
+            return ToDouble(argList[0].Evaluate(provider)) is double x
+                ? Math.Sqrt(x)
+                : null;
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+
+namespace PRIVARA.Core;
+
+internal sealed class BooleanOperatorAND : ExpressionOperator
+{
+    private IExpression left;
+    private IExpression right;
+
+    public override int Priority => 5;
+    public override ExpressionType ReturnType => ExpressionType.BOOL;
+    public override int InputExpressionCount => 2;
+
+    internal BooleanOperatorAND()
+    {
+        left = null;
+        right = null;
+    }
+
+    public override void AddReverse(IExpression expression)
+    {
+        if (!expression.ReturnType.IsBool())
+            throw new ArgumentException("Boolean Expression expected for operator AND !");
+        if (right == null)
+        {
+            right = expression;
+        }
+        else if (left == null)
+        {
+            left = expression;
+        }
+        else
+            throw new ArgumentException("Too much arguments for operator AND !");
+    }
+
+    public override void PerformPostParsingCheck()
+    {
+        if (left == null || right == null)
+            throw new InvalidOperationException("Expected two arguments for the operator AND ");
+    }
+
+    public override object Evaluate(IExpressionValueProvider provider)
+    {
+        object evaluatedLeftValue = left.Evaluate(provider);
+        if (evaluatedLeftValue is bool l)
+        {
+            if (!l)
+                return false;
+            object evaluatedRightValue = right.Evaluate(provider);
+            if (evaluatedRightValue is bool r)
+            {
+                return r;
+            }
+        }
+        return false;
+    }
+
+    public override void ToString(System.Text.StringBuilder builder)
+    {
+        ToString(builder, left, " AND ", right);
+    }
+
+    public override void GetRequiredKeys(System.Collections.Generic.HashSet<Key> hashSet)
+    {
+        left.GetRequiredKeys(hashSet);
+        right.GetRequiredKeys(hashSet);
+    }
+}

@@ -1,0 +1,14 @@
+namespace PRIVARA.Reporting
+{
+    internal enum ColumnType
+    {
+        TreeColumn,
+        SimpleColumn,
+        WeightedAvgColumn,
+        FractionColumn,
+        FormulaColumn,
+        LimitColumn,
+        EvolutionColumn,
+        PartitionColumn
+    }
+}

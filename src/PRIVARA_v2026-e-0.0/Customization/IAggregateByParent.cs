@@ -1,0 +1,7 @@
+namespace PRIVARA.Reporting
+{
+    interface IAggregateByParent
+    {
+        internal void AggregateByParent(ReportNode parent, ReportData data);
+    }
+}

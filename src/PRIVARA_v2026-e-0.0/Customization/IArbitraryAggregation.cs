@@ -1,0 +1,7 @@
+namespace PRIVARA.Reporting
+{
+    interface IArbitraryAggregation
+    {
+        internal PRIVARA.Core.IAggregation Aggregation { get; set; }
+    }
+}

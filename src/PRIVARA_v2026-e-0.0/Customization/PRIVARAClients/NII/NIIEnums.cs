@@ -1,0 +1,9 @@
+namespace PRIVARA.Reporting
+{
+  internal enum NIIGridEnum
+  {
+    Monthly,
+    Quarterly,
+    Annually
+  }
+}

@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+using System.Data.SqlClient;
+using MagicLibrary;
+
+
+namespace PRIVARA
+{
+}

@@ -1,0 +1,10 @@
+namespace PRIVARA.Core
+{
+	internal class EquityVola
+	{
+		internal EquityVola()
+		{
+			throw new NotImplementedException("EquityVola is not implemented!");
+		}
+	}
+}
