@@ -137,7 +137,7 @@ namespace PRIVARA.PRIVARAForms
                 if (controlArray[i] is not null)
                 {
                     Size prefferedSize = controlArray[i].GetPreferredSize(Size.Empty);
-                    size = size.IsEmpty ? prefferedSize : new(int.Max(size.Width, prefferedSize.Width), int.Max(size.Height, prefferedSize.Height));
+                    size = size.IsEmpty ? prefferedSize : new(Math.Max(size.Width, prefferedSize.Width), Math.Max(size.Height, prefferedSize.Height));
                 }
             }
             for (int i = 0; i < controlArray.Length; i++)
@@ -152,12 +152,12 @@ namespace PRIVARA.PRIVARAForms
 
         internal static Size Max(Size size1, Size size2)
         {
-            return new Size(int.Max(size1.Width, size2.Width), int.Max(size1.Height, size2.Height));
+            return new Size(Math.Max(size1.Width, size2.Width), Math.Max(size1.Height, size2.Height));
         }
 
         internal static Size Min(Size size1, Size size2)
         {
-            return new Size(int.Min(size1.Width, size2.Width), int.Min(size1.Height, size2.Height));
+            return new Size(Math.Min(size1.Width, size2.Width), Math.Min(size1.Height, size2.Height));
         }
 
         internal static Size Add(Size size, Padding padding)

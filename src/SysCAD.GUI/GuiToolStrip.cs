@@ -1,4 +1,3 @@
-  using PRIVARA.Database;
 
 using System;
 using System.Drawing;
@@ -57,12 +56,17 @@ namespace PRIVARA.GUI
     bool IsEnabled(ToolStripCommandEnum command);
     void HandleCommand(ToolStripCommandEnum command);
 
-    public void RefreshToolBar()
+    ToolStrip ToolStrip { get; }
+  }
+
+  static class ToolStripReceiverExtensions
+  {
+    public static void RefreshToolBar(this IToolStripReceiver receiver)
     {
       var lastWasSeparator = false;
-      if (ToolStrip == null)
+      if (receiver.ToolStrip == null)
         return;
-      foreach (ToolStripItem toolItem in ToolStrip.Items)
+      foreach (ToolStripItem toolItem in receiver.ToolStrip.Items)
       {
         if (toolItem is ToolStripSeparator separator)
         {
@@ -72,26 +76,25 @@ namespace PRIVARA.GUI
         }
         if (toolItem.Tag is not ToolStripCommandEnum p)
           continue;
-        if (!IsVisible(p))
+        if (!receiver.IsVisible(p))
         {
           toolItem.Visible = false;
           continue;
         }
         toolItem.Visible = true;
-        toolItem.Enabled = IsEnabled(p);
+        toolItem.Enabled = receiver.IsEnabled(p);
         lastWasSeparator = true;
       }
     }
 
-    public Point GetPosition(ToolStripCommandEnum command)
+    public static Point GetPosition(this IToolStripReceiver receiver, ToolStripCommandEnum command)
     {
-      foreach (ToolStripItem toolItem in ToolStrip.Items)
+      foreach (ToolStripItem toolItem in receiver.ToolStrip.Items)
       {
         if (toolItem.Tag is ToolStripCommandEnum p && p == command)
-          return ToolStrip.PointToScreen(new Point(toolItem.Bounds.Location.X, toolItem.Bounds.Location.Y + (int)toolItem.Height));
+          return receiver.ToolStrip.PointToScreen(new Point(toolItem.Bounds.Location.X, toolItem.Bounds.Location.Y + (int)toolItem.Height));
       }
       return Point.Empty;
     }
-    ToolStrip ToolStrip { get; }
   }
 }

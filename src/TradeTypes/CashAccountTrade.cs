@@ -187,14 +187,14 @@ namespace PRIVARA.Core
                     {
                         monthShift = PayTenor.Count - monthShift;
                     }
-                    return Date.EndOfMonth(ReferenceDate.Year, int.Clamp(ReferenceDate.Month + monthShift, 1, 12));
+                    return Date.EndOfMonth(ReferenceDate.Year, Math.Clamp(ReferenceDate.Month + monthShift, 1, 12));
                 case Tenor.TenorUnit.Quarter:
                     int quarterShift = ReferenceDate.Month % (3 * PayTenor.Count);
                     if (quarterShift > 0)
                     {
                         quarterShift = 3 * PayTenor.Count - quarterShift;
                     }
-                    return Date.EndOfMonth(ReferenceDate.Year, int.Clamp(ReferenceDate.Month + quarterShift, 1, 12));
+                    return Date.EndOfMonth(ReferenceDate.Year, Math.Clamp(ReferenceDate.Month + quarterShift, 1, 12));
                 case Tenor.TenorUnit.Year:
                     return new Date(ReferenceDate.Year, 12, 31);
                 default:

@@ -30,7 +30,7 @@ namespace PRIVARA.Reporting
         public override bool IsNoOperation() => column == null || string.Equals(oldFormat, newFormat);
         public override void Execute() => Set(newFormat);
         public override void Undo() => Set(oldFormat);
-        public override ReportCommand Join(ICommand nextCommand)
+        public override ICommand Join(ICommand nextCommand)
         {
             if (nextCommand is ReportCommandFormatChanged next)
             {

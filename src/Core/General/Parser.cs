@@ -1135,7 +1135,7 @@ namespace PRIVARA.Core
                     char c = span[pos];
                     if (c >= '0' && c <= '9')
                     {
-                        r = Math.FusedMultiplyAdd(10, r, c - '0');
+                        r = (10 * r + c - '0');
                         if (fraction) expo--;
                         pos++;
                     }
@@ -1188,7 +1188,7 @@ namespace PRIVARA.Core
                     char c = span[pos];
                     if (c >= '0' && c <= '9')
                     {
-                        r = Math.FusedMultiplyAdd(10, r, c - '0');
+                        r = (10 * r + c - '0');
                         if (fraction) expo--;
                         pos++;
                     }

@@ -100,17 +100,17 @@ internal class Label : Control
 		{
 			using var dummyX = CreateGraphics();
 			textSize = TextRenderer.MeasureText(Text, Font);
-			textSize.Width += int.Max(Font.Height, textSize.Width / 20);
+			textSize.Width += Math.Max(Font.Height, textSize.Width / 20);
 
 			if (image != null)
 			{
 				if (TRCGUI.IsMiddle(imageAlign) && TRCGUI.IsMiddle(imageAlign))
-					textSize.Height = int.Max(textSize.Height, image.Height);
+					textSize.Height = Math.Max(textSize.Height, image.Height);
 				else
 					textSize.Height += image.Height;
 
 				if (TRCGUI.IsCenter(imageAlign) && TRCGUI.IsCenter(imageAlign))
-					textSize.Width = int.Max(textSize.Width, image.Width);
+					textSize.Width = Math.Max(textSize.Width, image.Width);
 				else
 					textSize.Width += image.Width;
 
@@ -118,7 +118,7 @@ internal class Label : Control
 			}
 		}
 		else if (image != null)
-			textSize = new(image.Width, int.Max(image.Height, textSize.Height));
+			textSize = new(image.Width, Math.Max(image.Height, textSize.Height));
 		return prefferedSize + textSize;
 	}
 
@@ -173,8 +173,8 @@ internal class Label : Control
 					else if (TRCGUI.IsMiddle(label.imageAlign))
 						top = (bounds.Bottom - label.image.Height) / 2;
 
-					left = int.Clamp(left, bounds.Left, bounds.Right);
-					top = int.Clamp(top, bounds.Top, bounds.Bottom);
+					left = Math.Clamp(left, bounds.Left, bounds.Right);
+					top = Math.Clamp(top, bounds.Top, bounds.Bottom);
 					label.imageLocation = new(left, top);
 
 					if (TRCGUI.IsLeft(label.imageAlign))

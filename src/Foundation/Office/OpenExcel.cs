@@ -563,7 +563,7 @@ namespace PRIVARA.Office
                 int max = 0;
                 foreach (var tuple in list)
                 {
-                    max = int.Max(max, tuple.Length);
+                    max = Math.Max(max, tuple.Length);
                 }
 
                 // Alle Tuppel exportieren
@@ -628,7 +628,7 @@ namespace PRIVARA.Office
                 return;
             }
 
-            indentLevel = int.Clamp(indentLevel, 0, 15);
+            indentLevel = Math.Clamp(indentLevel, 0, 15);
             Stylesheet stylesheet = GetStyleSheet();
             CellFormat cellFormat;
             int index = GetInt(cell.StyleIndex!);

@@ -3,8 +3,6 @@ using System.Diagnostics;
 
 namespace PRIVARA.Core
 {
-    internal enum DayCountConventionEnum {ACT_365, ACT_360, _30_360, _30E_360};
-
     /// <summary>Convention of calculating day counts that is used in swaps.</summary>
 	internal abstract class DayCountConvention
 	{
@@ -148,7 +146,7 @@ namespace PRIVARA.Core
 
 		internal override int DaysBetween(Date startPeriod, Date endPeriod)
 		{
-			return (int.Min(30, endPeriod.Day) - int.Min(30, startPeriod.Day)
+			return (Math.Min(30, endPeriod.Day) - Math.Min(30, startPeriod.Day)
 			        + 30*(endPeriod.Month - startPeriod.Month)
 			        + 360*(endPeriod.Year - startPeriod.Year));
 		}

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using PRIVARA.Properties;
-using PRIVARA.Text;
 using PRIVARA.PRIVARAForms;
 
 namespace PRIVARA.GUI

@@ -45,7 +45,7 @@ internal class InterestPeriod : Period, ICashFlow {
     public void SetForwardCurve(YieldCurve forwardCurve) {
         if (!IsFixed && forwardCurve != null) {
             var libor = forwardCurve.GetLibor(StartDate, EndDate, YearFraction);
-            Coupon = Clamp(Math.FusedMultiplyAdd(Factor, libor, Spread), Floor, Cap);
+            Coupon = Clamp((Factor * libor + Spread), Floor, Cap);
         }
     }
 

@@ -32,7 +32,7 @@ namespace PRIVARA.Core
             double originalYield = a;
             double upYield = originalYield + TEN_BASIS_POINTS;
             double up = 0.0, down = 0.0;
-            ttms[0] = Math.FusedMultiplyAdd(timeOfPeriod, coupon, 1.0);        // Create the initial vector for time to maturity and cash-flows
+            ttms[0] = (timeOfPeriod * coupon + 1.0);        // Create the initial vector for time to maturity and cash-flows
             amounts[0] = timeToMaturity;
             up = ttms[0] * Math.Exp(-amounts[0] * upYield);
             down = ttms[0] * Math.Exp(-amounts[0] * originalYield);
@@ -40,8 +40,8 @@ namespace PRIVARA.Core
             {
                 ttms[i] = timeOfPeriod * coupon;
                 amounts[i] = amounts[i - 1] - timeOfPeriod;	// Create the rest of the initial vector.
-                up = Math.FusedMultiplyAdd(ttms[i], Math.Exp(-amounts[i] * upYield), up);
-                down = Math.FusedMultiplyAdd(ttms[i], Math.Exp(-amounts[i] * originalYield), down);
+                up = (ttms[i] * Math.Exp(-amounts[i] * upYield) + up);
+                down = (ttms[i] * Math.Exp(-amounts[i] * originalYield) + down);
             }
             int iter = 0;
             while (Math.Abs(down - bondPrice) > BASIS_POINT_PRECISION && Math.Abs(upYield - originalYield) > BASIS_POINT_PRECISION)
@@ -58,7 +58,7 @@ namespace PRIVARA.Core
                 down = ttms[0] * Math.Exp(-amounts[0] * originalYield);
                 for (int i = 1; i < periodsRemaining; i++)
                 {
-                    down = Math.FusedMultiplyAdd(ttms[i], Math.Exp(-amounts[i] * originalYield), down);
+                    down = (ttms[i] * Math.Exp(-amounts[i] * originalYield) + down);
                 }
             }
             for (int i = 0; i < periodsRemaining; i++)
@@ -68,7 +68,7 @@ namespace PRIVARA.Core
             for (int i = 1; i < periodsRemaining; i++)
             {
                 a += ttms[i];
-                up = Math.FusedMultiplyAdd(ttms[i], amounts[i], up);
+                up = (ttms[i] * amounts[i] + up);
             }
             return up / a;
         }

@@ -35,10 +35,10 @@ namespace PRIVARA.PRIVARAForms {
                 Point second = new Point(Width - FrameWidth, Height - FrameWidth);
                 if (first.X < second.X && first.Y < second.Y) {
                     if (layoutEngine.Orientation == Orientation.Horizontal) {
-                        int splitterPos = int.Clamp(value, first.Y, second.Y);
+                        int splitterPos = Math.Clamp(value, first.Y, second.Y);
                         splitterRectangle = Rectangle.FromLTRB(first.X, splitterPos, second.X, splitterPos + EffectiveSplitWith);
                     } else {
-                        int splitterPos = int.Clamp(value, first.X, second.X);
+                        int splitterPos = Math.Clamp(value, first.X, second.X);
                         splitterRectangle = Rectangle.FromLTRB(splitterPos, first.Y, splitterPos + EffectiveSplitWith, second.Y);
                     }
                 }

@@ -30,7 +30,7 @@ namespace PRIVARA.Reporting
             HeaderText = name;
 
             var size = TRCGUI.MeasureText(name);
-            PreferredWidth = int.Max(PreferredWidth, size.Width);
+            PreferredWidth = Math.Max(PreferredWidth, size.Width);
         }
 
         internal override void FromXML(XmlElement element)

@@ -255,7 +255,7 @@ namespace PRIVARA.Databases
             try
             {
                 if (args != null && args[0] is string functionName)
-                    return args.Length == 1 ? FunctionLookup.Evaluate(functionName) : FunctionLookup.Evaluate(functionName, args[1..]);
+                    return args.Length == 1 ? FunctionLookup.Evaluate(functionName) : FunctionLookup.Evaluate(functionName, args.Skip(1).ToArray());
             }
             catch { }
 

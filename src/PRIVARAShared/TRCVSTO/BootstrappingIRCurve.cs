@@ -378,7 +378,7 @@ namespace PRIVARA.Core
 
             public double GetNPV()
             {
-                return Math.FusedMultiplyAdd(Quote, fixSchedule.GetAnnuity(DiscountCurve) , -floatSchedule.GetFloatNPV(ForwardCurve, DiscountCurve));
+                return (Quote * fixSchedule.GetAnnuity(DiscountCurve) + -floatSchedule.GetFloatNPV(ForwardCurve, DiscountCurve));
             }
 
             public double GetFairStrike()

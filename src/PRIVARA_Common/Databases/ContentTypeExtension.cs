@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace PRIVARA.Databases {
    internal static class ContentTypeExtension {
-      public static ContentType ParseContentType(string s) {
+      public static ContentType ParseContentType(this string s) {
          switch (s.Trim().ToUpperInvariant()) {
          case "BOOL":
          case "BIT":
@@ -54,7 +54,7 @@ namespace PRIVARA.Databases {
          }
       }
 
-      public static System.Data.DbType GetDBDataType(ContentType contentType, DatabaseType databaseType) {
+      public static System.Data.DbType GetDBDataType(this ContentType contentType, DatabaseType databaseType) {
          switch (databaseType) {
          case DatabaseType.SQLite:
             switch (contentType) {
@@ -101,14 +101,14 @@ namespace PRIVARA.Databases {
          }
       }
 
-      public static ContentType GetContent_Type(Type type) {
+      public static ContentType GetContent_Type(this Type type) {
          var name = type.FullName;
          int index = name.LastIndexOf(Type.Delimiter);
          if (index != -1) name = name.Substring(index + 1);
          return ParseContentType(name);
       }
 
-      public static ContentType GetContentType(object obj) {
+      public static ContentType GetContentType(this object obj) {
          switch (Type.GetTypeCode(obj?.GetType())) {
          case TypeCode.Empty: return ContentType.Blob;
          case TypeCode.Object:

@@ -214,7 +214,7 @@ namespace PRIVARA.GUI
     /// <returns>The converted integer for use in Color structs.</returns>
     private static int AsInt(double x)
     {
-      return Math.Min(255, (int)Math.ScaleB(x, 8));
+      return Math.Min(255, (int)(x * 256.0));
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace PRIVARA.GUI
         private readonly SplitContainer rightSplit;
         private readonly float[] defaultSizes;
 
-        public override BorderPanelLayoutEngine LayoutEngine { get { return eh; } }
+        public override LayoutEngine LayoutEngine { get { return eh; } }
         public BorderPanel() : base()
         {
             Margin = new Padding(0);
@@ -121,7 +121,7 @@ namespace PRIVARA.GUI
                 ClearNorth();
                 return;
             }
-            defaultSizes[0] = float.Max(defaultSize, 0.0f);
+            defaultSizes[0] = Math.Max(defaultSize, 0.0f);
             topSplit.SuspendLayout();
             topSplit.Panel1Collapsed = false;
             topSplit.Panel1.Controls.Clear();
@@ -254,13 +254,13 @@ namespace PRIVARA.GUI
                 center = Center?.GetPreferredSize(size) ?? Size.Empty,
                 east = East?.GetPreferredSize(size) ?? Size.Empty;
             int width = west.Width + center.Width + east.Width + 2 * topSplit.SplitterWidth,
-                height = int.Max(int.Max(west.Height, center.Height), east.Height);
-            width = int.Max(width, int.Max(north.Width, south.Width));
+                height = Math.Max(Math.Max(west.Height, center.Height), east.Height);
+            width = Math.Max(width, Math.Max(north.Width, south.Width));
             height += north.Height + south.Height + 2 * topSplit.SplitterWidth;
             if (size == Size.Empty)
                 return new Size(width, height);
             else
-                return new Size(int.Min(width, size.Width), int.Min(height, size.Height));
+                return new Size(Math.Min(width, size.Width), Math.Min(height, size.Height));
         }
 
         protected override void OnResize(EventArgs eventArgs)

@@ -3,14 +3,6 @@ using System.Collections.Generic;
 
 namespace PRIVARA.GUI
 {
-    internal interface ICommand
-    {
-        internal void Execute();
-        internal void Undo();
-        bool IsNoOperation();
-        ICommand Join(ICommand nextCommand);
-    }
-
     internal class NoCommand : ICommand
     {
         internal NoCommand() { }

@@ -31,7 +31,7 @@ class DataGridViewLimitCell : DataGridViewTextBoxCell
 
         if (DataGridView.Width > 0)
         {
-            width = int.Min(width, DataGridView.Width / 2);
+            width = Math.Min(width, DataGridView.Width / 2);
         }
 
         return new Size(width, height);
@@ -44,7 +44,7 @@ class DataGridViewLimitCell : DataGridViewTextBoxCell
         // draw image and text from LimitText
         if (DataGridView![ColumnIndex, rowIndex].Value is LimitText limitText)
         {
-            int iconSize = int.Min(DEFAULT_ICON_SIZE, cellBounds.Height - (2 * DataGridView.Margin.All));
+            int iconSize = Math.Min(DEFAULT_ICON_SIZE, cellBounds.Height - (2 * DataGridView.Margin.All));
             int left = cellBounds.Left + DataGridView.Margin.All;
             int top = cellBounds.Top + DataGridView.Margin.All;
             if (limitText.Icon != null)

@@ -209,7 +209,7 @@ namespace PRIVARA.Reporting
 							// only add weight if != 0.0
 							if (weightEval != 0.0)
 							{
-								sum = Math.FusedMultiplyAdd(weightEval, valueDouble, sum);
+								sum = (weightEval * valueDouble + sum);
 								weightSum += weightEval;
 							}
 						}

@@ -337,7 +337,7 @@ namespace PRIVARA.Reporting
                             int value = (int)gewichtResult;
                             gewichtValue = value;
                         }
-                        sumit = Math.FusedMultiplyAdd(gewichtValue, partValue, sumit);
+                        sumit = (gewichtValue * partValue + sumit);
                         counter += gewichtValue;
                     }
                 }

@@ -431,7 +431,7 @@ namespace PRIVARA.Reporting
                     {
                         throw new ArgumentException("Invalid specifier for a tenor! ", s);
                     }
-                    Tenor = new(int.Abs(Tenor.Count), Tenor.Unit, isPeriodEnd);
+                    Tenor = new(Math.Abs(Tenor.Count), Tenor.Unit, isPeriodEnd);
                     Prefix = "_" + Tenor.ToString() + "_AGO_";
                 }
                 else if (element.HasAttribute("date"))

@@ -383,7 +383,7 @@ namespace PRIVARA.Core
                      bool isCall = reader.GetBool(0);
                      Date effDate = reader.GetDate(1);
                      bool eachFollowingCouponDate = reader.GetBool(2);
-                     int noticePeriod = reader.IsNull(3) ? 0 : int.Abs(reader.GetInt(3));
+                     int noticePeriod = reader.IsNull(3) ? 0 : Math.Abs(reader.GetInt(3));
                      double spread = reader.GetDouble(4);
                      if (eachFollowingCouponDate)
                      {

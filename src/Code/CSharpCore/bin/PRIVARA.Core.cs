@@ -17,7 +17,7 @@ public static partial class SpanSort
         if (span.Length < 9)
             UpToEightSort(span);
         else
-            QSort(span, int.Log2(span.Length));
+            QSort(span, (int)Math.Log(span.Length, 2));
     }
 
     public static void Sort<T>(List<T> list, Comparison<T> compare)
@@ -28,10 +28,10 @@ public static partial class SpanSort
         if (span.Length < 9)
             UpToEightSort(span, compare);
         else
-            QSort(span, int.Log2(span.Length), compare);
+            QSort(span, (int)Math.Log(span.Length, 2), compare);
     }
 
-    public static void StableSort<T>(List<T> list) where T : IComparable<T>
+    public static void StableSort<T>(this List<T> list) where T : IComparable<T>
         => StableSort(CollectionsMarshal.AsSpan(list));
 
     public static void StableSort<T>(Span<T> span) where T : IComparable<T>
@@ -40,7 +40,7 @@ public static partial class SpanSort
             MergeSort(span);
     }
 
-    public static void StableSort<T>(List<T> list, Comparison<T> compare)
+    public static void StableSort<T>(this List<T> list, Comparison<T> compare)
         => StableSort(CollectionsMarshal.AsSpan(list), compare);
 
     public static void StableSort<T>(Span<T> span, Comparison<T> compare)
@@ -246,6 +246,18 @@ public static partial class SpanSort
         }
         span[to] = value;
     }
+
+    static void QSort<T>(Span<T> span, int logCount) where T : IComparable<T>
+        => QSort(span, logCount, static (a, b) => a.CompareTo(b));
+
+    static void UpToEightSort<T>(Span<T> span) where T : IComparable<T>
+        => UpToEightSort(span, static (a, b) => a.CompareTo(b));
+
+    static void MergeSort<T>(Span<T> span) where T : IComparable<T>
+        => MergeSort(span, static (a, b) => a.CompareTo(b));
+
+    static void FiveSort<T>(Span<T> span) where T : IComparable<T>
+        => FiveSort(span, static (a, b) => a.CompareTo(b));
 
     static void SixSort<T>(Span<T> span) where T : IComparable<T>
     {
@@ -602,10 +614,10 @@ internal sealed class StringContainer : System.Collections.Generic.IEnumerable<s
         => list[id];
 
     internal IReadOnlyList<string> ToList()
-        => list[1..^0].AsReadOnly();
+        => list.GetRange(1, list.Count - 1).AsReadOnly();
 
     public IEnumerator<string> GetEnumerator()
-        => list[1..^0].GetEnumerator();
+        => list.GetRange(1, list.Count - 1).GetEnumerator();
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         => GetEnumerator();
@@ -885,7 +897,7 @@ internal class SwapTrade : Trade, IInterestTrade, IMaturingTrade, ISingleCurrenc
             var isLong = reader.GetBool(0);
             var effectiveDate = reader.GetDate(1);
             var eachCoupon = reader.GetBool(2);
-            var noticePeriod = reader.IsNull(3) ? 0 : int.Abs(reader.GetInt(3));
+            var noticePeriod = reader.IsNull(3) ? 0 : Math.Abs(reader.GetInt(3));
 
             if (eachCoupon)
             {

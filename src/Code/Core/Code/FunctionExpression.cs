@@ -722,7 +722,7 @@ namespace PRIVARA.Core
         {
             if (Expression.ToDouble(argList[0].Evaluate(provider)) is double arg)
             {
-                return Math.Acosh(arg);
+                return Math.Log(arg + Math.Sqrt(arg * arg - 1));
             }
             return null;
         }
@@ -796,7 +796,7 @@ namespace PRIVARA.Core
         {
             if (Expression.ToDouble(argList[0].Evaluate(provider)) is double arg)
             {
-                return Math.Asinh(arg);
+                return Math.Log(arg + Math.Sqrt(arg * arg + 1));
             }
             return null;
         }
@@ -915,7 +915,7 @@ namespace PRIVARA.Core
         {
             if (Expression.ToDouble(argList[0].Evaluate(provider)) is double arg)
             {
-                return Math.Atanh(arg);
+                return 0.5 * Math.Log((1 + arg) / (1 - arg));
             }
             return null;
         }
@@ -1333,7 +1333,7 @@ namespace PRIVARA.Core
             {
                 if (arg > 0)
                 {
-                    return Math.Log2(arg);
+                    return Math.Log(arg, 2);
                 }
             }
             return null;

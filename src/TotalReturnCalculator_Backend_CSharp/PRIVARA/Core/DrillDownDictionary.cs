@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Text.Json;
 using System.Text.Encodings.Web;
-using PRIVARA.Database;
 using PRIVARA.Databases;
 
 namespace PRIVARA.Core

@@ -1,4 +1,3 @@
-using PRIVARA.Database;
 using PRIVARA.Databases;
 
 namespace PRIVARA.Core

@@ -65,7 +65,7 @@ namespace PRIVARA.Core
 
         #region string functions
 
-        internal static string ReplaceDateVariables(string specString, Date refDate)
+        internal static string ReplaceDateVariables(this string specString, Date refDate)
         {
             const string SPEC_DD = "DD";
             const string SPEC_MM = "MM";
@@ -120,7 +120,7 @@ namespace PRIVARA.Core
             return specString;
         }
 
-        internal static string ReplaceDateVariables(string specString, char questionmark)
+        internal static string ReplaceDateVariables(this string specString, char questionmark)
         {
             const string SPEC_DD = "DD";
             const string SPEC_MM = "MM";
@@ -175,7 +175,7 @@ namespace PRIVARA.Core
             return specString;
         }
 
-        internal static string NormalizeDirectorySeparatorChar(string filename)
+        internal static string NormalizeDirectorySeparatorChar(this string filename)
         {
             if (!string.IsNullOrEmpty(filename))
             {
@@ -254,7 +254,7 @@ namespace PRIVARA.Core
             return false;
         }
 
-        internal static string DeepTrim(string s)
+        internal static string DeepTrim(this string s)
         {
             if (s == null)
                 return null;
@@ -442,9 +442,9 @@ namespace PRIVARA.Core
 
         private static double Polynom(double x, params double[] coeff)
         {
-            double p = Math.FusedMultiplyAdd(coeff[0], x, coeff[1]);
+            double p = (coeff[0] * x + coeff[1]);
             for (int i = 2; i < coeff.Length; ++i)
-                p = Math.FusedMultiplyAdd(p, x, coeff[i]);
+                p = (p * x + coeff[i]);
             return p;
         }
 

@@ -22,7 +22,7 @@ namespace PRIVARA.Core
             ConstituentList = new List<Trade>(other.ConstituentList);
         }
 
-        internal override FundTrade Clone(double factor)
+        internal override Trade Clone(double factor)
         {
             var tr = new FundTrade(this);
             tr.Quota *= factor;
