@@ -75,7 +75,7 @@ namespace PRIVARA.Databases {
             command.Parameters.Add(dbParameter);
             return new Parameter(dbParameter);
          case DatabaseType.SQLServer:
-            dbParameter = new Microsoft.Data.SqlClient.SqlParameter(parameterName, db.GetDbType(contentType));
+            dbParameter = new System.Data.SqlClient.SqlParameter(parameterName, db.GetDbType(contentType));
             command.Parameters.Add(dbParameter);
             return new Parameter(dbParameter);
          default:

@@ -153,7 +153,7 @@ internal class DatabaseOverviewTabPage : TabPage, IToolStripReceiver
                             TableConfiguration appTableConfiguration = new ();
                             appTableConfiguration.FromXML(XMLFile.Parse(configurationInfo.XML));
 
-                            if (database.Compare(appTableConfiguration, tableConfiguration) == IDSchemaHandling.Equals)
+                            if (database.Compare(appTableConfiguration, tableConfiguration) == TableDifference.NoDifference)
                             {
                                 tableGridView[0, i].Value = configurationInfo.GetImage();
                                 tableConfigurationList.Replace(configurationInfo.Name, appTableConfiguration);
