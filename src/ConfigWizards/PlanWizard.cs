@@ -622,7 +622,7 @@ namespace PRIVARA.GUI
 				SetStyle(ControlStyles.ContainerControl, true);
 				SetStyle(ControlStyles.Selectable, true);
 
-				jobListConainer = new BarLayout(Orientation.Vertical, ControlAlignment.Center, ControlAlignment.Near) { Margin = new(20 * DeviceDpi / 96), Padding = new(5 * DeviceDpi / 96) };
+				jobListConainer = new BarLayout(Orientation.Vertical, ControlAlignment.Center, ControlAlignment.Near) { Margin = new(20 * TRCGUI.DeviceDpi / 96), Padding = new(5 * TRCGUI.DeviceDpi / 96) };
 
 				List<JobConfiguration> jobConfigurationSortedList = JobConfiguration.GetAvailableJobs();
 				jobConfigurationSortedList.Sort((a, b) => a.Name.CompareTo(b.Name));

@@ -50,8 +50,8 @@ internal class JobPanel : Panel, IHiddenControl
 
     static JobPanel()
     {
-        MarginAll = 3 * PRIVARAApplication.MainForm.DeviceDpi / 96;
-        FrameThickness = 2 * Math.Min(1, PRIVARAApplication.MainForm.DeviceDpi / 96);
+        MarginAll = 3 * TRCGUI.DeviceDpi / 96;
+        FrameThickness = 2 * Math.Min(1, TRCGUI.DeviceDpi / 96);
         IconSize = TRCGUI.IconSize;
         LineHeight = Math.Max(IconSize, PRIVARAGlobalSettings.Font.Height) + MarginAll;
         PanelHeight = 3 * LineHeight + 2 * FrameThickness;

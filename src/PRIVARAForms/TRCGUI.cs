@@ -7,6 +7,15 @@ namespace PRIVARA.PRIVARAForms
     {
         internal static int IconSize { get; private set; }
 
+        /// <summary>The screen's DPI, for all controls: Control.DeviceDpi is missing from Mono's WinForms.</summary>
+        internal static int DeviceDpi { get; } = GetDeviceDpi();
+
+        private static int GetDeviceDpi()
+        {
+            using Graphics graphics = Graphics.FromHwnd(IntPtr.Zero);
+            return (int)graphics.DpiX;
+        }
+
         internal static void Initialize(params Control[] controls)
         {
             foreach (Control control in controls)
@@ -21,7 +30,7 @@ namespace PRIVARA.PRIVARAForms
         internal static void Initialize(Control control)
         {
             control.Font = PRIVARAGlobalSettings.Font;
-            control.Margin = new(3 * control.DeviceDpi / 96);
+            control.Margin = new(3 * DeviceDpi / 96);
 
             if (control is ContainerControl container)
             {
@@ -45,7 +54,7 @@ namespace PRIVARA.PRIVARAForms
                 }
                 else
                 {
-                    IconSize = GetPreferredIconSize(20, form.DeviceDpi);
+                    IconSize = GetPreferredIconSize(20, DeviceDpi);
                 }
             }
 

@@ -11,6 +11,7 @@ using PRIVARA.PRIVARAForms;
 using PRIVARA.Properties;
 using Icon = PRIVARA.PRIVARAForms.Icon;
 using Label = PRIVARA.PRIVARAForms.Label;
+using DataGridView = System.Windows.Forms.DataGridView;
 
 namespace PRIVARA.GUI
 {

@@ -33,7 +33,7 @@ internal class InputBox : Form
 		MinimizeBox = false;
 
 		borderLayout = new();
-		borderLayout.SetNorth(new Label(message), 2 * Font.Height, autoSize: false);
+		borderLayout.SetNorth(new Label(message), 2 * Font.Height, false);
 
 		borderLayout.SetCenter(resultControl);
 		resultControl.TabIndex = 0;
@@ -57,7 +57,7 @@ internal class InputBox : Form
 		BarLayout bar = new(Orientation.Horizontal, ControlAlignment.Center, ControlAlignment.Center);
 		bar.Controls.Add(ok);
 		bar.Controls.Add(cancel);
-		borderLayout.SetSouth(bar, ok.Height + bar.Margin.Vertical, autoSize: false);
+		borderLayout.SetSouth(bar, ok.Height + bar.Margin.Vertical, false);
 
 		Controls.Add(borderLayout);
 		Shown += OnStartup;

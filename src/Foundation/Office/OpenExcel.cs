@@ -18,6 +18,7 @@ using PRIVARA.PRIVARAForms;
 using Color = DocumentFormat.OpenXml.Spreadsheet.Color;
 using Font = DocumentFormat.OpenXml.Spreadsheet.Font;
 using Label = PRIVARA.PRIVARAForms.Label;
+using DataGridView = System.Windows.Forms.DataGridView;
 
 namespace PRIVARA.Office
 {
@@ -954,7 +955,7 @@ namespace PRIVARA.Office
 
             if (PRIVARAGlobalSettings.HasFeatureFlag(1))
             {
-                dialog.AddButton(DialogResult.Continue, "Windows Explorer");
+                dialog.AddButton(DialogResult.Retry, "Windows Explorer");
             }
 
             dialog.AddButton(DialogResult.Yes, PRIVARARes.CopyFilename);
@@ -965,7 +966,7 @@ namespace PRIVARA.Office
                     Clipboard.SetText(Path.GetDirectoryName(Filename)!);
                     break;
 
-                case DialogResult.Continue:
+                case DialogResult.Retry:
                     ShowInExplorer();
                     break;
             }

@@ -12,6 +12,7 @@ using PRIVARA.Databases;
 using PRIVARA.Office;
 using PRIVARA.Properties;
 using PRIVARA.PRIVARAForms;
+using DataGridView = System.Windows.Forms.DataGridView;
 
 namespace PRIVARA.GUI;
 

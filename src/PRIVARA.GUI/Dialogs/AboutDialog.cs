@@ -22,7 +22,7 @@ namespace PRIVARA.GUI
 			var northBox = new BarLayout(Orientation.Horizontal, ControlAlignment.Near, ControlAlignment.Center)
 			{
 				Dock = DockStyle.Fill,
-				Margin = new Padding(10 * DeviceDpi / 96)
+				Margin = new Padding(10 * TRCGUI.DeviceDpi / 96)
 			};
 
 			var picture = new PictureBox

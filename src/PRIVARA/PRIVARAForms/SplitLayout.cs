@@ -22,6 +22,8 @@ namespace PRIVARA.PRIVARAForms {
         internal bool ShowDisabledSplitter { get; set; }
         private int EffectiveSplitWith { get => SplitColor.IsEmpty || !Enabled && !ShowDisabledSplitter ? 0 : SplitWidth; }
         private int EffectiveFrameWith { get => FrameColor.IsEmpty ? 0 : FrameWidth; }
+        Control? IContainerControl.ActiveControl { get; set; }
+        bool IContainerControl.ActivateControl(Control active) => active.Focus();
 
         internal int SplitterPosition {
             get {
@@ -93,7 +95,7 @@ namespace PRIVARA.PRIVARAForms {
             SplitColor = SystemColors.WindowFrame;
             FrameColor = SystemColors.WindowFrame;
             FrameWidth = 0;
-            SplitWidth = 4 * DeviceDpi / 96;
+            SplitWidth = 4 * TRCGUI.DeviceDpi / 96;
             SetStyle(ControlStyles.ResizeRedraw, true);
             movingSplitter = Rectangle.Empty;
             glassPane = new GlassPane(this);

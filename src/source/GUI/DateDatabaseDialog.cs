@@ -32,7 +32,7 @@ class DateDatabaseDialog : Form
 
         borderLayout = new BorderLayout();
 
-        northPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Stretch, ControlAlignment.Center)
+        northPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Streched, ControlAlignment.Center)
         {
             Dock = DockStyle.Fill
         };
@@ -44,7 +44,7 @@ class DateDatabaseDialog : Form
         };
         northPanel.Controls.Add(dateTimePicker);
 
-        southPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Stretch, ControlAlignment.Center)
+        southPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Streched, ControlAlignment.Center)
         {
             Dock = DockStyle.Fill
         };

@@ -30,6 +30,10 @@ namespace PRIVARA.PRIVARAForms
             get { return this.GetMinimumSize(); }
         }
 
+        Control? IContainerControl.ActiveControl { get; set; }
+
+        bool IContainerControl.ActivateControl(Control active) => active.Focus();
+
         internal BarLayout(Orientation orientation, ControlAlignment horizontalAlignment, ControlAlignment verticalAlignment)
                 : base()
         {

@@ -12,9 +12,27 @@ namespace PRIVARA
     {
         internal delegate nint HookProc(int code, nint wParam, nint lParam);
 
+        private static bool hasUser32 = true;
+
         internal static nint GetFocusHandle()
         {
-            return GetFocus();
+            if (hasUser32)
+            {
+                try
+                {
+                    return GetFocus();
+                }
+                catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
+                {
+                    hasUser32 = false;  // Mono: no user32, find the focus through the active form
+                }
+            }
+            Control? control = Form.ActiveForm;
+            while (control is ContainerControl { ActiveControl: Control active })
+            {
+                control = active;
+            }
+            return control?.Handle ?? IntPtr.Zero;
         }
 
         internal static int GetCurrentThreadID()
@@ -28,23 +46,23 @@ namespace PRIVARA
             return SetProcessDpiAwareness (1);  // Process DPI system aware
         }
 
-        [LibraryImport("Shcore.dll")]
-        private static partial int SetProcessDpiAwareness(int awareness);
+        [DllImport("Shcore.dll")]
+        private static extern int SetProcessDpiAwareness(int awareness);
 
-        [LibraryImport("user32.dll", StringMarshalling = StringMarshalling.Utf16)]
-        private static partial nint SetWindowsHookExW(int code, [MarshalAs(UnmanagedType.FunctionPtr)] HookProc? func, nint hInstance, int threadID);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern nint SetWindowsHookExW(int code, [MarshalAs(UnmanagedType.FunctionPtr)] HookProc? func, nint hInstance, int threadID);
 
-        [LibraryImport("user32.dll", StringMarshalling = StringMarshalling.Utf16)]
-        private static partial nint CallNextHookEx(nint hhook, int code, nint wParam, nint lParam);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern nint CallNextHookEx(nint hhook, int code, nint wParam, nint lParam);
 
-        [LibraryImport("user32.dll")]
-        private static partial int UnhookWindowsHookEx(nint hhook);
+        [DllImport("user32.dll")]
+        private static extern int UnhookWindowsHookEx(nint hhook);
 
-        [LibraryImport("user32.dll")]
-        private static partial nint GetFocus();
+        [DllImport("user32.dll")]
+        private static extern nint GetFocus();
 
-        [LibraryImport("kernel32.dll")]
-        private static partial int GetCurrentThreadId();
+        [DllImport("kernel32.dll")]
+        private static extern int GetCurrentThreadId();
 
         internal static nint SetWindowsHook (int code, HookProc? func, nint hInstance, int threadID)
         {

@@ -27,8 +27,8 @@ internal class WizardColumns : BarLayout
         CurrentIndex = 0;
         BackColor = System.Drawing.Color.White;
         TabStop = true;
-        Margin = new Padding(20 * DeviceDpi / 96);
-        Padding = new Padding(5 * DeviceDpi / 96);
+        Margin = new Padding(20 * TRCGUI.DeviceDpi / 96);
+        Padding = new Padding(5 * TRCGUI.DeviceDpi / 96);
         AllowDrop = true;
         foreach (ReportingColumn column in collection)
         {

@@ -40,8 +40,8 @@ internal class WizardFields : BorderLayout
         SetStyle(ControlStyles.Selectable, true);
         fieldPanelContainer = new BarLayout(Orientation.Vertical, ControlAlignment.Streched, ControlAlignment.Near)
         {
-            Margin = new Padding(20 * DeviceDpi / 96),
-            Padding = new Padding(5 * DeviceDpi / 96)
+            Margin = new Padding(20 * TRCGUI.DeviceDpi / 96),
+            Padding = new Padding(5 * TRCGUI.DeviceDpi / 96)
         };
         searchPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Streched, ControlAlignment.Center)
         {

@@ -4,11 +4,10 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.Layout;
 
-namespace PRIVARA.GUI
+namespace PRIVARA.PRIVARAForms
 {
-    [Obsolete("Replace by BorderLayout")]
     [DesignerCategory("")]
-    internal class BorderPanel : Panel
+    internal class BorderLayout : Panel
     {
         private readonly BorderPanelLayoutEngine eh;
         private readonly SplitContainer topSplit;
@@ -18,7 +17,7 @@ namespace PRIVARA.GUI
         private readonly float[] defaultSizes;
 
         public override LayoutEngine LayoutEngine { get { return eh; } }
-        public BorderPanel() : base()
+        public BorderLayout() : base()
         {
             Margin = new Padding(0);
             Dock = DockStyle.Fill;
@@ -114,7 +113,7 @@ namespace PRIVARA.GUI
             }
         }
 
-        public void SetNorth(Control control, float defaultSize, bool IsUserAllowedToResize)
+        public void SetNorth(Control control, float defaultSize = 0, bool grow = false)
         {
             if (control == null)
             {
@@ -127,12 +126,12 @@ namespace PRIVARA.GUI
             topSplit.Panel1.Controls.Clear();
             topSplit.Panel1.Controls.Add(control);
             topSplit.Panel1MinSize = control.MinimumSize.Height;
-            topSplit.IsSplitterFixed = !IsUserAllowedToResize;
+            topSplit.IsSplitterFixed = !grow;
             topSplit.ResumeLayout();
             OnResizeOrLayout();
         }
 
-        public void SetSouth(Control control, float defaultSize, bool IsUserAllowedToResize)
+        public void SetSouth(Control control, float defaultSize = 0, bool grow = false)
         {
             if (control == null)
             {
@@ -145,12 +144,12 @@ namespace PRIVARA.GUI
             bottomSplit.Panel2.Controls.Clear();
             bottomSplit.Panel2.Controls.Add(control);
             bottomSplit.Panel2MinSize = control.MinimumSize.Height;
-            bottomSplit.IsSplitterFixed = !IsUserAllowedToResize;
+            bottomSplit.IsSplitterFixed = !grow;
             bottomSplit.ResumeLayout();
             OnResizeOrLayout();
         }
 
-        public void SetWest(Control control, float defaultSize, bool IsUserAllowedToResize)
+        public void SetWest(Control control, float defaultSize = 0, bool grow = false)
         {
             if (control == null)
             {
@@ -163,12 +162,12 @@ namespace PRIVARA.GUI
             leftSplit.Panel1.Controls.Clear();
             leftSplit.Panel1.Controls.Add(control);
             leftSplit.Panel1MinSize = control.MinimumSize.Width;
-            leftSplit.IsSplitterFixed = !IsUserAllowedToResize;
+            leftSplit.IsSplitterFixed = !grow;
             leftSplit.ResumeLayout();
             OnResizeOrLayout();
         }
 
-        public void SetEast(Control control, float defaultSize, bool IsUserAllowedToResize)
+        public void SetEast(Control control, float defaultSize = 0, bool grow = false)
         {
             if (control == null)
             {
@@ -181,7 +180,7 @@ namespace PRIVARA.GUI
             rightSplit.Panel2.Controls.Clear();
             rightSplit.Panel2.Controls.Add(control);
             rightSplit.Panel2MinSize = control.MinimumSize.Width;
-            rightSplit.IsSplitterFixed = !IsUserAllowedToResize;
+            rightSplit.IsSplitterFixed = !grow;
             rightSplit.ResumeLayout();
             OnResizeOrLayout();
         }
@@ -352,7 +351,7 @@ namespace PRIVARA.GUI
             internal BorderPanelLayoutEngine() : base() { }
             public override bool Layout(object container, LayoutEventArgs layoutEventArgs)
             {
-                if (container is BorderPanel borderPanel)
+                if (container is BorderLayout borderPanel)
                 {
                     borderPanel.OnResizeOrLayout();
                 }
