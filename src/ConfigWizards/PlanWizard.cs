@@ -636,7 +636,7 @@ namespace PRIVARA.GUI
 
 				searchPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Streched, ControlAlignment.Center) { Margin = new(TRCGUI.IconSize / 2), Padding = new(TRCGUI.IconSize / 2) };
 				var searchImage = new PictureBox() { Image = Icon.Get("Search"), Size = new(TRCGUI.IconSize, TRCGUI.IconSize) };
-				searchTextField = new TextBox() { PlaceholderText = PRIVARARes.Search, AutoSize = true };
+				searchTextField = new TextBox() { AutoSize = true };
 
 				searchTextField.TextChanged += SearchTextChanged;
 

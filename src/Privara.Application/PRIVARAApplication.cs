@@ -24,11 +24,11 @@ namespace PRIVARA
         private static string messagesOnStartup;
 
         public static string InitialDatabaseConfiguration
-            => Tools.ExchangeSuffix(Environment.ProcessPath, ".zip");
+            => Tools.ExchangeSuffix(Application.ExecutablePath, ".zip");
         public static string LicenseFile
-            => Tools.ExchangeSuffix(Environment.ProcessPath, ".license");
+            => Tools.ExchangeSuffix(Application.ExecutablePath, ".license");
         public static string IconFile
-            => Tools.ExchangeSuffix(Environment.ProcessPath, ".ico");
+            => Tools.ExchangeSuffix(Application.ExecutablePath, ".ico");
 
         public static Icon Icon { get; private set; }
         public static Image Logo { get; private set; }
@@ -46,15 +46,14 @@ namespace PRIVARA
             {
                 string globalSettingsFilename = Path.Join(Environment.CurrentDirectory, "PRIVARA.xml");
 
+                Trace.Listeners.Add(new ConsoleTraceListener());
                 StartupCulture = Thread.CurrentThread.CurrentCulture;
-                FileVersionInfo fileVersionInfo1 = FileVersionInfo.GetVersionInfo(Environment.ProcessPath!);
+                FileVersionInfo fileVersionInfo1 = FileVersionInfo.GetVersionInfo(Application.ExecutablePath);
                 Version = new Version(fileVersionInfo1.ProductVersion!);
 
-                License = License.LoadLicense(Path.GetDirectoryName(Environment.ProcessPath));
+                License = License.LoadLicense(Path.GetDirectoryName(Application.ExecutablePath));
                 Icon = LoadIcon();
                 Logo = LoadLogo();
-
-                Trace.Listeners.Add(new ConsoleTraceListener());
 
                 if (args.Length is not 0)
                 {
@@ -132,10 +131,8 @@ namespace PRIVARA
                         }
                     }
 
-                    Application.SetDefaultFont(PRIVARAGlobalSettings.Font);
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(true);
-                    Application.SetHighDpiMode(HighDpiMode.SystemAware);
                     Application.ThreadException += OnThreadException;
                     AppDomain.CurrentDomain.UnhandledException += OnThreadException2;
                     Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -426,7 +423,7 @@ namespace PRIVARA
                 filespec = string.Empty;
             if (filespec.Contains('%'))
                 filespec = Environment.ExpandEnvironmentVariables(filespec); // expand environment variables like USERPROFILE
-            if (Path.IsPathFullyQualified(filespec) == false)
+            if (Path.IsPathRooted(filespec) == false)
                 filespec = Path.Combine(RootDirectory!, filespec);
 
             // unifiy DirectorySeparatorChar in path delimiters
@@ -443,7 +440,7 @@ namespace PRIVARA
                 filespec = string.Empty;
             if (filespec.Contains('%'))
                 filespec = Environment.ExpandEnvironmentVariables(filespec); // expand environment variables like USERPROFILE
-            if (Path.IsPathFullyQualified(filespec) == false)
+            if (Path.IsPathRooted(filespec) == false)
                 filespec = Path.Combine(RootDirectory!, filespec);
 
             // unifiy DirectorySeparatorChar in path delimiters
@@ -654,7 +651,7 @@ namespace PRIVARA
                 if (dateNode.HasAttribute("tenor"))
                 {
                     tenorString = dateNode.Attributes["tenor"]!.Value;
-                    tenor = Parser.ParseTenor(tenorString);
+                    tenor = Parser.ParseTenor(tenorString, 0);
                 }
                 Calendar = new Calendar();
                 if (dateNode.HasAttribute("calendar"))

@@ -664,7 +664,6 @@ namespace PRIVARA.GUI
                         var saveFileDialog = new SaveFileDialog
                         {
                             OverwritePrompt = false,
-                            CheckWriteAccess = true,
                             FileName = Root.AttributeList.GetValueFor("name") ?? "",
                             Filter = @"XML files (*.xml)|*.xml|All Files | *"
                         };
@@ -680,7 +679,6 @@ namespace PRIVARA.GUI
                             var saveFileDialog = new SaveFileDialog
                             {
                                 OverwritePrompt = false,
-                                CheckWriteAccess = true,
                                 Filter = @"XML files (*.xml)|*.xml|All Files | *"
                             };
                             if (saveFileDialog.ShowDialog() == DialogResult.OK)

@@ -157,7 +157,7 @@ internal sealed class RetrieveFileDialog
 			try
 			{
 				unknownDlgPtr = Marshal.GetIUnknownForObject(nativeDlg);
-				if (Marshal.QueryInterface(unknownDlgPtr, in iidCustomDlg, out typedDlgPtr) != 0)
+				if (Marshal.QueryInterface(unknownDlgPtr, ref iidCustomDlg, out typedDlgPtr) != 0)
 					return;
 
 				object typedObjForDlg = Marshal.GetTypedObjectForIUnknown(typedDlgPtr, customizeDlgType);

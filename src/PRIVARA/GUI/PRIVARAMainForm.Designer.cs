@@ -1191,7 +1191,6 @@ namespace PRIVARA.GUI
 				var saveFileDialog = new SaveFileDialog
 				{
 					OverwritePrompt = false,
-					CheckWriteAccess = true,
 					Filter = "SQLite database (*.sqlite3)|*.sqlite3"
 				};
 
@@ -1217,7 +1216,6 @@ namespace PRIVARA.GUI
 				var saveFileDialog = new SaveFileDialog
 				{
 					OverwritePrompt = false,
-					CheckWriteAccess = true,
 					Filter = "SQLite database (*.sqlite3)|*.sqlite3"
 				};
 
@@ -1267,7 +1265,6 @@ namespace PRIVARA.GUI
 				var saveFileDialog = new SaveFileDialog
 				{
 					OverwritePrompt = true,
-					CheckWriteAccess = true,
 					Filter = "Zip files (*.zip)|*.zip|All Files | *",
 					DefaultExt = "zip"
 				};

@@ -55,7 +55,6 @@ internal class WizardFields : BorderLayout
         };
         searchTextField = new TextBox
         {
-            PlaceholderText = PRIVARARes.Search,
             AutoSize = true
         };
         searchTextField.TextChanged += SearchTextChanged;

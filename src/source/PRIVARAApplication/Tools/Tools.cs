@@ -27,10 +27,10 @@ namespace PRIVARA.Core
             {
                 if (File.Exists(lnkFileName))
                 {
-                    PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorFileExists, xmlFile));
+                    PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorFileExists, lnkFileName));
                     return;
                 }
-                var progPath = Environment.ProcessPath;
+                var progPath = Application.ExecutablePath;
                 var link = new WindowsShortcut
                 {
                     Path = progPath,
