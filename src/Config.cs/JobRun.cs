@@ -205,7 +205,7 @@ internal class JobRun
         {
             return new TimeSpan(-1);
         }
-        meanDiff /= count;
+        meanDiff = TimeSpan.FromTicks(meanDiff.Ticks / count);
         return meanDiff;
     }
     private void CreateStartEntryInAuditRun()

@@ -5,6 +5,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Properties;
 using PRIVARA.PRIVARAForms;
+using Icon = PRIVARA.PRIVARAForms.Icon;
 
 namespace PRIVARA.GUI
 {
@@ -294,7 +295,7 @@ namespace PRIVARA.GUI
 
 					var node = GetNode(item);
 
-					foreach (var child in node.Nodes)
+					foreach (var child in node.Children)
 					{
 						if (child.ElementName == "Successor" && child.AttributeList.GetValueFor("name") == jobName)
 						{
@@ -636,7 +637,7 @@ namespace PRIVARA.GUI
 
 				searchPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Streched, ControlAlignment.Center) { Margin = new(TRCGUI.IconSize / 2), Padding = new(TRCGUI.IconSize / 2) };
 				var searchImage = new PictureBox() { Image = Icon.Get("Search"), Size = new(TRCGUI.IconSize, TRCGUI.IconSize) };
-				searchTextField = new TextBox() { PlaceholderText = PRIVARARes.Search, AutoSize = true };
+				searchTextField = new TextBox() { AutoSize = true };
 
 				searchTextField.TextChanged += SearchTextChanged;
 

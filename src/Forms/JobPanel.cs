@@ -239,6 +239,13 @@ internal class JobPanel : Panel, IHiddenControl
         UpdateStatus(PRIVARARes.StatusScheduled);
     }
 
+    internal void SetSkip()
+    {
+        flags.RemoveFlags(FLAG_PLAY | FLAG_STOP);
+        flags.SetFlags(FLAG_SKIP);
+        UpdateStatus(PRIVARARes.StatusSkip);
+    }
+
     internal void RunAsSkipped()
     {
         SetRun(JobRun.Execute(JobName, true));
@@ -738,7 +745,7 @@ internal class JobPanel : Panel, IHiddenControl
 
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             Controls.Add(okButton);
-            Size = new Size(x, y + SystemInformation.MinimumWindowSize.Height) + 2 * SystemInformation.FrameBorderSize;
+            Size = new Size(x, y + SystemInformation.MinimumWindowSize.Height) + SystemInformation.FrameBorderSize + SystemInformation.FrameBorderSize;
         }
 
         private void OnOK(object sender, EventArgs e)

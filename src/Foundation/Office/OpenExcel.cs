@@ -954,7 +954,7 @@ namespace PRIVARA.Office
 
             if (PRIVARAGlobalSettings.HasFeatureFlag(1))
             {
-                dialog.AddButton(DialogResult.Continue, "Windows Explorer");
+                dialog.AddButton(DialogResult.Retry, "Windows Explorer");
             }
 
             dialog.AddButton(DialogResult.Yes, PRIVARARes.CopyFilename);
@@ -965,7 +965,7 @@ namespace PRIVARA.Office
                     Clipboard.SetText(Path.GetDirectoryName(Filename)!);
                     break;
 
-                case DialogResult.Continue:
+                case DialogResult.Retry:
                     ShowInExplorer();
                     break;
             }
@@ -1148,36 +1148,37 @@ namespace PRIVARA.Office
 
         private object? GetValue(Cell? cell)
         {
-            if (cell is null || string.IsNullOrWhiteSpace(cell.InnerText))
+            string? text = cell?.CellValue?.Text ?? cell?.InnerText; // a formula cell holds its formula and its value
+            if (cell is null || string.IsNullOrWhiteSpace(text))
             {
                 return null;
             }
 
             if (cell.DataType is null)
             {
-                if (int.TryParse(cell.InnerText, out int result))
+                if (int.TryParse(text, out int result))
                 {
                     return result;
                 }
                 else
                 {
-                    return Parser.ParseDouble(cell.InnerText, true, true);
+                    return Parser.ParseDouble(text, true, true);
                 }
             }
 
             if (cell.DataType! == CellValues.Boolean)
             {
-                return cell.InnerText != "0";
+                return text != "0";
             }
 
             string? value;
             if (cell.DataType! == CellValues.SharedString)
             {
-                value = stringTableContainer.Get(cell.InnerText);
+                value = stringTableContainer.Get(text);
             }
             else
             {
-                value = cell.InnerText;
+                value = text;
             }
 
             return Tools.Trim(Replace_x(value));

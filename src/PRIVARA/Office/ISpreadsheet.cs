@@ -17,14 +17,6 @@ namespace PRIVARA.Office
     {
         // ReSharper disable InconsistentNaming
 
-        internal const string NORMAL_COLOR = "FF000000";
-        internal const string NORMAL_BACKCOLOR = "FFFFFFFF";
-        internal const string GOOD_COLOR = "FF006100";
-        internal const string GOOD_BACKCOLOR = "FFC6EFCE";
-        internal const string NEUTRAL_COLOR = "FF9C5700";
-        internal const string NEUTRAL_BACKCOLOR = "FFFFEB9C";
-        internal const string BAD_COLOR = "FF9C0006";
-        internal const string BAD_BACKCOLOR = "FFFFC7CE";
 
 
         // ReSharper restore InconsistentNaming

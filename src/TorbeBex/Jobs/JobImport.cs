@@ -45,7 +45,7 @@ namespace PRIVARA.Jobs
             Clear();
             showDialogIfFileNotExists = bool.Parse(element.GetAttribute("userdialog"));
             XmlElement e = element.FirstChild as XmlElement;
-            ImportSourceEnum pe = e.Name.ParseEnum<ImportSourceEnum>();
+            ImportSourceEnum pe = Parser.ParseEnum<ImportSourceEnum>(e.Name);
             switch (pe)
             {
                 case ImportSourceEnum.Zip:
@@ -105,7 +105,7 @@ namespace PRIVARA.Jobs
             if (showDialogIfFileNotExists)
                 xmlBuilder.WriteStartTag("Import", "userdialog", "True");
             else xmlBuilder.WriteStartTag("Import");
-            dataSource.ToXML(xmlBuilder);
+            dataSource.Specification.ToXML(xmlBuilder);
             converter.ToXML(xmlBuilder);
             xmlBuilder.WriteCloseTag();
         }
@@ -210,14 +210,6 @@ namespace PRIVARA.Jobs
             KeyContainer GetHeader();
             List<object[]> GetData();
             void Close();
-            void FromXML(XmlElement element)
-            {
-                Specification.FromXML(element);
-            }
-            void ToXML(XMLBuilder xmlBuilder)
-            {
-                Specification.ToXML(xmlBuilder);
-            }
         }
 
         private interface IZipFileContent
@@ -273,7 +265,8 @@ namespace PRIVARA.Jobs
                 }
                 dataReader.Close();
                 command.Close();
-                database.Close();
+                if (!string.IsNullOrEmpty(specificationQuery.ConnectionString))
+                    database.Close();
                 dataReader = null;
                 command = null;
                 database = null;
@@ -378,7 +371,6 @@ namespace PRIVARA.Jobs
                 tempFileName = Path.GetTempFileName();
                 using (FileStream fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    stream.Seek(0, SeekOrigin.Begin);
                     stream.CopyTo(fileStream);
                     fileStream.Close();
                     Open(tempFileName);
@@ -762,7 +754,7 @@ namespace PRIVARA.Jobs
                             if (item.Id != null)
                             {
                                 int id = item.Id.Value;
-                                try { item.Name = sourceHeader[id]; }
+                                try { item.Name = sourceHeader[id - 1]; }
                                 catch (Exception) { throw new ArgumentException(string.Format(PRIVARARes.ErrorNoHeaderNoID, destinationTable.Name)); }
                                 done.Add(item.Name);
                             }
@@ -775,7 +767,7 @@ namespace PRIVARA.Jobs
                             {
                                 int id = item.Id.Value;
                                 item.Column = id - 1;
-                                if (item.Name != sourceHeader[id])
+                                if (item.Name != sourceHeader[id - 1])
                                     throw new ArgumentException(string.Format(PRIVARARes.ErrorImportHeaderIdMissmatch, item.Name, id.ToString(), destinationTable.Name));
                             }
                             else

@@ -59,7 +59,7 @@ namespace PRIVARA.Jobs
             {
                 this.Message = null;
 
-                if (PRIVARAGlobalSettings.PrimaryDatabase.Type == PrimaryDatabaseType.Local)
+                if (PRIVARAGlobalSettings.PrimaryDatabase.Type == DatabaseType.SQLite)
                 {
                     // If copying a local database, target must end with .sqlite3
                     if (!copyTo.EndsWith(".sqlite3"))
@@ -71,7 +71,7 @@ namespace PRIVARA.Jobs
                 // the file has to have the correct extension...
                 var src = PRIVARAGlobalSettings.GetFilename(copyTo);
 
-                if (PRIVARAGlobalSettings.PrimaryDatabase.Type == PrimaryDatabaseType.Local)
+                if (PRIVARAGlobalSettings.PrimaryDatabase.Type == DatabaseType.SQLite)
                 {
                     foreach (var f in PRIVARAGlobalSettings.PrimaryDatabase.Files)
                     {

@@ -107,9 +107,9 @@ namespace PRIVARA.Jobs
             CrossCheckStatus ccs = new CrossCheckStatus();
             using (Command command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand("SELECT DATETIME_1,USERNAME_1,DATETIME_2,USERNAME_2,HASH FROM AUDIT_CROSS_CHECK WHERE NAME=@N and REF_DATE=@D"))
             {
-                IQueryParameter prmFileName = command.CreateAndAddParameter(ContentType.Text, "@N");
+                Parameter prmFileName = command.CreateAndAddParameter(ContentType.Text, "@N");
                 prmFileName.Set(this.name);
-                IQueryParameter prmDate = command.CreateAndAddParameter(ContentType.Date, "@D");
+                Parameter prmDate = command.CreateAndAddParameter(ContentType.Date, "@D");
                 prmDate.Set(PRIVARAGlobalSettings.ReferenceDate);
                 using (DataReader dtr = command.ExecuteReader())
                 {
@@ -134,9 +134,9 @@ namespace PRIVARA.Jobs
         {
             using (Command commandDelete = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand("DELETE FROM AUDIT_CROSS_CHECK WHERE NAME=@N and REF_DATE=@D"))
             {
-                IQueryParameter prmFileName = commandDelete.CreateAndAddParameter(ContentType.Text, "@N");
+                Parameter prmFileName = commandDelete.CreateAndAddParameter(ContentType.Text, "@N");
                 prmFileName.Set(this.name);
-                IQueryParameter prmDate = commandDelete.CreateAndAddParameter(ContentType.Date, "@D");
+                Parameter prmDate = commandDelete.CreateAndAddParameter(ContentType.Date, "@D");
                 prmDate.Set(PRIVARAGlobalSettings.ReferenceDate);
                 commandDelete.ExecuteNonQuery();
             }
@@ -147,29 +147,29 @@ namespace PRIVARA.Jobs
             this.DeleteStatus();
             using (Command commandInsert = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand("INSERT INTO AUDIT_CROSS_CHECK (NAME, REF_DATE, DATETIME_1, USERNAME_1, DATETIME_2, USERNAME_2, HASH) VALUES (@N, @D, @T, @U, @V, @W, @H)"))
             {
-                IQueryParameter prmName = commandInsert.CreateAndAddParameter(ContentType.Text, "@N");//0
+                Parameter prmName = commandInsert.CreateAndAddParameter(ContentType.Text, "@N");//0
                 prmName.Set(this.name);
-                IQueryParameter prmDate = commandInsert.CreateAndAddParameter(ContentType.Date, "@D");//1
+                Parameter prmDate = commandInsert.CreateAndAddParameter(ContentType.Date, "@D");//1
                 prmDate.Set(PRIVARAGlobalSettings.ReferenceDate);
-                IQueryParameter prmDT1 = commandInsert.CreateAndAddParameter(ContentType.DateTime, "@T");//2
+                Parameter prmDT1 = commandInsert.CreateAndAddParameter(ContentType.DateTime, "@T");//2
                 prmDT1.Set(status.dt1);
-                IQueryParameter prmUser1 = commandInsert.CreateAndAddParameter(ContentType.Text, "@U");//3
+                Parameter prmUser1 = commandInsert.CreateAndAddParameter(ContentType.Text, "@U");//3
                 prmUser1.Set(status.user1);
                 if (string.IsNullOrEmpty(status.user2))
                 {
-                    IQueryParameter prmDT2 = commandInsert.CreateAndAddParameter(ContentType.DateTime, "@V");//4
+                    Parameter prmDT2 = commandInsert.CreateAndAddParameter(ContentType.DateTime, "@V");//4
                     prmDT2.Clear();
-                    IQueryParameter prmUser2 = commandInsert.CreateAndAddParameter(ContentType.Text, "@W");//5
+                    Parameter prmUser2 = commandInsert.CreateAndAddParameter(ContentType.Text, "@W");//5
                     prmUser2.Clear();
                 }
                 else
                 {
-                    IQueryParameter prmDT2 = commandInsert.CreateAndAddParameter(ContentType.DateTime, "@V");//4
+                    Parameter prmDT2 = commandInsert.CreateAndAddParameter(ContentType.DateTime, "@V");//4
                     prmDT2.Set(status.dt2);
-                    IQueryParameter prmUser2 = commandInsert.CreateAndAddParameter(ContentType.Text, "@W");//5
+                    Parameter prmUser2 = commandInsert.CreateAndAddParameter(ContentType.Text, "@W");//5
                     prmUser2.Set(status.user2);
                 }
-                IQueryParameter hash = commandInsert.CreateAndAddParameter(ContentType.Hash, "@H");//6
+                Parameter hash = commandInsert.CreateAndAddParameter(ContentType.Hash, "@H");//6
                 hash.Set(status.hash);
                 commandInsert.ExecuteNonQuery();
             }

@@ -92,7 +92,7 @@ namespace PRIVARA.Jobs
             public void FromXML(XmlElement element)
             {
                 this.sql = null;
-                this.comment = null;
+                this.comment = element.HasAttribute("comment") ? element.GetAttribute("comment") : null;
                 foreach (XmlElement child in element.GetElementsByTagName("SQL"))
                 {
                     if (!string.IsNullOrEmpty(this.sql))
@@ -145,7 +145,7 @@ namespace PRIVARA.Jobs
             public void FromXML(XmlElement element)
             {
                 this.sql = null;
-                this.comment = null;
+                this.comment = element.HasAttribute("comment") ? element.GetAttribute("comment") : null;
                 foreach (XmlElement child in element.GetElementsByTagName("SQL"))
                 {
                     if (!string.IsNullOrEmpty(this.sql))

@@ -42,7 +42,7 @@ namespace PRIVARA.Config {
     }
 
     public void ToXML(XMLBuilder xmlBuilder) {
-    	xmlBuilder.WriteStartTag("Query");
+    	xmlBuilder.WriteStartTag("Query","type",DatabaseType.ToString());
     	if(!string.IsNullOrEmpty(ConnectionString)) {
     		xmlBuilder.WriteContent("Connection","type",DatabaseType.ToString(),ConnectionString);
     	}
