@@ -5,6 +5,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Properties;
 using PRIVARA.PRIVARAForms;
+using Icon = PRIVARA.PRIVARAForms.Icon;
 
 namespace PRIVARA.GUI
 {
@@ -294,7 +295,7 @@ namespace PRIVARA.GUI
 
 					var node = GetNode(item);
 
-					foreach (var child in node.Nodes)
+					foreach (var child in node.Children)
 					{
 						if (child.ElementName == "Successor" && child.AttributeList.GetValueFor("name") == jobName)
 						{
