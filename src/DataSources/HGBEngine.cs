@@ -38,17 +38,17 @@ namespace PRIVARA.Reporting {
         public void ProvideData(Database db, Date referenceDate, ReportDataBuilder builder) {
             Key HGBCurrencyKey = StaticDataEnum.HGBCurrency.ToKey();
             Key HGBCategoryKey = StaticDataEnum.HGBCategory.ToKey();
-            Key HGBCategorySemanticsKey = StaticDataEnum.HGBCategorySemantics.ToKey();
+            Key HGBCategorySemanticsKey = StaticDataEnum.HGBCustomCategory.ToKey();
             Key HGBAktivPassivKey = StaticDataEnum.HGBAktivPassiv.ToKey();
-            Key HGBBookQuoteKey = StaticDataEnum.HGBBookQuote.ToKey();
-            Key HGBBookValueKey = StaticDataEnum.HGBBookValue.ToKey();
-            Key HGBPresentQuoteKey = StaticDataEnum.HGBPresentQuote.ToKey();
-            Key HGBPresentValueKey = StaticDataEnum.HGBPresentValue.ToKey();
-            Key HGBAccrualKey = StaticDataEnum.HGBAccrual.ToKey();
-            Key HGBPurchaseQuoteKey = StaticDataEnum.HGBPurchaseQuote.ToKey();
-            Key HGBPurchaseValueKey = StaticDataEnum.HGBPurchaseValue.ToKey();
-            Key HGBPastInterestKey = StaticDataEnum.HGBPastInterest.ToKey();
-            Key HGBPastValueKey = StaticDataEnum.HGBPastValue.ToKey();
+            Key HGBBookQuoteKey = StaticDataEnum.HGBBuchkurs.ToKey();
+            Key HGBBookValueKey = StaticDataEnum.HGBBuchwert.ToKey();
+            Key HGBPresentQuoteKey = StaticDataEnum.HGBBarkurs.ToKey();
+            Key HGBPresentValueKey = StaticDataEnum.HGBBarwert.ToKey();
+            Key HGBAccrualKey = StaticDataEnum.HGBStückzins.ToKey();
+            Key HGBPurchaseQuoteKey = StaticDataEnum.HGBKaufkurs.ToKey();
+            Key HGBPurchaseValueKey = StaticDataEnum.HGBKaufwert.ToKey();
+            Key HGBPastInterestKey = StaticDataEnum.HGBZinszahlungen.ToKey();
+            Key HGBPastValueKey = StaticDataEnum.HGBKurszahlungen.ToKey();
 
             int currencyColumnIndex = builder.Add(HGBCurrencyKey, ContentType.Text, referenceDate, KeyInfo.SIMPLE);
             int categoryColumnIndex = builder.Add(HGBCategoryKey, ContentType.Text, referenceDate, KeyInfo.SIMPLE);

@@ -49,18 +49,18 @@ namespace PRIVARA.Reporting {
                 return;
             }
 
-            int yearColIdx = builder.Add(StaticDataEnum.NIIYear.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
+            int yearColIdx = builder.Add(StaticDataEnum.NII_Year.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
             int quarterColIdx = -1, monthColIdx = -1;
             if(NIIGrid != NIIGridEnum.Annually) {
-                quarterColIdx = builder.Add(StaticDataEnum.NIIQuarter.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
+                quarterColIdx = builder.Add(StaticDataEnum.NII_Quarter.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
             }
             if(NIIGrid == NIIGridEnum.Monthly) {
-                monthColIdx = builder.Add(StaticDataEnum.NIIMonth.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
+                monthColIdx = builder.Add(StaticDataEnum.NII_Month.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
             }
-            int ccyColIdx = builder.Add(StaticDataEnum.NIICcy.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
-            int notColIdx = builder.Add(StaticDataEnum.NIINotional.ToKey(), ContentType.Double, KeyInfo.SIMPLE);
-            int rateColIdx = builder.Add(StaticDataEnum.NIIRate.ToKey(), ContentType.Double, KeyInfo.SIMPLE);
-            int intColIdx = builder.Add(StaticDataEnum.NIIInterest.ToKey(), ContentType.Double, KeyInfo.SIMPLE);
+            int ccyColIdx = builder.Add(StaticDataEnum.NII_Currency.ToKey(), ContentType.Text, KeyInfo.SIMPLE);
+            int notColIdx = builder.Add(StaticDataEnum.NII_Notional.ToKey(), ContentType.Double, KeyInfo.SIMPLE);
+            int rateColIdx = builder.Add(StaticDataEnum.NII_Rate.ToKey(), ContentType.Double, KeyInfo.SIMPLE);
+            int intColIdx = builder.Add(StaticDataEnum.NII_Interest.ToKey(), ContentType.Double, KeyInfo.SIMPLE);
 
             EnsureBreakdowns(referenceDate, builder);
 
@@ -173,9 +173,9 @@ namespace PRIVARA.Reporting {
                     Tenor delta = new Tenor(1, Tenor.TenorUnit.Month, 32);
                     
                     while(startDate <= Horizon) {
-                        builder.AppendBreakdown(StaticDataEnum.NIIMonth.ToKey(), UniqueString.New($"{startDate.Year}{TWO_DIGIT[startDate.Month]}"));
-                        builder.AppendBreakdown(StaticDataEnum.NIIQuarter.ToKey(), UniqueString.New(string.Concat(startDate.Year, QUARTER[startDate.Month])));
-                        builder.AppendBreakdown(StaticDataEnum.NIIYear.ToKey(), UniqueString.New(startDate.Year.ToString()));
+                        builder.AppendBreakdown(StaticDataEnum.NII_Month.ToKey(), UniqueString.New($"{startDate.Year}{TWO_DIGIT[startDate.Month]}"));
+                        builder.AppendBreakdown(StaticDataEnum.NII_Quarter.ToKey(), UniqueString.New(string.Concat(startDate.Year, QUARTER[startDate.Month])));
+                        builder.AppendBreakdown(StaticDataEnum.NII_Year.ToKey(), UniqueString.New(startDate.Year.ToString()));
                         startDate += delta;
                     }
                     break; 
@@ -186,8 +186,8 @@ namespace PRIVARA.Reporting {
                     Tenor delta = new Tenor(1, Tenor.TenorUnit.Quarter, 32);
 
                     while(startDate <= Horizon) {
-                        builder.AppendBreakdown(StaticDataEnum.NIIQuarter.ToKey(), UniqueString.New(string.Concat(startDate.Year, QUARTER[startDate.Month])));
-                        builder.AppendBreakdown(StaticDataEnum.NIIYear.ToKey(), UniqueString.New(startDate.Year.ToString()));
+                        builder.AppendBreakdown(StaticDataEnum.NII_Quarter.ToKey(), UniqueString.New(string.Concat(startDate.Year, QUARTER[startDate.Month])));
+                        builder.AppendBreakdown(StaticDataEnum.NII_Year.ToKey(), UniqueString.New(startDate.Year.ToString()));
                         startDate += delta;
                     }
                     break; 
@@ -198,7 +198,7 @@ namespace PRIVARA.Reporting {
                     Tenor delta = new Tenor(1, Tenor.TenorUnit.Year, 32);
 
                     while(startDate <= Horizon) {
-                        builder.AppendBreakdown(StaticDataEnum.NIIYear.ToKey(), UniqueString.New(startDate.Year.ToString()));
+                        builder.AppendBreakdown(StaticDataEnum.NII_Year.ToKey(), UniqueString.New(startDate.Year.ToString()));
                         startDate += delta;
                     }
                     break; 

@@ -242,7 +242,7 @@ namespace PRIVARA.Reporting
 
         internal void Remove(ReportingColumn? column)
         {
-            if (column is not null && column.ColumnType != ColumnType.Tree)
+            if (column is not null && column.ColumnType != ColumnType.TreeColumn)
             {
                 columnList.Remove(column);
             }

@@ -14,7 +14,7 @@ namespace PRIVARA.Reporting
         internal ReportCommandNameChanged(ReportingColumn column, SetableTextBox textBox)
         {
             this.oldName = column.ToString();
-            this.newName = new string(textBox.Text.AsSpan());
+            this.newName = textBox.Text;
             this.textBox = textBox;
             this.column = column;
         }
@@ -26,7 +26,7 @@ namespace PRIVARA.Reporting
         {
             textBox.SetText(name);
 
-            if (column.ColumnType == ReportingColumn.ColumnEnum.LEAF)
+            if (column.ColumnType == ColumnType.TreeColumn)
                 ReportTabPage.ReportTable.SetRootText(name);
             else
             {

@@ -84,7 +84,7 @@ namespace PRIVARA.Reporting
                     {
                         j = buckets.Length;
                     }
-                    Tenor tenor = Parser.ParseTenor(buckets.Substring(i, j - i));
+                    Tenor tenor = Parser.ParseTenor(buckets.Substring(i, j - i), 0);
                     if (!tenor.IsNullOrEmpty())
                     {
                         bucketList.Add(tenor);
@@ -137,31 +137,31 @@ namespace PRIVARA.Reporting
                     builder.AppendBreakdown(MaturityBucketConverter.Key, tenor);
                 }
             }
-            int reference_date_id = builder.Add(StaticDataEnum.REFERENCE_DATE.ToKey(), ContentType.Date, 3);
-            int amount_id = builder.Add(StaticDataEnum.AMOUNT.ToKey(), ContentType.Double, 2);
-            int rating_id = builder.Add(StaticDataEnum.RATING.ToKey(), ContentType.Rating, 2);
-            int short_rating_id = builder.Add(StaticDataEnum.SHORT_RATING.ToKey(), ContentType.Rating, 2);
-            int crdit_quality_step_id = builder.Add(StaticDataEnum.CREDIT_QUALITY_STEP.ToKey(), ContentType.Int, 2);
-            int grade_id = builder.Add(StaticDataEnum.RATING_GRADE.ToKey(), ContentType.Text, 2);
-            int maturity_id = builder.Add(StaticDataEnum.MATURITY.ToKey(), ContentType.Date, 2);
-            int issuer_id = builder.Add(StaticDataEnum.ISSUER.ToKey(), ContentType.Text, 7);
-            int counterparty_id = builder.Add(StaticDataEnum.COUNTERPARTY.ToKey(), ContentType.Text, 7);
-            int issuer_counterparty_id = builder.Add(StaticDataEnum.ISSUER_COUNTERPARTY.ToKey(), ContentType.Text, 7);
-            int currency_id = builder.Add(StaticDataEnum.CURRENCY.ToKey(), ContentType.Text, 7);
-            int trade_id = builder.Add(StaticDataEnum.TRADE_ID.ToKey(), ContentType.Text, 7);
-            int asset_id = builder.Add(StaticDataEnum.ASSET_ID.ToKey(), ContentType.Text, 7);
-            int portfolio_id = builder.Add(StaticDataEnum.PORTFOLIO.ToKey(), ContentType.Text, 7);
-            int fund_id = builder.Add(StaticDataEnum.FUND.ToKey(), ContentType.Text, 7);
-            int system_id = builder.Add(StaticDataEnum.SYSTEM.ToKey(), ContentType.Text, 7);
-            int entity_id = builder.Add(StaticDataEnum.ENTITY.ToKey(), ContentType.Text, 7);
-            int name_id = builder.Add(StaticDataEnum.NAME.ToKey(), ContentType.Text, 7);
-            int type_id = builder.Add(StaticDataEnum.TYPE.ToKey(), ContentType.Text, 7);
-            int is_payer_id = builder.Add(StaticDataEnum.IS_PAYER.ToKey(), ContentType.Boolean, 7);
-            int rate_id = builder.Add(StaticDataEnum.RATE.ToKey(), ContentType.Double, 2);
-            int fix_coupon_id = builder.Add(StaticDataEnum.FIX_COUPON.ToKey(), ContentType.Double, 2);
-            int float_fixing_id = builder.Add(StaticDataEnum.FLOAT_CURRENT_FIXING.ToKey(), ContentType.Double, 2);
-            int quantity_id = builder.Add(StaticDataEnum.QUANTITY.ToKey(), ContentType.Double, 2);
-            int privara_id = builder.Add(StaticDataEnum.TRADE_TABLE_ID.ToKey(), ContentType.Int, 2);
+            int reference_date_id = builder.Add(StaticDataEnum.ReferenceDate.ToKey(), ContentType.Date, 3);
+            int amount_id = builder.Add(StaticDataEnum.Notional.ToKey(), ContentType.Double, 2);
+            int rating_id = builder.Add(StaticDataEnum.Rating.ToKey(), ContentType.Rating, 2);
+            int short_rating_id = builder.Add(StaticDataEnum.LetterRating.ToKey(), ContentType.Rating, 2);
+            int crdit_quality_step_id = builder.Add(StaticDataEnum.CreditQualityStep.ToKey(), ContentType.Int, 2);
+            int grade_id = builder.Add(StaticDataEnum.HY_IG.ToKey(), ContentType.Text, 2);
+            int maturity_id = builder.Add(StaticDataEnum.Maturity.ToKey(), ContentType.Date, 2);
+            int issuer_id = builder.Add(StaticDataEnum.Issuer.ToKey(), ContentType.Text, 7);
+            int counterparty_id = builder.Add(StaticDataEnum.Counterparty.ToKey(), ContentType.Text, 7);
+            int issuer_counterparty_id = builder.Add(StaticDataEnum.CreditRiskEntity.ToKey(), ContentType.Text, 7);
+            int currency_id = builder.Add(StaticDataEnum.Currency.ToKey(), ContentType.Text, 7);
+            int trade_id = builder.Add(StaticDataEnum.Trade_ID.ToKey(), ContentType.Text, 7);
+            int asset_id = builder.Add(StaticDataEnum.Asset_ID.ToKey(), ContentType.Text, 7);
+            int portfolio_id = builder.Add(StaticDataEnum.Portfolio_ID.ToKey(), ContentType.Text, 7);
+            int fund_id = builder.Add(StaticDataEnum.Fund_ID.ToKey(), ContentType.Text, 7);
+            int system_id = builder.Add(StaticDataEnum.System_ID.ToKey(), ContentType.Text, 7);
+            int entity_id = builder.Add(StaticDataEnum.Entity.ToKey(), ContentType.Text, 7);
+            int name_id = builder.Add(StaticDataEnum.Name.ToKey(), ContentType.Text, 7);
+            int type_id = builder.Add(StaticDataEnum.TradeType.ToKey(), ContentType.Text, 7);
+            int is_payer_id = builder.Add(StaticDataEnum.IsPayer.ToKey(), ContentType.Boolean, 7);
+            int rate_id = builder.Add(StaticDataEnum.Coupon.ToKey(), ContentType.Double, 2);
+            int fix_coupon_id = builder.Add(StaticDataEnum.FixCoupon.ToKey(), ContentType.Double, 2);
+            int float_fixing_id = builder.Add(StaticDataEnum.FloatCurrentFixing.ToKey(), ContentType.Double, 2);
+            int quantity_id = builder.Add(StaticDataEnum.Quantity.ToKey(), ContentType.Double, 2);
+            int privara_id = builder.Add(StaticDataEnum.PRIVARA_ID.ToKey(), ContentType.Int, 2);
             int trade_date_id = builder.Add(StaticDataEnum.TRADE_DATE_ID.ToKey(), ContentType.AutoIndex, 2);
             int detail_id = builder.Add(StaticDataEnum.TRADE_DETAIL_ID.ToKey(), ContentType.AutoIndex, 2);
 
@@ -307,7 +307,7 @@ namespace PRIVARA.Reporting
 
         private class MaturityBucketConverter
         {
-            private static readonly Key maturityBucket = StaticDataEnum.MATURITY_BUCKET.ToKey();
+            private static readonly Key maturityBucket = StaticDataEnum.MaturityBucket.ToKey();
             private readonly Date[] dateList;
             private readonly Tenor[] tenorList;
 

@@ -25,15 +25,15 @@ namespace PRIVARA.Reporting
             switch (grid)
             {
                 case NIIGridEnum.Monthly:
-                    tenorShift = new Tenor(1, Tenor.TenorUnit.Month, Tenor.MonthMapping.EOM);
+                    tenorShift = new Tenor(1, Tenor.TenorUnit.Month, Tenor.FLAG_END_OF_MONTH);
                     endDate = refDate.EndOfPreviousMonth();
                     break;
                 case NIIGridEnum.Quarterly:
-                    tenorShift = new Tenor(1, Tenor.TenorUnit.Quarter, Tenor.MonthMapping.EOM);
+                    tenorShift = new Tenor(1, Tenor.TenorUnit.Quarter, Tenor.FLAG_END_OF_MONTH);
                     endDate = refDate.EndOfPreviousQuarter();
                     break;
                 case NIIGridEnum.Annually:
-                    tenorShift = new Tenor(1, Tenor.TenorUnit.Annum, Tenor.MonthMapping.EOM);
+                    tenorShift = new Tenor(1, Tenor.TenorUnit.Year, Tenor.FLAG_END_OF_MONTH);
                     endDate = refDate.EndOfPreviousYear();
                     break;
                 default: throw new SwitchException(typeof(NIIGridEnum), grid.ToString());

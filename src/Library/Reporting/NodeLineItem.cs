@@ -25,7 +25,7 @@ namespace PRIVARA.Reporting
         {
             content[0] = new TreeText(dataLineItem.LeafString, level);
             foreach (ReportingColumn reportingColumn in ColumnCollection)
-                if (reportingColumn.ColumnType != ReportingColumn.ColumnEnum.LEAF)
+                if (reportingColumn.ColumnType != ColumnType.TreeColumn)
                     content[reportingColumn.NodeIndex] = dataLineItem[reportingColumn.DataIndex];
         }
         public object GetExpressionValue(Key key)

@@ -150,3 +150,10 @@ internal interface IAggregationDone : IAggregation
 {
     bool Done { get; }
 }
+
+/// <summary>
+/// Marks an aggregation whose partial results may be aggregated again (the results of the children of a node)
+/// </summary>
+internal interface IAssociativeAggregation : IAggregation
+{
+}

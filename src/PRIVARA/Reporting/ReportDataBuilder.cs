@@ -65,7 +65,7 @@ namespace PRIVARA.Reporting
 
         internal void SetReferenceDate(Date date)
         {
-            int refIndex = Add(StaticDataEnum.Reference.ToKey(), ContentType.Date, 3);
+            int refIndex = Add(StaticDataEnum.ReferenceDate.ToKey(), ContentType.Date, 3);
             foreach (var tradeItem in tradeItemList)
                 foreach (var item in tradeItem.Item2)
                     item[refIndex] = date;
@@ -127,6 +127,47 @@ namespace PRIVARA.Reporting
             return breakdownsForKey;
         }
 
+        internal void UnionWith(ReportDataBuilder other, bool copyStaticValues)
+        {
+            List<int> staticIndexList = [];
+            Dictionary<int, DataLineItem> firstLineOfTrade = [];
+            if (copyStaticValues)
+            {
+                for (int i = 0; i < keyList.Count; i++)
+                    if (keyList[i].IsStatic)
+                        staticIndexList.Add(i);
+
+                foreach (var tradeItem in tradeItemList)
+                    if (tradeItem.Item2.Count > 0 && !firstLineOfTrade.ContainsKey(tradeItem.Item1.PRIVARA_ID))
+                        firstLineOfTrade.Add(tradeItem.Item1.PRIVARA_ID, tradeItem.Item2[0]);
+            }
+
+            int[] indexMap = new int[other.keyList.Count];
+            for (int i = 0; i < indexMap.Length; i++)
+                indexMap[i] = Add(other.keyList.GetKey(i), other.keyList[i]);
+
+            foreach (var tradeItem in other.tradeItemList)
+            {
+                firstLineOfTrade.TryGetValue(tradeItem.Item1.PRIVARA_ID, out DataLineItem firstLine);
+                List<DataLineItem> list = new(tradeItem.Item2.Count);
+                foreach (DataLineItem otherItem in tradeItem.Item2)
+                {
+                    DataLineItem item = new(LineItemCapacity, tradeItem.Item1);
+                    for (int i = 0; i < indexMap.Length; i++)
+                        item[indexMap[i]] = otherItem[i];
+
+                    if (firstLine != null)
+                        foreach (int i in staticIndexList)
+                            item[i] = firstLine[i];
+
+                    list.Add(item);
+                }
+                tradeItemList.Add(new Tuple<Trade, List<DataLineItem>>(tradeItem.Item1, list));
+            }
+
+            UnionBreakdownsForKey(other.breakdownsForKey);
+        }
+
         private void UnionBreakdownsForKey(Dictionary<Key, List<IContent>> otherBreakdownsForKey)
         {
             foreach (var kvp in otherBreakdownsForKey)
@@ -138,7 +179,7 @@ namespace PRIVARA.Reporting
 
         private void RemoveDuplicatesInBreakdownsForKey()
         {
-            foreach (Key key in breakdownsForKey.Keys)
+            foreach (Key key in new List<Key>(breakdownsForKey.Keys))
             {
                 var list = breakdownsForKey[key];
                 if (list.Count > 1)

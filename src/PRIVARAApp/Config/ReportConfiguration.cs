@@ -3,10 +3,8 @@ using System.Windows.Forms;
 using System.Xml;
 using PRIVARA.Core;
 using PRIVARA.Databases;
-using PRIVARA.Econ;
 using PRIVARA.Properties;
 using PRIVARA.Reporting;
-using PRIVARA.Reports;
 
 namespace PRIVARA.Config
 {

@@ -31,7 +31,7 @@ namespace PRIVARA.Reporting
 			string format = element.GetAttribute("format");
 			if (String.IsNullOrEmpty(format))
 			{
-				this.Formatter = ContentFormatter.DefaultPercentFormat;
+				this.Formatter = null;
 			}
 			else
 			{

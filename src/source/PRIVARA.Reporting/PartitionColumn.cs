@@ -212,6 +212,29 @@ namespace PRIVARA.Reporting
             }
         }
 
+        internal override void Aggregate(ReportNode node, ReportData data)
+        {
+            int[] partitionIndex = new int[partitionList.Count];
+            for (int p = 0; p < partitionList.Count; p++)
+            {
+                partitionIndex[p] = data.GetDataIndex(partitionList[p].Item1);
+            }
+
+            List<IContent[]> contentList = new List<IContent[]>(node.stoppIndex - node.startIndex);
+            for (int i = node.startIndex; i < node.stoppIndex; i++)
+            {
+                DataLineItem item = data.ItemList[i];
+                IContent[] row = new IContent[partitionIndex.Length + 1];
+                row[0] = item[DataIndex];
+                for (int p = 0; p < partitionIndex.Length; p++)
+                {
+                    row[p + 1] = partitionIndex[p] < 0 ? null : item[partitionIndex[p]];
+                }
+                contentList.Add(row);
+            }
+            AggregateRecursive(node, contentList, 0, default);
+        }
+
         private void AggregateRecursive(ReportNode node, List<IContent[]> contentList, int offset, Span<int> indexList)
         {
             Aggregation.Clear();

@@ -234,7 +234,7 @@ namespace PRIVARA.Reporting
         {
             foreach (ReportingColumn rc in reportConfiguration.ColumnCollection)
             {
-                if (rc.ColumnType != ColumnType.Container)
+                if (rc.ColumnType != ColumnType.TreeColumn)
                 {
                     rc.DataIndex = builder.Add(rc.Key, rc.ContentType);
                     rc.UpdateContentType(builder.GetContentType(rc.Key));

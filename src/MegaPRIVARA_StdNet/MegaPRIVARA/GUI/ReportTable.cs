@@ -870,7 +870,7 @@ namespace PRIVARA.GUI
                     continue;
                 }
 
-                if (column.ColumnType == ColumnType.CalculationColumn)
+                if (column.ColumnType == ColumnType.TreeColumn)
                 {
                     this[col, row].Value = node.NodeLineItem[column.NodeIndex];
                     string parentDrilldown = node.Parent?.Drilldown?.ToString();

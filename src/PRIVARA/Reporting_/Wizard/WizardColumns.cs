@@ -34,7 +34,7 @@ internal class WizardColumns : BarLayout
         {
             var columnPanel = new WizardColumnPanel(column, ReportTabPage);
             Controls.Add(columnPanel);
-            if (column.ColumnType == ColumnType.FirstKeyInfoColumn)
+            if (column.ColumnType == ColumnType.TreeColumn)
                 columnPanel.OnSelect(this, EventArgs.Empty);
         }
         ResumeLayout();
@@ -144,7 +144,7 @@ internal class WizardColumns : BarLayout
         int count = 1;
         foreach (var val in Enum.GetValues<ColumnType>())
         {
-            if (val <= ColumnType.FirstKeyInfoColumn + 1)
+            if (val <= ColumnType.TreeColumn + 1)
                 continue;
             contextMenu.Items.Add(new ToolStripMenuItem
             {

@@ -32,7 +32,7 @@ internal class WizardFields : BorderLayout
         this.reportTabPage = reportTabPage;
         foreach (var contentType in Enum.GetValues<ContentType>())
         {
-            contentLabelSize = Int32.Max(contentLabelSize, TextRenderer.MeasureText(contentType.ToString(), this.Font).Width);
+            contentLabelSize = Math.Max(contentLabelSize, TextRenderer.MeasureText(contentType.ToString(), this.Font).Width);
         }
         contentLabelSize += 2 * Margin.Horizontal;
         SetStyle(ControlStyles.ResizeRedraw, true);
@@ -55,7 +55,6 @@ internal class WizardFields : BorderLayout
         };
         searchTextField = new TextBox
         {
-            PlaceholderText = PRIVARARes.Search,
             AutoSize = true
         };
         searchTextField.TextChanged += SearchTextChanged;
@@ -186,7 +185,7 @@ internal class WizardFields : BorderLayout
             {
                 return new Size(width, height);
             }
-            return new Size(Int32.Min(proposedSize.Width, width), Int32.Min(proposedSize.Height, height));
+            return new Size(Math.Min(proposedSize.Width, width), Math.Min(proposedSize.Height, height));
         }
 
         private void OnMouseDown(object? sender, MouseEventArgs e)
