@@ -78,6 +78,10 @@ namespace PRIVARA.Reporting {
                     DataLineItem lineItem = builder.LineItems(tradeIndex)[0];
                     foreach(var entry in hgbValues) {
                         rowCount++;
+                        if(rowCount > 1) {
+                            lineItem = NetInterestIncomeEngine.CreateCloneLineItem(builder, tradeIndex, trade);
+                            builder.Append(tradeIndex, lineItem);
+                        }
                         lineItem[currencyColumnIndex] = UniqueString.New(entry.Key);
                         HGBValues values = entry.Value;
                         HGBCategory category = HGBCategory.Parse(values.Category);

@@ -141,7 +141,7 @@ namespace PRIVARA.Reporting {
             );
         }
 
-        static DataLineItem CreateCloneLineItem(ReportDataBuilder builder, int index, Trade trade) {
+        internal static DataLineItem CreateCloneLineItem(ReportDataBuilder builder, int index, Trade trade) {
             DataLineItem sourceLi = builder.LineItems(index)[0];
             DataLineItem li = new DataLineItem(builder.LineItemCapacity, trade);
 

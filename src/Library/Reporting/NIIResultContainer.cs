@@ -78,7 +78,7 @@ namespace PRIVARA.Reporting
                 if (Grid[it-1] < interestPeriod.StartDate)
                 {
                     fraction = interestPeriod.DayCountConvention.YearFraction(interestPeriod.StartDate, Grid[it]);
-                    Add(interestPeriod, flowAmount, it++);
+                    Add(interestPeriod, flowAmount * fraction / interestPeriod.YearFraction, it++);
                 }
                 else if (interestPeriod.StartDate < Grid[it - 1])
                     fraction = interestPeriod.DayCountConvention.YearFraction(interestPeriod.StartDate, Grid[it - 1]);
@@ -92,7 +92,7 @@ namespace PRIVARA.Reporting
                     it++;
                 }
 
-                if (it < Grid.Length && interestPeriod.EndDate < Grid[it])
+                if (it < Grid.Length && interestPeriod.EndDate <= Grid[it])
                 {
                     flowAmount = interestPeriod.FlowAmount * (1.0 - fraction / interestPeriod.YearFraction);
                     Add(interestPeriod, flowAmount, it);

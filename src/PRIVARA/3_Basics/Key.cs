@@ -48,8 +48,8 @@ public sealed class Key : IComparable<Key>, IComparable {
         if (obj is string s) return KEY.ToString().Equals(s);
         return false;
     }
-    public static bool operator ==(Key a, Key b) => a.KEY == b.KEY;
-    public static bool operator !=(Key a, Key b) => a.KEY != b.KEY;
+    public static bool operator ==(Key a, Key b) => a is null ? b is null : b is not null && a.KEY == b.KEY;
+    public static bool operator !=(Key a, Key b) => !(a == b);
 
     public int CompareTo(Key other) => KEY.CompareTo(other.KEY);
 

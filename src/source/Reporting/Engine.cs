@@ -317,13 +317,13 @@ namespace PRIVARA.Reporting
                 StaticDataEnumExtension.UpdateCustomNames();
                 UniqueString[] statusStringArr = [
                     StaticDataEnum.New.ToKey().ToUniqueName(),
-                        StaticDataEnum.Canceled.ToKey().ToUniqueName(),
-                        StaticDataEnum.Matured.ToKey().ToUniqueName(),
-                        StaticDataEnum.Ancient.ToKey().ToUniqueName(),
                         StaticDataEnum.Continued.ToKey().ToUniqueName(),
                         StaticDataEnum.Increased.ToKey().ToUniqueName(),
                         StaticDataEnum.Decreased.ToKey().ToUniqueName(),
-                        StaticDataEnum.Swapped.ToKey().ToUniqueName()];
+                        StaticDataEnum.Swapped.ToKey().ToUniqueName(),
+                        StaticDataEnum.Canceled.ToKey().ToUniqueName(),
+                        StaticDataEnum.Matured.ToKey().ToUniqueName(),
+                        StaticDataEnum.Ancient.ToKey().ToUniqueName()];
 
                 for (int k = 0; k < data.TradeCount; k++)
                 {
