@@ -81,7 +81,7 @@ namespace PRIVARA.Core
             }
         }
 
-        public static Tenor ParseTenor(string s, int flags)
+        public static Tenor ParseTenor(string s, int flags = 0)
         {
             Tokenizer t = new Tokenizer(s);
             t.SkipWhiteSpace();
@@ -93,13 +93,13 @@ namespace PRIVARA.Core
                 t.SkipWhiteSpace();
                 switch (CharHelper.UCase(t.Current))
                 {
-                    case 'D': return new Tenor(-num, Tenor.TenorUnit.Days, flags);
-                    case 'T': return new Tenor(-num, Tenor.TenorUnit.Days, flags);
-                    case 'W': return new Tenor(-num, Tenor.TenorUnit.Weeks, flags);
-                    case 'M': return new Tenor(-num, Tenor.TenorUnit.Months, flags);
-                    case 'Q': return new Tenor(-num, Tenor.TenorUnit.Quaters, flags);
-                    case 'J': return new Tenor(-num, Tenor.TenorUnit.Years, flags);
-                    case 'Y': return new Tenor(-num, Tenor.TenorUnit.Years, flags);
+                    case 'D': return new Tenor(-num, Tenor.TenorUnit.Day, flags);
+                    case 'T': return new Tenor(-num, Tenor.TenorUnit.Day, flags);
+                    case 'W': return new Tenor(-num, Tenor.TenorUnit.Week, flags);
+                    case 'M': return new Tenor(-num, Tenor.TenorUnit.Month, flags);
+                    case 'Q': return new Tenor(-num, Tenor.TenorUnit.Quarter, flags);
+                    case 'J': return new Tenor(-num, Tenor.TenorUnit.Year, flags);
+                    case 'Y': return new Tenor(-num, Tenor.TenorUnit.Year, flags);
                     default: return new Tenor();
                 }
             }
@@ -109,21 +109,21 @@ namespace PRIVARA.Core
                 t.SkipWhiteSpace();
                 switch (CharHelper.UCase(t.Current))
                 {
-                    case 'D': return new Tenor(num, Tenor.TenorUnit.Days, flags);
-                    case 'T': return new Tenor(num, Tenor.TenorUnit.Days, flags);
-                    case 'W': return new Tenor(num, Tenor.TenorUnit.Weeks, flags);
-                    case 'M': return new Tenor(num, Tenor.TenorUnit.Months, flags);
-                    case 'Q': return new Tenor(num, Tenor.TenorUnit.Quaters, flags);
-                    case 'J': return new Tenor(num, Tenor.TenorUnit.Years, flags);
-                    case 'Y': return new Tenor(num, Tenor.TenorUnit.Years, flags);
+                    case 'D': return new Tenor(num, Tenor.TenorUnit.Day, flags);
+                    case 'T': return new Tenor(num, Tenor.TenorUnit.Day, flags);
+                    case 'W': return new Tenor(num, Tenor.TenorUnit.Week, flags);
+                    case 'M': return new Tenor(num, Tenor.TenorUnit.Month, flags);
+                    case 'Q': return new Tenor(num, Tenor.TenorUnit.Quarter, flags);
+                    case 'J': return new Tenor(num, Tenor.TenorUnit.Year, flags);
+                    case 'Y': return new Tenor(num, Tenor.TenorUnit.Year, flags);
                     default: return new Tenor();
                 }
             }
             else switch (CharHelper.UCase(t.Current))
             {
-                case 'O': return new Tenor(1, Tenor.TenorUnit.Days, 1 | flags);
-                case 'T': return new Tenor(2, Tenor.TenorUnit.Days, 2 | flags);
-                case 'S': return new Tenor(3, Tenor.TenorUnit.Days, 4 | flags);
+                case 'O': return new Tenor(1, Tenor.TenorUnit.Day, 1 | flags);
+                case 'T': return new Tenor(2, Tenor.TenorUnit.Day, 2 | flags);
+                case 'S': return new Tenor(3, Tenor.TenorUnit.Day, 4 | flags);
                 default: return new Tenor();
             }
         }
@@ -401,17 +401,17 @@ namespace PRIVARA.Core
                 {
                     case '*':
                         if (!prevIsElementLeaf) throw new ArgumentException("Unexpected Postfix operator *");
-                        mStack.Push(element.Create(zeroIsAllowed: true, repeat: true, mStack.Pop()));
+                        mStack.Push(element.Create(optional: true, multiple: true, mStack.Pop()));
                         t.Move(1); prevIsElementLeaf = false;
                         break;
                     case '+':
                         if (!prevIsElementLeaf) throw new ArgumentException("Unexpected Postfix operator +");
-                        mStack.Push(element.Create(zeroIsAllowed: false, repeat: true, mStack.Pop()));
+                        mStack.Push(element.Create(optional: false, multiple: true, mStack.Pop()));
                         t.Move(1); prevIsElementLeaf = false;
                         break;
                     case '?':
                         if (!prevIsElementLeaf) throw new ArgumentException("Unexpected Postfix operator +");
-                        mStack.Push(element.Create(zeroIsAllowed: true, repeat: false, mStack.Pop()));
+                        mStack.Push(element.Create(optional: true, multiple: false, mStack.Pop()));
                         t.Move(1); prevIsElementLeaf = false;
                         break;
                     case '(':

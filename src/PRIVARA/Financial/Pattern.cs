@@ -44,7 +44,7 @@ namespace PRIVARA.Core
             var starPos = patternString.IndexOf('*');
             if (starPos < 0)
             {
-                if (patternString.ContainsAny("?#"))
+                if (patternString.IndexOfAny('?', '#') >= 0)
                     return new LikeNoStar(patternString);
                 return new Equal(patternString);
             }

@@ -81,6 +81,10 @@ namespace PRIVARA.Core
 
         protected abstract int NumberOfArguments { get; }
 
+        protected static double? ToDouble(object obj) => Expression.ToDouble(obj);
+
+        protected static int? ToInt(object obj) => Expression.ToInt(obj);
+
         public static FunctionExpression Create(string name)
         {
             switch (name.Trim().ToUpperInvariant())

@@ -11,9 +11,9 @@ internal sealed class OperatorCase : ExpressionOperator
     public override int InputExpressionCount => -1;
     public override ExpressionType ReturnType => ExpressionType.ANY;
 
-    internal OperatorCase(bool inEqualMode)
+    internal OperatorCase(bool simpleCase)
     {
-        EqualMode = inEqualMode;
+        EqualMode = simpleCase;
         argumentList = new System.Collections.Generic.List<IExpression>();
     }
 

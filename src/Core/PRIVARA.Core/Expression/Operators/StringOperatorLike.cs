@@ -1,5 +1,4 @@
 using System;
-using PRIVARA.Pattern;
 
 namespace PRIVARA.Core;
 
@@ -7,7 +6,7 @@ internal sealed class StringOperatorLike : ExpressionOperator
 {
     private IExpression left;
     private IExpression right;
-    private Matcher matcher;
+    private Pattern.Matcher matcher;
 
     public override ExpressionType ReturnType => ExpressionType.BOOL;
     public override int InputExpressionCount => 2;
@@ -31,7 +30,7 @@ internal sealed class StringOperatorLike : ExpressionOperator
             {
                 if (leave.ConstantValue is string pattern)
                 {
-                    matcher = Pattern.Pattern.Compile(pattern);
+                    matcher = Pattern.Compile(pattern);
                 }
             }
         }
@@ -57,7 +56,7 @@ internal sealed class StringOperatorLike : ExpressionOperator
             return matcher.Invoke(lhsValue);
         }
         string rhsValue = right.Evaluate(provider)?.ToString() ?? string.Empty;
-        return Pattern.Pattern.Compile(rhsValue).Invoke(lhsValue);
+        return Pattern.Compile(rhsValue).Invoke(lhsValue);
     }
 
     public override void ToString(System.Text.StringBuilder builder)
