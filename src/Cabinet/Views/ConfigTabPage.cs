@@ -11,6 +11,7 @@ using PRIVARA.PRIVARAForms;
 using PRIVARA.Properties;
 using Icon = PRIVARA.PRIVARAForms.Icon;
 using Label = PRIVARA.PRIVARAForms.Label;
+using DataGridView = PRIVARA.PRIVARAForms.DataGridView;
 
 namespace PRIVARA.GUI
 {
@@ -663,7 +664,6 @@ namespace PRIVARA.GUI
                         var saveFileDialog = new SaveFileDialog
                         {
                             OverwritePrompt = false,
-                            CheckWriteAccess = true,
                             FileName = Root.AttributeList.GetValueFor("name") ?? "",
                             Filter = @"XML files (*.xml)|*.xml|All Files | *"
                         };
@@ -679,8 +679,7 @@ namespace PRIVARA.GUI
                             var saveFileDialog = new SaveFileDialog
                             {
                                 OverwritePrompt = false,
-                                CheckWriteAccess = true,
-                                Filter = @"XML files (*.xml)|*.xml|All Files | *"
+                                    Filter = @"XML files (*.xml)|*.xml|All Files | *"
                             };
                             if (saveFileDialog.ShowDialog() == DialogResult.OK)
                             {
