@@ -11,7 +11,6 @@ using PRIVARA.PRIVARAForms;
 using PRIVARA.Properties;
 using Icon = PRIVARA.PRIVARAForms.Icon;
 using Label = PRIVARA.PRIVARAForms.Label;
-using DataGridView = PRIVARA.PRIVARAForms.DataGridView;
 
 namespace PRIVARA.GUI
 {
