@@ -324,8 +324,9 @@ namespace PRIVARA.Config
 		/// </summary>
 		/// <param name="docType">document type</param>
 		/// <param name="name">document name</param>
+		/// <param name="db">database to look in (the primary database if null)</param>
 		/// <returns>matching currently valid document in the business date</returns>
-		public static ConfigurationInfo GetCurrentConfigurationInfo(DocumentTypeEnum docType, string name)
+		public static ConfigurationInfo GetCurrentConfigurationInfo(DocumentTypeEnum docType, string name, Databases.Database db = null)
 		{
 			if (string.IsNullOrEmpty(name))
 			{
@@ -333,7 +334,8 @@ namespace PRIVARA.Config
 			}
 
 			//exit as soon as possible if we are not connected to database!
-			if (PRIVARAGlobalSettings.PrimaryDatabase == null)
+			db ??= PRIVARAGlobalSettings.PrimaryDatabase;
+			if (db == null)
 			{
 				return null;
 			}
@@ -353,7 +355,7 @@ namespace PRIVARA.Config
 			StringBuilder select = new StringBuilder();
 			select.Append("Select C.VALID_FROM, C.XML, C.DATETIME_1, C.USERNAME_1, C.DATETIME_2, C.USERNAME_2, HASH FROM ").Append(tableName).Append(" C ").Append("INNER JOIN (").Append("SELECT NAME, max(VALID_FROM) as MAXI FROM ").Append(tableName).Append(' ').Append("WHERE VALID_FROM<=@D ").Append("GROUP BY NAME) D ").Append("ON C.NAME=D.NAME and C.VALID_FROM=D.MAXI ").Append("WHERE C.NAME = @N");
 
-			using (Command command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand(select))
+			using (Command command = db.CreateCommand(select))
 			{
 				Databases.Parameter par1 = command.CreateAndAddParameter(ContentType.Date, "@D");
 				Databases.Parameter par2 = command.CreateAndAddParameter(ContentType.Text, "@N");
@@ -390,7 +392,7 @@ namespace PRIVARA.Config
 			}
 
 			// a Save is sometimes quite risky: we are about to change the meaning of some documents in the DB
-			ConfigurationInfo oldVersion = GetCurrentConfigurationInfo(this.DocType, this.Name);
+			ConfigurationInfo oldVersion = GetCurrentConfigurationInfo(this.DocType, this.Name, db);
 			if (oldVersion?.IsConfirmed == true && oldVersion.ValidFrom == this.ValidFrom)
 			{
 				PRIVARAApplication.Message(PRIVARARes.CannotOverrideConfirmedConfiguration);
@@ -405,7 +407,7 @@ namespace PRIVARA.Config
 
 				if (oldVersion != null && this.ValidFrom == oldVersion.ValidFrom)
 				{
-					oldVersion.RemoveFromDB();
+					oldVersion.RemoveFromDB(db);
 				}
 
 				this.SaveToDB(db);
@@ -690,10 +692,10 @@ namespace PRIVARA.Config
 
 		#region Save, Delete
 
-		private void RemoveFromDB()
+		private void RemoveFromDB(Databases.Database db)
 		{
 			string delete = "DELETE FROM " + GetTableName(this.DocType) + " WHERE NAME=@N and VALID_FROM=@D";
-			using (Command command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand(delete))
+			using (Command command = db.CreateCommand(delete))
 			{
 				Databases.Parameter par1 = command.CreateAndAddParameter(ContentType.Text, "@N");
 				Databases.Parameter par2 = command.CreateAndAddParameter(ContentType.Date, "@D");
