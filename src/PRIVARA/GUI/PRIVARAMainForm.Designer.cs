@@ -616,6 +616,8 @@ namespace PRIVARA.GUI
 						PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorFileExists, linkFileName), null);
 					}
 					
+					if (!File.Exists(dbFileName))
+						Databases.Database.CreateSQLiteDB(dbFileName);
 					PRIVARAGlobalSettings.CreateInitialConfigFile(fileName);
 					Tools.CreateLinkFile(linkFileName, fileName);
 				}
