@@ -46,8 +46,10 @@ namespace PRIVARA.Databases {
          case "BLOB":
          case "NONE":
          case "BINARY":
+         case "VARBINARY":
             return ContentType.Blob;
          case "HASH":
+         case "BIGINT":
             return ContentType.Hash;
          default:
             throw new ArgumentException(s + " is invalid identifier for content type");
