@@ -1,0 +1,221 @@
+using System.IO.Compression;
+using System.Xml;
+using PRIVARA.Config;
+using PRIVARA.Core;
+using PRIVARA.Databases;
+using PRIVARA.GUI;
+
+namespace PRIVARA.Tests;
+
+// The data layer (issue 3): SQLite databases made by PRIVARA.Databases.Database, the initial package PRIVARA.zip,
+// table configurations, packages, the SQLite functions and the DB menu's tabs.
+[Collection("PRIVARA")]
+public class DatabaseTests : IDisposable
+{
+	readonly string directory = Path.Combine(Path.GetTempPath(), "PRIVARA_DatabaseTests_" + Guid.NewGuid().ToString("N"));
+
+	public DatabaseTests()
+	{
+		Directory.CreateDirectory(directory);
+		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
+		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
+		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
+	}
+
+	public void Dispose()
+	{
+		PRIVARAGlobalSettings.The?.Dispose();
+		try { Directory.Delete(directory, true); } catch (IOException) { }
+	}
+
+	// OpenAndLoadZip reports by message boxes; they are closed as soon as they show
+	static void ClosingMessageBoxes(Action action)
+	{
+		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+		timer.Tick += (s, e) =>
+		{
+			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+				if (form.Modal) form.Close();
+		};
+		timer.Start();
+		action();
+	}
+
+	string CreateDatabase(string name)
+	{
+		string file = Path.Combine(directory, name + ".sqlite3");
+		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
+		return file;
+	}
+
+	// the global settings of a PRIVARA.xml with one SQLite entity: its database becomes the primary database
+	Database OpenAsPrimary(string file)
+	{
+		PRIVARAGlobalSettings.The?.Dispose();
+		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
+		var xml = new XmlDocument();
+		xml.LoadXml("<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>" + file + "</Connection></Entity></PRIVARAGlobalSettings>");
+		settings.FromXML(xml.DocumentElement!);
+		return PRIVARAGlobalSettings.PrimaryDatabase!;
+	}
+
+	static TableConfiguration Table(string xml)
+	{
+		var table = new TableConfiguration();
+		table.FromXML(xml);
+		return table;
+	}
+
+	static List<string> TableNames(Database db) => db.GetTableConfiguration().Select(t => t.Name).Where(n => !n.StartsWith("BAK_")).OrderBy(n => n).ToList();
+
+	static object? Scalar(Database db, string sql)
+	{
+		using Command command = db.CreateCommand(sql);
+		using DataReader reader = command.ExecuteReader();
+		return reader.Read() ? reader.Get(0) : null;
+	}
+
+	[Fact]
+	public void CreateSQLiteDBLoadsTheInitialPackage()
+	{
+		Database db = OpenAsPrimary(CreateDatabase("initial"));
+
+		List<string> expected;
+		using (var zip = ZipFile.OpenRead(PRIVARAApplication.InitialDatabaseConfiguration))
+			expected = zip.Entries.Where(e => e.Name.EndsWith(".xml")).Select(e => Path.GetFileNameWithoutExtension(e.Name).Replace("00_", "")).OrderBy(n => n).ToList();
+		Assert.Contains("AUDIT_RUN", expected);
+		Assert.Equal(expected, TableNames(db));
+		foreach (string table in expected)
+		{
+			ConfigurationInfo info = ConfigurationInfo.GetCurrentConfigurationInfo(DocumentTypeEnum.Table, table)!;
+			Assert.True(info.IsConfirmed, table); // Hash.hex fits the package: confirmed as PRIVARA original
+			Assert.Equal(TableDifference.NoDifference, db.Compare(Table(info.XML), db.GetTableConfiguration(table)));
+		}
+	}
+
+	[Fact]
+	public void SavingATableConfigurationCreatesAndThenRebuildsTheTable()
+	{
+		Database db = OpenAsPrimary(CreateDatabase("save"));
+		Assert.Null(db.GetTableConfiguration("T_TEST"));
+
+		Table("<Table name=\"T_TEST\"><ColumnDefinition name=\"A\" content=\"Int\"/><ColumnDefinition name=\"B\" content=\"Tenor\" nullable=\"True\"/>"
+			+ "<PrimaryKey><Column name=\"A\"/></PrimaryKey></Table>").SaveToDB(db);
+		Assert.Equal(new[] { "A", "B" }, db.GetTableConfiguration("T_TEST")!.Columns.Select(c => c.ToString()));
+		using (Command insert = db.CreateCommand("INSERT INTO T_TEST (A, B) VALUES (1, '3M')"))
+			insert.ExecuteNonQuery();
+
+		TableConfiguration changed = Table("<Table name=\"T_TEST\"><ColumnDefinition name=\"A\" content=\"Int\"/><ColumnDefinition name=\"C\" content=\"Double\" default=\"1.5\"/>"
+			+ "<ColumnDefinition name=\"B\" content=\"Tenor\" nullable=\"True\"/><PrimaryKey><Column name=\"A\"/></PrimaryKey><Index unique=\"False\"><Column name=\"B\"/></Index></Table>");
+		changed.SaveToDB(db);
+
+		Assert.Equal(TableDifference.NoDifference, db.Compare(changed, db.GetTableConfiguration("T_TEST")));
+		Assert.Equal("3M", Scalar(db, "SELECT B FROM T_TEST WHERE A=1 AND C=1.5"));
+		Assert.NotNull(db.GetTableConfiguration("BAK_T_TEST"));
+		Assert.Equal(3, Table(ConfigurationInfo.GetCurrentConfigurationInfo(DocumentTypeEnum.Table, "T_TEST")!.XML).ColumnCount);
+
+		// an index alone is recreated, the rows stay
+		changed.AddIndex(null, true, new KeyContainer { Key.New("A"), Key.New("C") });
+		Assert.Equal(TableDifference.IndexDifference, db.Compare(changed, db.GetTableConfiguration("T_TEST")));
+		changed.SaveToDB(db);
+		Assert.Equal(TableDifference.NoDifference, db.Compare(changed, db.GetTableConfiguration("T_TEST")));
+		Assert.Equal(1L, Scalar(db, "SELECT COUNT(*) FROM T_TEST"));
+	}
+
+	[Fact]
+	public void ExportedPackageLoadsIntoASecondDatabase()
+	{
+		Database first = OpenAsPrimary(CreateDatabase("first"));
+		Table("<Table name=\"T_CUSTOM\"><ColumnDefinition name=\"ID\" content=\"AutoIndex\"/><ColumnDefinition name=\"D\" content=\"Date\"/>"
+			+ "<PrimaryKey><Column name=\"ID\"/></PrimaryKey></Table>").SaveToDB(first);
+		string zip = Path.Combine(directory, "export.zip");
+		DatabasePackage.SaveCurrentConfigurations(zip);
+		using (var archive = ZipFile.OpenRead(zip))
+		{
+			Assert.Contains(archive.Entries, e => e.FullName == "Custom/01_Table/T_CUSTOM.xml");
+			Assert.Contains(archive.Entries, e => e.FullName == "Initial/01_Table/AUDIT_RUN.xml");
+		}
+
+		using var second = new Database("SECOND", DatabaseType.SQLite, CreateDatabase("second"));
+		ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(second, zip));
+
+		Assert.Equal(TableNames(first), TableNames(second));
+		foreach (TableConfiguration table in first.GetTableConfiguration())
+			Assert.Equal(TableDifference.NoDifference, second.Compare(table, second.GetTableConfiguration(table.Name)));
+	}
+
+	[Fact]
+	public void SQLiteFunctionsRunInQueries()
+	{
+		using var db = new Database("F", DatabaseType.SQLite, Path.Combine(directory, "functions.sqlite3"));
+		Assert.Equal((long)Parser.GetRatingID("AA"), Scalar(db, "SELECT rating('AA')"));
+		Assert.Equal("AA", Scalar(db, "SELECT ratingStr(rating('AA'))"));
+		Assert.Equal(45031L, Scalar(db, "SELECT addTenor(45000, '1M')")); // 2023-03-15 + 1M
+		Assert.Equal("2", Scalar(db, "SELECT dd_get(dd_insert('{\"A\":\"1\"}', 'B', '2'), 'B')"));
+
+		var sorted = new List<string>();
+		using (Command command = db.CreateCommand("SELECT T FROM (SELECT '1Y' AS T UNION ALL SELECT '3M' UNION ALL SELECT '10D') ORDER BY T COLLATE tenorSort"))
+		using (DataReader reader = command.ExecuteReader())
+			while (reader.Read()) sorted.Add(reader.GetString(0)!);
+		Assert.Equal(new[] { "10D", "3M", "1Y" }, sorted);
+	}
+
+	[Fact]
+	public void CopyAndOptimizeTheDatabase()
+	{
+		Database db = OpenAsPrimary(CreateDatabase("copy"));
+		using (Command insert = db.CreateCommand("INSERT INTO BUS_STATIC_DATA_NAMES (INTERNAL_NAME, CUSTOM_NAME) VALUES ('Canceled', 'Storniert')"))
+			insert.ExecuteNonQuery();
+		Assert.Equal(new[] { Path.Combine(directory, "copy.sqlite3") }, db.Files);
+
+		string backup = Path.Combine(directory, "backup.sqlite3");
+		db.BackupDatabase(backup);
+		using (var copy = new Database("COPY", DatabaseType.SQLite, backup))
+		{
+			Assert.Equal(TableNames(db), TableNames(copy));
+			Assert.Equal("Storniert", Scalar(copy, "SELECT CUSTOM_NAME FROM BUS_STATIC_DATA_NAMES"));
+		}
+
+		db.Optimization();
+		Assert.NotNull(Scalar(db, "SELECT name FROM sqlite_master WHERE name='sqlite_stat1'")); // ANALYZE ran
+	}
+
+	[Fact]
+	public void TransactionsNestAndAFailedWriteLeavesTheTableAsItWas()
+	{
+		using var db = new Database("T", DatabaseType.SQLite, Path.Combine(directory, "transactions.sqlite3"));
+		db.Rollback(); // without a transaction: nothing to do
+		TableConfiguration table = Table("<Table name=\"T_ROWS\"><ColumnDefinition name=\"ID\" content=\"AutoIndex\"/><ColumnDefinition name=\"D\" content=\"Date\"/>"
+			+ "<ColumnDefinition name=\"N\" content=\"Text\"/><PrimaryKey><Column name=\"ID\"/></PrimaryKey></Table>");
+		db.CreateTable(table);
+
+		db.BeginTransaction();
+		db.WriteIntoTable(new List<object[]> { new object[] { new Date(2024, 1, 31), "a" } }, table, true); // without the AutoIndex column
+		db.Commit();                                                                                         // commits the outer level
+		db.WriteIntoTable(new List<object[]> { new object[] { 7L, new Date(2024, 2, 29), "b" } }, table, true);
+		Assert.Equal(2L, Scalar(db, "SELECT COUNT(*) FROM T_ROWS"));
+		using (Command command = db.CreateCommand("SELECT D FROM T_ROWS WHERE ID=7"))
+		using (DataReader reader = command.ExecuteReader())
+			Assert.True(reader.Read() && reader.GetDate(0) == new Date(2024, 2, 29));
+
+		Assert.ThrowsAny<Exception>(() => db.WriteIntoTable(new List<object[]> { new object[] { new Date(2024, 3, 1), "c" }, new object[] { new Date(2024, 3, 2), null! } }, table, false));
+		Assert.Equal(2L, Scalar(db, "SELECT COUNT(*) FROM T_ROWS"));
+	}
+
+	[Fact]
+	public void DatabaseMenuTabsOpen()
+	{
+		OpenAsPrimary(CreateDatabase("tabs"));
+		using var form = new PRIVARAMainForm();
+		form.Show();
+		var overview = new DatabaseOverviewTabPage();
+		form.AddTabPage(overview);
+		form.AddTabPage(new QueryTabPage());
+		form.AddTabPage(new ConfigTabPage(Properties.PRIVARARes.Table, new TableConfiguration(), false));
+		Application.DoEvents();
+		var tables = overview.Controls.Find("", true); // the overview lists the tables once its grid is created
+		Assert.Equal(3, form.Controls.OfType<TabControl>().Single().TabPages.Count - 1);
+		form.Close();
+	}
+}
