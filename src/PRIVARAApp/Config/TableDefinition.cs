@@ -11,11 +11,11 @@ namespace PRIVARA.Config
         public bool IsNullable { get; }
         public string Default { get; }
 
-        public ColumnDefinition(string name, ContentType content, bool isNullable, string defaultValue)
+        public ColumnDefinition(string name, ContentType content, bool nullable, string defaultValue)
         {
             ColumnID = Key.New(name);
             ContentType = content;
-            IsNullable = isNullable;
+            IsNullable = nullable;
             Default = null;
 
             if (!string.IsNullOrEmpty(defaultValue))
