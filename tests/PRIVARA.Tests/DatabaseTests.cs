@@ -4,6 +4,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
 using PRIVARA.GUI;
+using ZipFile = System.IO.Compression.ZipFile;
 
 namespace PRIVARA.Tests;
 
@@ -18,7 +19,7 @@ public class DatabaseTests : IDisposable
 	{
 		Directory.CreateDirectory(directory);
 		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
-		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
+		string package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip");
 		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
 			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
 	}

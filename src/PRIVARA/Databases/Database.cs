@@ -176,7 +176,7 @@ namespace PRIVARA.Databases
         {
             List<string> names = new List<string>();
             string sql = Type == DatabaseType.SQLite
-                ? "SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite\\_%' ESCAPE '\\' ORDER BY name"
+                ? "SELECT name FROM sqlite_master WHERE type='table' AND substr(name, 1, 7) <> 'sqlite_' ORDER BY name"
                 : "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' ORDER BY TABLE_NAME";
             using (Command command = CreateCommand(sql))
             using (DataReader reader = command.ExecuteReader())

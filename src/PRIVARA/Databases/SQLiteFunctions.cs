@@ -64,7 +64,7 @@ namespace PRIVARA.Databases
             if (args != null && args.Length == 1 && args[0] != null)
             {
                 var x = args[0]!;
-                if (x is int id)
+                if (x is long id)
                 {
                     Rating rating = new Rating((byte)id);
                     return rating.ToString();
