@@ -395,6 +395,12 @@ namespace PRIVARA.Properties {
             }
         }
         
+        internal static string DateAndDatabase {
+            get {
+                return ResourceManager.GetString("DateAndDatabase", resourceCulture);
+            }
+        }
+        
         internal static string DataType {
             get {
                 return ResourceManager.GetString("DataType", resourceCulture);
