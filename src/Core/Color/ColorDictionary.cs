@@ -36,7 +36,7 @@ internal static class ColorDictionary
 		Add( "NAVY", Color.Navy );
 		Add( "PALETURQUOISE", Color.PaleTurquoise );
 		Add( "PERU", Color.Peru );
-		Add( "REBECCAPURPLE", Color.RebeccaPurple );
+		Add( "REBECCAPURPLE", 0x663399 );
 
 		//+ # base colors
 		Add( "AIRFORCEBLUE",                            0x5d8aa8 );

@@ -106,7 +106,7 @@ internal class InputBox : Form
 		{
 			nint focusHandle = WindowsOperatingSystem.GetFocusHandle();
 			int tagIndex = -1;
-			if (focusHandle != nint.Zero)
+			if (focusHandle != IntPtr.Zero)
 			{
 				Control? focusedControl = Control.FromHandle(focusHandle);
 				tagIndex = focusedControl.TabIndex;

@@ -87,7 +87,7 @@ class QueryTabPage : TabPage, IToolStripReceiver {
         SuspendLayout();
 
         borderLayout.ClearCenter();
-        dataGridView.BeginInit();
+        ((ISupportInitialize)dataGridView).BeginInit();
         dataGridView.Rows.Clear();
         dataGridView.Columns.Clear();
 
@@ -100,7 +100,7 @@ class QueryTabPage : TabPage, IToolStripReceiver {
             i++;
         }
 
-        dataGridView.EndInit();
+        ((ISupportInitialize)dataGridView).EndInit();
         borderLayout.SetCenter(dataGridView);
 
         ResumeLayout();

@@ -222,7 +222,7 @@ namespace PRIVARA.PRIVARAForms
                 minWidth += (count * layout.Padding.Horizontal);
 
                 h = layout.Height;
-                w = int.Max(0, width - minWidth);
+                w = Math.Max(0, width - minWidth);
 
                 // Adjust width and Height...
                 if (w > 0 && this.xAlignment == ControlAlignment.Streched)
@@ -437,7 +437,7 @@ namespace PRIVARA.PRIVARAForms
                 minHeight += (count * layout.Padding.Vertical);
 
                 w = width;
-                h = int.Max(0, height - minHeight);
+                h = Math.Max(0, height - minHeight);
 
                 // Adjust width and Height...
                 if (h > 0 && this.yAlignment == ControlAlignment.Streched)

@@ -154,7 +154,7 @@ namespace PRIVARA
                 panel.Controls.Add(this.fontButton, 1, 0);
 
                 label = new PRIVARAForms.Label("SQL Font");
-                labelWidth = int.Max(labelWidth, label.GetPreferredSize(Size.Empty).Width);
+                labelWidth = Math.Max(labelWidth, label.GetPreferredSize(Size.Empty).Width);
                 panel.Controls.Add(label, 0, 1);
                 panel.Controls.Add(this.consoleFontButton, 1, 1);
 
