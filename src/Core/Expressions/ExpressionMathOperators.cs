@@ -5,7 +5,7 @@ using System.Text;
 namespace PRIVARA.Core {
   internal sealed class DoubleOperatorPrefixMinus : ExpressionOperator {
     private IExpression leaf;
-    public override int Priority { get { return 10; } }
+    public override int Priority { get { return 16; } }
     public override ExpressionType ReturnType { get { return ExpressionType.INT | ExpressionType.DOUBLE; } }
     public override int InputExpressionCount { get { return 1; } }
     internal DoubleOperatorPrefixMinus() {

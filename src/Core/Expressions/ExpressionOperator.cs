@@ -20,7 +20,12 @@ namespace PRIVARA.Core {
         ToString(builder, left);
       }
       builder.Append(operatorString);
-      if (right != null) {
+      if (right is ExpressionOperator op && right is not FunctionExpression && op.Priority == this.Priority) {
+        builder.Append('(');
+        right.ToString(builder);
+        builder.Append(')');
+      }
+      else if (right != null) {
         ToString(builder, right);
       }
     }

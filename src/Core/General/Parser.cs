@@ -75,7 +75,7 @@ namespace PRIVARA.Core
                     if (first <= 99) return new Date(third, second, first);
                     else             return new Date(first, second, third);
                 case '/':
-                    if (first <= 99) return new Date(second, first, third);
+                    if (first <= 99) return new Date(third, first, second);
                     else             return new Date(first, second, third);
                 default: return new Date();//maybe we just have wrong tokens here
             }
@@ -236,6 +236,7 @@ namespace PRIVARA.Core
             t.SkipWhiteSpace();
             if (t.StartsWith("0x") || t.StartsWith("0X") || t.StartsWith("#"))
             {
+                t.Move(t.Current == '#' ? 1 : 2);
                 b = t.ParseHex();
                 return Color.FromArgb(FULL_OPAQUE | b);
             }
@@ -469,11 +470,11 @@ namespace PRIVARA.Core
 
         internal static IExpression ParseExpression(string condition)
         {
+            Tokenizer t = new Tokenizer(condition);
             try
             {
                 ExpressionShuntingYard operandStack = new ExpressionShuntingYard();
                 bool found = false;
-                Tokenizer t = new Tokenizer(condition);
                 t.SkipWhiteSpace();
                 while (!t.EndOfStream)
                 {
@@ -666,7 +667,16 @@ namespace PRIVARA.Core
                                     bool hasIs = opName.Equals("IS", StringComparison.CurrentCultureIgnoreCase);
                                     if (hasIs) opName = t.ParseName();
                                     bool hasNot = opName.Equals("NOT", StringComparison.CurrentCultureIgnoreCase);
-                                    if (hasNot) opName = t.ParseName();
+                                    if (hasNot)
+                                    {
+                                        Tokenizer t2 = new Tokenizer(t);//look forward: NOT before a field or bracket is the plain negation
+                                        string next = t2.ParseName();
+                                        if (hasIs || next.Equals("LIKE", StringComparison.CurrentCultureIgnoreCase) || next.Equals("IN", StringComparison.CurrentCultureIgnoreCase) || next.Equals("BETWEEN", StringComparison.CurrentCultureIgnoreCase))
+                                        {
+                                            opName = next;
+                                            t = t2;
+                                        }
+                                    }
 
                                     if (hasIs && opName.Equals("NULL", StringComparison.CurrentCultureIgnoreCase))
                                     {
@@ -738,7 +748,7 @@ namespace PRIVARA.Core
             }
             catch (Exception e)
             {
-                PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorExpressionParsing, condition, e.Message));
+                PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorExpressionParsing, condition, e.Message + " (position " + (t.Position + 1) + ")"));
                 return null;
             }
         }
@@ -785,7 +795,7 @@ namespace PRIVARA.Core
                     PopOperator();
                 }
                 else if (expression is ExpressionOpeningBracket) operatorStack.Push((ExpressionOperator)expression);
-                else if (expression is FunctionExpression) operatorStack.Push((ExpressionOperator)expression);
+                else if (expression is FunctionExpression || expression is OperatorCast || expression is OperatorCase) operatorStack.Push((ExpressionOperator)expression);
                 else if (expression is OperatorCaseHelp caseHelp)
                 {
                     //first remove any operation with the same or higher priority
@@ -842,7 +852,14 @@ namespace PRIVARA.Core
             /// </summary>
             internal bool IsContextBetween()
             {
-                return operatorStack.Count > 0 && operatorStack.Peek() is OperatorBetween;
+                //the lower bound may be an expression: complete it first (AND would pop these operators anyway)
+                while (operatorStack.Count > 0 && operatorStack.Peek().Priority > 7) PopOperator();
+                if (operatorStack.Count > 0 && operatorStack.Peek() is OperatorBetween between && !between.HasAnd)
+                {
+                    between.HasAnd = true;
+                    return true;
+                }
+                return false;
             }
 
             internal bool IsContextCast()
@@ -895,6 +912,7 @@ namespace PRIVARA.Core
 
             public readonly char Current => (pos < span.Length) ? span[pos] : '\0';
             public readonly bool EndOfStream => pos >= span.Length;
+            public readonly int Position => pos;
 
             /// <summary>
             /// Constructs an instance of the tokenizer that works on the given string.
@@ -1066,7 +1084,7 @@ namespace PRIVARA.Core
             public int ParseInt()
             {
                 SkipWhiteSpace();
-                if (span.Length > 1 && span[pos] == '0' && (span[pos + 1] == 'x' || span[pos + 1] == 'X'))
+                if (pos + 1 < span.Length && span[pos] == '0' && (span[pos + 1] == 'x' || span[pos + 1] == 'X'))
                 {
                     pos += 2;
                     return ParseHex();

@@ -112,7 +112,7 @@ internal sealed class ExpressionLeaf : IExpression
                         }
                     default:
                         {
-                            builder.Append('\'').Append(value.ToString()).Append('\'');
+                            builder.Append('\'').Append(value.ToString().Replace("'", "''")).Append('\'');
                             break;
                         }
                 }

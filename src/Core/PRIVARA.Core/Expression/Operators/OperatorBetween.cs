@@ -11,6 +11,7 @@ internal sealed class OperatorBetween : ExpressionOperator
     public override ExpressionType ReturnType => ExpressionType.BOOL;
     public override int InputExpressionCount => 3;
     public override int Priority => 7;
+    internal bool HasAnd { get; set; }
 
     internal OperatorBetween()
     {

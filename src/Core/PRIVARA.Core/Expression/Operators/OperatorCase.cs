@@ -66,7 +66,7 @@ internal sealed class OperatorCase : ExpressionOperator
             while (i < final)
             {
                 object value = argumentList[i].Evaluate(provider);
-                if (value != null && value.Equals(mainValue))
+                if (value != null && (value.Equals(mainValue) || (value is int or double && mainValue is int or double && Expression.ToDouble(value) == Expression.ToDouble(mainValue))))
                 {
                     return argumentList[i + 1].Evaluate(provider);
                 }

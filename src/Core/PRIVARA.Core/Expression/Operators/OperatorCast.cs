@@ -155,7 +155,7 @@ internal sealed class OperatorCast : ExpressionOperator
         builder.Append("CAST(");
         this.ToString(builder, left);
         builder.Append(" AS ");
-        builder.Append(returnType.ToString());
+        builder.Append(right.ConstantValue);
         builder.Append(')');
     }
 

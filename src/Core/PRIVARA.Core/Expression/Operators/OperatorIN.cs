@@ -89,7 +89,7 @@ internal sealed class OperatorIN : ExpressionOperator
         {
             return false;
         }
-        if (evalSet.Contains(value))
+        if (evalSet.Contains(value) || (value is int n && evalSet.Contains((double)n)))
         {
             return true;
         }

@@ -67,7 +67,7 @@ namespace PRIVARA.Core
                     {
                         if (frequency > 0)
                         {
-                            tau = 12.0 / frequency;
+                            tau = 1.0 / frequency;
                         }
                     }
                     else if (tenor is double yearFrac)

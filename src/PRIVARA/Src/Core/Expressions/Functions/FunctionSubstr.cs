@@ -42,14 +42,14 @@ namespace PRIVARA.Core
             if (x is null)
                 return x;
 
-            if (argList[1].Evaluate(provider) is double start)
+            if (ToInt(argList[1].Evaluate(provider)) is int start)
             {
-                if (argList.Count == 3 && argList[2].Evaluate(provider) is double length)
+                if (argList.Count == 3 && ToInt(argList[2].Evaluate(provider)) is int length)
                 {
-                    return x.ToString()?.Substring((int)start - 1, (int)length);
+                    return x.ToString()?.Substring(start - 1, length);
                 }
 
-                return x.ToString()?.Substring((int)start - 1);
+                return x.ToString()?.Substring(start - 1);
             }
             return null;
         }
