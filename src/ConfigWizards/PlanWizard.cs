@@ -5,6 +5,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Properties;
 using PRIVARA.PRIVARAForms;
+using Icon = PRIVARA.PRIVARAForms.Icon;
 
 namespace PRIVARA.GUI
 {
@@ -294,7 +295,7 @@ namespace PRIVARA.GUI
 
 					var node = GetNode(item);
 
-					foreach (var child in node.Nodes)
+					foreach (var child in node.Children)
 					{
 						if (child.ElementName == "Successor" && child.AttributeList.GetValueFor("name") == jobName)
 						{
@@ -622,7 +623,7 @@ namespace PRIVARA.GUI
 				SetStyle(ControlStyles.ContainerControl, true);
 				SetStyle(ControlStyles.Selectable, true);
 
-				jobListConainer = new BarLayout(Orientation.Vertical, ControlAlignment.Center, ControlAlignment.Near) { Margin = new(20 * DeviceDpi / 96), Padding = new(5 * DeviceDpi / 96) };
+				jobListConainer = new BarLayout(Orientation.Vertical, ControlAlignment.Center, ControlAlignment.Near) { Margin = new(20 * TRCGUI.DeviceDpi / 96), Padding = new(5 * TRCGUI.DeviceDpi / 96) };
 
 				List<JobConfiguration> jobConfigurationSortedList = JobConfiguration.GetAvailableJobs();
 				jobConfigurationSortedList.Sort((a, b) => a.Name.CompareTo(b.Name));
@@ -636,7 +637,7 @@ namespace PRIVARA.GUI
 
 				searchPanel = new BarLayout(Orientation.Horizontal, ControlAlignment.Streched, ControlAlignment.Center) { Margin = new(TRCGUI.IconSize / 2), Padding = new(TRCGUI.IconSize / 2) };
 				var searchImage = new PictureBox() { Image = Icon.Get("Search"), Size = new(TRCGUI.IconSize, TRCGUI.IconSize) };
-				searchTextField = new TextBox() { PlaceholderText = PRIVARARes.Search, AutoSize = true };
+				searchTextField = new TextBox() { AutoSize = true };
 
 				searchTextField.TextChanged += SearchTextChanged;
 
