@@ -402,17 +402,17 @@ namespace PRIVARA.Core
                 {
                     case '*':
                         if (!prevIsElementLeaf) throw new ArgumentException("Unexpected Postfix operator *");
-                        mStack.Push(element.Create(optional: true, multiple: true, mStack.Pop()));
+                        mStack.Push(element.Create(zeroIsAllowed: true, repeat: true, mStack.Pop()));
                         t.Move(1); prevIsElementLeaf = false;
                         break;
                     case '+':
                         if (!prevIsElementLeaf) throw new ArgumentException("Unexpected Postfix operator +");
-                        mStack.Push(element.Create(optional: false, multiple: true, mStack.Pop()));
+                        mStack.Push(element.Create(zeroIsAllowed: false, repeat: true, mStack.Pop()));
                         t.Move(1); prevIsElementLeaf = false;
                         break;
                     case '?':
                         if (!prevIsElementLeaf) throw new ArgumentException("Unexpected Postfix operator +");
-                        mStack.Push(element.Create(optional: true, multiple: false, mStack.Pop()));
+                        mStack.Push(element.Create(zeroIsAllowed: true, repeat: false, mStack.Pop()));
                         t.Move(1); prevIsElementLeaf = false;
                         break;
                     case '(':
