@@ -21,7 +21,7 @@ namespace PRIVARA.GUI
 
 		#region private fields
 
-		private static readonly Tenor ONE_MONTH = new Tenor(1, Tenor.TenorUnit.Months);
+		private static readonly Tenor ONE_MONTH = new Tenor(1, Tenor.TenorUnit.Month);
 		private readonly License license;
 		private readonly BorderLayout borderLayout;
 

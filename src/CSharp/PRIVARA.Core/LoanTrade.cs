@@ -117,13 +117,13 @@ namespace PRIVARA.Core
             bool eom = !reader.IsNull(8) && reader.GetBool(8);
             rollingConvention = Parser.ParseEnum<RollingConvention>(reader.GetString(9));
             Coupon = reader.GetDouble(10);
-            PayTenor = Parser.ParseTenor(reader.GetString(11), eom ? Tenor.EOM : Tenor.NONE);
+            PayTenor = Tenor.Parse(reader.GetString(11), eom);
             if (reader.GetBool(12))  //If this is true (i.e. no float factor or spread or tenor, then we have a fixed loan)
               FloatFactor = 0.0;
             else
             {
               FloatFactor = reader.IsNull(13) ? 1.0 : reader.GetDouble(13);
-              FloatTenor = Parser.ParseTenor(reader.GetString(14), eom ? Tenor.EOM : Tenor.NONE);
+              FloatTenor = Tenor.Parse(reader.GetString(14), eom);
               FloatSpread = reader.IsNull(15) ? 0.0 : reader.GetDouble(15);
               Cap = reader.IsNull(16) ? (double?)null : reader.GetDouble(16);
               Floor = reader.IsNull(17) ? (double?)null : reader.GetDouble(17);

@@ -71,7 +71,7 @@ namespace PRIVARA.Core
       return ForwardCurveDictionary[currency, tenor];
     }
 
-    internal YieldCurve GetDiscountCurve(String currency, Trade trade)
+    internal YieldCurve GetDiscountCurve(String currency, Trade trade = null)
     {
       return DiscountCurveDictionary[currency, new Tenor()];
     }

@@ -6,7 +6,8 @@ internal enum CashFlowType
     Interest,
     Principal,
     Fee,
-    Dividend
+    Dividend,
+    Redemption
 }
 
 internal enum DayCountConventionEnum

@@ -57,6 +57,13 @@ internal interface IInterestTrade : IMaturingTrade
     internal IEnumerable<ITradeLeg> Legs { get; }
 }
 
+/// <summary>
+/// A leg of an interest trade: cash flows of one currency.
+/// </summary>
+internal interface ITradeLeg : IInterestTrade, ISingleCurrencyTrade, IEnumerable<ICashFlow>
+{
+}
+
 internal interface ISpreadTrade
 {
     double CreditSpread { get; set; }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
-using PRIVARA.DataStructures;
 using PRIVARA.Databases;
 
 namespace PRIVARA.Core

@@ -2,7 +2,7 @@ using System;
 
 namespace PRIVARA.Core
 {
-    internal readonly struct Tenor : IComparable<Tenor>, Databases.IContent, IComparable, IFormattable
+    internal readonly struct Tenor : IComparable<Tenor>, IContent, IComparable, IFormattable
     {
         public enum TenorUnit : byte
         {

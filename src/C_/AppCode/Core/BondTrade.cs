@@ -266,7 +266,7 @@ namespace PRIVARA.Core
                   bool eomConvention = reader.GetBool(10);
                   rollingConvention = Parser.ParseEnum<RollingConvention>(reader.GetString(11));
                   Coupon = reader.GetDouble(12);
-                  PayTenor = Parser.ParseTenor(reader.GetString(13), eomConvention ? TenorParsingOption.StepInMonthsKeepEOM : TenorParsingOption.None);
+                  PayTenor = Tenor.Parse(reader.GetString(13), eomConvention);
                   if (reader.GetBool(14))
                   {
                      FloatFactor = 0;
@@ -274,7 +274,7 @@ namespace PRIVARA.Core
                   else
                   {
                      FloatFactor = reader.IsNull(15) ? 1 : reader.GetDouble(15);
-                     FloatTenor = Parser.ParseTenor(reader.GetString(16), eomConvention ? TenorParsingOption.StepInMonthsKeepEOM : TenorParsingOption.None);
+                     FloatTenor = Tenor.Parse(reader.GetString(16), eomConvention);
                      FloatSpread = reader.IsNull(17) ? 0 : reader.GetDouble(17);
                      Cap = reader.IsNull(18) ? (double?)null : reader.GetDouble(18);
                      Floor = reader.IsNull(19) ? (double?)null : reader.GetDouble(19);

@@ -781,10 +781,10 @@ internal class SwapTrade : Trade, IInterestTrade, IMaturingTrade, ISingleCurrenc
 
             FixCoupon = reader.IsNull(10) ? 1.0 : reader.GetDouble(10);
             FixDayCount = DayCountConvention.CreateFromName(reader.GetString(11), Calendar);
-            FixTenor = Parser.ParseTenor(reader.GetString(12), eom ? Tenor.Eom : Tenor.Empty);
+            FixTenor = Tenor.Parse(reader.GetString(12), eom);
 
             FloatFactor = reader.IsNull(13) ? 1.0 : reader.GetDouble(13);
-            FloatTenor = Parser.ParseTenor(reader.GetString(14), eom ? Tenor.Eom : Tenor.Empty);
+            FloatTenor = Tenor.Parse(reader.GetString(14), eom);
             FloatDayCount = DayCountConvention.CreateFromName(reader.GetString(15), Calendar);
             FloatSpread = reader.IsNull(16) ? 0.0 : reader.GetDouble(16);
             FloatCurrentFixing = reader.IsNull(17) ? 0.0 : reader.GetDouble(17);
