@@ -25,15 +25,15 @@ namespace PRIVARA.Reporting
             switch (grid)
             {
                 case NIIGridEnum.Monthly:
-                    tenorShift = new Tenor(1, Tenor.TenorUnit.Month, Tenor.MonthMapping.EOM);
+                    tenorShift = new Tenor(1, Tenor.TenorUnit.Month, Tenor.FLAG_END_OF_MONTH);
                     endDate = refDate.EndOfPreviousMonth();
                     break;
                 case NIIGridEnum.Quarterly:
-                    tenorShift = new Tenor(1, Tenor.TenorUnit.Quarter, Tenor.MonthMapping.EOM);
+                    tenorShift = new Tenor(1, Tenor.TenorUnit.Quarter, Tenor.FLAG_END_OF_MONTH);
                     endDate = refDate.EndOfPreviousQuarter();
                     break;
                 case NIIGridEnum.Annually:
-                    tenorShift = new Tenor(1, Tenor.TenorUnit.Annum, Tenor.MonthMapping.EOM);
+                    tenorShift = new Tenor(1, Tenor.TenorUnit.Year, Tenor.FLAG_END_OF_MONTH);
                     endDate = refDate.EndOfPreviousYear();
                     break;
                 default: throw new SwitchException(typeof(NIIGridEnum), grid.ToString());
@@ -78,7 +78,7 @@ namespace PRIVARA.Reporting
                 if (Grid[it-1] < interestPeriod.StartDate)
                 {
                     fraction = interestPeriod.DayCountConvention.YearFraction(interestPeriod.StartDate, Grid[it]);
-                    Add(interestPeriod, flowAmount, it++);
+                    Add(interestPeriod, flowAmount * fraction / interestPeriod.YearFraction, it++);
                 }
                 else if (interestPeriod.StartDate < Grid[it - 1])
                     fraction = interestPeriod.DayCountConvention.YearFraction(interestPeriod.StartDate, Grid[it - 1]);
@@ -92,7 +92,7 @@ namespace PRIVARA.Reporting
                     it++;
                 }
 
-                if (it < Grid.Length && interestPeriod.EndDate < Grid[it])
+                if (it < Grid.Length && interestPeriod.EndDate <= Grid[it])
                 {
                     flowAmount = interestPeriod.FlowAmount * (1.0 - fraction / interestPeriod.YearFraction);
                     Add(interestPeriod, flowAmount, it);

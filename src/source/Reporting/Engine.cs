@@ -234,7 +234,7 @@ namespace PRIVARA.Reporting
         {
             foreach (ReportingColumn rc in reportConfiguration.ColumnCollection)
             {
-                if (rc.ColumnType != ColumnType.Container)
+                if (rc.ColumnType != ColumnType.TreeColumn)
                 {
                     rc.DataIndex = builder.Add(rc.Key, rc.ContentType);
                     rc.UpdateContentType(builder.GetContentType(rc.Key));
@@ -317,13 +317,13 @@ namespace PRIVARA.Reporting
                 StaticDataEnumExtension.UpdateCustomNames();
                 UniqueString[] statusStringArr = [
                     StaticDataEnum.New.ToKey().ToUniqueName(),
-                        StaticDataEnum.Canceled.ToKey().ToUniqueName(),
-                        StaticDataEnum.Matured.ToKey().ToUniqueName(),
-                        StaticDataEnum.Ancient.ToKey().ToUniqueName(),
                         StaticDataEnum.Continued.ToKey().ToUniqueName(),
                         StaticDataEnum.Increased.ToKey().ToUniqueName(),
                         StaticDataEnum.Decreased.ToKey().ToUniqueName(),
-                        StaticDataEnum.Swapped.ToKey().ToUniqueName()];
+                        StaticDataEnum.Swapped.ToKey().ToUniqueName(),
+                        StaticDataEnum.Canceled.ToKey().ToUniqueName(),
+                        StaticDataEnum.Matured.ToKey().ToUniqueName(),
+                        StaticDataEnum.Ancient.ToKey().ToUniqueName()];
 
                 for (int k = 0; k < data.TradeCount; k++)
                 {
