@@ -45,7 +45,7 @@ namespace PRIVARA.Core
             string comStr = "SELECT NAME, CURRENCY, AMOUNT FROM BUS_CASH WHERE DETAIL_ID=@D";
             using (PRIVARA.Databases.Command com = db.CreateCommand(comStr))
             {
-                _ = com.CreateAndAddParameter(PRIVARA.Databases.ContentType.Int, "@D").Set(DetailID);
+                com.CreateAndAddParameter(PRIVARA.Databases.ContentType.Int, "@D").Set(DetailID);
 
                 using PRIVARA.Databases.DataReader rdr = com.ExecuteReader();
                 if (rdr.Read())

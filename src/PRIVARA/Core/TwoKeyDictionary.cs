@@ -36,8 +36,8 @@ internal class TwoKeyDictionary<K1, K2, V> : IEnumerable<Tuple<K1, K2, V>>, IRea
     public void Clear()
     {
         N = 0;
-        Array.Fill(hashTable1, null);
-        Array.Fill(hashTable2, null);
+        Array.Clear(hashTable1, 0, hashTable1.Length);
+        Array.Clear(hashTable2, 0, hashTable2.Length);
     }
 
     public bool Contains(Tuple<K1, K2, V> tuple)

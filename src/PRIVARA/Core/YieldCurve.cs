@@ -148,7 +148,7 @@ namespace PRIVARA.Core
         }
         public List<Tenor> GetTenorList()
         {
-            return [.. tenorArray[..N]];
+            return new List<Tenor>(tenorArray.Take(N));
         }
         internal void Append(Date date, double zeroRate, Tenor tenor)
         {
