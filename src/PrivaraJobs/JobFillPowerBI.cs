@@ -148,7 +148,7 @@ internal class JobFillPowerBI : AbstractJob
         {
             if (!keySet.Contains(key))
             {
-                missing.Add(new ColumnDefinition(key.ToString(), data.GetContentType(key), isNullable: true, defaultValue: null));
+                missing.Add(new ColumnDefinition(key.ToString(), data.GetContentType(key), nullable: true, defaultValue: null));
             }
         }
         if (missing.Count > 0)
