@@ -18,6 +18,7 @@ using PRIVARA.PRIVARAForms;
 using Color = DocumentFormat.OpenXml.Spreadsheet.Color;
 using Font = DocumentFormat.OpenXml.Spreadsheet.Font;
 using Label = PRIVARA.PRIVARAForms.Label;
+using DataGridView = System.Windows.Forms.DataGridView;
 
 namespace PRIVARA.Office
 {
