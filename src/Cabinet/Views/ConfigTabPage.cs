@@ -729,7 +729,10 @@ namespace PRIVARA.GUI
                                 rowPointer++;
                             }
 
-                            spreadsheet.Show();
+                            if (spreadsheet.Save())
+                            {
+                                spreadsheet.Show();
+                            }
                         }
                         catch (Exception e)
                         {

@@ -93,7 +93,7 @@ namespace PRIVARA.GUI
 
         private static int IconValue(Image image)
         {
-            string str = image.ToString().ToUpperInvariant();
+            string str = Convert.ToString(image.Tag).ToUpperInvariant();
             return
                 str == "OK" ? 1 :
                 str == "WARNING" ? 2 :
