@@ -50,8 +50,8 @@ internal class JobPanel : Panel, IHiddenControl
 
     static JobPanel()
     {
-        MarginAll = 3 * PRIVARAApplication.MainForm.DeviceDpi / 96;
-        FrameThickness = 2 * Math.Min(1, PRIVARAApplication.MainForm.DeviceDpi / 96);
+        MarginAll = 3 * TRCGUI.DeviceDpi / 96;
+        FrameThickness = 2 * Math.Min(1, TRCGUI.DeviceDpi / 96);
         IconSize = TRCGUI.IconSize;
         LineHeight = Math.Max(IconSize, PRIVARAGlobalSettings.Font.Height) + MarginAll;
         PanelHeight = 3 * LineHeight + 2 * FrameThickness;
@@ -237,6 +237,13 @@ internal class JobPanel : Panel, IHiddenControl
             return;
         }
         UpdateStatus(PRIVARARes.StatusScheduled);
+    }
+
+    internal void SetSkip()
+    {
+        flags.RemoveFlags(FLAG_PLAY | FLAG_STOP);
+        flags.SetFlags(FLAG_SKIP);
+        UpdateStatus(PRIVARARes.StatusSkip);
     }
 
     internal void RunAsSkipped()
@@ -738,7 +745,7 @@ internal class JobPanel : Panel, IHiddenControl
 
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             Controls.Add(okButton);
-            Size = new Size(x, y + SystemInformation.MinimumWindowSize.Height) + 2 * SystemInformation.FrameBorderSize;
+            Size = new Size(x, y + SystemInformation.MinimumWindowSize.Height) + SystemInformation.FrameBorderSize + SystemInformation.FrameBorderSize;
         }
 
         private void OnOK(object sender, EventArgs e)

@@ -11,6 +11,7 @@ using PRIVARA.PRIVARAForms;
 using PRIVARA.Properties;
 using Icon = PRIVARA.PRIVARAForms.Icon;
 using Label = PRIVARA.PRIVARAForms.Label;
+using DataGridView = System.Windows.Forms.DataGridView;
 
 namespace PRIVARA.GUI
 {
@@ -678,7 +679,7 @@ namespace PRIVARA.GUI
                             var saveFileDialog = new SaveFileDialog
                             {
                                 OverwritePrompt = false,
-                                    Filter = @"XML files (*.xml)|*.xml|All Files | *"
+                                Filter = @"XML files (*.xml)|*.xml|All Files | *"
                             };
                             if (saveFileDialog.ShowDialog() == DialogResult.OK)
                             {

@@ -27,14 +27,14 @@ internal class WizardColumns : BarLayout
         CurrentIndex = 0;
         BackColor = System.Drawing.Color.White;
         TabStop = true;
-        Margin = new Padding(20 * DeviceDpi / 96);
-        Padding = new Padding(5 * DeviceDpi / 96);
+        Margin = new Padding(20 * TRCGUI.DeviceDpi / 96);
+        Padding = new Padding(5 * TRCGUI.DeviceDpi / 96);
         AllowDrop = true;
         foreach (ReportingColumn column in collection)
         {
             var columnPanel = new WizardColumnPanel(column, ReportTabPage);
             Controls.Add(columnPanel);
-            if (column.ColumnType == ColumnType.FirstKeyInfoColumn)
+            if (column.ColumnType == ColumnType.TreeColumn)
                 columnPanel.OnSelect(this, EventArgs.Empty);
         }
         ResumeLayout();
@@ -144,7 +144,7 @@ internal class WizardColumns : BarLayout
         int count = 1;
         foreach (var val in Enum.GetValues<ColumnType>())
         {
-            if (val <= ColumnType.FirstKeyInfoColumn + 1)
+            if (val <= ColumnType.TreeColumn + 1)
                 continue;
             contextMenu.Items.Add(new ToolStripMenuItem
             {
