@@ -690,9 +690,9 @@ namespace PRIVARA.Core
 			return new DTDElementNodeLeaf(this, ValidChildNames.AddAndGetID(childElementName));
 		}
 
-		internal IDTDElementNode Create(bool optional, bool multiple, IDTDElementNode child)
+		internal IDTDElementNode Create(bool zeroIsAllowed, bool repeat, IDTDElementNode child)
 		{
-			return new DTDElementNodeVariousTimes(this, optional, multiple, child);
+			return new DTDElementNodeVariousTimes(this, zeroIsAllowed, repeat, child);
 		}
 
 		internal IDTDElementNode CreateCoice(params IDTDElementNode[] children)
