@@ -386,7 +386,7 @@ internal class PlanConfiguration : AbstractConfiguration
         PlanItem[][] columns = new PlanItem[columnCount][];
 
         // Initialize column index array to 0
-        Array.Fill(columnIdx, 0);
+        Array.Clear(columnIdx, 0, columnIdx.Length);
         for (int c = 0; c < columnCount; ++c)
         {
             columns[c] = new PlanItem[maxRowCount];
