@@ -730,7 +730,10 @@ namespace PRIVARA.GUI
                                 rowPointer++;
                             }
 
-                            spreadsheet.Show();
+                            if (spreadsheet.Save())
+                            {
+                                spreadsheet.Show();
+                            }
                         }
                         catch (Exception e)
                         {

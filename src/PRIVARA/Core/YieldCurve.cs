@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
-using PRIVARA.DataStructures;
 using PRIVARA.Databases;
 
 namespace PRIVARA.Core
@@ -149,7 +148,7 @@ namespace PRIVARA.Core
         }
         public List<Tenor> GetTenorList()
         {
-            return [.. tenorArray[..N]];
+            return new List<Tenor>(tenorArray.Take(N));
         }
         internal void Append(Date date, double zeroRate, Tenor tenor)
         {
