@@ -204,19 +204,35 @@ public class DatabaseTests : IDisposable
 		Assert.Equal(2L, Scalar(db, "SELECT COUNT(*) FROM T_ROWS"));
 	}
 
+	static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
 	[Fact]
-	public void DatabaseMenuTabsOpen()
+	public void DatabaseMenuTabsOpenAndTheQueryTabShowsItsResult()
 	{
-		OpenAsPrimary(CreateDatabase("tabs"));
+		Database db = OpenAsPrimary(CreateDatabase("tabs"));
 		using var form = new PRIVARAMainForm();
 		form.Show();
 		var overview = new DatabaseOverviewTabPage();
-		form.AddTabPage(overview);
-		form.AddTabPage(new QueryTabPage());
-		form.AddTabPage(new ConfigTabPage(Properties.PRIVARARes.Table, new TableConfiguration(), false));
+		var query = new QueryTabPage();
+		foreach (TabPage page in new TabPage[] { overview, new ConfigTabPage(Properties.PRIVARARes.Table, new TableConfiguration(), false), query })
+		{
+			form.AddTabPage(page);
+			Application.DoEvents();
+		}
+		// the overview lists every table of the database
+		Assert.Contains(All(overview).OfType<System.Windows.Forms.DataGridView>(), grid => grid.RowCount == db.GetTableConfiguration().Count);
+
+		All(query).OfType<TextBox>().Single(box => !box.ReadOnly).Text = "SELECT ratingStr(rating('AA')) AS R UNION ALL SELECT 'X'";
+		query.HandleCommand(ToolStripCommandEnum.Start);
+		for (int i = 0; i < 100 && query.IsEnabled(ToolStripCommandEnum.Stop); i++)
+		{
+			Thread.Sleep(50);
+			Application.DoEvents();
+		}
 		Application.DoEvents();
-		var tables = overview.Controls.Find("", true); // the overview lists the tables once its grid is created
-		Assert.Equal(3, form.Controls.OfType<TabControl>().Single().TabPages.Count - 1);
+		var result = All(query).OfType<System.Windows.Forms.DataGridView>().Single();
+		Assert.Equal(2, result.RowCount);
+		Assert.Equal("AA", result[0, 0].Value);
 		form.Close();
 	}
 }
