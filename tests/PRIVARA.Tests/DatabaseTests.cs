@@ -233,6 +233,21 @@ public class DatabaseTests : IDisposable
 		var result = All(query).OfType<System.Windows.Forms.DataGridView>().Single();
 		Assert.Equal(2, result.RowCount);
 		Assert.Equal("AA", result[0, 0].Value);
+
+		// its CSV and Excel exports
+		string csv = Path.Combine(directory, "query.csv");
+		using (var file = new CSVFile(csv, FileMode.Create))
+			file.Export(result);
+		Assert.Equal(3, File.ReadAllLines(csv).Length);
+		Assert.Contains("AA", File.ReadAllText(csv));
+		string xlsx = Path.Combine(directory, "query.xlsx");
+		using (var spreadsheet = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			spreadsheet.CreateNew(xlsx, "SQLQuery");
+			spreadsheet.Export(result);
+			Assert.True(spreadsheet.Save());
+		}
+		Assert.True(new FileInfo(xlsx).Length > 0);
 		form.Close();
 	}
 }
