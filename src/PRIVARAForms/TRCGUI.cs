@@ -62,6 +62,7 @@ namespace PRIVARA.PRIVARAForms
             {
                 dataGridView.DefaultCellStyle.Font = PRIVARAGlobalSettings.Font;
                 dataGridView.DefaultCellStyle.Padding = control.Margin;
+                dataGridView.RowTemplate.Height = PRIVARAGlobalSettings.Font.Height + control.Margin.Vertical + 8; // Mono leaves the rows at 22 px and draws no text that does not fit
                 dataGridView.ColumnHeadersDefaultCellStyle.Font = PRIVARAGlobalSettings.Font;
                 dataGridView.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.False;
             }
