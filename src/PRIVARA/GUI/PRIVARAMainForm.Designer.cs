@@ -557,7 +557,7 @@ namespace PRIVARA.GUI
 		private bool CloseForm(bool calledByMenu)
 		{
 			var eventArgs = new CancelEventArgs();
-			foreach (TabPage tabPage in enhancedTabControl.TabPages)
+			foreach (TabPage tabPage in enhancedTabControl.TabPages.Cast<TabPage>().ToList())
 			{
 				if (tabPage is ICancelClose cancelClose)
 				{
@@ -610,6 +610,7 @@ namespace PRIVARA.GUI
 					if (File.Exists(fileName))
 					{
 						PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorFileExists, fileName), null);
+						return;
 					}
 					if (File.Exists(linkFileName))
 					{
