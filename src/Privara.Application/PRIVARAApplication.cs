@@ -393,7 +393,7 @@ namespace PRIVARA
 
             DatabaseSelection sql = new DatabaseSelection()
             {
-                Entity = PRIVARAApplication.License.Name,
+                Entity = PRIVARAApplication.License.Name ?? settings.Name,  // no licence: the entity is named after the folder
                 ConnectionString = PRIVARA.Core.Tools.ExchangeSuffix(xmlFile, ".sqlite3"),
                 Type = Databases.DatabaseType.SQLite,
                 IsPrimary = true,

@@ -334,7 +334,7 @@ namespace PRIVARA.GUI
 			        menuPlans.Enabled = false;
 			        menuReports.Enabled = false;
 			        menuDB.Enabled = false;
-					
+					UpdateToolStrip(currentTab);   // the App tabs' tool bar works without a licence
                     return;
                 }
 

@@ -1,0 +1,342 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Reflection;
+using PRIVARA.GUI;
+
+namespace PRIVARA.Tests;
+
+// The start of PRIVARA and the jobs of its App and Help menus, run through the main window's own menus and tool bar.
+// No licence file is made: the window starts behind the licence check, as Main starts it.
+[Collection("PRIVARA")]
+public class ApplicationTests : IDisposable
+{
+	private static readonly string ExePath = typeof(PRIVARAApplication).Assembly.Location;
+	private readonly string folder = Path.Combine(Path.GetTempPath(), "PRIVARA.ApplicationTests." + Guid.NewGuid().ToString("N"));
+	private readonly PRIVARAMainForm mainForm;
+
+	public ApplicationTests()
+	{
+		Directory.CreateDirectory(folder);
+		SetStatic("License", Core.License.LoadLicense(folder));
+		SetStatic("Version", new Version(FileVersionInfo.GetVersionInfo(ExePath).ProductVersion));
+		if (PRIVARAGlobalSettings.The is null)
+			_ = new PRIVARAGlobalSettings();
+		mainForm = new PRIVARAMainForm();
+		typeof(PRIVARAApplication).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, mainForm);
+		mainForm.AddTabPage(new LicenseTabPage(PRIVARAApplication.License));
+		mainForm.Show();
+		Application.DoEvents();
+	}
+
+	public void Dispose()
+	{
+		typeof(PRIVARAApplication).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+		mainForm.Dispose();
+		foreach (var database in PRIVARAGlobalSettings.CurrentDatabases)
+			database.Close();
+		PRIVARAGlobalSettings.The!.Clear();
+		try { Directory.Delete(folder, true); } catch (IOException) { }
+	}
+
+	private static void SetStatic(string property, object value)
+		=> typeof(PRIVARAApplication).GetProperty(property)!.SetValue(null, value);
+
+	private EnhancedTabControl TabControl => mainForm.Controls.OfType<EnhancedTabControl>().Single();
+
+	private ToolStripMenuItem Menu(params string[] path)
+	{
+		ToolStripItemCollection items = mainForm.MainMenuStrip.Items;
+		ToolStripMenuItem item = null;
+		foreach (string text in path)
+		{
+			item = items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+			items = item.DropDownItems;
+		}
+		return item!;
+	}
+
+	private ToolStripItem Button(ToolStripCommandEnum command)
+		=> mainForm.ToolStrip.Items.Cast<ToolStripItem>().Single(i => command.Equals(i.Tag));
+
+	/// <summary>Runs <paramref name="open"/>; the first form that <paramref name="match"/> finds while it runs is handed to <paramref name="handle"/>.</summary>
+	private static void WithDialog(Action open, Func<Form, bool> match, Action<Form> handle)
+	{
+		bool handled = false;
+		void OnIdle(object sender, EventArgs e)
+		{
+			if (handled)
+				return;
+			Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+			if (form is null)
+				return;
+			handled = true;
+			handle(form);
+		}
+		Application.Idle += OnIdle;
+		try
+		{
+			open();
+		}
+		finally
+		{
+			Application.Idle -= OnIdle;
+		}
+		Assert.True(handled, "no dialog opened");
+	}
+
+	private static IEnumerable<T> Find<T>(Control control) where T : Control
+	{
+		foreach (Control child in control.Controls)
+		{
+			if (child is T t)
+				yield return t;
+			foreach (T grandChild in Find<T>(child))
+				yield return grandChild;
+		}
+	}
+
+	private static void Click(Form form, string text)
+		=> Find<System.Windows.Forms.Button>(form).First(b => b.Text.Replace("&", "") == text).PerformClick();
+
+	/// <summary>Answers WinForms' file dialog (Save As / Open) with <paramref name="file"/>.</summary>
+	private static void WithFileDialog(Action open, string file)
+		=> WithDialog(open, f => f.Text is "Save As" or "Open", form =>
+		{
+			Find<ComboBox>(form).First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = file;
+			Click(form, form.Text == "Open" ? "Open" : "Save");
+		});
+
+	[Fact]
+	public void StartEndsWithExitCode2OnABadArgumentAnd3OnXWithoutAFile()
+	{
+		int Run(string arguments)
+		{
+			using Process process = Process.Start(new ProcessStartInfo("mono", "\"" + ExePath + "\" " + arguments)
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+				WorkingDirectory = Path.GetTempPath(),
+			})!;
+			process.StandardOutput.ReadToEnd();
+			Assert.True(process.WaitForExit(60000));
+			return process.ExitCode;
+		}
+
+		Assert.Equal(2, Run("/y"));
+		Assert.Equal(3, Run("/x"));
+	}
+
+	[Fact]
+	public void MainWindowStartsWithTheLicenceTabAndTheLicensedMenusOff()
+	{
+		Assert.IsType<LicenseTabPage>(TabControl.SelectedTab);
+		Assert.False(PRIVARAApplication.License.IsValid);
+		foreach (string menu in new[] { "Config", "Plans", "Reports", "DB" })
+			Assert.False(Menu(menu).Enabled, menu);
+		Assert.True(Menu("App").Enabled);
+		Assert.True(Menu("Help").Enabled);
+		Assert.Equal(25, mainForm.ToolStrip.Items.OfType<ToolStripHotKeyButton>().Count());
+		Assert.All(mainForm.ToolStrip.Items.OfType<ToolStripHotKeyButton>(), button => Assert.False(button.Enabled));
+	}
+
+	[Fact]
+	public void GlobalSettingsNewWritesTheFileAndOpenReadsItBack()
+	{
+		string file = Path.Combine(folder, "PRIVARA.xml");
+		WithFileDialog(Menu("App", "Global settings", "New ...").PerformClick, file);
+
+		Assert.Empty(TabControl.TabPages.OfType<LoggingTab>());
+		Assert.True(File.Exists(file));
+		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.sqlite3")));
+		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
+		string written = File.ReadAllText(file);
+
+		// a second New onto the same file reports it and leaves it alone
+		File.AppendAllText(file, "<!-- kept -->");
+		WithFileDialog(Menu("App", "Global settings", "New ...").PerformClick, file);
+		Assert.EndsWith("<!-- kept -->", File.ReadAllText(file));
+		Assert.Contains(file, Find<TextBox>(TabControl.TabPages.OfType<LoggingTab>().Single()).Single().Text);
+
+		PRIVARAGlobalSettings.The!.Clear();
+		PRIVARAGlobalSettings.GlobalSettingsFile = null;
+		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
+		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
+		Assert.Equal(Path.Combine(folder, "PRIVARA.sqlite3"), PRIVARAGlobalSettings.PrimaryDatabase!.ConnectionString);
+		Assert.Contains("PRIVARA.sqlite3", written);
+	}
+
+	[Fact]
+	public void DateDatabaseSetsTheReferenceDate()
+	{
+		PRIVARAGlobalSettings.CreateInitialConfigFile(Path.Combine(folder, "PRIVARA.xml"));
+		WithDialog(Menu("App", "Date/Database ...").PerformClick, f => f is DateDatabaseDialog, dialog =>
+		{
+			Find<DateTimePicker>(dialog).Single().Value = new DateTime(2025, 6, 30);
+			Click(dialog, "OK");
+		});
+		Assert.Equal(new Core.Date(new DateTime(2025, 6, 30)), PRIVARAGlobalSettings.ReferenceDate);
+		Assert.NotNull(PRIVARAGlobalSettings.PrimaryDatabase);
+	}
+
+	[Fact]
+	public void MessagesTabCopiesExportsAndClearsTheLogAndFollowsTheToolBar()
+	{
+		Menu("App", "Messages").PerformClick();
+		var loggingTab = Assert.IsType<LoggingTab>(TabControl.SelectedTab);
+		PRIVARAApplication.Message("first line");
+		PRIVARAApplication.Message("second line");
+		TextBox log = Find<TextBox>(loggingTab).Single();
+		Assert.Equal("first line" + Environment.NewLine + "second line", log.Text);
+		Assert.True(Button(ToolStripCommandEnum.Export).Enabled);
+		Assert.False(Button(ToolStripCommandEnum.SaveDB).Enabled);
+
+		Button(ToolStripCommandEnum.CopyItem).PerformClick();
+		Assert.Equal(log.Text, Clipboard.GetText());
+
+		string csv = Path.Combine(folder, "log.csv");
+		WithFileDialog(Button(ToolStripCommandEnum.Export).PerformClick, csv);
+		Assert.Equal(new[] { "Output", "first line", "second line" }, File.ReadAllLines(csv));
+
+		// the hot key Ctrl+Del reaches the tab: the log is cleared
+		var message = new Message();
+		typeof(PRIVARAMainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(mainForm, new object[] { message, Keys.Control | Keys.Delete });
+		Assert.Equal("", log.Text);
+
+		// back on the licence tab the tool bar is off again
+		Menu("App", "Licence").PerformClick();
+		Assert.False(Button(ToolStripCommandEnum.Export).Enabled);
+	}
+
+	[Fact]
+	public void LicenceSelectsTheOpenLicenceTabOrOpensANewOne()
+	{
+		Menu("App", "Messages").PerformClick();
+		Menu("App", "Licence").PerformClick();
+		Assert.IsType<LicenseTabPage>(TabControl.SelectedTab);
+		Assert.Single(TabControl.TabPages.OfType<LicenseTabPage>());
+
+		TabControl.TabPages.Remove(TabControl.SelectedTab);
+		Menu("App", "Licence").PerformClick();
+		Assert.IsType<LicenseTabPage>(TabControl.SelectedTab);
+	}
+
+	[Fact]
+	public void UserSettingsSavesTheChosenFont()
+	{
+		string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PRIVARA-Software", "UserSettings.xml");
+		string? saved = File.Exists(settingsFile) ? File.ReadAllText(settingsFile) : null;
+		try
+		{
+			float size = PRIVARAGlobalSettings.Font.Size < 13 ? 14 : 10;
+			WithDialog(Menu("App", "User settings ...").PerformClick, f => f.GetType().Name == "UserSettingsForm", form =>
+			{
+				WithDialog(() => Click(form, "Font"), f => f.Text == "Font", fontDialog =>
+				{
+					ListBox sizes = Find<ListBox>(fontDialog).First(l => l.Items.Cast<object>().Any(i => i.ToString() == "8"));
+					sizes.SelectedIndex = sizes.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf(size.ToString());
+					Click(fontDialog, "OK");
+				});
+				Click(form, "OK");
+			});
+			Assert.Equal(size, PRIVARAGlobalSettings.Font.Size);
+			Assert.Equal(size, new UserSettings().Font.Size);
+		}
+		finally
+		{
+			if (saved is null)
+				File.Delete(settingsFile);
+			else
+				File.WriteAllText(settingsFile, saved);
+		}
+	}
+
+	private sealed class ClosableTab : TabPage, ICancelClose
+	{
+		internal bool Asked;
+		internal bool Veto;
+
+		public void OnClosing(CancelEventArgs e)
+		{
+			Asked = true;
+			e.Cancel = Veto;
+		}
+	}
+
+	[Fact]
+	public void ExitAsksEveryTabAndStopsAtAVeto()
+	{
+		var tabs = new[] { new ClosableTab(), new ClosableTab(), new ClosableTab { Veto = true } };
+		foreach (var tab in tabs)
+			mainForm.AddTabPage(tab);
+		Menu("App", "Exit").PerformClick();
+		Assert.All(tabs, tab => Assert.True(tab.Asked));
+		Assert.Equal(new[] { tabs[2] }, TabControl.TabPages.OfType<ClosableTab>());
+		Assert.True(mainForm.Visible);
+
+		tabs[2].Veto = false;
+		Menu("App", "Exit").PerformClick();
+		Assert.False(mainForm.Visible);
+	}
+
+	[Fact]
+	public void DocumentationShowsTheManualOfThePackage()
+	{
+		string package = PRIVARAApplication.InitialDatabaseConfiguration;
+		bool madeHere = !File.Exists(package);
+		if (madeHere)
+		{
+			using var zip = System.IO.Compression.ZipFile.Open(package, ZipArchiveMode.Create);
+			using var writer = new StreamWriter(zip.CreateEntry("PRIVARA_TechnischeDokumentation.pdf").Open());
+			writer.Write("%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 595 842] >> endobj\n%%EOF\n");
+		}
+		try
+		{
+			Menu("Help", "Documentation").PerformClick();
+			PdfForm pdfForm = Application.OpenForms.OfType<PdfForm>().Single();
+			Assert.Equal("PRIVARA : PRIVARA_TechnischeDokumentation.pdf", pdfForm.Text);
+			pdfForm.Close();
+		}
+		finally
+		{
+			if (madeHere)
+				File.Delete(package);
+		}
+	}
+
+	[Fact]
+	public void SQLiteHelpOpensTheLinkOrSaysItCannot()
+	{
+		bool shown = false;
+		void OnIdle(object sender, EventArgs e)
+		{
+			if (Application.OpenForms.OfType<CannotOpenLinkDialog>().FirstOrDefault(f => f.Visible) is { } dialog)
+			{
+				shown = true;
+				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
+				Click(dialog, "OK");
+			}
+		}
+		Application.Idle += OnIdle;
+		try
+		{
+			Menu("Help", "SQLite").PerformClick();
+		}
+		finally
+		{
+			Application.Idle -= OnIdle;
+		}
+		Assert.True(shown || !Application.OpenForms.OfType<CannotOpenLinkDialog>().Any());
+	}
+
+	[Fact]
+	public void AboutShowsTheVersion()
+	{
+		WithDialog(Menu("Help", "About").PerformClick, f => f is AboutDialog, dialog =>
+		{
+			Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == PRIVARAApplication.Version.ToString());
+			dialog.Close();
+		});
+	}
+}
