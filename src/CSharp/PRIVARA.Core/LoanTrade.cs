@@ -215,7 +215,7 @@ namespace PRIVARA.Core
           tradeLeg.Add(new InterestPeriod(currency, Notional, eDate, endDate, pDate, Coupon, DayCount));
         else
           tradeLeg.Add(new InterestPeriod(currency, Notional, sDate, eDate, endDate, pDate, DayCount, FloatFactor, FloatTenor, FloatSpread, Cap, Floor,Coupon));
-      } while(pDate>ReferenceDate);
+      } while(pDate>ReferenceDate && !PayTenor.IsNullOrEmpty());
       tradeLeg.Add(new CashFlow(currency, CashFlowType.Principal, maturity, Notional));
     }
 

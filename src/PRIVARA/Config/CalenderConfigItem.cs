@@ -88,11 +88,11 @@ namespace PRIVARA.Config
                 case CalenderConfigType.DayOfYear:
                     if (Since != 2000 || Until != 2999)
                     {
-                        xmlBuilder.WriteEmptyTag("DayOfYear", "name", HolidayName, "day", Day.ToString(), "month", Month.ToString(), "since", Since.ToString(), "until", Until.ToString());
+                        xmlBuilder.WriteEmptyTag("DayOfYear", "name", HolidayName, "day", Day.ToString(), "month", Month.ToString(), "floating", (Floating != HolidayFloatingType.None ? Floating.ToString() : ""), "since", Since.ToString(), "until", Until.ToString());
                     }
                     else
                     {
-                        xmlBuilder.WriteEmptyTag("DayOfYear", "name", HolidayName, "day", Day.ToString(), "month", Month.ToString());
+                        xmlBuilder.WriteEmptyTag("DayOfYear", "name", HolidayName, "day", Day.ToString(), "month", Month.ToString(), "floating", (Floating != HolidayFloatingType.None ? Floating.ToString() : ""));
                     }
                     break;
                 case CalenderConfigType.EasterOffset:

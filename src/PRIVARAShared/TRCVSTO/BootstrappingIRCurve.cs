@@ -37,7 +37,7 @@ namespace PRIVARA.Core
             foreach (var config in configs)
             {
                 currencySet.Add(config.Name, config.Currency);
-                if (!calendarSet.ContainsKey(config.Calendar))
+                if (!calendarSet.ContainsKey(config.Name))
                 {
                     calendarSet.Add(config.Name, new Calendar(config.Calendar));
                 }
@@ -167,6 +167,7 @@ namespace PRIVARA.Core
 
                 if (IRDataPoints == null || IRDataPoints.Count == 0)
                 {
+                    db.Commit();
                     return;
                 }
                 string sql = "INSERT INTO MD_IR_CURVE(DATE,CURVE_NAME,MATURITY, ZERO_RATE, PV, CURRENCY, TENOR, QUOTE_ID) " +

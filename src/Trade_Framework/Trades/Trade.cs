@@ -295,7 +295,7 @@ internal abstract class Trade : IEnumerable<ICashFlow>
                                 }
                                 t.LoadDetails(db);
 
-                                tradeDateId.Set(t.DetailID);
+                                tradeDateId.Set(t.TradeDateID);
 
                                 using (DataReader r = figureCommand.ExecuteReader())
                                 {

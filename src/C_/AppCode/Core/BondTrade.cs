@@ -360,7 +360,7 @@ namespace PRIVARA.Core
                            FloatFactor, FloatTenor, FloatSpread, Cap, Floor, Coupon));
             }
          }
-         while (payDate > ReferenceDate);     // Until on or after reference date (i.e. settlement date)
+         while (payDate > ReferenceDate && !PayTenor.IsNullOrEmpty());     // Until on or after reference date (i.e. settlement date)
          // Add principal repayment
          bondLeg.Add(new CashFlow(currency, CashFlowType.Principal, Maturity, Notional));
       }

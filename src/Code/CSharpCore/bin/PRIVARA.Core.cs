@@ -875,7 +875,7 @@ internal class SwapTrade : Trade, IInterestTrade, IMaturingTrade, ISingleCurrenc
                 leg.Add(new InterestPeriod(currency, notional, fixingDate, endDate, startDate, payDate, daycount,
                                            FloatFactor, FloatTenor, FloatSpread, Cap, Floor, FloatCurrentFixing));
         }
-        while (payDate > ReferenceDate);
+        while (payDate > ReferenceDate && !tenor.IsNullOrEmpty());
     }
 
     private void LoadCallShedule(Databases.Database db)
