@@ -46,7 +46,7 @@ namespace PRIVARA.Core
             Name = reader.GetString(0);
             Calendar calendar = new Calendar(reader.GetString(8));
             DayCountConvention dayCount = DayCountConvention.CreateFromName(reader.GetString(7),calendar);
-            interestPeriod = new InterestPeriod(reader.GetString(1), reader.GetDouble(2), reader.GetDate(3), reader.GetDate(4), reader.IsNull(5) ? reader.GetDate(3).NextBusinessDay(calendar) : reader.GetDate(5),reader.GetDouble(6), dayCount);
+            interestPeriod = new InterestPeriod(reader.GetString(1), reader.GetDouble(2), reader.GetDate(3), reader.GetDate(4), reader.IsNull(5) ? reader.GetDate(4).AddBusinessDays(0, calendar) : reader.GetDate(5),reader.GetDouble(6), dayCount);
           }
           else
             throw new ArgumentException("No details for money market trade (DetailID=" + DetailID.ToString() + ") avaliable for " + this.ToString()); 
