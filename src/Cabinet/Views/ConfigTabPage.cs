@@ -1720,6 +1720,7 @@ namespace PRIVARA.GUI
             {
                 if (!IsNoOperation())
                 {
+                    node.Tag = node.Parent;
                     Do();
 
                     tab.RefreshAfterCommand(node);
@@ -1730,6 +1731,7 @@ namespace PRIVARA.GUI
             {
                 if (!IsNoOperation())
                 {
+                    node.Tag = node.Parent;
                     ReDo();
                     tab.RefreshAfterCommand(node);
                 }
