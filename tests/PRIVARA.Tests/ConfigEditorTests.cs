@@ -412,6 +412,12 @@ public class ConfigEditorTests
 			using (new ModalDialogs())
 			{
 				Database.CreateSQLiteDB(file);
+				if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+				{
+					// under the test host the program's <exe>.zip is the built PRIVARA.zip beside the tests: load it as CreateSQLiteDB does
+					using var database = new Database("Test", DatabaseType.SQLite, file);
+					DatabasePackage.OpenAndLoadZip(database, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip"));
+				}
 			}
 			var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
 			settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><RootDirectory>{Directory}</RootDirectory><Entity name=\"Test\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
