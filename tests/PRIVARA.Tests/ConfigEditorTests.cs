@@ -263,6 +263,52 @@ public class ConfigEditorTests
 	}
 
 	[Fact]
+	public void AttributesAndTextAreEditedInTheGridAndTheTextBox()
+	{
+		using var db = new FreshDatabase();
+		using var editor = new Editor(new JobConfiguration());
+		editor.Paste("<Job name=\"TestJob\"><SQL>SELECT 1</SQL><OptimizeDB housekeeping=\"True\"/></Job>");
+		var grid = editor.Field<DataGridView>("attributeGridView");
+		TextBox text = editor.Field<TextBox>("pcdataBox");
+
+		editor.Select(editor.Node(1));
+		Assert.Equal(new object[] { "housekeeping", "True", "False" }, new[] { grid[0, 0].Value, grid[1, 0].Value, grid[2, 0].Value });
+		typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, 0) });   // the default button
+		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		grid[1, 0].Value = "Maybe";
+		typeof(DataGridView).GetMethod("OnCellEndEdit", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, 0) });
+		Assert.Equal("Maybe", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		Assert.True(editor.Node(1).HasError);   // not one of the DTD's values
+		Assert.Equal(Color.Red, grid[1, 0].Style.BackColor);
+
+		editor.Select(editor.Node(0));
+		Assert.Equal("SELECT 1", text.Text);
+		text.Text = "SELECT 2";
+		text.Text = "SELECT 23";
+		Assert.Equal("SELECT 23", editor.Node(0).PCData);
+		editor.Do(ToolStripCommandEnum.Undo);   // the typing is one step
+		Assert.Equal("SELECT 1", editor.Node(0).PCData);
+		Assert.Equal("SELECT 1", text.Text);
+	}
+
+	[Fact]
+	public void TheGlobalSettingsAreEditedAndSavedToTheirFile()
+	{
+		using var db = new FreshDatabase();
+		using var editor = new Editor(PRIVARAGlobalSettings.The);
+		Assert.Equal("PRIVARAGlobalSettings", editor.Page.Root.ElementName);
+		editor.Page.HandleCommand(new ConfigTabPage.EditAttributeCommand(editor.Page, editor.Page.Root, Tuple.Create("has_pdf", "", "True")));
+		editor.Do(ToolStripCommandEnum.SaveDB);
+
+		Assert.Contains(editor.Dialogs.Texts, t => t.StartsWith(PRIVARARes.PleaseConfirm));   // the question before the file is overwritten
+		Assert.Contains("has_pdf=\"True\"", File.ReadAllText(db.SettingsFile));
+		Assert.True(PRIVARAGlobalSettings.IsPdfInstalled());
+		Assert.NotNull(PRIVARAGlobalSettings.PrimaryDatabase);
+	}
+
+	[Fact]
 	public void HelpShowsTheDTD()
 	{
 		using var db = new FreshDatabase();
@@ -419,9 +465,14 @@ public class ConfigEditorTests
 					DatabasePackage.OpenAndLoadZip(database, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip"));
 				}
 			}
-			var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
-			settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><RootDirectory>{Directory}</RootDirectory><Entity name=\"Test\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
+			// the global settings of the program's start: PRIVARA.xml naming the database
+			SettingsFile = Path.Combine(Directory, "PRIVARA.xml");
+			XMLFile.WriteToFile(SettingsFile, $"<PRIVARAGlobalSettings><RootDirectory>{Directory}</RootDirectory><Entity name=\"Test\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");
+			(PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings()).FromXML(XMLFile.ParseFile(SettingsFile));
+			PRIVARAGlobalSettings.GlobalSettingsFile = SettingsFile;
 		}
+
+		public readonly string SettingsFile;
 
 		public void Dispose()
 		{
@@ -491,7 +542,7 @@ public class ConfigEditorTests
 
 	/// <summary>
 	/// Answers the modal dialogs the program opens while it is on: message boxes with their first button (OK/Yes),
-	/// file dialogs with <see cref="FileName"/>, other dialogs with OK. Records the title and text of each.
+	/// file dialogs with <see cref="FileName"/>, other dialogs with OK. Records the title and the texts of the controls of each.
 	/// </summary>
 	internal sealed class ModalDialogs : IDisposable
 	{
