@@ -20,13 +20,18 @@ public class DatabaseTests : IDisposable
 		Directory.CreateDirectory(directory);
 		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
 		string package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip");
-		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
+		packageCopied = !File.Exists(PRIVARAApplication.InitialDatabaseConfiguration);
+		File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration, true);
 	}
+
+	readonly bool packageCopied;
 
 	public void Dispose()
 	{
+		if (packageCopied)
+			File.Delete(PRIVARAApplication.InitialDatabaseConfiguration);
 		PRIVARAGlobalSettings.The?.Dispose();
+		PRIVARAGlobalSettings.The?.Clear();
 		try { Directory.Delete(directory, true); } catch (IOException) { }
 	}
 
