@@ -135,6 +135,9 @@ public class DatabaseTests : IDisposable
 		Database first = OpenAsPrimary(CreateDatabase("first"));
 		Table("<Table name=\"T_CUSTOM\"><ColumnDefinition name=\"ID\" content=\"AutoIndex\"/><ColumnDefinition name=\"D\" content=\"Date\"/>"
 			+ "<PrimaryKey><Column name=\"ID\"/></PrimaryKey></Table>").SaveToDB(first);
+		var calendar = new CalendarConfig();
+		calendar.FromXML("<Calendar name=\"TARGET\"><DayOfWeek name=\"Saturday\"/></Calendar>");
+		calendar.SaveToDB(first);
 		string zip = Path.Combine(directory, "export.zip");
 		DatabasePackage.SaveCurrentConfigurations(zip);
 		using (var archive = ZipFile.OpenRead(zip))
@@ -149,6 +152,7 @@ public class DatabaseTests : IDisposable
 		Assert.Equal(TableNames(first), TableNames(second));
 		foreach (TableConfiguration table in first.GetTableConfiguration())
 			Assert.Equal(TableDifference.NoDifference, second.Compare(table, second.GetTableConfiguration(table.Name)));
+		Assert.Contains("Saturday", (string)Scalar(second, "SELECT XML FROM CONFIG_CALENDAR WHERE NAME='TARGET'")!);
 	}
 
 	[Fact]
