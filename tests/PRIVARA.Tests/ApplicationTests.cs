@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Reflection;
 using PRIVARA.GUI;
 
@@ -18,6 +17,9 @@ public class ApplicationTests : IDisposable
 	public ApplicationTests()
 	{
 		Directory.CreateDirectory(folder);
+		// the program reads its package <exe>.zip beside its executable: the built PRIVARA.zip goes beside the test host
+		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+			File.Copy(Path.ChangeExtension(ExePath, ".zip"), PRIVARAApplication.InitialDatabaseConfiguration);
 		SetStatic("License", Core.License.LoadLicense(folder));
 		SetStatic("Version", new Version(FileVersionInfo.GetVersionInfo(ExePath).ProductVersion));
 		if (PRIVARAGlobalSettings.The is null)
@@ -27,10 +29,24 @@ public class ApplicationTests : IDisposable
 		mainForm.AddTabPage(new LicenseTabPage(PRIVARAApplication.License));
 		mainForm.Show();
 		Application.DoEvents();
+		Application.Idle += AnswerMessageBoxes;
 	}
+
+	/// <summary>Answers the program's message boxes (e.g. "The package ... was loaded") with OK.</summary>
+	private void AnswerMessageBoxes(object sender, EventArgs e)
+	{
+		foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "MessageBoxForm").ToList())
+		{
+			messageBoxes++;
+			Click(box, "OK");
+		}
+	}
+
+	private int messageBoxes;
 
 	public void Dispose()
 	{
+		Application.Idle -= AnswerMessageBoxes;
 		typeof(PRIVARAApplication).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 		mainForm.Dispose();
 		foreach (var database in PRIVARAGlobalSettings.CurrentDatabases)
@@ -149,6 +165,7 @@ public class ApplicationTests : IDisposable
 		Assert.Empty(TabControl.TabPages.OfType<LoggingTab>());
 		Assert.True(File.Exists(file));
 		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.sqlite3")));
+		Assert.Equal(1, messageBoxes);  // the initial package was loaded into the new database
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
 		string written = File.ReadAllText(file);
 
@@ -283,26 +300,10 @@ public class ApplicationTests : IDisposable
 	[Fact]
 	public void DocumentationShowsTheManualOfThePackage()
 	{
-		string package = PRIVARAApplication.InitialDatabaseConfiguration;
-		bool madeHere = !File.Exists(package);
-		if (madeHere)
-		{
-			using var zip = System.IO.Compression.ZipFile.Open(package, ZipArchiveMode.Create);
-			using var writer = new StreamWriter(zip.CreateEntry("PRIVARA_TechnischeDokumentation.pdf").Open());
-			writer.Write("%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 595 842] >> endobj\n%%EOF\n");
-		}
-		try
-		{
-			Menu("Help", "Documentation").PerformClick();
-			PdfForm pdfForm = Application.OpenForms.OfType<PdfForm>().Single();
-			Assert.Equal("PRIVARA : PRIVARA_TechnischeDokumentation.pdf", pdfForm.Text);
-			pdfForm.Close();
-		}
-		finally
-		{
-			if (madeHere)
-				File.Delete(package);
-		}
+		Menu("Help", "Documentation").PerformClick();
+		PdfForm pdfForm = Application.OpenForms.OfType<PdfForm>().Single();
+		Assert.Equal("PRIVARA : PRIVARA_TechnischeDokumentation.pdf", pdfForm.Text);
+		pdfForm.Close();
 	}
 
 	[Fact]
