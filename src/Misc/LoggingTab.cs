@@ -203,7 +203,9 @@ namespace PRIVARA.GUI
 				}
 				using (ISpreadsheet xl = PRIVARAGlobalSettings.GetSpreadsheetObject())
 				{
+					xl.CreateNew(PRIVARAGlobalSettings.GetFilename(DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss") + "_" + PRIVARARes.OutputTabTitle + ".xlsx"), PRIVARARes.OutputTabTitle);
 					xl.Export([PRIVARARes.OutputTabTitle], l);
+					if (xl.Save()) xl.Show();
 				}
 				break;
 

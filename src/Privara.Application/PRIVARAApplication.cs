@@ -764,7 +764,14 @@ namespace PRIVARA
         {
             if (hasExcel.HasValue)
                 return hasExcel.Value;
-            return Type.GetTypeFromProgID("Excel.Application") is not null;
+            try
+            {
+                return Type.GetTypeFromProgID("Excel.Application") is not null;
+            }
+            catch (NotImplementedException)
+            {
+                return false;   // Mono has no COM activation
+            }
         }
         #endregion
         #region Tests

@@ -215,6 +215,15 @@ public class ApplicationTests : IDisposable
 		WithFileDialog(Button(ToolStripCommandEnum.Export).PerformClick, csv);
 		Assert.Equal(new[] { "Output", "first line", "second line" }, File.ReadAllLines(csv));
 
+		// Excel writes the log into a workbook in the root directory and says where
+		PRIVARAGlobalSettings.CreateInitialConfigFile(Path.Combine(folder, "PRIVARA.xml"));
+		WithDialog(Button(ToolStripCommandEnum.Excel).PerformClick, f => f is PRIVARAForms.Dialog, dialog => Click(dialog, "OK"));
+		string workbook = Directory.GetFiles(folder, "*_Output.xlsx").Single();
+		using (var zip = System.IO.Compression.ZipFile.OpenRead(workbook))
+			Assert.Contains(zip.Entries, entry => new StreamReader(entry.Open()).ReadToEnd().Contains("second line"));
+
+		WithDialog(Button(ToolStripCommandEnum.Print).PerformClick, f => f.Text == "Print", dialog => Click(dialog, "Cancel"));
+
 		// the hot key Ctrl+Del reaches the tab: the log is cleared
 		var message = new Message();
 		typeof(PRIVARAMainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!

@@ -173,8 +173,8 @@ internal class Label : Control
 					else if (TRCGUI.IsMiddle(label.imageAlign))
 						top = (bounds.Bottom - label.image.Height) / 2;
 
-					left = Math.Clamp(left, bounds.Left, bounds.Right);
-					top = Math.Clamp(top, bounds.Top, bounds.Bottom);
+					left = Math.Max(bounds.Left, Math.Min(left, bounds.Right));  // not Clamp: a label laid out smaller than its image has Right < Left
+					top = Math.Max(bounds.Top, Math.Min(top, bounds.Bottom));
 					label.imageLocation = new(left, top);
 
 					if (TRCGUI.IsLeft(label.imageAlign))
