@@ -31,7 +31,7 @@ internal sealed class OperatorCase : ExpressionOperator
                 throw new ArgumentException("Too few arguments for CASE!");
             }
             ExpressionType checkFirstArgType = argumentList[0].ReturnType;
-            for (int i = 1; i < argumentList.Count; i += 2)
+            for (int i = 1; i < argumentList.Count - 1; i += 2)
             {
                 if ((checkFirstArgType & argumentList[i].ReturnType) == 0)
                 {
@@ -45,7 +45,7 @@ internal sealed class OperatorCase : ExpressionOperator
             {
                 throw new ArgumentException("Too few arguments for CASE!");
             }
-            for (int i = 0; i < argumentList.Count; i += 2)
+            for (int i = 0; i < argumentList.Count - 1; i += 2)
             {
                 if (!argumentList[i].ReturnType.IsBool())
                 {
