@@ -716,7 +716,7 @@ namespace PRIVARA.GUI
                             var area = new ExcelArea("A2");
                             spreadsheet.Export(area, holidayList);
 
-                            spreadsheet.SetFormat(area.Column(1), System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
+                            spreadsheet.SetFormat(new ExcelArea(1, 2, 1, holidayList.Count + 1), System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
 
                             // Check weekend
                             spreadsheet[1, 4] = @"DayOfWeek";
