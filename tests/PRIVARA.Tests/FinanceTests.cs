@@ -199,19 +199,25 @@ public class FinanceTests : IDisposable
 		return reader.GetLong(0);
 	}
 
-	private void AddTrade(int id, string type, string detailTable, string detailValues)
+	private void AddTrade(int id, string type, string detailTable, string detailValues, string detailId = "NULL", string drilldown = "NULL", string ddId = "NULL")
 	{
 		Execute($"INSERT INTO BUS_TRADE_ID (PRIVARA_ID, SYSTEM_ID, TRADE_ID) VALUES ({id}, 'TEST', 'T{id}')");
-		Execute($"INSERT INTO BUS_TRADE (TRADE_DATE_ID, PRIVARA_ID, DATE, TRADE_TYPE) VALUES ({100 + id}, {id}, {D(2024, 3, 15)}, '{type}')");
-		Execute($"INSERT INTO {detailTable} VALUES ({100 + id}, {detailValues})");
+		Execute($"INSERT INTO BUS_TRADE (TRADE_DATE_ID, PRIVARA_ID, DATE, TRADE_TYPE, TRADE_DETAIL_ID, DRILLDOWN, DD_ID) VALUES ({100 + id}, {id}, {D(2024, 3, 15)}, '{type}', {detailId}, {drilldown}, {ddId})");
+		if (detailTable != null)
+			Execute($"INSERT INTO {detailTable} VALUES ({100 + id}, {detailValues})");
 		Execute($"INSERT INTO BUS_TRADE_FIGURE (TRADE_DATE_ID, NAME, CURRENCY, VALUE) VALUES ({100 + id}, 'BOOK_VALUE', NULL, {id}.5)");
 	}
+
+	private static string Content(Trade trade, string key)
+		=> trade.GetContentDictionaryInSingleCurrencyCase().Single(p => p.Key.ToString() == key).Value.ExpressionValue.ToString();
 
 	[Fact]
 	public void GetTradesLoadsEachStoredTradeType()
 	{
 		Load(new CalendarConfig(), TargetXml).SaveToDB(db);
-		AddTrade(1, "Cash", "BUS_CASH", "'Cash', 'EUR', 500");
+		AddTrade(1, "Cash", "BUS_CASH", "'Cash', 'EUR', 500", drilldown: "'{\"COUNTRY\":\"DE\"}'");
+		Execute("INSERT INTO BUS_DRILLDOWN (DD_ID, DRILLDOWN) VALUES (7, '{\"COUNTRY\":\"FR\"}')");
+		AddTrade(10, "Cash", null, null, detailId: "101", ddId: "7");
 		AddTrade(2, "CashFlow", "BUS_CASHFLOW", $"'Fee', 'EUR', 'Fee', {D(2024, 6, 28)}, -250");
 		AddTrade(3, "CashAccount", "BUS_CASHACCOUNT", "'Account', 'EUR', 1000000, 0.02, 'ACT/360', NULL, '3M'");
 		AddTrade(4, "MoneyMarket", "BUS_MONEYMARKET", $"'Deposit', 'EUR', 1000000, {D(2024, 1, 15)}, {D(2024, 7, 15)}, NULL, 0.03, 'ACT/360', 'TARGET'");
@@ -224,9 +230,14 @@ public class FinanceTests : IDisposable
 		List<Trade> trades = Trade.GetTrades(db, new Date(2024, 3, 15));
 
 		Assert.Equal(new[] { typeof(CashTrade), typeof(CashFlowTrade), typeof(CashAccountTrade), typeof(MoneyMarketTrade), typeof(LoanTrade),
-			typeof(BondTrade), typeof(SwapTrade), typeof(EquityTrade), typeof(FundShareTrade) }, trades.OrderBy(t => t.PRIVARA_ID).Select(t => t.GetType()));
+			typeof(BondTrade), typeof(SwapTrade), typeof(EquityTrade), typeof(FundShareTrade), typeof(CashTrade) }, trades.OrderBy(t => t.PRIVARA_ID).Select(t => t.GetType()));
 		Trade Get(int id) => trades.Single(t => t.PRIVARA_ID == id);
 		Assert.All(trades, t => Assert.Equal("TEST", t.SystemID));
+
+		// the drilldown from the row or from BUS_DRILLDOWN, the figures by the trade's own TRADE_DATE_ID, shared details
+		Assert.Equal(("DE", "1.5"), (Content(Get(1), "COUNTRY"), Content(Get(1), "BOOK_VALUE")));
+		Assert.Equal(("FR", "10.5"), (Content(Get(10), "COUNTRY"), Content(Get(10), "BOOK_VALUE")));
+		Assert.Equal(500, Get(10).Single().FlowAmount);
 
 		var account = Get(3).ToList();
 		Assert.Equal(new Date(2024, 3, 31), account[0].FlowDate);
