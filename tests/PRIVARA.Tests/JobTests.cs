@@ -1,0 +1,170 @@
+using System.Xml;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using PRIVARA.Config;
+using PRIVARA.Core;
+using PRIVARA.Databases;
+using PRIVARA.GUI;
+using PRIVARA.Office;
+
+namespace PRIVARA.Tests;
+
+// Jobs and plans (issue 8): job configurations made by JobConfiguration and the JobManager, plans run by PlanTabPage and JobRun
+// on a fresh SQLite database with the initial package, every run in AUDIT_RUN.
+[Collection("PRIVARA")]
+public class JobTests : IDisposable
+{
+	readonly string directory = Path.Combine(Path.GetTempPath(), "PRIVARA_JobTests_" + Guid.NewGuid().ToString("N"));
+	readonly Database db;
+
+	public JobTests()
+	{
+		Directory.CreateDirectory(directory);
+		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
+		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
+		string file = Path.Combine(directory, "jobs.sqlite3");
+		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
+		PRIVARAGlobalSettings.The?.Dispose();
+		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
+		var xml = new XmlDocument();
+		xml.LoadXml("<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>" + file + "</Connection></Entity></PRIVARAGlobalSettings>");
+		settings.FromXML(xml.DocumentElement!);
+		db = PRIVARAGlobalSettings.PrimaryDatabase!;
+		var table = new TableConfiguration();
+		table.FromXML("<Table name=\"T_DATA\"><ColumnDefinition name=\"ID\" content=\"Int\"/><ColumnDefinition name=\"NAME\" content=\"Text\" nullable=\"True\"/>"
+			+ "<ColumnDefinition name=\"VALUE\" content=\"Double\" nullable=\"True\"/></Table>");
+		table.SaveToDB(db);
+	}
+
+	public void Dispose()
+	{
+		PRIVARAGlobalSettings.The?.Dispose();
+		try { Directory.Delete(directory, true); } catch (IOException) { }
+	}
+
+	// the program reports by message boxes; they are closed as soon as they show
+	static void ClosingMessageBoxes(Action action)
+	{
+		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+		timer.Tick += (s, e) =>
+		{
+			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+				if (form.Modal) form.Close();
+		};
+		timer.Start();
+		action();
+	}
+
+	string Path_(string name) => Path.Combine(directory, name);
+
+	void SaveJob(string name, string jobs)
+	{
+		var job = new JobConfiguration();
+		job.FromXML("<Job name=\"" + name + "\">" + jobs + "</Job>");
+		job.SaveToDB(db);
+	}
+
+	object? Scalar(string sql)
+	{
+		using Command command = db.CreateCommand(sql);
+		using DataReader reader = command.ExecuteReader();
+		return reader.Read() ? reader.Get(0) : null;
+	}
+
+	Dictionary<string, long> ExitCodes()
+	{
+		var result = new Dictionary<string, long>();
+		using Command command = db.CreateCommand("SELECT JOB, EXIT_CODE, MESSAGE FROM AUDIT_RUN ORDER BY RUN_ID");
+		using DataReader reader = command.ExecuteReader();
+		while (reader.Read())
+		{
+			result[reader.GetString(0)] = Convert.ToInt64(reader.Get(1));
+			Console.WriteLine(reader.GetString(0) + " " + reader.Get(1) + " " + reader.GetString(2));
+		}
+		return result;
+	}
+
+	// Plans > <plan>: the tab page in the main window, its tool bar command, then the job thread works while the window pumps messages
+	void RunPlan(string planXml, int runs, Action<PlanTabPage>? whileQueued = null)
+	{
+		var plan = new PlanConfiguration();
+		plan.FromXML(planXml);
+		plan.SaveToDB(db);
+		using var form = new PRIVARAMainForm();
+		form.Show();
+		var page = new PlanTabPage(PlanConfiguration.GetCurrentPlan(plan.Name)!);
+		form.AddTabPage(page);
+		Application.DoEvents();
+		page.HandleCommand(ToolStripCommandEnum.StartAll);
+		whileQueued?.Invoke(page);
+		DateTime end = DateTime.Now.AddSeconds(30);
+		while (DateTime.Now < end && (page.IsEnabled(ToolStripCommandEnum.Stop) || Convert.ToInt64(Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE EXIT_CODE<>-1")) < runs))
+		{
+			Application.DoEvents();
+			Thread.Sleep(20);
+		}
+		for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+		page.OnClosing(new System.ComponentModel.CancelEventArgs());
+		form.Close();
+	}
+
+	// an xlsx with a header, two rows and a formula cell (its value is 4)
+	static void WriteExcel(string file)
+	{
+		using var document = SpreadsheetDocument.Create(file, SpreadsheetDocumentType.Workbook);
+		WorkbookPart workbook = document.AddWorkbookPart();
+		workbook.Workbook = new Workbook();
+		WorksheetPart sheet = workbook.AddNewPart<WorksheetPart>();
+		var strings = new List<string> { "ID", "NAME", "VALUE", "three", "four" };
+		workbook.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(strings.Select(t => new SharedStringItem(new Text(t))));
+		Cell Text(string r, string t) => new Cell { CellReference = r, DataType = CellValues.SharedString, CellValue = new CellValue(strings.IndexOf(t)) };
+		static Cell Number(string r, double d) => new Cell { CellReference = r, CellValue = new CellValue(d) };
+		sheet.Worksheet = new Worksheet(new SheetData(
+			new Row(Text("A1", "ID"), Text("B1", "NAME"), Text("C1", "VALUE")) { RowIndex = 1 },
+			new Row(Number("A2", 3), Text("B2", "three"), new Cell { CellReference = "C2", CellFormula = new CellFormula("2*2"), CellValue = new CellValue(4) }) { RowIndex = 2 },
+			new Row(Number("A3", 4), Text("B3", "four"), Number("C3", 4.5)) { RowIndex = 3 }));
+		workbook.Workbook.AppendChild(new Sheets(new Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = "Data" }));
+	}
+
+	[Fact]
+	public void PlanImportsChecksExportsAndCopiesTheDatabase()
+	{
+		File.WriteAllLines(Path_("in.csv"), new[] { "ID;NAME;VALUE", "1;one;1.5", "2;two;2.5" });
+		WriteExcel(Path_("in.xlsx"));
+		SaveJob("IMPORT_CSV", "<Import><CSV name=\"" + Path_("in.csv") + "\" separator=\";\" decimal=\".\"/><IntoTable name=\"T_DATA\">"
+			+ "<Column name=\"ID\" into=\"ID\"/><Column id=\"2\" into=\"NAME\"/><Column name=\"VALUE\" id=\"3\" into=\"VALUE\"/></IntoTable></Import>");
+		SaveJob("IMPORT_EXCEL", "<Import><Excel name=\"" + Path_("in.xlsx") + "\" sheet=\"Data\"/><IntoTable name=\"T_DATA\" append=\"True\">"
+			+ "<Column name=\"ID\" into=\"ID\"/><Column name=\"NAME\" into=\"NAME\"/><Column name=\"VALUE\" into=\"VALUE\"/></IntoTable></Import>");
+		SaveJob("CHECK", "<DataCheck name=\"rows\"><NotEmpty><SQL>SELECT * FROM T_DATA</SQL></NotEmpty>"
+			+ "<EqualCount><Sum><SQL>SELECT * FROM T_DATA</SQL></Sum><Sum><SQL>SELECT 1 UNION ALL SELECT 2</SQL><SQL>SELECT 3 UNION ALL SELECT 4</SQL></Sum></EqualCount></DataCheck>");
+		SaveJob("DOUBLE", "<SQL>INSERT INTO T_DATA SELECT * FROM T_DATA WHERE ID=1</SQL>");
+		SaveJob("DEDUP", "<RemoveDuplicates table=\"T_DATA\" action=\"Remove\"><KeyColumn name=\"ID\"/></RemoveDuplicates>");
+		SaveJob("EXPORT", "<Export><Table name=\"T_DATA\"/><Excel name=\"" + Path_("out.xlsx") + "\"/></Export>"
+			+ "<Export><Table name=\"T_DATA\"/><CSV name=\"" + Path_("out.csv") + "\" separator=\";\" decimal=\".\"/></Export>");
+		SaveJob("COPY", "<CopyDB to=\"" + Path_("backup") + "\" overwrite=\"Always\"/>");
+
+		RunPlan("<Plan name=\"DAILY\"><Job name=\"IMPORT_CSV\"><Successor name=\"IMPORT_EXCEL\"/></Job><Job name=\"IMPORT_EXCEL\"><Successor name=\"DOUBLE\"/></Job>"
+			+ "<Job name=\"DOUBLE\"><Successor name=\"DEDUP\"/></Job><Job name=\"DEDUP\"><Successor name=\"CHECK\"/></Job>"
+			+ "<Job name=\"CHECK\"><Successor name=\"EXPORT\"/></Job><Job name=\"EXPORT\"><Successor name=\"COPY\"/></Job><Job name=\"COPY\"/></Plan>", 7);
+
+		var codes = ExitCodes();
+		foreach (string job in new[] { "IMPORT_CSV", "IMPORT_EXCEL", "DOUBLE", "DEDUP", "CHECK", "EXPORT", "COPY" })
+			Assert.True(codes.TryGetValue(job, out long code) && code == 0, job + " " + string.Join(",", codes));
+		Assert.Equal(4L, Scalar("SELECT COUNT(*) FROM T_DATA"));
+		Assert.Equal("two", Scalar("SELECT NAME FROM T_DATA WHERE ID=2"));
+		Assert.Equal(4.0, Scalar("SELECT VALUE FROM T_DATA WHERE ID=3"));
+		Assert.Equal(new[] { "1;one;1.5", "2;two;2.5", "3;three;4", "4;four;4.5", "ID;NAME;VALUE" }, File.ReadAllLines(Path_("out.csv")).OrderBy(l => l, StringComparer.Ordinal));
+		using (ISpreadsheet excel = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			excel.OpenForReading(Path_("out.xlsx"), "T_DATA");
+			Assert.Equal("NAME", excel[1, 2]);
+			Assert.Equal(5, excel.GetAreaForTable(new CellReference(1, 1)).LastRow);
+		}
+		using var backup = new Database("BACKUP", DatabaseType.SQLite, Path_("backup.sqlite3"));
+		using Command count = backup.CreateCommand("SELECT COUNT(*) FROM T_DATA");
+		using DataReader reader = count.ExecuteReader();
+		Assert.True(reader.Read() && Convert.ToInt64(reader.Get(0)) == 4);
+	}
+}
