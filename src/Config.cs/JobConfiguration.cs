@@ -27,14 +27,14 @@ internal class JobConfiguration : AbstractConfiguration
             <!ATTLIST Zip entry CDATA #IMPLIED>
 
             <!ELEMENT Excel EMPTY>
-            <!ATTLIST Excel name CDATA #REQUIRED>
+            <!ATTLIST Excel name CDATA #IMPLIED>
             <!ATTLIST Excel sheet CDATA #IMPLIED>
             <!ATTLIST Excel range CDATA #IMPLIED>
             <!ATTLIST Excel find CDATA #IMPLIED>
             <!ATTLIST Excel header (True|False) ""True"">
 
             <!ELEMENT CSV EMPTY>
-            <!ATTLIST CSV name CDATA #REQUIRED>
+            <!ATTLIST CSV name CDATA #IMPLIED>
             <!ATTLIST CSV separator CDATA #IMPLIED>
             <!ATTLIST CSV reportindent CDATA #IMPLIED>
             <!ATTLIST CSV decimal CDATA #IMPLIED>
@@ -47,7 +47,7 @@ internal class JobConfiguration : AbstractConfiguration
             <!ATTLIST CSV append (True|False) ""False"">
 
             <!ELEMENT XML (Datatag*)>
-            <!ATTLIST XML name CDATA #REQUIRED>
+            <!ATTLIST XML name CDATA #IMPLIED>
             <!ATTLIST XML decimal CDATA #IMPLIED>
             <!ATTLIST XML dateformat CDATA #IMPLIED>
             <!ELEMENT Datatag EMPTY>

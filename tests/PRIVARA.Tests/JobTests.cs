@@ -86,8 +86,8 @@ public class JobTests : IDisposable
 		return result;
 	}
 
-	// Plans > <plan>: the tab page in the main window, its tool bar command, then the job thread works while the window pumps messages
-	void RunPlan(string planXml, int runs, Action<PlanTabPage>? whileQueued = null)
+	// Plans > <plan>: the tab page in the main window; its tool bar commands queue the jobs, the job thread runs them while the window pumps messages
+	void RunPlan(string planXml, Action<PlanTabPage> commands)
 	{
 		var plan = new PlanConfiguration();
 		plan.FromXML(planXml);
@@ -97,17 +97,27 @@ public class JobTests : IDisposable
 		var page = new PlanTabPage(PlanConfiguration.GetCurrentPlan(plan.Name)!);
 		form.AddTabPage(page);
 		Application.DoEvents();
-		page.HandleCommand(ToolStripCommandEnum.StartAll);
-		whileQueued?.Invoke(page);
+		try
+		{
+			commands(page);
+		}
+		finally
+		{
+			page.OnClosing(new System.ComponentModel.CancelEventArgs());
+			form.Close();
+		}
+	}
+
+	// waits until the audit holds the given number of finished runs
+	void WaitForRuns(int runs)
+	{
 		DateTime end = DateTime.Now.AddSeconds(30);
-		while (DateTime.Now < end && (page.IsEnabled(ToolStripCommandEnum.Stop) || Convert.ToInt64(Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE EXIT_CODE<>-1")) < runs))
+		while (DateTime.Now < end && Convert.ToInt64(Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE EXIT_CODE<>-1")) < runs)
 		{
 			Application.DoEvents();
 			Thread.Sleep(20);
 		}
 		for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
-		page.OnClosing(new System.ComponentModel.CancelEventArgs());
-		form.Close();
 	}
 
 	// an xlsx with a header, two rows and a formula cell (its value is 4)
@@ -147,7 +157,11 @@ public class JobTests : IDisposable
 
 		RunPlan("<Plan name=\"DAILY\"><Job name=\"IMPORT_CSV\"><Successor name=\"IMPORT_EXCEL\"/></Job><Job name=\"IMPORT_EXCEL\"><Successor name=\"DOUBLE\"/></Job>"
 			+ "<Job name=\"DOUBLE\"><Successor name=\"DEDUP\"/></Job><Job name=\"DEDUP\"><Successor name=\"CHECK\"/></Job>"
-			+ "<Job name=\"CHECK\"><Successor name=\"EXPORT\"/></Job><Job name=\"EXPORT\"><Successor name=\"COPY\"/></Job><Job name=\"COPY\"/></Plan>", 7);
+			+ "<Job name=\"CHECK\"><Successor name=\"EXPORT\"/></Job><Job name=\"EXPORT\"><Successor name=\"COPY\"/></Job><Job name=\"COPY\"/></Plan>", page =>
+			{
+				page.HandleCommand(ToolStripCommandEnum.StartAll);
+				WaitForRuns(7);
+			});
 
 		var codes = ExitCodes();
 		foreach (string job in new[] { "IMPORT_CSV", "IMPORT_EXCEL", "DOUBLE", "DEDUP", "CHECK", "EXPORT", "COPY" })
@@ -166,5 +180,37 @@ public class JobTests : IDisposable
 		using Command count = backup.CreateCommand("SELECT COUNT(*) FROM T_DATA");
 		using DataReader reader = count.ExecuteReader();
 		Assert.True(reader.Read() && Convert.ToInt64(reader.Get(0)) == 4);
+	}
+
+	[Fact]
+	public void PlanRunsTheFallbackSkipsAndResumes()
+	{
+		SaveJob("FAILING", "<SQL>DELETE FROM NO_SUCH_TABLE</SQL>");
+		SaveJob("RESCUE", "<SQL>INSERT INTO T_DATA (ID, NAME) VALUES (1, 'rescue')</SQL>");
+		SaveJob("AFTER_FAILING", "<SQL>INSERT INTO T_DATA (ID, NAME) VALUES (2, 'after')</SQL>");
+		SaveJob("GOOD", "<OptimizeDB/>");
+		SaveJob("SPARE", "<SQL>INSERT INTO T_DATA (ID, NAME) VALUES (3, 'spare')</SQL>");
+		RunPlan("<Plan name=\"ERRORS\"><Job name=\"FAILING\"><Fallback name=\"RESCUE\"/><Successor name=\"AFTER_FAILING\"/></Job><Job name=\"AFTER_FAILING\"/>"
+			+ "<Job name=\"UNKNOWN\"/><Job name=\"GOOD\"><Fallback name=\"SPARE\"/></Job></Plan>", page =>
+			{
+				page.HandleCommand(ToolStripCommandEnum.StartAll);
+				WaitForRuns(6);
+				var codes = ExitCodes();
+				Assert.Equal(new Dictionary<string, long> { ["FAILING"] = 1, ["RESCUE"] = 0, ["AFTER_FAILING"] = -128, ["UNKNOWN"] = 20, ["GOOD"] = 0, ["SPARE"] = -128 }, codes);
+				Assert.Equal("rescue", Scalar("SELECT group_concat(NAME) FROM T_DATA"));
+				Assert.True(JobRun.GetLastRun("FAILING")!.IsError);
+				Assert.True(JobRun.GetAverageSuccessRunTime("GOOD") >= TimeSpan.Zero);
+
+				// mended, Start resumes the jobs in error and their successors; the play button of a job runs that job alone
+				SaveJob("FAILING", "<SQL>DELETE FROM T_DATA</SQL>");
+				page.HandleCommand(ToolStripCommandEnum.Start);
+				WaitForRuns(10);
+				Assert.True(page.Add("GOOD"));
+				WaitForRuns(11);
+				codes = ExitCodes();
+				Assert.Equal(new long[] { 0, -128, 0, 20, 0 }, new[] { "FAILING", "RESCUE", "AFTER_FAILING", "UNKNOWN", "GOOD" }.Select(j => codes[j]));
+				Assert.Equal("after", Scalar("SELECT group_concat(NAME) FROM T_DATA"));
+				Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE JOB='GOOD'"));
+			});
 	}
 }
