@@ -213,4 +213,74 @@ public class JobTests : IDisposable
 				Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE JOB='GOOD'"));
 			});
 	}
+
+	// Config > Job then the job's play button: JobRun reads the configuration and runs its jobs
+	JobRun Run(string name, string jobs)
+	{
+		SaveJob(name, jobs);
+		return JobRun.Execute(name, false);
+	}
+
+	[Fact]
+	public void ImportReadsExcelInAZipXmlAndAQueryOnThePrimaryDatabase()
+	{
+		WriteExcel(Path_("in.xlsx"));
+		using (var archive = System.IO.Compression.ZipFile.Open(Path_("in.zip"), System.IO.Compression.ZipArchiveMode.Create))
+			System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, Path_("in.xlsx"), "in.xlsx");
+		File.WriteAllText(Path_("in.xml"), "<Rows><Row ID=\"5\" NAME=\"five\"/><Row ID=\"6\" NAME=\"six\"/></Rows>");
+		const string into = "<Column name=\"ID\" into=\"ID\"/><Column name=\"NAME\" into=\"NAME\"/></IntoTable></Import>";
+
+		JobRun zip = Run("ZIP", "<Import><Zip name=\"" + Path_("in.zip") + "\" entry=\"in.xlsx\"><Excel sheet=\"Data\"/></Zip><IntoTable name=\"T_DATA\">" + into);
+		Assert.True(zip.IsOK, zip.Message);
+		JobRun xml = Run("XML", "<Import><XML name=\"" + Path_("in.xml") + "\"><Datatag name=\"Row\" attributedata=\"True\"/></XML><IntoTable name=\"T_DATA\" append=\"True\">"
+			+ "<Column name=\"Row.ID\" into=\"ID\"/><Column name=\"Row.NAME\" into=\"NAME\"/></IntoTable></Import>");
+		Assert.True(xml.IsOK, xml.Message);
+		JobRun query = Run("QUERY", "<Import><Query><SQL>SELECT ID+10 AS ID, NAME FROM T_DATA</SQL></Query><IntoTable name=\"T_DATA\" append=\"True\">" + into);
+		Assert.True(query.IsOK, query.Message);
+		Assert.Equal("3,4,5,6,13,14,15,16", Scalar("SELECT group_concat(ID) FROM (SELECT ID FROM T_DATA ORDER BY ID)"));
+
+		// an empty source is a warning, the table is emptied unless appended
+		File.WriteAllText(Path_("empty.csv"), "ID;NAME\n");
+		JobRun empty = Run("EMPTY", "<Import><CSV name=\"" + Path_("empty.csv") + "\" separator=\";\"/><IntoTable name=\"T_DATA\" append=\"True\">" + into);
+		Assert.True(empty.IsWarning && empty.ExitCodeAsString == "36", empty.Message);
+	}
+
+	[Fact]
+	public void FileOperationsCopyMoveConvertDeleteAndDownload()
+	{
+		Directory.CreateDirectory(Path_("src"));
+		Directory.CreateDirectory(Path_("dst"));
+		File.WriteAllText(Path_("src/a.txt"), "a");
+		File.WriteAllText(Path_("src/b.txt"), "b");
+		File.WriteAllLines(Path_("src/pivot.csv"), new[] { "***TABLE***;", ";;A;B", "K1;K2;;", "x;y;1;", "u;v;;2" });
+
+		Assert.True(Run("COPY", "<FileOperation><Copy filespec=\"" + Path_("src/*.txt") + "\" to=\"" + Path_("dst") + "\"/></FileOperation>").IsOK);
+		Assert.True(Run("MOVE", "<FileOperation><Move filespec=\"" + Path_("dst/a.txt") + "\" to=\"" + Path_("moved.txt") + "\"/></FileOperation>").IsOK);
+		Assert.True(Run("CONVERT", "<FileOperation><Convert file=\"" + Path_("src/pivot.csv") + "\" to=\"" + Path_("pivot.csv") + "\"/></FileOperation>").IsOK);
+		Assert.True(Run("DELETE", "<FileOperation><Delete filespec=\"" + Path_("src/*.txt") + "\"/></FileOperation>").IsOK);
+		Assert.Equal(new[] { "b.txt" }, Directory.GetFiles(Path_("dst")).Select(Path.GetFileName));
+		Assert.Equal("a", File.ReadAllText(Path_("moved.txt")));
+		Assert.Equal(new[] { "K1;K2;PIVOT", "x;y;A", "u;v;B" }, File.ReadAllLines(Path_("pivot.csv")));
+		Assert.Single(Directory.GetFiles(Path_("src")));
+		Assert.True(Run("MISSING", "<FileOperation><Copy filespec=\"" + Path_("src/none.txt") + "\" to=\"" + Path_("dst") + "\"/></FileOperation>").IsError);
+
+		// download from a server on this machine
+		var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		free.Start();
+		int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+		free.Stop();
+		using var server = new System.Net.HttpListener();
+		server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+		server.Start();
+		server.BeginGetContext(result =>
+		{
+			var context = server.EndGetContext(result);
+			byte[] body = System.Text.Encoding.UTF8.GetBytes("rates of " + context.Request.Url.AbsolutePath);
+			context.Response.OutputStream.Write(body, 0, body.Length);
+			context.Response.Close();
+		}, null);
+		JobRun download = Run("DOWNLOAD", "<FileOperation><Download url=\"http://127.0.0.1:" + port + "/rates.csv\" to=\"" + Path_("rates.csv") + "\"/></FileOperation>");
+		Assert.True(download.IsOK, download.Message);
+		Assert.Equal("rates of /rates.csv", File.ReadAllText(Path_("rates.csv")));
+	}
 }

@@ -368,7 +368,7 @@ namespace PRIVARA.Jobs
 
             public void OpenWithZipFileContent(Stream stream)
             {
-                tempFileName = Path.GetTempFileName();
+                tempFileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx"); // OpenExcel opens only .xlsx names
                 using (FileStream fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     stream.CopyTo(fileStream);
