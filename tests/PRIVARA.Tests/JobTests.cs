@@ -7,6 +7,7 @@ using PRIVARA.Core;
 using PRIVARA.Databases;
 using PRIVARA.GUI;
 using PRIVARA.Office;
+using Control = System.Windows.Forms.Control;
 
 namespace PRIVARA.Tests;
 
@@ -282,5 +283,119 @@ public class JobTests : IDisposable
 		JobRun download = Run("DOWNLOAD", "<FileOperation><Download url=\"http://127.0.0.1:" + port + "/rates.csv\" to=\"" + Path_("rates.csv") + "\"/></FileOperation>");
 		Assert.True(download.IsOK, download.Message);
 		Assert.Equal("rates of /rates.csv", File.ReadAllText(Path_("rates.csv")));
+	}
+
+	// what Config > Job stores is the job classes' ToXML; read again through the job DTD it must give the same jobs
+	[Fact]
+	public void EveryJobTypeReadsBackWhatItWrites()
+	{
+		var job = new JobConfiguration();
+		job.FromXML("<Job name=\"ALL\">"
+			+ "<Import userdialog=\"True\"><Zip name=\"z.zip\" entry=\"e.csv\"><CSV name=\"\" separator=\";\" reportindent=\"None\" decimal=\",\" dateformat=\"dd.MM.yyyy\" skiplines=\"2\""
+			+ " skipuntil=\"ID*\" encoding=\"latin1\" header=\"False\" quoted=\"True\"/></Zip><IntoTable name=\"T_DATA\" append=\"True\"><Column name=\"A\" id=\"1\" as=\"X\" into=\"NAME\"/><Column like=\"B*\" into=\"NAME\"/></IntoTable></Import>"
+			+ "<Import><Query type=\"SQLServer\"><Connection>Server=db</Connection><SQL>SELECT 1</SQL></Query><IntoTable name=\"T_DATA\"/></Import>"
+			+ "<Import><XML name=\"a.xml\" decimal=\",\" dateformat=\"yyyy\"><Datatag name=\"Row\" attributedata=\"True\"/></XML><IntoTable name=\"T_DATA\"/></Import>"
+			+ "<Import><Excel name=\"a.xlsx\" sheet=\"S\" range=\"R\" find=\"F\" header=\"False\"/><IntoTable name=\"T_DATA\"/></Import>"
+			+ "<Export><Report name=\"R\"/><Excel name=\"o.xlsx\" sheet=\"S\"/></Export><Export><Query><SQL>SELECT 1</SQL></Query><CSV name=\"o.csv\" append=\"True\"/></Export>"
+			+ "<FileOperation userdialog=\"True\"><Convert file=\"a\" to=\"b\"/></FileOperation><FileOperation><Download url=\"http://host/@YYYY\" to=\"b\"/></FileOperation>"
+			+ "<CopyDB to=\"b\" overwrite=\"ModifiedToday\" delete_tenor=\"15D\"/><CrossCheck name=\"c\"/>"
+			+ "<DataCheck name=\"d\"><IsEmpty comment=\"none\"><SQL>SELECT 1</SQL></IsEmpty><EqualCount><Sum><SQL comment=\"one\">SELECT 1</SQL></Sum><Sum><SQL>SELECT 2</SQL></Sum></EqualCount></DataCheck>"
+			+ "<Bootstrapping/><Transaction><SQL comment=\"t\">DELETE FROM T</SQL><SQL>DELETE FROM U</SQL></Transaction><SQL>SELECT 1</SQL><OptimizeDB housekeeping=\"True\"/>"
+			+ "<TradeFallback system=\"S\" comment=\"c\"/><RemoveDuplicates table=\"T\" action=\"Merge\"><KeyColumn name=\"A\"/><NumericalColumn name=\"V\" agg=\"SUM\"/></RemoveDuplicates></Job>");
+		Assert.Equal(17, job.JobList.Count);
+		var written = new XMLBuilder();
+		job.ToXML(written);
+		var again = new JobConfiguration();
+		again.FromXML(written.ToString());
+		var rewritten = new XMLBuilder();
+		again.ToXML(rewritten);
+		Assert.Equal(written.ToString(), rewritten.ToString());
+		Assert.Contains("<Query type=\"SQLServer\">", written.ToString());
+		Assert.Contains("<IsEmpty comment=\"none\">", written.ToString());
+		Assert.Contains("md=\"IR\"", written.ToString());
+
+		Assert.Throws<XmlException>(() => PRIVARA.Jobs.JobManager.Create(new XmlDocument { InnerXml = "<FillPowerBI/>" }.DocumentElement!));
+	}
+
+	[Fact]
+	public void TransactionRollsBackAndTradeFallbackCopiesThePreviousTrades()
+	{
+		JobRun failed = Run("TRANSACTION", "<Transaction><SQL>INSERT INTO T_DATA (ID) VALUES (1)</SQL><SQL>INSERT INTO NO_SUCH_TABLE VALUES (1)</SQL></Transaction>");
+		Assert.True(failed.IsError);
+		Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM T_DATA"));
+
+		Date today = PRIVARAGlobalSettings.ReferenceDate, previous = new Date(today.ExcelDate - 3);
+		using (Command command = db.CreateCommand("INSERT INTO BUS_TRADE_ID (SYSTEM_ID, TRADE_ID) VALUES ('KERNEL', 'T1')"))
+			command.ExecuteNonQuery();
+		using (Command command = db.CreateCommand("INSERT INTO BUS_TRADE (PRIVARA_ID, DATE, TRADE_TYPE) VALUES (1, @D, 'Bond')"))
+		{
+			command.CreateAndAddParameter(ContentType.Date, "@D").Set(previous);
+			command.ExecuteNonQuery();
+		}
+		JobRun fallback = Run("FALLBACK", "<TradeFallback system=\"KERNEL\"/>");
+		Assert.True(fallback.IsOK, fallback.Message);
+		using (Command command = db.CreateCommand("SELECT COUNT(*) FROM BUS_TRADE WHERE DATE=@D"))
+		{
+			command.CreateAndAddParameter(ContentType.Date, "@D").Set(today);
+			using DataReader reader = command.ExecuteReader();
+			Assert.True(reader.Read() && Convert.ToInt64(reader.Get(0)) == 1);
+		}
+		Assert.Equal("3", Run("NONE", "<TradeFallback system=\"OTHER\"/>").ExitCodeAsString);
+	}
+
+	[Fact]
+	public void ExportsAQueryToExcelAndAReportToCSV()
+	{
+		using (Command command = db.CreateCommand("INSERT INTO T_DATA (ID, NAME, VALUE) VALUES (1, 'one', 1.5)"))
+			command.ExecuteNonQuery();
+		var report = new ReportConfiguration();
+		report.FromXML("<Report name=\"R\"/>");
+		report.SaveToDB(db);
+		JobRun export = Run("EXPORT", "<Export><Query><SQL>SELECT NAME, VALUE*2 AS DOUBLE FROM T_DATA</SQL></Query><Excel name=\"" + Path_("query.xlsx") + "\"/></Export>"
+			+ "<Export><Report name=\"R\"/><CSV name=\"" + Path_("report.csv") + "\"/></Export>");
+		Assert.True(export.IsOK, export.Message);
+		using (ISpreadsheet excel = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			excel.OpenForReading(Path_("query.xlsx"), "SQL Query");
+			Assert.Equal("DOUBLE", excel[1, 2]);
+			Assert.Equal(3.0, Convert.ToDouble(excel[2, 2]));
+		}
+		Assert.True(File.Exists(Path_("report.csv")));
+	}
+
+	static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+	// the four eyes: the first user confirms in the job's dialog, the run stays a warning until a second user confirms
+	[Fact]
+	public void CrossCheckIsConfirmedByTheFirstUser()
+	{
+		var field = typeof(PRIVARAApplication).GetField("mainForm", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+		using var form = new PRIVARAMainForm();
+		field.SetValue(null, form);
+		var buttons = new List<string>();
+		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+		timer.Tick += (s, e) =>
+		{
+			foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+			{
+				var choices = All(dialog).OfType<Button>().ToList();
+				buttons.Add(string.Join(",", choices.Select(b => b.DialogResult)));
+				(choices.FirstOrDefault(b => b.DialogResult == DialogResult.Yes) ?? choices.Last()).PerformClick();
+			}
+		};
+		timer.Start();
+		try
+		{
+			Assert.Equal("32", Run("CONFIRM", "<CrossCheck name=\"rates\"/>").ExitCodeAsString);
+			Assert.Equal(PRIVARAApplication.GetUserName(), Scalar("SELECT USERNAME_1 FROM AUDIT_CROSS_CHECK WHERE NAME='rates'"));
+			// the same user again may only delete or cancel; the stored confirmation keeps its hash
+			Assert.Equal("32", JobRun.Execute("CONFIRM", false).ExitCodeAsString);
+			Assert.Equal(new[] { "Yes,Cancel", "No,Cancel" }, buttons);
+			Assert.NotNull(Scalar("SELECT USERNAME_1 FROM AUDIT_CROSS_CHECK WHERE NAME='rates'"));
+		}
+		finally
+		{
+			field.SetValue(null, null);
+		}
 	}
 }
