@@ -357,6 +357,7 @@ namespace PRIVARA.GUI
 			if (toItem.FallbackOf != null)
 			{
 				ToggleLine(fromItem, toItem.FallbackOf);
+				return; // a fallback is no successor (PlanErrorFallbackAsSuccessor)
 			}
 
 			bool hasSuccessor = fromItem.SuccessorList.Contains(toItem);

@@ -398,4 +398,34 @@ public class JobTests : IDisposable
 			field.SetValue(null, null);
 		}
 	}
+
+	// the job editor as a job panel's gear opens it, the plan editor with its wizard as Config > Plan opens it; both save to the database
+	[Fact]
+	public void JobAndPlanEditorsOpenAndSave()
+	{
+		SaveJob("D", "<OptimizeDB/>");
+		SaveJob("A", "<SQL>SELECT 1</SQL>");
+		SaveJob("C", "<SQL>SELECT 2</SQL>");
+		var plan = new PlanConfiguration();
+		plan.FromXML("<Plan name=\"P\"><Job name=\"D\"><Successor name=\"A\"/></Job><Job name=\"A\"><Fallback name=\"C\"/></Job></Plan>");
+		plan.SaveToDB(db);
+		using var form = new PRIVARAMainForm();
+		form.Show();
+		var jobPage = new ConfigTabPage(Properties.PRIVARARes.Job, JobConfiguration.GetCurrentConfiguration("D"), false);
+		form.AddTabPage(jobPage);
+		jobPage.HandleCommand(new ConfigTabPage.EditAttributeCommand(jobPage, (XMLTreeNode)jobPage.Root.Nodes[0], System.Tuple.Create("housekeeping", "", "True")));
+		jobPage.HandleCommand(ToolStripCommandEnum.SaveDB);
+		Assert.Equal("<Job name=\"D\"><OptimizeDB housekeeping=\"True\"/></Job>", ConfigurationInfo.GetCurrentConfigurationInfo(DocumentTypeEnum.Job, "D").XML.Replace("\r", "").Replace("\n", "").Replace("    ", ""));
+
+		var planPage = new ConfigTabPage(Properties.PRIVARARes.Plan, PlanConfiguration.GetCurrentPlan("P")!, false);
+		form.AddTabPage(planPage);
+		var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+		var wizard = (PlanConfigurationWizard)typeof(ConfigTabPage).GetField("wizardWindow", flags)!.GetValue(planPage);
+		Assert.Equal(new[] { "A", "C", "D" }, All(wizard).OfType<JobPanel>().Where(p => p.Parent is not PlanPanel).Select(p => p.JobName).OrderBy(n => n));
+		// Alt+click on the fallback C with D selected: the line D -> A goes
+		((PlanPanel)typeof(PlanConfigurationWizard).GetField("wizardPlanPanel", flags)!.GetValue(wizard)).SetSelectedJob("D");
+		wizard.ToggleLineWith("C");
+		planPage.HandleCommand(ToolStripCommandEnum.SaveDB);
+		Assert.Empty(PlanConfiguration.GetCurrentPlan("P")!.GetPlanItem("D").SuccessorList);
+	}
 }
