@@ -240,7 +240,17 @@ public class JobTests : IDisposable
 		Assert.True(query.IsOK, query.Message);
 		Assert.Equal("3,4,5,6,13,14,15,16", Scalar("SELECT group_concat(ID) FROM (SELECT ID FROM T_DATA ORDER BY ID)"));
 
-		// an empty source is a warning, the table is emptied unless appended
+		// dates as the CSV's dateformat gives them
+		var days = new TableConfiguration();
+		days.FromXML("<Table name=\"T_DAYS\"><ColumnDefinition name=\"DAY\" content=\"Date\"/></Table>");
+		days.SaveToDB(db);
+		File.WriteAllLines(Path_("days.csv"), new[] { "DAY", "20241231" });
+		Assert.True(Run("DAYS", "<Import><CSV name=\"" + Path_("days.csv") + "\" dateformat=\"yyyyMMdd\"/><IntoTable name=\"T_DAYS\"><Column name=\"DAY\" into=\"DAY\"/></IntoTable></Import>").IsOK);
+		using (Command command = db.CreateCommand("SELECT DAY FROM T_DAYS"))
+		using (DataReader reader = command.ExecuteReader())
+			Assert.True(reader.Read() && reader.GetDate(0) == new Date(2024, 12, 31));
+
+		// an empty source is a warning
 		File.WriteAllText(Path_("empty.csv"), "ID;NAME\n");
 		JobRun empty = Run("EMPTY", "<Import><CSV name=\"" + Path_("empty.csv") + "\" separator=\";\"/><IntoTable name=\"T_DATA\" append=\"True\">" + into);
 		Assert.True(empty.IsWarning && empty.ExitCodeAsString == "36", empty.Message);

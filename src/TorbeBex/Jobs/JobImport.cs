@@ -129,6 +129,7 @@ namespace PRIVARA.Jobs
                 KeyContainer header = dataSource.GetHeader();
                 converter.SetHeaderAndTable(header, newTable);
                 converter.SetDecimalDot(dataSource.DecimalDot);
+                converter.SetDateFormat(dataSource.DateFormat);
 
                 List<object[]> data = dataSource.GetData();
                 dataSource.Close();
@@ -206,6 +207,7 @@ namespace PRIVARA.Jobs
             JobImport Parent { get; }
             IXML Specification { get; }
             char? DecimalDot { get; }
+            string DateFormat { get; }
             void Open();
             KeyContainer GetHeader();
             List<object[]> GetData();
@@ -227,6 +229,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specificationQuery;
             public char? DecimalDot => null;
+            public string DateFormat => null;
 
             internal SourceQuery(SpecificationQuery spec, JobImport parent)
             {
@@ -297,6 +300,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => dataSource?.DecimalDot;
+            public string DateFormat => dataSource?.DateFormat;
 
             internal SourceZip(SpecificationZip spec, JobImport parent)
             {
@@ -357,6 +361,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => null;
+            public string DateFormat => null;
 
             internal SourceExcel(SpecificationExcel spec, JobImport parent)
             {
@@ -461,6 +466,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => specification.DecimalDot;
+            public string DateFormat => specification.DateFormat;
 
             internal SourceCSV(SpecificationCSV spec, JobImport parent)
             {
@@ -554,6 +560,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => specification.DecimalDot;
+            public string DateFormat => specification.DateFormat;
 
             internal SourceXML(SpecificationXML spec, JobImport parent)
             {
@@ -963,6 +970,17 @@ namespace PRIVARA.Jobs
                 {
                     if (item is ConverterDouble converter)
                         converter.DecimalSeparator = decimalDot;
+                }
+            }
+
+            internal void SetDateFormat(string dateFormat)
+            {
+                foreach (IConverter item in converterArray)
+                {
+                    if (item is ConverterDate date)
+                        date.DateFormat = dateFormat;
+                    else if (item is ConverterDateTime dateTime)
+                        dateTime.DateFormat = dateFormat;
                 }
             }
 
