@@ -438,4 +438,39 @@ public class JobTests : IDisposable
 		planPage.HandleCommand(ToolStripCommandEnum.SaveDB);
 		Assert.Empty(PlanConfiguration.GetCurrentPlan("P")!.GetPlanItem("D").SuccessorList);
 	}
+
+	// Stop empties the queue, the pause button of a queued job skips it (its successors run), the info button shows the last run
+	[Fact]
+	public void PlanStopsSkipsAndShowsTheLastRun()
+	{
+		SaveJob("FIRST", "<SQL>INSERT INTO T_DATA (ID) VALUES (1)</SQL>");
+		SaveJob("SECOND", "<SQL>INSERT INTO T_DATA (ID) VALUES (2)</SQL>");
+		SaveJob("THIRD", "<SQL>INSERT INTO T_DATA (ID) VALUES (3)</SQL>");
+		RunPlan("<Plan name=\"STEPS\"><Job name=\"FIRST\"><Successor name=\"SECOND\"/></Job><Job name=\"SECOND\"><Successor name=\"THIRD\"/></Job><Job name=\"THIRD\"/></Plan>", page =>
+		{
+			page.HandleCommand(ToolStripCommandEnum.StartAll);
+			page.HandleCommand(ToolStripCommandEnum.Stop);
+			WaitForRuns(0);
+			Thread.Sleep(500);
+			WaitForRuns(0);
+			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE JOB<>'FIRST'"));
+			long done = Convert.ToInt64(Scalar("SELECT COUNT(*) FROM AUDIT_RUN"));
+
+			page.HandleCommand(ToolStripCommandEnum.StartAll);
+			JobPanel second = All(page).OfType<JobPanel>().Single(p => p.JobName == "SECOND");
+			second.SetSkip();
+			WaitForRuns((int)done + 3);
+			var codes = ExitCodes();
+			Assert.Equal(new long[] { 0, -128, 0 }, new[] { "FIRST", "SECOND", "THIRD" }.Select(j => codes[j]));
+			Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM T_DATA WHERE ID=2"));
+			Assert.True(second.JobRun.IsSkipped);
+
+			var titles = new List<string>();
+			using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+			timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => { titles.Add(f.Text); f.Close(); });
+			timer.Start();
+			typeof(JobPanel).GetMethod("ShowInfo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(second, new object?[] { null, EventArgs.Empty });
+			Assert.Equal(new[] { "SECOND" }, titles);
+		});
+	}
 }
