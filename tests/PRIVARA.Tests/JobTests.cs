@@ -371,6 +371,16 @@ public class JobTests : IDisposable
 			Assert.Equal(3.0, Convert.ToDouble(excel[2, 2]));
 		}
 		Assert.True(File.Exists(Path_("report.csv")));
+
+		// the next day's export into the same sheet has more rows
+		using (Command command = db.CreateCommand("INSERT INTO T_DATA (ID, NAME, VALUE) VALUES (2, 'two', 2.5), (3, 'three', 3.5)"))
+			command.ExecuteNonQuery();
+		Assert.True(JobRun.Execute("EXPORT", false).IsOK);
+		using (ISpreadsheet excel = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			excel.OpenForReading(Path_("query.xlsx"), "SQL Query");
+			Assert.Equal("three", excel[4, 1]);
+		}
 	}
 
 	static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
