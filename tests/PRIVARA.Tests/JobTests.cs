@@ -372,6 +372,22 @@ public class JobTests : IDisposable
 		}
 		Assert.True(File.Exists(Path_("report.csv")));
 
+		// into a sheet at the cell found, or at A1 when it is not found
+		WriteExcel(Path_("template.xlsx"));
+		File.Copy(Path_("template.xlsx"), Path_("missing.xlsx"));
+		Assert.True(Run("FIND", "<Export><Query><SQL>SELECT NAME, VALUE*2 AS DOUBLE FROM T_DATA</SQL></Query><Excel name=\"" + Path_("template.xlsx") + "\" sheet=\"Data\" find=\"VALUE\"/></Export>"
+			+ "<Export><Table name=\"T_DATA\"/><Excel name=\"" + Path_("missing.xlsx") + "\" sheet=\"Data\" find=\"NONE\"/></Export>").IsOK);
+		using (ISpreadsheet excel = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			excel.OpenForReading(Path_("template.xlsx"), "Data");
+			Assert.Equal(new object?[] { "ID", "NAME", "NAME", "DOUBLE", 3, "three", "one", 3.0 }, new object?[] { excel[1, 1], excel[1, 2], excel[1, 3], excel[1, 4], excel[2, 1], excel[2, 2], excel[2, 3], Convert.ToDouble(excel[2, 4]) });
+		}
+		using (ISpreadsheet excel = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			excel.OpenForReading(Path_("missing.xlsx"), "Data");
+			Assert.Equal(new object?[] { "ID", "NAME", "VALUE", 1, null }, new object?[] { excel[1, 1], excel[1, 2], excel[1, 3], excel[2, 1], excel[3, 1] });
+		}
+
 		// the next day's export into the same sheet has more rows
 		using (Command command = db.CreateCommand("INSERT INTO T_DATA (ID, NAME, VALUE) VALUES (2, 'two', 2.5), (3, 'three', 3.5)"))
 			command.ExecuteNonQuery();

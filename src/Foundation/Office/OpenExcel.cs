@@ -539,7 +539,7 @@ namespace PRIVARA.Office
                     int row = rowIndex + i;
                     for (int j = 0; j < arrayData.GetLength(1); j++)
                     {
-                        this[row, j + 1] = arrayData[i, j];
+                        this[row, colIndex + j] = arrayData[i, j];
                     }
                 }
 
@@ -577,7 +577,7 @@ namespace PRIVARA.Office
                     int row = rowIndex + i;
                     for (int j = 0; j < list[i].Length; j++)
                     {
-                        this[row, j + 1] = list[i][j];
+                        this[row, colIndex + j] = list[i][j];
                     }
                 }
 
@@ -1155,7 +1155,7 @@ namespace PRIVARA.Office
                 return null;
             }
 
-            if (cell.DataType is null)
+            if (cell.DataType is null || cell.DataType! == CellValues.Number)
             {
                 if (int.TryParse(text, out int result))
                 {

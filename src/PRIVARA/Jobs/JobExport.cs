@@ -640,7 +640,8 @@ namespace PRIVARA.Jobs
                 else if (!String.IsNullOrEmpty(this.Specification.FindName))
                 {
                     CellReference cr = this.spreadSheet.SearchFor(this.Specification.FindName);
-                    this.spreadSheet.ClearContent(cr);
+                    if (cr.IsValid) // else A1 as below
+                        this.spreadSheet.ClearContent(cr);
                     this.excelArea = new ExcelArea(cr, 0, 0);
                 }
 
