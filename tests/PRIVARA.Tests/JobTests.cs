@@ -499,4 +499,31 @@ public class JobTests : IDisposable
 			Assert.Equal(new[] { "SECOND" }, titles);
 		});
 	}
+
+	// on a holiday the run of the plan is asked for; cancelled, the jobs can still be run one by one
+	[Fact]
+	public void CancellingThePlanOnAHolidayLeavesTheJobsToRunAlone()
+	{
+		var calendar = new CalendarConfig();
+		calendar.FromXML("<Calendar name=\"WE\"><DayOfWeek name=\"Saturday\"/></Calendar>");
+		var property = typeof(PRIVARAGlobalSettings).GetProperty("Calendar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+		property.SetValue(null, new Calendar(calendar));
+		PRIVARAGlobalSettings.ReferenceDate = new Date(2024, 6, 1);
+		SaveJob("ONE", "<SQL>SELECT 1</SQL>");
+		try
+		{
+			RunPlan("<Plan name=\"HOLIDAY\"><Job name=\"ONE\"/></Plan>", page =>
+			{
+				ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.StartAll));
+				Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN"));
+				Assert.True(page.Add("ONE"));
+				WaitForRuns(1);
+				Assert.Equal(new Dictionary<string, long> { ["ONE"] = 0 }, ExitCodes());
+			});
+		}
+		finally
+		{
+			property.SetValue(null, new Calendar());
+		}
+	}
 }

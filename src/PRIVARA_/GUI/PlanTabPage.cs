@@ -91,7 +91,12 @@ namespace PRIVARA.GUI
                 return false;
             }
 
-            internal void EndBulkOperation() => isStartAllowed = true;
+            internal void EndBulkOperation()
+            {
+                if (queueOfJobNames.IsEmpty)
+                    isInBulkExcecution = false; // nothing queued, e.g. the question on a holiday was cancelled
+                isStartAllowed = true;
+            }
 
             internal bool Add(PlanItem planItem)
             {
@@ -185,7 +190,7 @@ namespace PRIVARA.GUI
                         }
                     }
 
-                    Thread.Yield();
+                    Thread.Sleep(10); // an idle plan tab must not keep a core busy
                 }
             }
 
