@@ -1,0 +1,161 @@
+using System.Xml;
+using PRIVARA.Config;
+using PRIVARA.Core;
+using PRIVARA.Databases;
+using PRIVARA.GUI;
+using PRIVARA.Reporting;
+
+namespace PRIVARA.Tests;
+
+// Reports behind the licence check: the report configuration and its tab page as Reports > Positions and
+// Reports > <report> create them, on a fresh SQLite database made by the program's Database class and its initial package.
+[Collection("PRIVARA")]
+public class ReportTests : IDisposable
+{
+	static readonly Date RefDate = new Date(2026, 12, 31);
+	readonly string dir;
+	readonly Database db;
+
+	public ReportTests()
+	{
+		dir = Path.Combine(Path.GetTempPath(), "PRIVARA_ReportTests_" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		// the program reads its initial package <exe>.zip beside the executable: the built PRIVARA.zip goes beside the test host
+		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip"), PRIVARAApplication.InitialDatabaseConfiguration);
+		string file = Path.Combine(dir, "report.sqlite3");
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			// loading the package reports by a message box: close it as it shows
+			timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
+			timer.Start();
+			Database.CreateSQLiteDB(file);
+		}
+		var settings = new XmlDocument();
+		settings.LoadXml($"<PRIVARAGlobalSettings><Entity name=\"BANK\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");
+		PRIVARAGlobalSettings.The?.Dispose();
+		(PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings()).FromXML(settings.DocumentElement!);
+		db = PRIVARAGlobalSettings.PrimaryDatabase!;
+		PRIVARAGlobalSettings.ReferenceDate = RefDate;
+	}
+
+	public void Dispose()
+	{
+		PRIVARAGlobalSettings.The?.Dispose();
+		try { Directory.Delete(dir, true); } catch (IOException) { }
+	}
+
+	int Insert(string sql, params object[] values)
+	{
+		using Command command = db.CreateCommand(sql);
+		for (int i = 0; i < values.Length; i++)
+		{
+			switch (values[i])
+			{
+				case string s: command.CreateAndAddParameter(ContentType.Text, "@P" + i).Set(s); break;
+				case double d: command.CreateAndAddParameter(ContentType.Double, "@P" + i).Set(d); break;
+				case int n: command.CreateAndAddParameter(ContentType.Int, "@P" + i).Set(n); break;
+				case Date date: command.CreateAndAddParameter(ContentType.Date, "@P" + i).Set(date); break;
+			}
+		}
+		command.ExecuteNonQuery(out int id);
+		return id;
+	}
+
+	// A deposit (money market trade, ACT/360) of the reference date; returns its TRADE_DATE_ID.
+	int AddDeposit(string tradeId, string desk, double notional, double rate, Date start, Date end)
+	{
+		int privaraId = Insert("INSERT INTO BUS_TRADE_ID (SYSTEM_ID, FUND_ID, PORTFOLIO_ID, ASSET_ID, TRADE_ID) VALUES (@P0, @P1, @P2, @P3, @P4)",
+			"MM", "FUND", desk, tradeId, tradeId);
+		Insert("INSERT INTO BUS_MONEYMARKET (DETAIL_ID, NAME, CURRENCY, NOTIONAL, START_DATE, END_DATE, PAY_DATE, RATE, DAY_COUNT, CALENDAR) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9)",
+			privaraId, tradeId, "EUR", notional, start, end, end, rate, "ACT/360", "");
+		return Insert("INSERT INTO BUS_TRADE (PRIVARA_ID, DATE, TRADE_TYPE, TRADE_DETAIL_ID, DRILLDOWN) VALUES (@P0, @P1, @P2, @P3, @P4)",
+			privaraId, RefDate, "MoneyMarket", privaraId, "{\"Desk\":\"" + desk + "\"}");
+	}
+
+	static ReportConfiguration Configuration(string xml)
+	{
+		var configuration = new ReportConfiguration();
+		configuration.FromXML(xml);
+		return configuration;
+	}
+
+	// four deposits: desk A 1m @ 2% and 3m @ 4%, desk B 4m @ 1%
+	void AddDesks()
+	{
+		AddDeposit("D1", "A", 1_000_000, 0.02, RefDate, new Date(2027, 12, 31));
+		AddDeposit("D2", "A", 3_000_000, 0.04, RefDate, new Date(2027, 12, 31));
+		AddDeposit("D3", "B", 4_000_000, 0.01, RefDate, new Date(2027, 12, 31));
+	}
+
+	const string Columns = @"<Columns>
+		<SimpleColumn name=""Nominal"" key=""Notional"" agg=""Sum""/>
+		<WeightedAvgColumn name=""AvgRate""><Expression>Coupon</Expression><Weight>Notional</Weight></WeightedAvgColumn>
+		<FractionColumn name=""Share"">Notional</FractionColumn>
+		<FormulaColumn name=""Income"">Notional * AvgRate</FormulaColumn>
+	</Columns>";
+
+	static double Value(ReportNode node, ReportConfiguration configuration, string column)
+		=> ((IContent)node[configuration.ColumnCollection.GetNodeItemIndex(Key.New(column))]).ToDouble()!.Value;
+
+	// the tab page as the Reports menu creates it, in the main window; its handle loads the data,
+	// the table fills its rows when the messages run
+	static ReportTabPage Open(PRIVARAMainForm mainForm, ReportConfiguration configuration)
+	{
+		var page = new ReportTabPage(configuration) { Text = configuration.Name };
+		mainForm.AddTabPage(page);
+		Application.DoEvents();
+		return page;
+	}
+
+	static PRIVARAMainForm MainForm()
+	{
+		var mainForm = new PRIVARAMainForm();
+		mainForm.Show();
+		return mainForm;
+	}
+
+	[Fact]
+	public void PositionsReportShowsTradesWithTheirHGBFigures()
+	{
+		AddDeposit("D1", "A", 1_000_000, 0.02, RefDate, new Date(2027, 12, 31));
+		int d2 = AddDeposit("D2", "B", 3_000_000, 0.04, RefDate, new Date(2027, 12, 31));
+		Insert("INSERT INTO BUS_HGB_FIGURE (TRADE_DATE_ID, HGB_CURRENCY, HGB_CATEGORY, HGB_BOOK_VALUE) VALUES (@P0, @P1, @P2, @P3)", d2, "USD", "Kundeneinlagen", -5.0);
+
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, ReportConfiguration.DefaultTradeReport());
+
+		// the booked USD figure and the default EUR figure of D2 each have a line
+		ReportData data = page.ReportData;
+		Assert.Equal(3, data.ItemList.Count);
+		int currency = data.GetDataIndex(StaticDataEnum.HGBCurrency.ToKey()), bookValue = data.GetDataIndex(StaticDataEnum.HGBBuchwert.ToKey());
+		Assert.Equal(new[] { "EUR", "EUR", "USD" }, data.ItemList.Select(i => i[currency].ToString()).OrderBy(c => c));
+		Assert.Equal(1_000_000 + 3_000_000 - 5.0, data.ItemList.Sum(i => i[bookValue].ToDouble()!.Value));
+		Assert.Equal("Kundeneinlagen", data.ItemList.Single(i => i[currency].ToString() == "USD")[data.GetDataIndex(StaticDataEnum.HGBCustomCategory.ToKey())].ToString());
+
+		// one row: the root, labelled by the report
+		Assert.Equal(1, page.ReportTable.RowCount);
+		Assert.Same(page.ReportTable.Root, page.ReportTable[0]);
+	}
+
+	[Fact]
+	public void ColumnTotalsAreTheHandWorkedNumbers()
+	{
+		AddDesks();
+		ReportConfiguration configuration = Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>");
+		ReportData data = configuration.ProvideData();
+		ReportNode root = ReportNode.CreateRootNode(data, configuration);
+
+		Assert.Equal(8_000_000, Value(root, configuration, "Notional"));
+		Assert.Equal(180_000 / 8e6, Value(root, configuration, "AvgRate"), 12);   // (1m*2% + 3m*4% + 4m*1%) / 8m
+		Assert.Equal(1.0, Value(root, configuration, "Share"), 12);
+		Assert.Equal(180_000, Value(root, configuration, "Income"), 6);
+
+		root.Expand(Key.New("Desk"), data);
+		ReportNode deskA = root.Children.Single(c => c.Text == "A");
+		Assert.Equal(4_000_000, Value(deskA, configuration, "Notional"));
+		Assert.Equal(140_000 / 4e6, Value(deskA, configuration, "AvgRate"), 12);
+		Assert.Equal(0.5, Value(deskA, configuration, "Share"), 12);
+		Assert.Equal(140_000, Value(deskA, configuration, "Income"), 6);
+	}
+}
