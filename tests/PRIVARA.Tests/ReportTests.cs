@@ -177,4 +177,32 @@ public class ReportTests : IDisposable
 		Assert.Equal(year2028, Value(root.Children.Single(c => c.Text == "2028"), configuration, "NII_Interest"), 6);
 		Assert.Equal(year2027 + year2028, Value(root, configuration, "NII_Interest"), 6);
 	}
+
+	[Fact]
+	public void CollapseAndExpandOfANodeAreUndoneAndTheTableIsExportedToCSV()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTable table = page.ReportTable;
+		Assert.Equal(1, table.RowCount);
+
+		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
+		Assert.Equal(new[] { "A", "B" }, Enumerable.Range(1, table.RowCount - 1).Select(r => table[r].Text));
+		page.Execute(new ReportCommandCollapse(table.Root, 0));
+		Assert.Equal(1, table.RowCount);
+
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(3, table.RowCount);
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(1, table.RowCount);
+		page.HandleCommand(ToolStripCommandEnum.Redo);
+		Assert.Equal(3, table.RowCount);
+
+		string csv = Path.Combine(dir, "report.csv");
+		using (var file = new CSVFile(csv, FileMode.Create) { ReportIndentChar = ' ' })
+			file.Export(table);
+		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
+			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
+	}
 }
