@@ -56,18 +56,16 @@ namespace PRIVARA.Reporting
 
         private void OnDisplayIndexChanged(object? sender, DataGridViewColumnEventArgs e)
         {
-            incDec[newDisplayIndex[e.Column.Index]]--;
-            incDec[e.Column.DisplayIndex]++;
-            newDisplayIndex[e.Column.Index] = e.Column.DisplayIndex;
-            if (incDec[e.Column.DisplayIndex] == 0 && incDec[(newDisplayIndex[e.Column.Index])] == 0)
+            // read the display index of every column: Mono raises this event for the moved column only
+            DataGridViewColumnCollection columns = e.Column.DataGridView.Columns;
+            Array.Clear(incDec, 0, incDec.Length);
+            for (int i = 0; i < columns.Count; i++)
             {
-                for (int i = 0; i < incDec.Length; i++)
-                {
-                    if (incDec[i] != 0)
-                    {
-                        return;
-                    }
-                }
+                newDisplayIndex[i] = columns[i].DisplayIndex;
+                incDec[newDisplayIndex[i]]++;
+            }
+            if (Array.TrueForAll(incDec, count => count == 1))
+            {
                 if (Enabled)
                 {
                     int[] reverseMap = new int[oldDisplayIndex.Length];

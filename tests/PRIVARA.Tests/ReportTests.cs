@@ -3,6 +3,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
 using PRIVARA.GUI;
+using PRIVARA.PRIVARAForms;
 using PRIVARA.Reporting;
 
 namespace PRIVARA.Tests;
@@ -204,5 +205,47 @@ public class ReportTests : IDisposable
 			file.Export(table);
 		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
 			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
+	}
+
+	static string[] ColumnNames(ReportConfiguration configuration)
+		=> Enumerable.Range(1, configuration.ColumnCollection.Count - 1).Select(i => configuration.ColumnCollection[i].ToString()).ToArray();
+
+	[Fact]
+	public void ReorderedColumnsAreSavedAsANewReportAndReadBack()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+
+		// the user drags the header of Nominal to the right: the configuration follows the grid's order
+		page.ReportTable.Columns[1].DisplayIndex = 4;
+		string[] order = page.ReportTable.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Skip(1).Select(c => c.HeaderText).ToArray();
+		Assert.NotEqual("Nominal", order[0]);
+		Assert.Equal(order, ColumnNames(page.CurrentConfig));
+		Assert.True(page.IsEnabled(ToolStripCommandEnum.SaveDB));
+
+		// a report that is not in the database yet asks for its name
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			timer.Tick += (s, e) =>
+			{
+				foreach (InputBox box in Application.OpenForms.OfType<InputBox>().ToList())
+				{
+					box.ResultControl.Text = "Saved desks";
+					box.DialogResult = DialogResult.OK;
+				}
+			};
+			timer.Start();
+			page.HandleCommand(ToolStripCommandEnum.SaveDB);
+		}
+		Assert.False(page.IsEnabled(ToolStripCommandEnum.SaveDB));
+
+		ReportConfiguration saved = ReportConfiguration.GetAvailableReports().Single(r => r.Name == "Saved desks");
+		Assert.Equal(order, ColumnNames(saved));
+		var written = new XMLBuilder();
+		page.CurrentConfig.ColumnCollection.ToXML(written);
+		var read = new XMLBuilder();
+		saved.ColumnCollection.ToXML(read);
+		Assert.Equal(written.ToString(), read.ToString());
 	}
 }
