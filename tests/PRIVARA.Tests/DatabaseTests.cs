@@ -4,6 +4,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
 using PRIVARA.GUI;
+using ZipFile = System.IO.Compression.ZipFile;
 
 namespace PRIVARA.Tests;
 
@@ -18,7 +19,7 @@ public class DatabaseTests : IDisposable
 	{
 		Directory.CreateDirectory(directory);
 		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
-		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
+		string package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip");
 		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
 			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
 	}
@@ -203,19 +204,50 @@ public class DatabaseTests : IDisposable
 		Assert.Equal(2L, Scalar(db, "SELECT COUNT(*) FROM T_ROWS"));
 	}
 
+	static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
 	[Fact]
-	public void DatabaseMenuTabsOpen()
+	public void DatabaseMenuTabsOpenAndTheQueryTabShowsItsResult()
 	{
-		OpenAsPrimary(CreateDatabase("tabs"));
+		Database db = OpenAsPrimary(CreateDatabase("tabs"));
 		using var form = new PRIVARAMainForm();
 		form.Show();
 		var overview = new DatabaseOverviewTabPage();
-		form.AddTabPage(overview);
-		form.AddTabPage(new QueryTabPage());
-		form.AddTabPage(new ConfigTabPage(Properties.PRIVARARes.Table, new TableConfiguration(), false));
+		var query = new QueryTabPage();
+		foreach (TabPage page in new TabPage[] { overview, new ConfigTabPage(Properties.PRIVARARes.Table, new TableConfiguration(), false), query })
+		{
+			form.AddTabPage(page);
+			Application.DoEvents();
+		}
+		// the overview lists every table of the database
+		Assert.Contains(All(overview).OfType<System.Windows.Forms.DataGridView>(), grid => grid.RowCount == db.GetTableConfiguration().Count);
+
+		All(query).OfType<TextBox>().Single(box => !box.ReadOnly).Text = "SELECT ratingStr(rating('AA')) AS R UNION ALL SELECT 'X'";
+		query.HandleCommand(ToolStripCommandEnum.Start);
+		for (int i = 0; i < 100 && query.IsEnabled(ToolStripCommandEnum.Stop); i++)
+		{
+			Thread.Sleep(50);
+			Application.DoEvents();
+		}
 		Application.DoEvents();
-		var tables = overview.Controls.Find("", true); // the overview lists the tables once its grid is created
-		Assert.Equal(3, form.Controls.OfType<TabControl>().Single().TabPages.Count - 1);
+		var result = All(query).OfType<System.Windows.Forms.DataGridView>().Single();
+		Assert.Equal(2, result.RowCount);
+		Assert.Equal("AA", result[0, 0].Value);
+
+		// its CSV and Excel exports
+		string csv = Path.Combine(directory, "query.csv");
+		using (var file = new CSVFile(csv, FileMode.Create))
+			file.Export(result);
+		Assert.Equal(3, File.ReadAllLines(csv).Length);
+		Assert.Contains("AA", File.ReadAllText(csv));
+		string xlsx = Path.Combine(directory, "query.xlsx");
+		using (var spreadsheet = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			spreadsheet.CreateNew(xlsx, "SQLQuery");
+			spreadsheet.Export(result);
+			Assert.True(spreadsheet.Save());
+		}
+		Assert.True(new FileInfo(xlsx).Length > 0);
 		form.Close();
 	}
 }
