@@ -13,10 +13,13 @@ namespace PRIVARA.Reporting
 
         readonly bool newFromToday;
         readonly bool oldFromToday;
+
+        readonly Key newBy;
+        readonly Key oldBy;
         readonly bool isNoOperation;
 
 
-        internal ReportCommandEvolutionColumnChanged(EvolutionReportingColumn evolutionColumn, Expression expression, Expression weight, bool fromToday)
+        internal ReportCommandEvolutionColumnChanged(EvolutionReportingColumn evolutionColumn, Expression expression, Expression weight, bool fromToday, Key by)
         {
             this.evolutionColumn = evolutionColumn;
             this.newExpression = expression;
@@ -25,29 +28,33 @@ namespace PRIVARA.Reporting
             oldExpression = evolutionColumn.Expression;
             oldWeight = evolutionColumn.Weight;
             oldFromToday = evolutionColumn.FromToday;
+            oldBy = evolutionColumn.By;
+            newBy = by ?? oldBy;
             isNoOperation = newExpression?.ToString() == oldExpression?.ToString()
                           && newWeight?.ToString() == oldWeight?.ToString()
-                          && newFromToday == oldFromToday;
+                          && newFromToday == oldFromToday
+                          && newBy == oldBy;
         }
 
         public override bool IsNoOperation() => isNoOperation;
         public override void Execute()
         {
             if (!isNoOperation)
-                Set(newExpression, newWeight, newFromToday);
+                Set(newExpression, newWeight, newFromToday, newBy);
         }
 
         public override void Undo()
         {
             if (!isNoOperation)
-                Set(oldExpression, oldWeight, oldFromToday);
+                Set(oldExpression, oldWeight, oldFromToday, oldBy);
         }
 
-        private void Set(Expression expression, Expression Weight, bool fromToday)
+        private void Set(Expression expression, Expression Weight, bool fromToday, Key by)
         {
             evolutionColumn.Expression = expression;
             evolutionColumn.Weight = Weight;
             evolutionColumn.FromToday = fromToday;
+            evolutionColumn.By = by;
             ReportTabPage.ReportTable.OnCalculationChanged(evolutionColumn);
         }
     }

@@ -338,7 +338,7 @@ namespace PRIVARA.Reporting {
 					var keys = new List<Key>(ReportTabPage.CurrentConfig.ColumnCollection.Keys);
 					var input = new EvolutionForm(evolutionColumn, keys);
 					if(input.ShowDialog() == DialogResult.OK)
-						ReportTabPage.Execute(new ReportCommandEvolutionColumnChanged(evolutionColumn, input.GetExpression(), input.GetWeight(), input.GetFromToday()));
+						ReportTabPage.Execute(new ReportCommandEvolutionColumnChanged(evolutionColumn, input.GetExpression(), input.GetWeight(), input.GetFromToday(), input.GetBy()));
 				}
 				break;
 
@@ -555,8 +555,8 @@ namespace PRIVARA.Reporting {
 				limitGroupBox = new List<LimitGroupBox>();
 				var leftBar = new BarLayout(Orientation.Vertical, ControlAlignment.Center, ControlAlignment.Streched);
 
-				limitGroupBox.Add(new LimitGroupBox("CheckIf", PRIVARARes.CheckIf, limitColumn.checkIf, null));
-				limitGroupBox.Add(new LimitGroupBox("OK", PRIVARARes.OKIf, limitColumn.ok, new List<Bitmap> { PRIVARA.PRIVARAForms.Icon.Get("InvisibleIcon")!, PRIVARA.PRIVARAForms.Icon.Get("OK")! }));
+				limitGroupBox.Add(new LimitGroupBox("CheckIf", PRIVARARes.CheckIf, limitColumn.checkIf ?? new LimitReportingColumn.CheckIf(), null));
+				limitGroupBox.Add(new LimitGroupBox("OK", PRIVARARes.OKIf, limitColumn.ok ?? new LimitReportingColumn.OK(), new List<Bitmap> { PRIVARA.PRIVARAForms.Icon.Get("InvisibleIcon")!, PRIVARA.PRIVARAForms.Icon.Get("OK")! }));
 				foreach(var warning in limitColumn.warningList)
 					limitGroupBox.Add(new LimitGroupBox("Warning", PRIVARARes.WarningIf, warning, new List<Bitmap> { PRIVARA.PRIVARAForms.Icon.Get("InvisibleIcon")!, PRIVARA.PRIVARAForms.Icon.Get("Warning")!, PRIVARA.PRIVARAForms.Icon.Get("OK")! }));
 				limitGroupBox.Add(new LimitGroupBox("Warning", PRIVARARes.WarningIf, new LimitReportingColumn.Warning(), new List<Bitmap> { PRIVARA.PRIVARAForms.Icon.Get("InvisibleIcon")!, PRIVARA.PRIVARAForms.Icon.Get("Warning")!, PRIVARA.PRIVARAForms.Icon.Get("OK")! }));
@@ -593,6 +593,7 @@ namespace PRIVARA.Reporting {
 			}
 
 			internal LimitReportingColumn GetLimitColumn() {
+				limitColumn.warningList.Clear();
 				foreach(var lgb in limitGroupBox) {
 					switch(lgb.Text) {
 						case "CheckIf":
@@ -607,7 +608,7 @@ namespace PRIVARA.Reporting {
 
 						case "Warning":
 						if(lgb.GetExpression() is Expression warningExpression) {
-							var warning = new LimitReportingColumn.Warning();
+							var warning = new LimitReportingColumn.Warning { Text = lgb.GetText(), Color = lgb.GetColor(), Icon = lgb.GetImage(), Expression = warningExpression };
 							limitColumn.warningList.Add(warning);
 						}
 						break;

@@ -37,6 +37,7 @@ namespace PRIVARA.Reporting
             Expression = null;
             Weight     = null;
             FromToday  = true;
+            By         = Key.New("Maturity");
         }
 
         #endregion

@@ -539,9 +539,24 @@ namespace PRIVARA.GUI
                 column.CalculateDataField(this.data);
             }
 
+            // every node of the tree, children before their parents
+            System.Collections.Generic.List<ReportNode> nodes = Root.ToList(false);
             foreach (ReportingColumn column in columnsToUpdate)
             {
-                column.Aggregate(Root, this.data);
+                foreach (ReportNode node in nodes)
+                {
+                    column.Aggregate(node, this.data);
+                }
+                if (column is IAggregateByParent aggregateByParent)
+                {
+                    foreach (ReportNode node in nodes)
+                    {
+                        if (node.HasChildren)
+                        {
+                            aggregateByParent.AggregateByParent(node, this.data);
+                        }
+                    }
+                }
             }
 
             for (int row = 0; row < RowCount; row++)

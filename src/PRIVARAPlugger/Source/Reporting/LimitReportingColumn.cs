@@ -534,7 +534,7 @@ namespace PRIVARA.Reporting
 
             public Bitmap? Icon { get; set; }
 
-            public Expression? Expression { get; private set; }
+            public Expression? Expression { get; internal set; }
 
             internal Warning()
             {
