@@ -63,15 +63,22 @@ public class ReportTests : IDisposable
 		return id;
 	}
 
-	// A deposit (money market trade, ACT/360) of the reference date; returns its TRADE_DATE_ID.
-	int AddDeposit(string tradeId, string desk, double notional, double rate, Date start, Date end)
+	// A deposit (money market trade, ACT/360) held on the given dates, by default the reference date; returns its first TRADE_DATE_ID.
+	int AddDeposit(string tradeId, string desk, double notional, double rate, Date start, Date end, params Date[] dates)
 	{
 		int privaraId = Insert("INSERT INTO BUS_TRADE_ID (SYSTEM_ID, FUND_ID, PORTFOLIO_ID, ASSET_ID, TRADE_ID) VALUES (@P0, @P1, @P2, @P3, @P4)",
 			"MM", "FUND", desk, tradeId, tradeId);
 		Insert("INSERT INTO BUS_MONEYMARKET (DETAIL_ID, NAME, CURRENCY, NOTIONAL, START_DATE, END_DATE, PAY_DATE, RATE, DAY_COUNT, CALENDAR) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9)",
 			privaraId, tradeId, "EUR", notional, start, end, end, rate, "ACT/360", "");
-		return Insert("INSERT INTO BUS_TRADE (PRIVARA_ID, DATE, TRADE_TYPE, TRADE_DETAIL_ID, DRILLDOWN) VALUES (@P0, @P1, @P2, @P3, @P4)",
-			privaraId, RefDate, "MoneyMarket", privaraId, "{\"Desk\":\"" + desk + "\"}");
+		int tradeDateId = 0;
+		foreach (Date date in dates.Length > 0 ? dates : new[] { RefDate })
+		{
+			int id = Insert("INSERT INTO BUS_TRADE (PRIVARA_ID, DATE, TRADE_TYPE, TRADE_DETAIL_ID, DRILLDOWN) VALUES (@P0, @P1, @P2, @P3, @P4)",
+				privaraId, date, "MoneyMarket", privaraId, "{\"Desk\":\"" + (date == RefDate ? desk : "OLD") + "\"}");
+			if (tradeDateId == 0)
+				tradeDateId = id;
+		}
+		return tradeDateId;
 	}
 
 	static ReportConfiguration Configuration(string xml)
@@ -247,5 +254,27 @@ public class ReportTests : IDisposable
 		var read = new XMLBuilder();
 		saved.ColumnCollection.ToXML(read);
 		Assert.Equal(written.ToString(), read.ToString());
+	}
+
+	[Fact]
+	public void APreviousDateGivesEachTradeItsStatus()
+	{
+		Date previous = new Date(2026, 11, 30);
+		AddDeposit("KEPT", "A", 1_000_000, 0.02, previous, new Date(2027, 12, 31), RefDate, previous);
+		AddDeposit("NEW", "A", 2_000_000, 0.02, RefDate, new Date(2027, 12, 31));
+		AddDeposit("CANCELED", "B", 3_000_000, 0.02, previous, new Date(2027, 12, 31), previous);
+		AddDeposit("MATURED", "B", 4_000_000, 0.02, previous, new Date(2026, 12, 15), previous);
+		ReportConfiguration configuration = Configuration("<Report name=\"Status\"><Engine><Trade/><AdditionalPreviousDate date=\"30.11.2026\"/></Engine></Report>");
+
+		ReportData data = configuration.ProvideData();
+
+		int trade = data.GetDataIndex(StaticDataEnum.Trade_ID.ToKey()), status = data.GetDataIndex(StaticDataEnum.TradeStatus.ToKey());
+		int desk = data.GetDataIndex(Key.New("Desk")), notional = data.GetDataIndex(StaticDataEnum.Notional.ToKey());
+		var lines = data.ItemList.Select(i => (Trade: i[trade].ToString(), Status: i[status].ToString(), Desk: i[desk].ToString(), Notional: i[notional]?.ToDouble())).OrderBy(l => l.Trade).ToList();
+		Assert.Equal(new[] { ("CANCELED", "Canceled"), ("KEPT", "Continued"), ("KEPT", "Continued"), ("MATURED", "Matured"), ("NEW", "New") }, lines.Select(l => (l.Trade, l.Status)));
+		// the previous line of a kept trade takes today's static values; figures of the previous date have their own key
+		Assert.Equal(new[] { "A", "A" }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Desk));
+		Assert.Equal(new double?[] { 1_000_000, null }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Notional).OrderByDescending(n => n));
+		Assert.Equal(1_000_000 + 3_000_000 + 4_000_000, data.ItemList.Sum(i => i[data.GetDataIndex(Key.New("DATE_1_Notional"))]?.ToDouble() ?? 0));
 	}
 }
