@@ -150,17 +150,20 @@ public class ReportTests : IDisposable
 	public void ColumnTotalsAreTheHandWorkedNumbers()
 	{
 		AddDesks();
-		ReportConfiguration configuration = Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>");
+		ReportConfiguration configuration = Configuration("<Report name=\"Desks\"><Engine><Trade/></Engine><ReportStructure name=\"Bank\">"
+			+ $"<ReportLevel name=\"Desk A\"><Condition>Desk = 'A'</Condition></ReportLevel><ReportLevel name=\"Others\"/></ReportStructure>{Columns}</Report>");
 		ReportData data = configuration.ProvideData();
 		ReportNode root = ReportNode.CreateRootNode(data, configuration);
+		Assert.Equal("Bank", root.Text);
 
 		Assert.Equal(8_000_000, Value(root, configuration, "Notional"));
 		Assert.Equal(180_000 / 8e6, Value(root, configuration, "AvgRate"), 12);   // (1m*2% + 3m*4% + 4m*1%) / 8m
 		Assert.Equal(1.0, Value(root, configuration, "Share"), 12);
 		Assert.Equal(180_000, Value(root, configuration, "Income"), 6);
 
-		root.Expand(Key.New("Desk"), data);
-		ReportNode deskA = root.Children.Single(c => c.Text == "A");
+		// the report structure's levels are the root's children
+		Assert.Equal(new[] { "Desk A", "Others" }, root.Children.Select(c => c.Text));
+		ReportNode deskA = root.Children[0];
 		Assert.Equal(4_000_000, Value(deskA, configuration, "Notional"));
 		Assert.Equal(140_000 / 4e6, Value(deskA, configuration, "AvgRate"), 12);
 		Assert.Equal(0.5, Value(deskA, configuration, "Share"), 12);

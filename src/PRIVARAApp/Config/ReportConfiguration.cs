@@ -250,7 +250,6 @@ namespace PRIVARA.Config
             if (reportStructure != null)
             {
                 ReportingStructure.FromXML(reportStructure);
-                ColumnCollection.ReportingTreeColumn.SetName(ReportingStructure.Name);
             }
 
             XmlElement styles = element.SelectSingleNode("Style") as XmlElement;
@@ -260,6 +259,7 @@ namespace PRIVARA.Config
             XmlElement columns = element.SelectSingleNode("Columns") as XmlElement;
             if (columns != null)
                 ColumnCollection.FromXML(columns);
+            ColumnCollection.ReportingTreeColumn.SetName(ReportingStructure.Name);
 
             XmlElement drilldowns = element.SelectSingleNode("Drilldowns") as XmlElement;
             if (drilldowns != null)
