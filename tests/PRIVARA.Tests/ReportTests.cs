@@ -91,9 +91,9 @@ public class ReportTests : IDisposable
 	// four deposits: desk A 1m @ 2% and 3m @ 4%, desk B 4m @ 1%
 	void AddDesks()
 	{
-		AddDeposit("D1", "A", 1_000_000, 0.02, RefDate, new Date(2027, 12, 31));
+		AddDeposit("D1", "A", 1_000_000, 0.02, RefDate, new Date(2027, 6, 30));
 		AddDeposit("D2", "A", 3_000_000, 0.04, RefDate, new Date(2027, 12, 31));
-		AddDeposit("D3", "B", 4_000_000, 0.01, RefDate, new Date(2027, 12, 31));
+		AddDeposit("D3", "B", 4_000_000, 0.01, RefDate, new Date(2028, 6, 30));
 	}
 
 	const string Columns = @"<Columns>
@@ -279,5 +279,60 @@ public class ReportTests : IDisposable
 		Assert.Equal(new[] { "A", "A" }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Desk));
 		Assert.Equal(new double?[] { 1_000_000, null }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Notional).OrderByDescending(n => n));
 		Assert.Equal(1_000_000 + 3_000_000 + 4_000_000, data.ItemList.Sum(i => i[data.GetDataIndex(Key.New("DATE_1_Notional"))]?.ToDouble() ?? 0));
+	}
+
+	[Fact]
+	public void LimitEvolutionAndPartitionColumnsAggregateOverTheTree()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm(); // the icons of the limit column are scaled to the main window's size
+		ReportConfiguration configuration = Configuration("<Report name=\"Desks\"><Engine><Trade/></Engine><Columns><SimpleColumn key=\"Notional\" agg=\"Sum\"/>"
+			+ "<LimitColumn name=\"Size\"><OK comment=\"fine\">Notional &lt;= 4000000</OK><Error comment=\"too big\"/></LimitColumn>"
+			+ "<EvolutionColumn name=\"Cumulated\"><Expression>Notional</Expression></EvolutionColumn>"
+			+ "<PartitionColumn name=\"Largest\" agg=\"Sum\" return=\"Max\"><Expression>Notional</Expression><PartitionBy name=\"Trade_ID\"/></PartitionColumn>"
+			+ "</Columns></Report>");
+		ReportData data = configuration.ProvideData();
+		ReportNode root = ReportNode.CreateRootNode(data, configuration);
+		root.Expand(Key.New("Desk"), data);
+		ReportNode a = root.Children[0], b = root.Children[1];
+		string Limit(ReportNode node) => node[configuration.ColumnCollection.GetNodeItemIndex(Key.New("Size"))].ToString();
+
+		// a node's own check, merged with the worst of its lines: the total (8m) is too big, each desk (4m) is fine
+		Assert.Equal(new[] { "too big", "fine", "fine" }, new[] { Limit(root), Limit(a), Limit(b) });
+		// by maturity desk A (06/2027, 12/2027) comes before desk B (06/2028): running sums
+		Assert.Equal(4_000_000, Value(a, configuration, "Cumulated"));
+		Assert.Equal(8_000_000, Value(b, configuration, "Cumulated"));
+		// the largest trade of each node
+		Assert.Equal(new double[] { 4_000_000, 3_000_000, 4_000_000 }, new[] { root, a, b }.Select(n => Value(n, configuration, "Largest")));
+	}
+
+	[Fact]
+	public void AColumnInsertedByTheWizardIsComputedForEveryRowAndUndone()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTable table = page.ReportTable;
+		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
+		page.HandleCommand(ToolStripCommandEnum.Wizard);
+		Assert.Equal(page.CurrentConfig.ColumnCollection.Count, page.WizardWindow!.WizardColumns.Controls.Count);
+
+		// New item > Formula, as the wizard makes it, then its f(x) dialog
+		var column = (FormulaReportingColumn)ReportingColumn.Create(ColumnType.FormulaColumn);
+		column.IsVisible = true;
+		column.SetKey(Key.New("Double"));
+		column.DataIndex = page.ReportData.Add(column.Key, column.ContentType);
+		page.Execute(new ReportCommandInsertColumn(1, column));
+		page.Execute(new ReportCommandFormulaChanged(column, new Expression("2 * Notional")));
+
+		int gridColumn = table.Columns.Cast<DataGridViewColumn>().Single(c => c.Tag == column).Index;
+		Assert.Equal(new double?[] { 16e6, 8e6, 8e6 }, Enumerable.Range(0, 3).Select(r => ((IContent)table[gridColumn, r].Value).ToDouble()));
+		Assert.Equal(6, page.WizardWindow.WizardColumns.Controls.Count);
+
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);
+		Assert.Equal(5, table.ColumnCount);
+		Assert.Equal(5, page.WizardWindow.WizardColumns.Controls.Count);
 	}
 }

@@ -1024,6 +1024,8 @@ namespace PRIVARA.Core
 
             if(content.LimitResult > limitResult)
                 Clear();
+            else if(content.LimitResult < limitResult)
+                return; // only the worst result counts
 
             switch(status)
             {
