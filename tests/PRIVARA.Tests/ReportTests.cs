@@ -33,7 +33,7 @@ public class ReportTests : IDisposable
 			Database.CreateSQLiteDB(file);
 		}
 		var settings = new XmlDocument();
-		settings.LoadXml($"<PRIVARAGlobalSettings><Entity name=\"BANK\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");
+		settings.LoadXml($"<PRIVARAGlobalSettings><RootDirectory>{dir}</RootDirectory><Entity name=\"BANK\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");
 		PRIVARAGlobalSettings.The?.Dispose();
 		(PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings()).FromXML(settings.DocumentElement!);
 		db = PRIVARAGlobalSettings.PrimaryDatabase!;
@@ -190,7 +190,7 @@ public class ReportTests : IDisposable
 	}
 
 	[Fact]
-	public void CollapseAndExpandOfANodeAreUndoneAndTheTableIsExportedToCSV()
+	public void CollapseAndExpandOfANodeAreUndoneAndTheTableIsExportedToCSVAndExcel()
 	{
 		AddDesks();
 		using PRIVARAMainForm mainForm = MainForm();
@@ -215,6 +215,11 @@ public class ReportTests : IDisposable
 			file.Export(table);
 		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
 			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
+
+		page.HandleCommand(ToolStripCommandEnum.Excel);
+		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "2026_12_31_Desks.xlsx")))
+		using (var sheet = new StreamReader(excel.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
+			Assert.Contains("140000", sheet.ReadToEnd());
 	}
 
 	static string[] ColumnNames(ReportConfiguration configuration)
@@ -334,5 +339,29 @@ public class ReportTests : IDisposable
 		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);
 		Assert.Equal(5, table.ColumnCount);
 		Assert.Equal(5, page.WizardWindow.WizardColumns.Controls.Count);
+	}
+
+	[Fact]
+	public void ClickingAColumnHeaderSortsTheRowsAndUndoRestoresTheOrder()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTable table = page.ReportTable;
+		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
+		DataGridViewColumn avgRate = table.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "AvgRate");
+		string[] Rows() => Enumerable.Range(0, table.RowCount).Select(r => table[r].Text).ToArray();
+
+		page.Execute(new ReportCommandSort(table, avgRate, true));
+		Assert.Equal(new[] { "Total", "B", "A" }, Rows());
+		Assert.Equal(SortOrder.Ascending, avgRate.HeaderCell.SortGlyphDirection);
+		page.Execute(new ReportCommandSort(table, avgRate, true));
+		Assert.Equal(new[] { "Total", "A", "B" }, Rows());
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(new[] { "Total", "B", "A" }, Rows());
+
+		// parent last (Ctrl+Down)
+		page.HandleCommand(ToolStripCommandEnum.MoveDown);
+		Assert.Equal(new[] { "B", "A", "Total" }, Rows());
 	}
 }
