@@ -116,6 +116,9 @@ public class ReportTests : IDisposable
 		return page;
 	}
 
+	static IEnumerable<Control> Controls(Control control)
+		=> control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
 	static PRIVARAMainForm MainForm()
 	{
 		var mainForm = new PRIVARAMainForm();
@@ -210,9 +213,19 @@ public class ReportTests : IDisposable
 		page.HandleCommand(ToolStripCommandEnum.Redo);
 		Assert.Equal(3, table.RowCount);
 
+		// Export (Ctrl+T) asks for the file in WinForms' Save As dialog
 		string csv = Path.Combine(dir, "report.csv");
-		using (var file = new CSVFile(csv, FileMode.Create) { ReportIndentChar = ' ' })
-			file.Export(table);
+		void AnswerSaveAs(object? sender, EventArgs e)
+		{
+			if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Save As") is Form dialog)
+			{
+				Controls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = csv;
+				Controls(dialog).OfType<System.Windows.Forms.Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+			}
+		}
+		Application.Idle += AnswerSaveAs;
+		page.HandleCommand(ToolStripCommandEnum.Export);
+		Application.Idle -= AnswerSaveAs;
 		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
 			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
 
