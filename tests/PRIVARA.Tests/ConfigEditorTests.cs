@@ -234,6 +234,12 @@ public class ConfigEditorTests
 		validFrom.SelectedItem = first;
 		Assert.Contains("Sunday", editor.Xml);
 		Assert.Equal(PRIVARARes.ConfigUnconfirmed, editor.Field<Control>("configLabel").Text);
+
+		editor.Select(editor.Node(0)).Do(ToolStripCommandEnum.Delete);
+		editor.Do(ToolStripCommandEnum.RefreshDB);   // discards the change after asking, shows the current version again
+		Assert.Single(editor.Dialogs.Texts);
+		Assert.Contains("Monday", editor.Xml);
+		Assert.False(editor.Page.IsEnabled(ToolStripCommandEnum.Undo));
 	}
 
 	[Fact]
@@ -336,6 +342,12 @@ public class ConfigEditorTests
 		Assert.IsType<PlanConfigurationWizard>(editor.Field<ConfigWizardWindow>("wizardWindow"));
 		editor.Do(ToolStripCommandEnum.Wizard);
 		Assert.True(editor.Field<bool>("IsInXMLMode"));
+		editor.Do(ToolStripCommandEnum.SaveDB);
+
+		editor.Do(ToolStripCommandEnum.Wizard);
+		editor.Do(ToolStripCommandEnum.RefreshDB);   // reloads the saved plan under the wizard
+		Assert.False(editor.Field<bool>("IsInXMLMode"));
+		Assert.Equal("Job TestJob", editor.Node(0).Text);
 		Assert.Empty(editor.Dialogs.Texts);
 	}
 

@@ -414,7 +414,7 @@ namespace PRIVARA.GUI
                         DialogResult.OK)
                     {
                         this.UpdateAvailableConfigurations();
-                        this.treeView.Nodes.Clear();
+                        this.UpdateLabelAndTreeForNewConfiguration();
                         commandHandler.Clear();
                         this.OnTreeSelection();
                         if (!this.IsInXMLMode)
@@ -1030,7 +1030,7 @@ namespace PRIVARA.GUI
         private void UpdateLabelAndTreeForNewConfiguration()
         {
             treeView.Nodes.Clear();
-            if (configNameCombo.SelectedItem is string name)
+            if (configuration.Name is string name)
             {
                 if (configValidFromCombo.SelectedItem is Date validFrom)
                 {
