@@ -422,6 +422,29 @@ public class ConfigEditorTests
 	}
 
 	[Fact]
+	public void TheAuditSortsByStatus()
+	{
+		using var db = new FreshDatabase();
+		SaveThroughEditor("Calendar", CalendarXml);
+		SaveThroughEditor("Job", JobXml);
+		using (var command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand("UPDATE CONFIG_CALENDAR SET USERNAME_1 = 'someone else'"))
+		{
+			command.ExecuteNonQuery();
+		}
+		using var editor = new Editor(null);
+		var audit = new ConfigAuditTabPage();
+		editor.Form.AddTabPage(audit);
+		var grid = (EnhancedDataGridView<ConfigurationInfo>)audit.Controls[0];
+		string[] Status() => Enumerable.Range(0, grid.RowCount).Select(r => (string)grid[r].GetImage().Tag).Distinct().ToArray();
+		Assert.Equal(new[] { "OK", "Error", "Warning" }, Status());   // the package's tables, the calendar, the job
+
+		grid.Sort(grid.Columns[8], System.ComponentModel.ListSortDirection.Ascending);
+		Assert.Equal(new[] { "OK", "Warning", "Error" }, Status());
+		grid.Sort(grid.Columns[8], System.ComponentModel.ListSortDirection.Descending);
+		Assert.Equal(new[] { "Error", "Warning", "OK" }, Status());
+	}
+
+	[Fact]
 	public void SavingAgainOnTheSameDayReplacesAnUnconfirmedVersionButNotAConfirmedOne()
 	{
 		using var db = new FreshDatabase();
