@@ -162,6 +162,36 @@ public class ConfigEditorTests
 	}
 
 	[Fact]
+	public void NewAndInsertOfferTheDTDsChoicesInAMenu()
+	{
+		using var db = new FreshDatabase();
+		using var editor = new Editor(new CalendarConfig());
+		editor.Paste(CalendarXml);
+
+		editor.Select(editor.Page.Root).Do(ToolStripCommandEnum.InsertItem);
+		ContextMenuStrip menu = OpenMenu();
+		Assert.Equal(new[] { "1 - DayOfWeek", "2 - DayOfYear", "3 - EasterOffset", "4 - WeekdayOfMonth", "5 - AdventOffset", "6 - WorkOnUltimo" },
+			menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
+		typeof(ToolStrip).GetMethod("OnItemClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(menu, new object[] { new ToolStripItemClickedEventArgs(menu.Items[1]) });   // inserted as the first child
+		Assert.Equal("DayOfYear", editor.Node(0).ElementName);
+		menu.Dispose();
+
+		editor.Select(editor.Node(0)).Do(ToolStripCommandEnum.NewItem);
+		menu = OpenMenu();
+		typeof(ToolStripDropDown).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(menu, new object[] { new KeyPressEventArgs('6') });   // the digit picks, behind the selected node
+		Assert.Equal("WorkOnUltimo", editor.Node(1).ElementName);
+		menu.Dispose();
+	}
+
+	private static ContextMenuStrip OpenMenu()
+	{
+		var toolStrips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		return toolStrips.Select(w => w.Target).OfType<ContextMenuStrip>().Single(m => m.Visible && m.Tag is Tuple<XMLTreeNode, int>);
+	}
+
+	[Fact]
 	public void CheckFindsTheDTDErrorOfABrokenDocument()
 	{
 		using var db = new FreshDatabase();
