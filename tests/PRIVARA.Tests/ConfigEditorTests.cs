@@ -303,15 +303,22 @@ public class ConfigEditorTests
 	{
 		using var db = new FreshDatabase();
 		using var editor = new Editor(new JobConfiguration());
-		editor.Paste("<Job name=\"TestJob\"><SQL>SELECT 1</SQL><OptimizeDB housekeeping=\"True\"/></Job>");
+		editor.Paste("<Job name=\"TestJob\"><SQL comment=\"first\">SELECT 1</SQL><OptimizeDB housekeeping=\"True\" undeclared=\"x\"/></Job>");
 		var grid = editor.Field<DataGridView>("attributeGridView");
 		TextBox text = editor.Field<TextBox>("pcdataBox");
+		void DefaultButton(int row) => typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, row) });
 
 		editor.Select(editor.Node(1));
 		Assert.Equal(new object[] { "housekeeping", "True", "False" }, new[] { grid[0, 0].Value, grid[1, 0].Value, grid[2, 0].Value });
-		typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
-			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, 0) });   // the default button
+		DefaultButton(0);   // sets the DTD's default
 		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		DefaultButton(1);   // removes an attribute the DTD does not know
+		Assert.False(editor.Node(1).AttributeList.Contains("undeclared"));
+		editor.Select(editor.Node(0));
+		DefaultButton(0);   // a declared attribute without default stays
+		Assert.Equal("first", editor.Node(0).AttributeList.GetValueFor("comment"));
+		editor.Select(editor.Node(1));
 		grid[1, 0].Value = "Maybe";
 		typeof(DataGridView).GetMethod("OnCellEndEdit", BindingFlags.NonPublic | BindingFlags.Instance)
 			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, 0) });

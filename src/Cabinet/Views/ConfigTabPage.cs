@@ -1205,7 +1205,7 @@ namespace PRIVARA.GUI
                                 string attributeName = attributeGridView[0, e.RowIndex].Value?.ToString();
                                 if (!string.IsNullOrEmpty(attributeName))
                                 {
-                                    var list = dtdInfo.GetAttributeList(node.Text);
+                                    var list = dtdInfo.GetAttributeList(node.ElementName);
                                     if (!list.Contains(attributeName))
                                     {
                                         commandHandler.Add(new EditAttributeCommand(this, node,
