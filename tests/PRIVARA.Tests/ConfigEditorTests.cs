@@ -162,6 +162,36 @@ public class ConfigEditorTests
 	}
 
 	[Fact]
+	public void NewAndInsertOfferTheDTDsChoicesInAMenu()
+	{
+		using var db = new FreshDatabase();
+		using var editor = new Editor(new CalendarConfig());
+		editor.Paste(CalendarXml);
+
+		editor.Select(editor.Page.Root).Do(ToolStripCommandEnum.InsertItem);
+		ContextMenuStrip menu = OpenMenu();
+		Assert.Equal(new[] { "1 - DayOfWeek", "2 - DayOfYear", "3 - EasterOffset", "4 - WeekdayOfMonth", "5 - AdventOffset", "6 - WorkOnUltimo" },
+			menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
+		typeof(ToolStrip).GetMethod("OnItemClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(menu, new object[] { new ToolStripItemClickedEventArgs(menu.Items[1]) });   // inserted as the first child
+		Assert.Equal("DayOfYear", editor.Node(0).ElementName);
+		menu.Dispose();
+
+		editor.Select(editor.Node(0)).Do(ToolStripCommandEnum.NewItem);
+		menu = OpenMenu();
+		typeof(ToolStripDropDown).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(menu, new object[] { new KeyPressEventArgs('6') });   // the digit picks, behind the selected node
+		Assert.Equal("WorkOnUltimo", editor.Node(1).ElementName);
+		menu.Dispose();
+	}
+
+	private static ContextMenuStrip OpenMenu()
+	{
+		var toolStrips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		return toolStrips.Select(w => w.Target).OfType<ContextMenuStrip>().Single(m => m.Visible && m.Tag is Tuple<XMLTreeNode, int>);
+	}
+
+	[Fact]
 	public void CheckFindsTheDTDErrorOfABrokenDocument()
 	{
 		using var db = new FreshDatabase();
@@ -234,6 +264,12 @@ public class ConfigEditorTests
 		validFrom.SelectedItem = first;
 		Assert.Contains("Sunday", editor.Xml);
 		Assert.Equal(PRIVARARes.ConfigUnconfirmed, editor.Field<Control>("configLabel").Text);
+
+		editor.Select(editor.Node(0)).Do(ToolStripCommandEnum.Delete);
+		editor.Do(ToolStripCommandEnum.RefreshDB);   // discards the change after asking, shows the current version again
+		Assert.Single(editor.Dialogs.Texts);
+		Assert.Contains("Monday", editor.Xml);
+		Assert.False(editor.Page.IsEnabled(ToolStripCommandEnum.Undo));
 	}
 
 	[Fact]
@@ -267,15 +303,22 @@ public class ConfigEditorTests
 	{
 		using var db = new FreshDatabase();
 		using var editor = new Editor(new JobConfiguration());
-		editor.Paste("<Job name=\"TestJob\"><SQL>SELECT 1</SQL><OptimizeDB housekeeping=\"True\"/></Job>");
+		editor.Paste("<Job name=\"TestJob\"><SQL comment=\"first\">SELECT 1</SQL><OptimizeDB housekeeping=\"True\" undeclared=\"x\"/></Job>");
 		var grid = editor.Field<DataGridView>("attributeGridView");
 		TextBox text = editor.Field<TextBox>("pcdataBox");
+		void DefaultButton(int row) => typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, row) });
 
 		editor.Select(editor.Node(1));
 		Assert.Equal(new object[] { "housekeeping", "True", "False" }, new[] { grid[0, 0].Value, grid[1, 0].Value, grid[2, 0].Value });
-		typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
-			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, 0) });   // the default button
+		DefaultButton(0);   // sets the DTD's default
 		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		DefaultButton(1);   // removes an attribute the DTD does not know
+		Assert.False(editor.Node(1).AttributeList.Contains("undeclared"));
+		editor.Select(editor.Node(0));
+		DefaultButton(0);   // a declared attribute without default stays
+		Assert.Equal("first", editor.Node(0).AttributeList.GetValueFor("comment"));
+		editor.Select(editor.Node(1));
 		grid[1, 0].Value = "Maybe";
 		typeof(DataGridView).GetMethod("OnCellEndEdit", BindingFlags.NonPublic | BindingFlags.Instance)
 			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, 0) });
@@ -336,6 +379,12 @@ public class ConfigEditorTests
 		Assert.IsType<PlanConfigurationWizard>(editor.Field<ConfigWizardWindow>("wizardWindow"));
 		editor.Do(ToolStripCommandEnum.Wizard);
 		Assert.True(editor.Field<bool>("IsInXMLMode"));
+		editor.Do(ToolStripCommandEnum.SaveDB);
+
+		editor.Do(ToolStripCommandEnum.Wizard);
+		editor.Do(ToolStripCommandEnum.RefreshDB);   // reloads the saved plan under the wizard
+		Assert.False(editor.Field<bool>("IsInXMLMode"));
+		Assert.Equal("Job TestJob", editor.Node(0).Text);
 		Assert.Empty(editor.Dialogs.Texts);
 	}
 
@@ -407,6 +456,29 @@ public class ConfigEditorTests
 		Assert.Equal(PRIVARARes.ConfigManipulated, info.GetComment());
 		Assert.False(info.CanConfirm);
 		Assert.Equal("Error", info.GetImage().Tag);
+	}
+
+	[Fact]
+	public void TheAuditSortsByStatus()
+	{
+		using var db = new FreshDatabase();
+		SaveThroughEditor("Calendar", CalendarXml);
+		SaveThroughEditor("Job", JobXml);
+		using (var command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand("UPDATE CONFIG_CALENDAR SET USERNAME_1 = 'someone else'"))
+		{
+			command.ExecuteNonQuery();
+		}
+		using var editor = new Editor(null);
+		var audit = new ConfigAuditTabPage();
+		editor.Form.AddTabPage(audit);
+		var grid = (EnhancedDataGridView<ConfigurationInfo>)audit.Controls[0];
+		string[] Status() => Enumerable.Range(0, grid.RowCount).Select(r => (string)grid[r].GetImage().Tag).Distinct().ToArray();
+		Assert.Equal(new[] { "OK", "Error", "Warning" }, Status());   // the package's tables, the calendar, the job
+
+		grid.Sort(grid.Columns[8], System.ComponentModel.ListSortDirection.Ascending);
+		Assert.Equal(new[] { "OK", "Warning", "Error" }, Status());
+		grid.Sort(grid.Columns[8], System.ComponentModel.ListSortDirection.Descending);
+		Assert.Equal(new[] { "Error", "Warning", "OK" }, Status());
 	}
 
 	[Fact]

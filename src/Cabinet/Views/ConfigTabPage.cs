@@ -414,7 +414,7 @@ namespace PRIVARA.GUI
                         DialogResult.OK)
                     {
                         this.UpdateAvailableConfigurations();
-                        this.treeView.Nodes.Clear();
+                        this.UpdateLabelAndTreeForNewConfiguration();
                         commandHandler.Clear();
                         this.OnTreeSelection();
                         if (!this.IsInXMLMode)
@@ -1030,7 +1030,7 @@ namespace PRIVARA.GUI
         private void UpdateLabelAndTreeForNewConfiguration()
         {
             treeView.Nodes.Clear();
-            if (configNameCombo.SelectedItem is string name)
+            if (configuration.Name is string name)
             {
                 if (configValidFromCombo.SelectedItem is Date validFrom)
                 {
@@ -1205,7 +1205,7 @@ namespace PRIVARA.GUI
                                 string attributeName = attributeGridView[0, e.RowIndex].Value?.ToString();
                                 if (!string.IsNullOrEmpty(attributeName))
                                 {
-                                    var list = dtdInfo.GetAttributeList(node.Text);
+                                    var list = dtdInfo.GetAttributeList(node.ElementName);
                                     if (!list.Contains(attributeName))
                                     {
                                         commandHandler.Add(new EditAttributeCommand(this, node,
