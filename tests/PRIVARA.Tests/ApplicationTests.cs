@@ -290,6 +290,32 @@ public class ApplicationTests : IDisposable
 		}
 	}
 
+	/// <summary>Clicks the close cross that EnhancedTabControl draws on the tab of <paramref name="page"/>.</summary>
+	private void ClickCross(TabPage page)
+	{
+		TabControl.Refresh();
+		Application.DoEvents();
+		Rectangle tab = TabControl.GetTabRect(TabControl.TabPages.IndexOf(page));
+		int x = tab.Right - TabControl.Margin.Right - TabControl.Font.Height / 2;
+		int y = tab.Y + TabControl.Margin.Top + TabControl.Font.Height / 2 + (TabControl.SelectedTab == page ? 2 : 0);
+		typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(TabControl, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+	}
+
+	[Fact]
+	public void TheCrossClosesATabUnlessItVetoes()
+	{
+		var tab = new ClosableTab { Text = "Work", Veto = true };
+		mainForm.AddTabPage(tab);
+		ClickCross(tab);
+		Assert.True(tab.Asked);
+		Assert.Contains(tab, TabControl.TabPages.Cast<TabPage>());
+
+		tab.Veto = false;
+		ClickCross(tab);
+		Assert.DoesNotContain(tab, TabControl.TabPages.Cast<TabPage>());
+	}
+
 	[Fact]
 	public void ExitAsksEveryTabAndStopsAtAVeto()
 	{
