@@ -342,28 +342,23 @@ public class ApplicationTests : IDisposable
 	}
 
 	[Fact]
-	public void SQLiteHelpOpensTheLinkOrSaysItCannot()
+	public void SQLiteHelpSaysWhenItCannotOpenTheLink()
 	{
-		bool shown = false;
-		void OnIdle(object sender, EventArgs e)
-		{
-			if (Application.OpenForms.OfType<CannotOpenLinkDialog>().FirstOrDefault(f => f.Visible) is { } dialog)
-			{
-				shown = true;
-				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
-				Click(dialog, "OK");
-			}
-		}
-		Application.Idle += OnIdle;
+		// no program on the PATH opens links: the dialog shows the link to copy
+		string path = Environment.GetEnvironmentVariable("PATH");
+		Environment.SetEnvironmentVariable("PATH", "");
 		try
 		{
-			Menu("Help", "SQLite").PerformClick();
+			WithDialog(Menu("Help", "SQLite").PerformClick, f => f is CannotOpenLinkDialog, dialog =>
+			{
+				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
+				Click(dialog, "OK");
+			});
 		}
 		finally
 		{
-			Application.Idle -= OnIdle;
+			Environment.SetEnvironmentVariable("PATH", path);
 		}
-		Assert.True(shown || !Application.OpenForms.OfType<CannotOpenLinkDialog>().Any());
 	}
 
 	[Fact]
