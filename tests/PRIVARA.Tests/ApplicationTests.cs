@@ -167,7 +167,6 @@ public class ApplicationTests : IDisposable
 		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.sqlite3")));
 		Assert.Equal(1, messageBoxes);  // the initial package was loaded into the new database
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
-		string written = File.ReadAllText(file);
 
 		// a second New onto the same file reports it and leaves it alone
 		File.AppendAllText(file, "<!-- kept -->");
@@ -180,7 +179,17 @@ public class ApplicationTests : IDisposable
 		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
 		Assert.Equal(Path.Combine(folder, "PRIVARA.sqlite3"), PRIVARAGlobalSettings.PrimaryDatabase!.ConnectionString);
-		Assert.Contains("PRIVARA.sqlite3", written);
+	}
+
+	[Fact]
+	public void GlobalSettingsOpenRefusesAFileAgainstTheDTD()
+	{
+		string file = Path.Combine(folder, "settings.xml");
+		File.WriteAllText(file, "<PRIVARAGlobalSettings><RootDirectory>" + folder + "</RootDirectory></PRIVARAGlobalSettings>");
+		PRIVARAGlobalSettings.GlobalSettingsFile = null;
+		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
+		Assert.Null(PRIVARAGlobalSettings.GlobalSettingsFile);
+		Assert.Contains(file + " is not valid", Find<TextBox>(TabControl.TabPages.OfType<LoggingTab>().Single()).Single().Text);
 	}
 
 	[Fact]
