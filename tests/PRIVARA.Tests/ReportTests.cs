@@ -229,7 +229,13 @@ public class ReportTests : IDisposable
 		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
 			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
 
-		page.HandleCommand(ToolStripCommandEnum.Excel);
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			// the export shows where the workbook went in a dialog: close it as it shows
+			timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
+			timer.Start();
+			page.HandleCommand(ToolStripCommandEnum.Excel);
+		}
 		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "2026_12_31_Desks.xlsx")))
 		using (var sheet = new StreamReader(excel.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
 			Assert.Contains("140000", sheet.ReadToEnd());
