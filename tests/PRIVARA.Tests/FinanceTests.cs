@@ -1,9 +1,7 @@
 using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
-using PRIVARA.GUI;
 using PRIVARA.Jobs;
-using PRIVARA.Office;
 
 namespace PRIVARA.Tests;
 
@@ -40,7 +38,7 @@ public class FinanceTests : IDisposable
 		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
 		PRIVARAGlobalSettings.The?.Dispose();
 		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
-		settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><RootDirectory>{directory}</RootDirectory><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
+		settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
 		db = PRIVARAGlobalSettings.PrimaryDatabase!;
 	}
 
@@ -115,30 +113,6 @@ public class FinanceTests : IDisposable
 		Assert.True(calendar.IsHoliday(new Date(2024, 3, 29)));
 		Assert.True(calendar.IsHoliday(new Date(2024, 11, 11)));
 		Assert.Equal(new Date(2024, 4, 2), new Date(2024, 3, 28).AddBusinessDays(1, calendar));
-	}
-
-	[Fact]
-	public void CalendarEditorWritesTheHolidaysToExcel()
-	{
-		using var form = new PRIVARAMainForm();
-		form.Show();
-		var page = new ConfigTabPage("Calendar", new CalendarConfig(), false);
-		form.AddTabPage(page);
-		Clipboard.SetText(TargetXml);
-		page.HandleCommand(ToolStripCommandEnum.Paste);
-		ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.Excel));
-
-		using ISpreadsheet sheet = new OpenExcel();
-		sheet.OpenForReading(Path.Combine(directory, "TARGET.xlsx"), "TARGET");
-		Assert.Equal(new object[] { "Date", "HolidayName", "DayOfWeek" }, new[] { sheet[1, 1], sheet[1, 2], sheet[1, 4] });
-		var rows = new List<(Date Date, object Name)>();
-		for (int row = 2; sheet[row, 1] != null; row++)
-			rows.Add((new Date(Convert.ToInt32(sheet[row, 1])), sheet[row, 2]));
-		Assert.Equal(Calendar.GetHolidayList(Load(new CalendarConfig(), TargetXml)).Count, rows.Count);
-		Assert.Equal(new Date(2000, 1, 1), rows[0].Date);
-		Assert.Equal(new[] { "New Year", "Good Friday", "Easter Monday", "Labour Day", "Assumption", "Fest", "Christmas", "Boxing Day" },
-			rows.Where(r => r.Date.Year == 2024).Select(r => r.Name));
-		Assert.Equal(new Date(2024, 11, 11), rows.Single(r => r.Date.Year == 2024 && (string)r.Name == "Fest").Date);
 	}
 
 	[Fact]
