@@ -165,6 +165,31 @@ public class FinanceTests : IDisposable
 		Assert.Equal(1L, Count("MD_IR_QUOTE WHERE DATE=" + D(2024, 1, 4)));
 	}
 
+	[Fact]
+	public void BootstrappingTakesTheDiscountCurveFirstAndStopsAtACircle()
+	{
+		PRIVARAGlobalSettings.ReferenceDate = new Date(2024, 1, 2);
+		Load(new CalendarConfig(), TargetXml).SaveToDB(db);
+		Load(new YieldCurveConfiguration(), CurveXml.Replace("<Instruments>", "<DiscountCurve name=\"EUR_OIS\"/><Instruments>")).SaveToDB(db);
+		Load(new YieldCurveConfiguration(), "<IRCurve name=\"EUR_OIS\" currency=\"EUR\" calendar=\"TARGET\"><Instruments>"
+			+ "<IndexSwap quote_id=\"EUR_OIS_1Y\" tenor=\"1Y\" fix_leg_tenor=\"1Y\" float_leg_tenor=\"1Y\" fix_daycount=\"ACT/360\" float_daycount=\"ACT/360\" spot=\"2\"/>"
+			+ "</Instruments></IRCurve>").SaveToDB(db);
+		foreach (var (id, rate) in new[] { ("EUR_OIS_1Y", "0.035"), ("EUR_DEP_6M", "0.039"), ("EUR_SW_1Y", "0.036"), ("EUR_SW_2Y", "0.032"), ("EUR_SW_3Y", "0.03") })
+			Execute($"INSERT INTO MD_IR_QUOTE (DATE, QUOTE_ID, RATE) VALUES ({D(2024, 1, 2)}, '{id}', {rate})");
+		AbstractJob job = JobManager.Create(XMLFile.Parse("<Bootstrapping md=\"IR\"/>"));
+
+		Assert.Equal(PRIVARAExitCode.OK, job.Run());
+		Assert.Equal(1L, Count($"MD_IR_CURVE WHERE CURVE_NAME='EUR_OIS' AND MATURITY={D(2025, 1, 6)}"));
+		// the deposit's forward does not depend on the discount curve; the swaps are discounted on EUR_OIS
+		YieldCurve curve = YieldCurve.LoadYieldCurve("EUR_6M", new Date(2024, 1, 2));
+		Assert.Equal(0.980454, curve.GetPV(new Date(2024, 7, 4)), 6);
+		Assert.NotEqual(0.964858, curve.GetPV(new Date(2025, 1, 6)), 6);
+
+		Load(new YieldCurveConfiguration(), CurveXml.Replace("EUR_6M", "EUR_OIS").Replace("<Instruments>", "<DiscountCurve name=\"EUR_6M\"/><Instruments>")).SaveToDB(db);
+		Assert.Equal(PRIVARAExitCode.UNEXPECTED, job.Run());
+		Assert.Equal(Properties.PRIVARARes.ErrorBootstrapCircle, job.Message);
+	}
+
 	private long Count(string from)
 	{
 		using Command command = db.CreateCommand("SELECT COUNT(*) FROM " + from);
