@@ -113,6 +113,12 @@ public class FinanceTests : IDisposable
 		Assert.True(calendar.IsHoliday(new Date(2024, 3, 29)));
 		Assert.True(calendar.IsHoliday(new Date(2024, 11, 11)));
 		Assert.Equal(new Date(2024, 4, 2), new Date(2024, 3, 28).AddBusinessDays(1, calendar));
+
+		// a working ultimo since 2024: the Sunday 2024-03-31 is a business day, the Sunday 2023-12-31 is not
+		Load(new CalendarConfig(), "<Calendar name=\"ULTIMO\"><DayOfWeek name=\"Sunday\"/><WorkOnUltimo since=\"2024\"/></Calendar>").SaveToDB(db);
+		var ultimo = new Calendar("ULTIMO");
+		Assert.False(ultimo.IsHoliday(new Date(2024, 3, 31)));
+		Assert.True(ultimo.IsHoliday(new Date(2023, 12, 31)));
 	}
 
 	[Fact]

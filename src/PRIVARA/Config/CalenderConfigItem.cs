@@ -125,7 +125,7 @@ namespace PRIVARA.Config
                     }
                     if (Since != 2000 || Until != 2999)
                     {
-                        xmlBuilder.WriteEmptyTag("WorkOnUltimo", "name", HolidayName, "offset", Offset.ToString(), "since", Since.ToString(), "until", Until.ToString());
+                        xmlBuilder.WriteEmptyTag("WorkOnUltimo", "name", HolidayName, "since", Since.ToString(), "until", Until.ToString());
                     }
                     else
                     {
