@@ -33,7 +33,7 @@ public class FinanceTests : IDisposable
 		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
 		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
 		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
+			try { File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration); } catch (IOException) { } // another test run put it there
 		string file = Path.Combine(directory, "finance.sqlite3");
 		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
 		PRIVARAGlobalSettings.The?.Dispose();
