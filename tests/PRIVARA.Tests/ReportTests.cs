@@ -3,6 +3,7 @@ using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
 using PRIVARA.GUI;
+using PRIVARA.Jobs;
 using PRIVARA.PRIVARAForms;
 using PRIVARA.Reporting;
 
@@ -275,6 +276,13 @@ public class ReportTests : IDisposable
 		var read = new XMLBuilder();
 		saved.ColumnCollection.ToXML(read);
 		Assert.Equal(written.ToString(), read.ToString());
+
+		// the Export job of a plan writes the saved report
+		string csv = Path.Combine(dir, "job.csv");
+		var job = new JobExport();
+		job.FromXML(XMLFile.Parse($"<Export><Report name=\"Saved desks\"/><CSV name=\"{csv}\" header=\"True\" quoted=\"False\" append=\"False\"/></Export>"));
+		Assert.Equal(0, job.Run());
+		Assert.Equal(new[] { "Saved desks as of 2026-12-31 in [EUR]" }.Concat(order), File.ReadAllLines(csv)[0].Split('\t'));
 	}
 
 	[Fact]
