@@ -254,10 +254,8 @@ public class ConfigEditorTests
 		SaveThroughEditor("Calendar", CalendarXml.Replace("Sunday", "Monday"));
 
 		using var editor = new Editor(new CalendarConfig());
-		ComboBox names = editor.Field<ComboBox>("configNameCombo");
 		ComboBox validFrom = editor.Field<ComboBox>("configValidFromCombo");
-		typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(names, new object[] { EventArgs.Empty });
-		names.SelectedItem = "TestCalendar";
+		editor.ChooseName("TestCalendar");
 		Assert.Equal(new object[] { first + 10, first }, validFrom.Items.Cast<object>());
 		Assert.Contains("Monday", editor.Xml);
 
@@ -386,6 +384,10 @@ public class ConfigEditorTests
 		Assert.False(editor.Field<bool>("IsInXMLMode"));
 		Assert.Equal("Job TestJob", editor.Node(0).Text);
 		Assert.Empty(editor.Dialogs.Texts);
+
+		using var second = new Editor(new PlanConfiguration());
+		second.ChooseName("TestPlan");   // a plan opens in the wizard
+		Assert.False(second.Field<bool>("IsInXMLMode"));
 	}
 
 	[Fact]
@@ -601,6 +603,14 @@ public class ConfigEditorTests
 			Clipboard.SetText(xml);
 			Do(ToolStripCommandEnum.Paste);
 			Assert.NotNull(Page.Root);
+		}
+
+		/// <summary>Opens the name list and picks a name, as the user does.</summary>
+		public void ChooseName(string name)
+		{
+			ComboBox names = Field<ComboBox>("configNameCombo");
+			typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(names, new object[] { EventArgs.Empty });
+			names.SelectedItem = name;
 		}
 
 		public T Field<T>(string name) => (T)typeof(ConfigTabPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page);
