@@ -1,0 +1,380 @@
+using System.Xml;
+using PRIVARA.Config;
+using PRIVARA.Core;
+using PRIVARA.Databases;
+using PRIVARA.GUI;
+using PRIVARA.PRIVARAForms;
+using PRIVARA.Reporting;
+
+namespace PRIVARA.Tests;
+
+// Reports behind the licence check: the report configuration and its tab page as Reports > Positions and
+// Reports > <report> create them, on a fresh SQLite database made by the program's Database class and its initial package.
+[Collection("PRIVARA")]
+public class ReportTests : IDisposable
+{
+	static readonly Date RefDate = new Date(2026, 12, 31);
+	readonly string dir;
+	readonly Database db;
+
+	public ReportTests()
+	{
+		dir = Path.Combine(Path.GetTempPath(), "PRIVARA_ReportTests_" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		// the program reads its initial package <exe>.zip beside the executable: the built PRIVARA.zip goes beside the test host
+		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip"), PRIVARAApplication.InitialDatabaseConfiguration);
+		string file = Path.Combine(dir, "report.sqlite3");
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			// loading the package reports by a message box: close it as it shows
+			timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
+			timer.Start();
+			Database.CreateSQLiteDB(file);
+		}
+		var settings = new XmlDocument();
+		settings.LoadXml($"<PRIVARAGlobalSettings><RootDirectory>{dir}</RootDirectory><Entity name=\"BANK\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");
+		PRIVARAGlobalSettings.The?.Dispose();
+		(PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings()).FromXML(settings.DocumentElement!);
+		db = PRIVARAGlobalSettings.PrimaryDatabase!;
+		PRIVARAGlobalSettings.ReferenceDate = RefDate;
+	}
+
+	public void Dispose()
+	{
+		PRIVARAGlobalSettings.The?.Dispose();
+		try { Directory.Delete(dir, true); } catch (IOException) { }
+	}
+
+	int Insert(string sql, params object[] values)
+	{
+		using Command command = db.CreateCommand(sql);
+		for (int i = 0; i < values.Length; i++)
+		{
+			switch (values[i])
+			{
+				case string s: command.CreateAndAddParameter(ContentType.Text, "@P" + i).Set(s); break;
+				case double d: command.CreateAndAddParameter(ContentType.Double, "@P" + i).Set(d); break;
+				case int n: command.CreateAndAddParameter(ContentType.Int, "@P" + i).Set(n); break;
+				case Date date: command.CreateAndAddParameter(ContentType.Date, "@P" + i).Set(date); break;
+			}
+		}
+		command.ExecuteNonQuery(out int id);
+		return id;
+	}
+
+	// A deposit (money market trade, ACT/360) held on the given dates, by default the reference date; returns its first TRADE_DATE_ID.
+	int AddDeposit(string tradeId, string desk, double notional, double rate, Date start, Date end, params Date[] dates)
+	{
+		int privaraId = Insert("INSERT INTO BUS_TRADE_ID (SYSTEM_ID, FUND_ID, PORTFOLIO_ID, ASSET_ID, TRADE_ID) VALUES (@P0, @P1, @P2, @P3, @P4)",
+			"MM", "FUND", desk, tradeId, tradeId);
+		Insert("INSERT INTO BUS_MONEYMARKET (DETAIL_ID, NAME, CURRENCY, NOTIONAL, START_DATE, END_DATE, PAY_DATE, RATE, DAY_COUNT, CALENDAR) VALUES (@P0, @P1, @P2, @P3, @P4, @P5, @P6, @P7, @P8, @P9)",
+			privaraId, tradeId, "EUR", notional, start, end, end, rate, "ACT/360", "");
+		int tradeDateId = 0;
+		foreach (Date date in dates.Length > 0 ? dates : new[] { RefDate })
+		{
+			int id = Insert("INSERT INTO BUS_TRADE (PRIVARA_ID, DATE, TRADE_TYPE, TRADE_DETAIL_ID, DRILLDOWN) VALUES (@P0, @P1, @P2, @P3, @P4)",
+				privaraId, date, "MoneyMarket", privaraId, "{\"Desk\":\"" + (date == RefDate ? desk : "OLD") + "\"}");
+			if (tradeDateId == 0)
+				tradeDateId = id;
+		}
+		return tradeDateId;
+	}
+
+	static ReportConfiguration Configuration(string xml)
+	{
+		var configuration = new ReportConfiguration();
+		configuration.FromXML(xml);
+		return configuration;
+	}
+
+	// four deposits: desk A 1m @ 2% and 3m @ 4%, desk B 4m @ 1%
+	void AddDesks()
+	{
+		AddDeposit("D1", "A", 1_000_000, 0.02, RefDate, new Date(2027, 6, 30));
+		AddDeposit("D2", "A", 3_000_000, 0.04, RefDate, new Date(2027, 12, 31));
+		AddDeposit("D3", "B", 4_000_000, 0.01, RefDate, new Date(2028, 6, 30));
+	}
+
+	const string Columns = @"<Columns>
+		<SimpleColumn name=""Nominal"" key=""Notional"" agg=""Sum""/>
+		<WeightedAvgColumn name=""AvgRate""><Expression>Coupon</Expression><Weight>Notional</Weight></WeightedAvgColumn>
+		<FractionColumn name=""Share"">Notional</FractionColumn>
+		<FormulaColumn name=""Income"">Notional * AvgRate</FormulaColumn>
+	</Columns>";
+
+	static double Value(ReportNode node, ReportConfiguration configuration, string column)
+		=> ((IContent)node[configuration.ColumnCollection.GetNodeItemIndex(Key.New(column))]).ToDouble()!.Value;
+
+	// the tab page as the Reports menu creates it, in the main window; its handle loads the data,
+	// the table fills its rows when the messages run
+	static ReportTabPage Open(PRIVARAMainForm mainForm, ReportConfiguration configuration)
+	{
+		var page = new ReportTabPage(configuration) { Text = configuration.Name };
+		mainForm.AddTabPage(page);
+		Application.DoEvents();
+		return page;
+	}
+
+	static IEnumerable<Control> Controls(Control control)
+		=> control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
+	static PRIVARAMainForm MainForm()
+	{
+		var mainForm = new PRIVARAMainForm();
+		mainForm.Show();
+		return mainForm;
+	}
+
+	[Fact]
+	public void PositionsReportShowsTradesWithTheirHGBFigures()
+	{
+		AddDeposit("D1", "A", 1_000_000, 0.02, RefDate, new Date(2027, 12, 31));
+		int d2 = AddDeposit("D2", "B", 3_000_000, 0.04, RefDate, new Date(2027, 12, 31));
+		Insert("INSERT INTO BUS_HGB_FIGURE (TRADE_DATE_ID, HGB_CURRENCY, HGB_CATEGORY, HGB_BOOK_VALUE) VALUES (@P0, @P1, @P2, @P3)", d2, "USD", "Kundeneinlagen", -5.0);
+
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, ReportConfiguration.DefaultTradeReport());
+
+		// the booked USD figure and the default EUR figure of D2 each have a line
+		ReportData data = page.ReportData;
+		Assert.Equal(3, data.ItemList.Count);
+		int currency = data.GetDataIndex(StaticDataEnum.HGBCurrency.ToKey()), bookValue = data.GetDataIndex(StaticDataEnum.HGBBuchwert.ToKey());
+		Assert.Equal(new[] { "EUR", "EUR", "USD" }, data.ItemList.Select(i => i[currency].ToString()).OrderBy(c => c));
+		Assert.Equal(1_000_000 + 3_000_000 - 5.0, data.ItemList.Sum(i => i[bookValue].ToDouble()!.Value));
+		Assert.Equal("Kundeneinlagen", data.ItemList.Single(i => i[currency].ToString() == "USD")[data.GetDataIndex(StaticDataEnum.HGBCustomCategory.ToKey())].ToString());
+
+		// one row: the root, labelled by the report
+		Assert.Equal(1, page.ReportTable.RowCount);
+		Assert.Same(page.ReportTable.Root, page.ReportTable[0]);
+	}
+
+	[Fact]
+	public void ColumnTotalsAreTheHandWorkedNumbers()
+	{
+		AddDesks();
+		ReportConfiguration configuration = Configuration("<Report name=\"Desks\"><Engine><Trade/></Engine><ReportStructure name=\"Bank\">"
+			+ $"<ReportLevel name=\"Desk A\"><Condition>Desk = 'A'</Condition></ReportLevel><ReportLevel name=\"Others\"/></ReportStructure>{Columns}</Report>");
+		ReportData data = configuration.ProvideData();
+		ReportNode root = ReportNode.CreateRootNode(data, configuration);
+		Assert.Equal("Bank", root.Text);
+
+		Assert.Equal(8_000_000, Value(root, configuration, "Notional"));
+		Assert.Equal(180_000 / 8e6, Value(root, configuration, "AvgRate"), 12);   // (1m*2% + 3m*4% + 4m*1%) / 8m
+		Assert.Equal(1.0, Value(root, configuration, "Share"), 12);
+		Assert.Equal(180_000, Value(root, configuration, "Income"), 6);
+
+		// the report structure's levels are the root's children
+		Assert.Equal(new[] { "Desk A", "Others" }, root.Children.Select(c => c.Text));
+		ReportNode deskA = root.Children[0];
+		Assert.Equal(4_000_000, Value(deskA, configuration, "Notional"));
+		Assert.Equal(140_000 / 4e6, Value(deskA, configuration, "AvgRate"), 12);
+		Assert.Equal(0.5, Value(deskA, configuration, "Share"), 12);
+		Assert.Equal(140_000, Value(deskA, configuration, "Income"), 6);
+	}
+
+	[Fact]
+	public void NIIReportSpreadsTheInterestOverTheYears()
+	{
+		AddDeposit("D4", "A", 1_000_000, 0.03, RefDate, new Date(2028, 12, 31));          // ends on a grid date
+		AddDeposit("D5", "B", 2_000_000, 0.02, new Date(2027, 6, 30), new Date(2028, 6, 30)); // starts inside the first year
+		ReportConfiguration configuration = Configuration("<Report name=\"NII\"><Engine><Trade/><HGB/><NII grid=\"Annually\"/></Engine>"
+			+ "<Columns><SimpleColumn key=\"NII_Interest\" agg=\"Sum\"/></Columns></Report>");
+
+		ReportData data = configuration.ProvideData();
+		ReportNode root = ReportNode.CreateRootNode(data, configuration);
+		root.Expand(StaticDataEnum.NII_Year.ToKey(), data);
+
+		// ACT/360: D4 365 and 366 days at 3% on 1m; D5 184 days in 2027 and 182 in 2028 at 2% on 2m
+		double year2027 = 1e6 * 0.03 * 365 / 360 + 2e6 * 0.02 * 184 / 360, year2028 = 1e6 * 0.03 * 366 / 360 + 2e6 * 0.02 * 182 / 360;
+		Assert.Equal(year2027, Value(root.Children.Single(c => c.Text == "2027"), configuration, "NII_Interest"), 6);
+		Assert.Equal(year2028, Value(root.Children.Single(c => c.Text == "2028"), configuration, "NII_Interest"), 6);
+		Assert.Equal(year2027 + year2028, Value(root, configuration, "NII_Interest"), 6);
+	}
+
+	[Fact]
+	public void CollapseAndExpandOfANodeAreUndoneAndTheTableIsExportedToCSVAndExcel()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTable table = page.ReportTable;
+		Assert.Equal(1, table.RowCount);
+
+		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
+		Assert.Equal(new[] { "A", "B" }, Enumerable.Range(1, table.RowCount - 1).Select(r => table[r].Text));
+		page.Execute(new ReportCommandCollapse(table.Root, 0));
+		Assert.Equal(1, table.RowCount);
+
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(3, table.RowCount);
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(1, table.RowCount);
+		page.HandleCommand(ToolStripCommandEnum.Redo);
+		Assert.Equal(3, table.RowCount);
+
+		// Export (Ctrl+T) asks for the file in WinForms' Save As dialog
+		string csv = Path.Combine(dir, "report.csv");
+		void AnswerSaveAs(object? sender, EventArgs e)
+		{
+			if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Save As") is Form dialog)
+			{
+				Controls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = csv;
+				Controls(dialog).OfType<System.Windows.Forms.Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+			}
+		}
+		Application.Idle += AnswerSaveAs;
+		page.HandleCommand(ToolStripCommandEnum.Export);
+		Application.Idle -= AnswerSaveAs;
+		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
+			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
+
+		page.HandleCommand(ToolStripCommandEnum.Excel);
+		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "2026_12_31_Desks.xlsx")))
+		using (var sheet = new StreamReader(excel.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
+			Assert.Contains("140000", sheet.ReadToEnd());
+	}
+
+	static string[] ColumnNames(ReportConfiguration configuration)
+		=> Enumerable.Range(1, configuration.ColumnCollection.Count - 1).Select(i => configuration.ColumnCollection[i].ToString()).ToArray();
+
+	[Fact]
+	public void ReorderedColumnsAreSavedAsANewReportAndReadBack()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+
+		// the user drags the header of Nominal to the right: the configuration follows the grid's order
+		page.ReportTable.Columns[1].DisplayIndex = 4;
+		string[] order = page.ReportTable.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Skip(1).Select(c => c.HeaderText).ToArray();
+		Assert.NotEqual("Nominal", order[0]);
+		Assert.Equal(order, ColumnNames(page.CurrentConfig));
+		Assert.True(page.IsEnabled(ToolStripCommandEnum.SaveDB));
+
+		// a report that is not in the database yet asks for its name
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		{
+			timer.Tick += (s, e) =>
+			{
+				foreach (InputBox box in Application.OpenForms.OfType<InputBox>().ToList())
+				{
+					box.ResultControl.Text = "Saved desks";
+					box.DialogResult = DialogResult.OK;
+				}
+			};
+			timer.Start();
+			page.HandleCommand(ToolStripCommandEnum.SaveDB);
+		}
+		Assert.False(page.IsEnabled(ToolStripCommandEnum.SaveDB));
+
+		ReportConfiguration saved = ReportConfiguration.GetAvailableReports().Single(r => r.Name == "Saved desks");
+		Assert.Equal(order, ColumnNames(saved));
+		var written = new XMLBuilder();
+		page.CurrentConfig.ColumnCollection.ToXML(written);
+		var read = new XMLBuilder();
+		saved.ColumnCollection.ToXML(read);
+		Assert.Equal(written.ToString(), read.ToString());
+	}
+
+	[Fact]
+	public void APreviousDateGivesEachTradeItsStatus()
+	{
+		Date previous = new Date(2026, 11, 30);
+		AddDeposit("KEPT", "A", 1_000_000, 0.02, previous, new Date(2027, 12, 31), RefDate, previous);
+		AddDeposit("NEW", "A", 2_000_000, 0.02, RefDate, new Date(2027, 12, 31));
+		AddDeposit("CANCELED", "B", 3_000_000, 0.02, previous, new Date(2027, 12, 31), previous);
+		AddDeposit("MATURED", "B", 4_000_000, 0.02, previous, new Date(2026, 12, 15), previous);
+		ReportConfiguration configuration = Configuration("<Report name=\"Status\"><Engine><Trade/><AdditionalPreviousDate date=\"30.11.2026\"/></Engine></Report>");
+
+		ReportData data = configuration.ProvideData();
+
+		int trade = data.GetDataIndex(StaticDataEnum.Trade_ID.ToKey()), status = data.GetDataIndex(StaticDataEnum.TradeStatus.ToKey());
+		int desk = data.GetDataIndex(Key.New("Desk")), notional = data.GetDataIndex(StaticDataEnum.Notional.ToKey());
+		var lines = data.ItemList.Select(i => (Trade: i[trade].ToString(), Status: i[status].ToString(), Desk: i[desk].ToString(), Notional: i[notional]?.ToDouble())).OrderBy(l => l.Trade).ToList();
+		Assert.Equal(new[] { ("CANCELED", "Canceled"), ("KEPT", "Continued"), ("KEPT", "Continued"), ("MATURED", "Matured"), ("NEW", "New") }, lines.Select(l => (l.Trade, l.Status)));
+		// the previous line of a kept trade takes today's static values; figures of the previous date have their own key
+		Assert.Equal(new[] { "A", "A" }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Desk));
+		Assert.Equal(new double?[] { 1_000_000, null }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Notional).OrderByDescending(n => n));
+		Assert.Equal(1_000_000 + 3_000_000 + 4_000_000, data.ItemList.Sum(i => i[data.GetDataIndex(Key.New("DATE_1_Notional"))]?.ToDouble() ?? 0));
+	}
+
+	[Fact]
+	public void LimitEvolutionAndPartitionColumnsAggregateOverTheTree()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm(); // the icons of the limit column are scaled to the main window's size
+		ReportConfiguration configuration = Configuration("<Report name=\"Desks\"><Engine><Trade/></Engine><Columns><SimpleColumn key=\"Notional\" agg=\"Sum\"/>"
+			+ "<LimitColumn name=\"Size\"><OK comment=\"fine\">Notional &lt;= 4000000</OK><Error comment=\"too big\"/></LimitColumn>"
+			+ "<EvolutionColumn name=\"Cumulated\"><Expression>Notional</Expression></EvolutionColumn>"
+			+ "<PartitionColumn name=\"Largest\" agg=\"Sum\" return=\"Max\"><Expression>Notional</Expression><PartitionBy name=\"Trade_ID\"/></PartitionColumn>"
+			+ "</Columns></Report>");
+		ReportData data = configuration.ProvideData();
+		ReportNode root = ReportNode.CreateRootNode(data, configuration);
+		root.Expand(Key.New("Desk"), data);
+		ReportNode a = root.Children[0], b = root.Children[1];
+		string Limit(ReportNode node) => node[configuration.ColumnCollection.GetNodeItemIndex(Key.New("Size"))].ToString();
+
+		// a node's own check, merged with the worst of its lines: the total (8m) is too big, each desk (4m) is fine
+		Assert.Equal(new[] { "too big", "fine", "fine" }, new[] { Limit(root), Limit(a), Limit(b) });
+		// by maturity desk A (06/2027, 12/2027) comes before desk B (06/2028): running sums
+		Assert.Equal(4_000_000, Value(a, configuration, "Cumulated"));
+		Assert.Equal(8_000_000, Value(b, configuration, "Cumulated"));
+		// the largest trade of each node
+		Assert.Equal(new double[] { 4_000_000, 3_000_000, 4_000_000 }, new[] { root, a, b }.Select(n => Value(n, configuration, "Largest")));
+	}
+
+	[Fact]
+	public void AColumnInsertedByTheWizardIsComputedForEveryRowAndUndone()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTable table = page.ReportTable;
+		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
+		page.HandleCommand(ToolStripCommandEnum.Wizard);
+		Assert.Equal(page.CurrentConfig.ColumnCollection.Count, page.WizardWindow!.WizardColumns.Controls.Count);
+
+		// New item > Formula, as the wizard makes it, then its f(x) dialog
+		var column = (FormulaReportingColumn)ReportingColumn.Create(ColumnType.FormulaColumn);
+		column.IsVisible = true;
+		column.SetKey(Key.New("Double"));
+		column.DataIndex = page.ReportData.Add(column.Key, column.ContentType);
+		page.Execute(new ReportCommandInsertColumn(1, column));
+		page.Execute(new ReportCommandFormulaChanged(column, new Expression("2 * Notional")));
+
+		int gridColumn = table.Columns.Cast<DataGridViewColumn>().Single(c => c.Tag == column).Index;
+		Assert.Equal(new double?[] { 16e6, 8e6, 8e6 }, Enumerable.Range(0, 3).Select(r => ((IContent)table[gridColumn, r].Value).ToDouble()));
+		Assert.Equal(6, page.WizardWindow.WizardColumns.Controls.Count);
+
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);
+		Assert.Equal(5, table.ColumnCount);
+		Assert.Equal(5, page.WizardWindow.WizardColumns.Controls.Count);
+	}
+
+	[Fact]
+	public void ClickingAColumnHeaderSortsTheRowsAndUndoRestoresTheOrder()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTable table = page.ReportTable;
+		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
+		DataGridViewColumn avgRate = table.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "AvgRate");
+		string[] Rows() => Enumerable.Range(0, table.RowCount).Select(r => table[r].Text).ToArray();
+
+		page.Execute(new ReportCommandSort(table, avgRate, true));
+		Assert.Equal(new[] { "Total", "B", "A" }, Rows());
+		Assert.Equal(SortOrder.Ascending, avgRate.HeaderCell.SortGlyphDirection);
+		page.Execute(new ReportCommandSort(table, avgRate, true));
+		Assert.Equal(new[] { "Total", "A", "B" }, Rows());
+		page.HandleCommand(ToolStripCommandEnum.Undo);
+		Assert.Equal(new[] { "Total", "B", "A" }, Rows());
+
+		// parent last (Ctrl+Down)
+		page.HandleCommand(ToolStripCommandEnum.MoveDown);
+		Assert.Equal(new[] { "B", "A", "Total" }, Rows());
+	}
+}
