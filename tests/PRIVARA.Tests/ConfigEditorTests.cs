@@ -551,6 +551,7 @@ public class ConfigEditorTests
 		public void Dispose()
 		{
 			PRIVARAGlobalSettings.PrimaryDatabase?.Close();
+			System.IO.Directory.Delete(Directory, true);
 		}
 	}
 
