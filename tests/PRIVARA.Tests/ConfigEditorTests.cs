@@ -17,7 +17,7 @@ public class ConfigEditorTests
 	private const string CalendarXml = "<Calendar name=\"TestCalendar\"><DayOfWeek name=\"Saturday\"/><DayOfWeek name=\"Sunday\"/><DayOfYear name=\"New Year\" day=\"1\" month=\"1\"/></Calendar>";
 	private const string JobXml = "<Job name=\"TestJob\"><OptimizeDB/></Job>";
 
-	// type, the menu handler's configuration, a valid document, the node edited (child indices), attribute, new value
+	// type, a valid document, the node edited (child indices from the root), its attribute, the new value
 	public static IEnumerable<object[]> ConfigurationTypes() => new[]
 	{
 		new object[] { "Table", TableXml, new[] { 2 }, "content", "Text" },
@@ -26,11 +26,10 @@ public class ConfigEditorTests
 		new object[] { "Plan", "<Plan name=\"TestPlan\"><Job name=\"TestJob\"/></Plan>", new int[0], "name", "TestPlan2" },
 		new object[] { "Report", "<Report name=\"TestReport\"><Engine><Trade/></Engine></Report>", new int[0], "currency", "USD" },
 		new object[] { "IRCurve", "<IRCurve name=\"EUR_TEST\" currency=\"EUR\" calendar=\"TestCalendar\"><Instruments><Loan quote_id=\"EUR_1M\" tenor=\"1M\" daycount=\"ACT/360\"/></Instruments></IRCurve>", new[] { 0, 0 }, "tenor", "3m" },
-		new object[] { "CurveAssignment", CurveAssignmentXml, new int[0], "name", "TestAssignment2" },
+		new object[] { "CurveAssignment", "<CurveAssignment name=\"TestAssignment\"/>", new int[0], "name", "TestAssignment2" },
 	};
 
-	private const string CurveAssignmentXml = "<CurveAssignment name=\"TestAssignment\"/>";
-
+	// the configuration each menu handler hands the editor
 	private static AbstractConfiguration NewConfiguration(string type) => type switch
 	{
 		"Table" => new TableConfiguration(),
