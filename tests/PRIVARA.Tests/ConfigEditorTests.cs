@@ -476,9 +476,11 @@ public class ConfigEditorTests
 		string[] Status() => Enumerable.Range(0, grid.RowCount).Select(r => (string)grid[r].GetImage().Tag).Distinct().ToArray();
 		Assert.Equal(new[] { "OK", "Error", "Warning" }, Status());   // the package's tables, the calendar, the job
 
-		grid.Sort(grid.Columns[8], System.ComponentModel.ListSortDirection.Ascending);
+		void ClickStatusHeader() => typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(8, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+		ClickStatusHeader();
 		Assert.Equal(new[] { "OK", "Warning", "Error" }, Status());
-		grid.Sort(grid.Columns[8], System.ComponentModel.ListSortDirection.Descending);
+		ClickStatusHeader();
 		Assert.Equal(new[] { "Error", "Warning", "OK" }, Status());
 	}
 
