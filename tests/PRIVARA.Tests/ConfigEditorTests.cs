@@ -308,6 +308,16 @@ public class ConfigEditorTests
 
 		editor.Select(editor.Node(1));
 		Assert.Equal(new object[] { "housekeeping", "True", "False" }, new[] { grid[0, 0].Value, grid[1, 0].Value, grid[2, 0].Value });
+		Assert.Equal(new object[] { "", "True", "False" }, ((DataGridViewComboBoxCell)grid[3, 0]).Items.Cast<object>());
+		grid.CurrentCell = grid[3, 0];
+		grid.BeginEdit(false);   // the DTD's values in a combo box
+		var values = (ComboBox)grid.EditingControl;
+		values.SelectedIndex = 2;
+		typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(values, new object[] { EventArgs.Empty });
+		grid.EndEdit();
+		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		editor.Do(ToolStripCommandEnum.Undo);
+		Assert.Equal("True", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
 		DefaultButton(0);   // sets the DTD's default
 		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
 		DefaultButton(1);   // removes an attribute the DTD does not know
