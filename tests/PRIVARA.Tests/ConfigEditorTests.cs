@@ -217,6 +217,26 @@ public class ConfigEditorTests
 		Assert.Equal(XMLTreeNode.ColorAllOK, broken.ForeColor);
 	}
 
+	[Theory]
+	[InlineData("<Import><CSV name=\"a.csv\"/><IntoTable name=\"T\"/></Import>", false)]
+	[InlineData("<Import><IntoTable name=\"T\"/><CSV name=\"a.csv\"/></Import>", true)]   // sequence in the wrong order
+	[InlineData("<Import><CSV name=\"a.csv\"/><Excel name=\"b.xlsx\"/><IntoTable name=\"T\"/></Import>", true)]   // two of a choice
+	[InlineData("<DataCheck name=\"c\"><IsEmpty><SQL>x</SQL></IsEmpty><NotEmpty><SQL>y</SQL></NotEmpty><IsEmpty><SQL>z</SQL></IsEmpty></DataCheck>", false)]
+	[InlineData("<DataCheck name=\"c\"><EqualCount><Sum><SQL>x</SQL></Sum><Sum><SQL>y</SQL><SQL>z</SQL></Sum></EqualCount></DataCheck>", false)]
+	[InlineData("<DataCheck name=\"c\"><EqualCount><Sum><SQL>x</SQL></Sum></EqualCount></DataCheck>", true)]   // a second Sum missing
+	[InlineData("<DataCheck name=\"c\"><EqualCount><Sum/><Sum><SQL>y</SQL></Sum></EqualCount></DataCheck>", true)]   // Sum needs an SQL
+	[InlineData("<Transaction><SQL>x</SQL><SQL/></Transaction>", true)]   // SQL is ANY: its text must not be empty
+	public void TheDTDColoursAgreeWithTheDTDValidation(string job, bool error)
+	{
+		string xml = "<Job name=\"J\">" + job + "</Job>";
+		var dtd = Parser.ParseDTD(new JobConfiguration().DTD);
+		XMLTreeNode root = XMLTreeNode.CreateTree(XMLFile.Parse(xml), dtd);
+		bool colouredAsError = root.HasChildError;
+		Assert.Equal(error, colouredAsError);
+		Exception check = Record.Exception(() => new JobConfiguration().FromXML(xml));
+		Assert.Equal(error, check != null);
+	}
+
 	[Fact]
 	public void AnExportedFileImportsAgain()
 	{
