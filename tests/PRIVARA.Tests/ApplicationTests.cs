@@ -167,7 +167,6 @@ public class ApplicationTests : IDisposable
 		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.sqlite3")));
 		Assert.Equal(1, messageBoxes);  // the initial package was loaded into the new database
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
-		string written = File.ReadAllText(file);
 
 		// a second New onto the same file reports it and leaves it alone
 		File.AppendAllText(file, "<!-- kept -->");
@@ -180,7 +179,17 @@ public class ApplicationTests : IDisposable
 		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
 		Assert.Equal(Path.Combine(folder, "PRIVARA.sqlite3"), PRIVARAGlobalSettings.PrimaryDatabase!.ConnectionString);
-		Assert.Contains("PRIVARA.sqlite3", written);
+	}
+
+	[Fact]
+	public void GlobalSettingsOpenRefusesAFileAgainstTheDTD()
+	{
+		string file = Path.Combine(folder, "settings.xml");
+		File.WriteAllText(file, "<PRIVARAGlobalSettings><RootDirectory>" + folder + "</RootDirectory></PRIVARAGlobalSettings>");
+		PRIVARAGlobalSettings.GlobalSettingsFile = null;
+		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
+		Assert.Null(PRIVARAGlobalSettings.GlobalSettingsFile);
+		Assert.Contains(file + " is not valid", Find<TextBox>(TabControl.TabPages.OfType<LoggingTab>().Single()).Single().Text);
 	}
 
 	[Fact]
@@ -214,6 +223,15 @@ public class ApplicationTests : IDisposable
 		string csv = Path.Combine(folder, "log.csv");
 		WithFileDialog(Button(ToolStripCommandEnum.Export).PerformClick, csv);
 		Assert.Equal(new[] { "Output", "first line", "second line" }, File.ReadAllLines(csv));
+
+		// Excel writes the log into a workbook in the root directory and says where
+		PRIVARAGlobalSettings.CreateInitialConfigFile(Path.Combine(folder, "PRIVARA.xml"));
+		WithDialog(Button(ToolStripCommandEnum.Excel).PerformClick, f => f is PRIVARAForms.Dialog, dialog => Click(dialog, "OK"));
+		string workbook = Directory.GetFiles(folder, "*_Output.xlsx").Single();
+		using (var zip = System.IO.Compression.ZipFile.OpenRead(workbook))
+			Assert.Contains(zip.Entries, entry => new StreamReader(entry.Open()).ReadToEnd().Contains("second line"));
+
+		WithDialog(Button(ToolStripCommandEnum.Print).PerformClick, f => f.Text == "Print", dialog => Click(dialog, "Cancel"));
 
 		// the hot key Ctrl+Del reaches the tab: the log is cleared
 		var message = new Message();
@@ -281,6 +299,32 @@ public class ApplicationTests : IDisposable
 		}
 	}
 
+	/// <summary>Clicks the close cross that EnhancedTabControl draws on the tab of <paramref name="page"/>.</summary>
+	private void ClickCross(TabPage page)
+	{
+		TabControl.Refresh();
+		Application.DoEvents();
+		Rectangle tab = TabControl.GetTabRect(TabControl.TabPages.IndexOf(page));
+		int x = tab.Right - TabControl.Margin.Right - TabControl.Font.Height / 2;
+		int y = tab.Y + TabControl.Margin.Top + TabControl.Font.Height / 2 + (TabControl.SelectedTab == page ? 2 : 0);
+		typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(TabControl, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+	}
+
+	[Fact]
+	public void TheCrossClosesATabUnlessItVetoes()
+	{
+		var tab = new ClosableTab { Text = "Work", Veto = true };
+		mainForm.AddTabPage(tab);
+		ClickCross(tab);
+		Assert.True(tab.Asked);
+		Assert.Contains(tab, TabControl.TabPages.Cast<TabPage>());
+
+		tab.Veto = false;
+		ClickCross(tab);
+		Assert.DoesNotContain(tab, TabControl.TabPages.Cast<TabPage>());
+	}
+
 	[Fact]
 	public void ExitAsksEveryTabAndStopsAtAVeto()
 	{
@@ -307,28 +351,23 @@ public class ApplicationTests : IDisposable
 	}
 
 	[Fact]
-	public void SQLiteHelpOpensTheLinkOrSaysItCannot()
+	public void SQLiteHelpSaysWhenItCannotOpenTheLink()
 	{
-		bool shown = false;
-		void OnIdle(object sender, EventArgs e)
-		{
-			if (Application.OpenForms.OfType<CannotOpenLinkDialog>().FirstOrDefault(f => f.Visible) is { } dialog)
-			{
-				shown = true;
-				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
-				Click(dialog, "OK");
-			}
-		}
-		Application.Idle += OnIdle;
+		// no program on the PATH opens links: the dialog shows the link to copy
+		string path = Environment.GetEnvironmentVariable("PATH");
+		Environment.SetEnvironmentVariable("PATH", "");
 		try
 		{
-			Menu("Help", "SQLite").PerformClick();
+			WithDialog(Menu("Help", "SQLite").PerformClick, f => f is CannotOpenLinkDialog, dialog =>
+			{
+				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
+				Click(dialog, "OK");
+			});
 		}
 		finally
 		{
-			Application.Idle -= OnIdle;
+			Environment.SetEnvironmentVariable("PATH", path);
 		}
-		Assert.True(shown || !Application.OpenForms.OfType<CannotOpenLinkDialog>().Any());
 	}
 
 	[Fact]
