@@ -526,4 +526,20 @@ public class JobTests : IDisposable
 			property.SetValue(null, new Calendar());
 		}
 	}
+
+	// a dated copy of the database; the copies older than delete_tenor go, an existing copy is kept when overwrite is Never
+	[Fact]
+	public void CopyDBDeletesOldCopiesAndNeverOverwrites()
+	{
+		File.WriteAllText(Path_("copy_20000101.sqlite3"), "old");
+		File.SetLastWriteTime(Path_("copy_20000101.sqlite3"), new DateTime(2000, 1, 1));
+		File.WriteAllText(Path_("copy_other.sqlite3"), "other");
+		File.SetLastWriteTime(Path_("copy_other.sqlite3"), new DateTime(2000, 1, 1));
+		JobRun copy = Run("COPY", "<CopyDB to=\"" + Path_("copy_@YYYY@MM@DD") + "\" overwrite=\"Never\" delete_tenor=\"5D\"/>");
+		Assert.True(copy.IsOK, copy.Message);
+		Date today = PRIVARAGlobalSettings.ReferenceDate;
+		Assert.Equal(new[] { "copy_" + today.Year.ToString("0000") + today.Month.ToString("00") + today.Day.ToString("00") + ".sqlite3", "copy_other.sqlite3" },
+			Directory.GetFiles(directory, "copy_*").Select(Path.GetFileName).OrderBy(n => n));
+		Assert.True(JobRun.Execute("COPY", false).IsError);
+	}
 }

@@ -109,6 +109,7 @@ namespace PRIVARA.Jobs
                     }
                 }
                 PRIVARAGlobalSettings.PrimaryDatabase.BackupDatabase(src);
+                this.DeleteOldFiles();
             }
             catch (Exception e)
             {
@@ -126,7 +127,7 @@ namespace PRIVARA.Jobs
                 Date d = Date.Today() - this.deleteTenor;
                 string pattern = PRIVARAGlobalSettings.GetFilePattern(this.copyTo);
                 int count = pattern.Length;
-                foreach (string existingFile in Directory.GetFiles(pattern))
+                foreach (string existingFile in Directory.GetFiles(Path.GetDirectoryName(pattern), Path.GetFileName(pattern)))
                 {
                     if (existingFile.Length == count)
                     {
