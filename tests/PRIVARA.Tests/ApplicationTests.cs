@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Reflection;
 using PRIVARA.GUI;
 
@@ -18,6 +17,9 @@ public class ApplicationTests : IDisposable
 	public ApplicationTests()
 	{
 		Directory.CreateDirectory(folder);
+		// the program reads its package <exe>.zip beside its executable: the built PRIVARA.zip goes beside the test host
+		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
+			File.Copy(Path.ChangeExtension(ExePath, ".zip"), PRIVARAApplication.InitialDatabaseConfiguration);
 		SetStatic("License", Core.License.LoadLicense(folder));
 		SetStatic("Version", new Version(FileVersionInfo.GetVersionInfo(ExePath).ProductVersion));
 		if (PRIVARAGlobalSettings.The is null)
@@ -27,10 +29,24 @@ public class ApplicationTests : IDisposable
 		mainForm.AddTabPage(new LicenseTabPage(PRIVARAApplication.License));
 		mainForm.Show();
 		Application.DoEvents();
+		Application.Idle += AnswerMessageBoxes;
 	}
+
+	/// <summary>Answers the program's message boxes (e.g. "The package ... was loaded") with OK.</summary>
+	private void AnswerMessageBoxes(object sender, EventArgs e)
+	{
+		foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "MessageBoxForm").ToList())
+		{
+			messageBoxes++;
+			Click(box, "OK");
+		}
+	}
+
+	private int messageBoxes;
 
 	public void Dispose()
 	{
+		Application.Idle -= AnswerMessageBoxes;
 		typeof(PRIVARAApplication).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 		mainForm.Dispose();
 		foreach (var database in PRIVARAGlobalSettings.CurrentDatabases)
@@ -149,8 +165,8 @@ public class ApplicationTests : IDisposable
 		Assert.Empty(TabControl.TabPages.OfType<LoggingTab>());
 		Assert.True(File.Exists(file));
 		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.sqlite3")));
+		Assert.Equal(1, messageBoxes);  // the initial package was loaded into the new database
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
-		string written = File.ReadAllText(file);
 
 		// a second New onto the same file reports it and leaves it alone
 		File.AppendAllText(file, "<!-- kept -->");
@@ -163,7 +179,17 @@ public class ApplicationTests : IDisposable
 		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
 		Assert.Equal(Path.Combine(folder, "PRIVARA.sqlite3"), PRIVARAGlobalSettings.PrimaryDatabase!.ConnectionString);
-		Assert.Contains("PRIVARA.sqlite3", written);
+	}
+
+	[Fact]
+	public void GlobalSettingsOpenRefusesAFileAgainstTheDTD()
+	{
+		string file = Path.Combine(folder, "settings.xml");
+		File.WriteAllText(file, "<PRIVARAGlobalSettings><RootDirectory>" + folder + "</RootDirectory></PRIVARAGlobalSettings>");
+		PRIVARAGlobalSettings.GlobalSettingsFile = null;
+		WithFileDialog(Menu("App", "Global settings", "Open ...").PerformClick, file);
+		Assert.Null(PRIVARAGlobalSettings.GlobalSettingsFile);
+		Assert.Contains(file + " is not valid", Find<TextBox>(TabControl.TabPages.OfType<LoggingTab>().Single()).Single().Text);
 	}
 
 	[Fact]
@@ -197,6 +223,15 @@ public class ApplicationTests : IDisposable
 		string csv = Path.Combine(folder, "log.csv");
 		WithFileDialog(Button(ToolStripCommandEnum.Export).PerformClick, csv);
 		Assert.Equal(new[] { "Output", "first line", "second line" }, File.ReadAllLines(csv));
+
+		// Excel writes the log into a workbook in the root directory and says where
+		PRIVARAGlobalSettings.CreateInitialConfigFile(Path.Combine(folder, "PRIVARA.xml"));
+		WithDialog(Button(ToolStripCommandEnum.Excel).PerformClick, f => f is PRIVARAForms.Dialog, dialog => Click(dialog, "OK"));
+		string workbook = Directory.GetFiles(folder, "*_Output.xlsx").Single();
+		using (var zip = System.IO.Compression.ZipFile.OpenRead(workbook))
+			Assert.Contains(zip.Entries, entry => new StreamReader(entry.Open()).ReadToEnd().Contains("second line"));
+
+		WithDialog(Button(ToolStripCommandEnum.Print).PerformClick, f => f.Text == "Print", dialog => Click(dialog, "Cancel"));
 
 		// the hot key Ctrl+Del reaches the tab: the log is cleared
 		var message = new Message();
@@ -264,6 +299,32 @@ public class ApplicationTests : IDisposable
 		}
 	}
 
+	/// <summary>Clicks the close cross that EnhancedTabControl draws on the tab of <paramref name="page"/>.</summary>
+	private void ClickCross(TabPage page)
+	{
+		TabControl.Refresh();
+		Application.DoEvents();
+		Rectangle tab = TabControl.GetTabRect(TabControl.TabPages.IndexOf(page));
+		int x = tab.Right - TabControl.Margin.Right - TabControl.Font.Height / 2;
+		int y = tab.Y + TabControl.Margin.Top + TabControl.Font.Height / 2 + (TabControl.SelectedTab == page ? 2 : 0);
+		typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(TabControl, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+	}
+
+	[Fact]
+	public void TheCrossClosesATabUnlessItVetoes()
+	{
+		var tab = new ClosableTab { Text = "Work", Veto = true };
+		mainForm.AddTabPage(tab);
+		ClickCross(tab);
+		Assert.True(tab.Asked);
+		Assert.Contains(tab, TabControl.TabPages.Cast<TabPage>());
+
+		tab.Veto = false;
+		ClickCross(tab);
+		Assert.DoesNotContain(tab, TabControl.TabPages.Cast<TabPage>());
+	}
+
 	[Fact]
 	public void ExitAsksEveryTabAndStopsAtAVeto()
 	{
@@ -283,51 +344,30 @@ public class ApplicationTests : IDisposable
 	[Fact]
 	public void DocumentationShowsTheManualOfThePackage()
 	{
-		string package = PRIVARAApplication.InitialDatabaseConfiguration;
-		bool madeHere = !File.Exists(package);
-		if (madeHere)
-		{
-			using var zip = System.IO.Compression.ZipFile.Open(package, ZipArchiveMode.Create);
-			using var writer = new StreamWriter(zip.CreateEntry("PRIVARA_TechnischeDokumentation.pdf").Open());
-			writer.Write("%PDF-1.4\n1 0 obj << /Type /Page /MediaBox [0 0 595 842] >> endobj\n%%EOF\n");
-		}
-		try
-		{
-			Menu("Help", "Documentation").PerformClick();
-			PdfForm pdfForm = Application.OpenForms.OfType<PdfForm>().Single();
-			Assert.Equal("PRIVARA : PRIVARA_TechnischeDokumentation.pdf", pdfForm.Text);
-			pdfForm.Close();
-		}
-		finally
-		{
-			if (madeHere)
-				File.Delete(package);
-		}
+		Menu("Help", "Documentation").PerformClick();
+		PdfForm pdfForm = Application.OpenForms.OfType<PdfForm>().Single();
+		Assert.Equal("PRIVARA : PRIVARA_TechnischeDokumentation.pdf", pdfForm.Text);
+		pdfForm.Close();
 	}
 
 	[Fact]
-	public void SQLiteHelpOpensTheLinkOrSaysItCannot()
+	public void SQLiteHelpSaysWhenItCannotOpenTheLink()
 	{
-		bool shown = false;
-		void OnIdle(object sender, EventArgs e)
-		{
-			if (Application.OpenForms.OfType<CannotOpenLinkDialog>().FirstOrDefault(f => f.Visible) is { } dialog)
-			{
-				shown = true;
-				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
-				Click(dialog, "OK");
-			}
-		}
-		Application.Idle += OnIdle;
+		// no program on the PATH opens links: the dialog shows the link to copy
+		string path = Environment.GetEnvironmentVariable("PATH");
+		Environment.SetEnvironmentVariable("PATH", "");
 		try
 		{
-			Menu("Help", "SQLite").PerformClick();
+			WithDialog(Menu("Help", "SQLite").PerformClick, f => f is CannotOpenLinkDialog, dialog =>
+			{
+				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
+				Click(dialog, "OK");
+			});
 		}
 		finally
 		{
-			Application.Idle -= OnIdle;
+			Environment.SetEnvironmentVariable("PATH", path);
 		}
-		Assert.True(shown || !Application.OpenForms.OfType<CannotOpenLinkDialog>().Any());
 	}
 
 	[Fact]

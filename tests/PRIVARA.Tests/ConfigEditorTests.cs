@@ -17,7 +17,7 @@ public class ConfigEditorTests
 	private const string CalendarXml = "<Calendar name=\"TestCalendar\"><DayOfWeek name=\"Saturday\"/><DayOfWeek name=\"Sunday\"/><DayOfYear name=\"New Year\" day=\"1\" month=\"1\"/></Calendar>";
 	private const string JobXml = "<Job name=\"TestJob\"><OptimizeDB/></Job>";
 
-	// type, the menu handler's configuration, a valid document, the node edited (child indices), attribute, new value
+	// type, a valid document, the node edited (child indices from the root), its attribute, the new value
 	public static IEnumerable<object[]> ConfigurationTypes() => new[]
 	{
 		new object[] { "Table", TableXml, new[] { 2 }, "content", "Text" },
@@ -26,11 +26,10 @@ public class ConfigEditorTests
 		new object[] { "Plan", "<Plan name=\"TestPlan\"><Job name=\"TestJob\"/></Plan>", new int[0], "name", "TestPlan2" },
 		new object[] { "Report", "<Report name=\"TestReport\"><Engine><Trade/></Engine></Report>", new int[0], "currency", "USD" },
 		new object[] { "IRCurve", "<IRCurve name=\"EUR_TEST\" currency=\"EUR\" calendar=\"TestCalendar\"><Instruments><Loan quote_id=\"EUR_1M\" tenor=\"1M\" daycount=\"ACT/360\"/></Instruments></IRCurve>", new[] { 0, 0 }, "tenor", "3m" },
-		new object[] { "CurveAssignment", CurveAssignmentXml, new int[0], "name", "TestAssignment2" },
+		new object[] { "CurveAssignment", "<CurveAssignment name=\"TestAssignment\"/>", new int[0], "name", "TestAssignment2" },
 	};
 
-	private const string CurveAssignmentXml = "<CurveAssignment name=\"TestAssignment\"/>";
-
+	// the configuration each menu handler hands the editor
 	private static AbstractConfiguration NewConfiguration(string type) => type switch
 	{
 		"Table" => new TableConfiguration(),
@@ -162,6 +161,36 @@ public class ConfigEditorTests
 	}
 
 	[Fact]
+	public void NewAndInsertOfferTheDTDsChoicesInAMenu()
+	{
+		using var db = new FreshDatabase();
+		using var editor = new Editor(new CalendarConfig());
+		editor.Paste(CalendarXml);
+
+		editor.Select(editor.Page.Root).Do(ToolStripCommandEnum.InsertItem);
+		ContextMenuStrip menu = OpenMenu();
+		Assert.Equal(new[] { "1 - DayOfWeek", "2 - DayOfYear", "3 - EasterOffset", "4 - WeekdayOfMonth", "5 - AdventOffset", "6 - WorkOnUltimo" },
+			menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
+		typeof(ToolStrip).GetMethod("OnItemClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(menu, new object[] { new ToolStripItemClickedEventArgs(menu.Items[1]) });   // inserted as the first child
+		Assert.Equal("DayOfYear", editor.Node(0).ElementName);
+		menu.Dispose();
+
+		editor.Select(editor.Node(0)).Do(ToolStripCommandEnum.NewItem);
+		menu = OpenMenu();
+		typeof(ToolStripDropDown).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(menu, new object[] { new KeyPressEventArgs('6') });   // the digit picks, behind the selected node
+		Assert.Equal("WorkOnUltimo", editor.Node(1).ElementName);
+		menu.Dispose();
+	}
+
+	private static ContextMenuStrip OpenMenu()
+	{
+		var toolStrips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		return toolStrips.Select(w => w.Target).OfType<ContextMenuStrip>().Single(m => m.Visible && m.Tag is Tuple<XMLTreeNode, int>);
+	}
+
+	[Fact]
 	public void CheckFindsTheDTDErrorOfABrokenDocument()
 	{
 		using var db = new FreshDatabase();
@@ -186,6 +215,26 @@ public class ConfigEditorTests
 		editor.Do(ToolStripCommandEnum.Check);
 		Assert.Empty(editor.Dialogs.Texts);
 		Assert.Equal(XMLTreeNode.ColorAllOK, broken.ForeColor);
+	}
+
+	[Theory]
+	[InlineData("<Import><CSV name=\"a.csv\"/><IntoTable name=\"T\"/></Import>", false)]
+	[InlineData("<Import><IntoTable name=\"T\"/><CSV name=\"a.csv\"/></Import>", true)]   // sequence in the wrong order
+	[InlineData("<Import><CSV name=\"a.csv\"/><Excel name=\"b.xlsx\"/><IntoTable name=\"T\"/></Import>", true)]   // two of a choice
+	[InlineData("<DataCheck name=\"c\"><IsEmpty><SQL>x</SQL></IsEmpty><NotEmpty><SQL>y</SQL></NotEmpty><IsEmpty><SQL>z</SQL></IsEmpty></DataCheck>", false)]
+	[InlineData("<DataCheck name=\"c\"><EqualCount><Sum><SQL>x</SQL></Sum><Sum><SQL>y</SQL><SQL>z</SQL></Sum></EqualCount></DataCheck>", false)]
+	[InlineData("<DataCheck name=\"c\"><EqualCount><Sum><SQL>x</SQL></Sum></EqualCount></DataCheck>", true)]   // a second Sum missing
+	[InlineData("<DataCheck name=\"c\"><EqualCount><Sum/><Sum><SQL>y</SQL></Sum></EqualCount></DataCheck>", true)]   // Sum needs an SQL
+	[InlineData("<Transaction><SQL>x</SQL><SQL/></Transaction>", true)]   // SQL is ANY: its text must not be empty
+	public void TheDTDColoursAgreeWithTheDTDValidation(string job, bool error)
+	{
+		string xml = "<Job name=\"J\">" + job + "</Job>";
+		var dtd = Parser.ParseDTD(new JobConfiguration().DTD);
+		XMLTreeNode root = XMLTreeNode.CreateTree(XMLFile.Parse(xml), dtd);
+		bool colouredAsError = root.HasChildError;
+		Assert.Equal(error, colouredAsError);
+		Exception check = Record.Exception(() => new JobConfiguration().FromXML(xml));
+		Assert.Equal(error, check != null);
 	}
 
 	[Fact]
@@ -224,16 +273,20 @@ public class ConfigEditorTests
 		SaveThroughEditor("Calendar", CalendarXml.Replace("Sunday", "Monday"));
 
 		using var editor = new Editor(new CalendarConfig());
-		ComboBox names = editor.Field<ComboBox>("configNameCombo");
 		ComboBox validFrom = editor.Field<ComboBox>("configValidFromCombo");
-		typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(names, new object[] { EventArgs.Empty });
-		names.SelectedItem = "TestCalendar";
+		editor.ChooseName("TestCalendar");
 		Assert.Equal(new object[] { first + 10, first }, validFrom.Items.Cast<object>());
 		Assert.Contains("Monday", editor.Xml);
 
 		validFrom.SelectedItem = first;
 		Assert.Contains("Sunday", editor.Xml);
 		Assert.Equal(PRIVARARes.ConfigUnconfirmed, editor.Field<Control>("configLabel").Text);
+
+		editor.Select(editor.Node(0)).Do(ToolStripCommandEnum.Delete);
+		editor.Do(ToolStripCommandEnum.RefreshDB);   // discards the change after asking, shows the current version again
+		Assert.Single(editor.Dialogs.Texts);
+		Assert.Contains("Monday", editor.Xml);
+		Assert.False(editor.Page.IsEnabled(ToolStripCommandEnum.Undo));
 	}
 
 	[Fact]
@@ -267,15 +320,32 @@ public class ConfigEditorTests
 	{
 		using var db = new FreshDatabase();
 		using var editor = new Editor(new JobConfiguration());
-		editor.Paste("<Job name=\"TestJob\"><SQL>SELECT 1</SQL><OptimizeDB housekeeping=\"True\"/></Job>");
+		editor.Paste("<Job name=\"TestJob\"><SQL comment=\"first\">SELECT 1</SQL><OptimizeDB housekeeping=\"True\" undeclared=\"x\"/></Job>");
 		var grid = editor.Field<DataGridView>("attributeGridView");
 		TextBox text = editor.Field<TextBox>("pcdataBox");
+		void DefaultButton(int row) => typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, row) });
 
 		editor.Select(editor.Node(1));
 		Assert.Equal(new object[] { "housekeeping", "True", "False" }, new[] { grid[0, 0].Value, grid[1, 0].Value, grid[2, 0].Value });
-		typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
-			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(2, 0) });   // the default button
+		Assert.Equal(new object[] { "", "True", "False" }, ((DataGridViewComboBoxCell)grid[3, 0]).Items.Cast<object>());
+		grid.CurrentCell = grid[3, 0];
+		grid.BeginEdit(false);   // the DTD's values in a combo box
+		var values = (ComboBox)grid.EditingControl;
+		values.SelectedIndex = 2;
+		typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(values, new object[] { EventArgs.Empty });
+		grid.EndEdit();
 		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		editor.Do(ToolStripCommandEnum.Undo);
+		Assert.Equal("True", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		DefaultButton(0);   // sets the DTD's default
+		Assert.Equal("False", editor.Node(1).AttributeList.GetValueFor("housekeeping"));
+		DefaultButton(1);   // removes an attribute the DTD does not know
+		Assert.False(editor.Node(1).AttributeList.Contains("undeclared"));
+		editor.Select(editor.Node(0));
+		DefaultButton(0);   // a declared attribute without default stays
+		Assert.Equal("first", editor.Node(0).AttributeList.GetValueFor("comment"));
+		editor.Select(editor.Node(1));
 		grid[1, 0].Value = "Maybe";
 		typeof(DataGridView).GetMethod("OnCellEndEdit", BindingFlags.NonPublic | BindingFlags.Instance)
 			.Invoke(grid, new object[] { new DataGridViewCellEventArgs(1, 0) });
@@ -336,7 +406,17 @@ public class ConfigEditorTests
 		Assert.IsType<PlanConfigurationWizard>(editor.Field<ConfigWizardWindow>("wizardWindow"));
 		editor.Do(ToolStripCommandEnum.Wizard);
 		Assert.True(editor.Field<bool>("IsInXMLMode"));
+		editor.Do(ToolStripCommandEnum.SaveDB);
+
+		editor.Do(ToolStripCommandEnum.Wizard);
+		editor.Do(ToolStripCommandEnum.RefreshDB);   // reloads the saved plan under the wizard
+		Assert.False(editor.Field<bool>("IsInXMLMode"));
+		Assert.Equal("Job TestJob", editor.Node(0).Text);
 		Assert.Empty(editor.Dialogs.Texts);
+
+		using var second = new Editor(new PlanConfiguration());
+		second.ChooseName("TestPlan");   // a plan opens in the wizard
+		Assert.False(second.Field<bool>("IsInXMLMode"));
 	}
 
 	[Fact]
@@ -410,6 +490,31 @@ public class ConfigEditorTests
 	}
 
 	[Fact]
+	public void TheAuditSortsByStatus()
+	{
+		using var db = new FreshDatabase();
+		SaveThroughEditor("Calendar", CalendarXml);
+		SaveThroughEditor("Job", JobXml);
+		using (var command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand("UPDATE CONFIG_CALENDAR SET USERNAME_1 = 'someone else'"))
+		{
+			command.ExecuteNonQuery();
+		}
+		using var editor = new Editor(null);
+		var audit = new ConfigAuditTabPage();
+		editor.Form.AddTabPage(audit);
+		var grid = (EnhancedDataGridView<ConfigurationInfo>)audit.Controls[0];
+		string[] Status() => Enumerable.Range(0, grid.RowCount).Select(r => (string)grid[r].GetImage().Tag).Distinct().ToArray();
+		Assert.Equal(new[] { "OK", "Error", "Warning" }, Status());   // the package's tables, the calendar, the job
+
+		void ClickStatusHeader() => typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+			.Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(8, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+		ClickStatusHeader();
+		Assert.Equal(new[] { "OK", "Warning", "Error" }, Status());
+		ClickStatusHeader();
+		Assert.Equal(new[] { "Error", "Warning", "OK" }, Status());
+	}
+
+	[Fact]
 	public void SavingAgainOnTheSameDayReplacesAnUnconfirmedVersionButNotAConfirmedOne()
 	{
 		using var db = new FreshDatabase();
@@ -477,6 +582,7 @@ public class ConfigEditorTests
 		public void Dispose()
 		{
 			PRIVARAGlobalSettings.PrimaryDatabase?.Close();
+			System.IO.Directory.Delete(Directory, true);
 		}
 	}
 
@@ -529,6 +635,14 @@ public class ConfigEditorTests
 			Clipboard.SetText(xml);
 			Do(ToolStripCommandEnum.Paste);
 			Assert.NotNull(Page.Root);
+		}
+
+		/// <summary>Opens the name list and picks a name, as the user does.</summary>
+		public void ChooseName(string name)
+		{
+			ComboBox names = Field<ComboBox>("configNameCombo");
+			typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(names, new object[] { EventArgs.Empty });
+			names.SelectedItem = name;
 		}
 
 		public T Field<T>(string name) => (T)typeof(ConfigTabPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page);

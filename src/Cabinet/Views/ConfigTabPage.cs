@@ -414,7 +414,7 @@ namespace PRIVARA.GUI
                         DialogResult.OK)
                     {
                         this.UpdateAvailableConfigurations();
-                        this.treeView.Nodes.Clear();
+                        this.UpdateLabelAndTreeForNewConfiguration();
                         commandHandler.Clear();
                         this.OnTreeSelection();
                         if (!this.IsInXMLMode)
@@ -716,7 +716,7 @@ namespace PRIVARA.GUI
                             var area = new ExcelArea("A2");
                             spreadsheet.Export(area, holidayList);
 
-                            spreadsheet.SetFormat(area.Column(1), System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
+                            spreadsheet.SetFormat(new ExcelArea(1, 2, 1, holidayList.Count + 1), System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
 
                             // Check weekend
                             spreadsheet[1, 4] = @"DayOfWeek";
@@ -1030,7 +1030,7 @@ namespace PRIVARA.GUI
         private void UpdateLabelAndTreeForNewConfiguration()
         {
             treeView.Nodes.Clear();
-            if (configNameCombo.SelectedItem is string name)
+            if (configuration.Name is string name)
             {
                 if (configValidFromCombo.SelectedItem is Date validFrom)
                 {
@@ -1205,7 +1205,7 @@ namespace PRIVARA.GUI
                                 string attributeName = attributeGridView[0, e.RowIndex].Value?.ToString();
                                 if (!string.IsNullOrEmpty(attributeName))
                                 {
-                                    var list = dtdInfo.GetAttributeList(node.Text);
+                                    var list = dtdInfo.GetAttributeList(node.ElementName);
                                     if (!list.Contains(attributeName))
                                     {
                                         commandHandler.Add(new EditAttributeCommand(this, node,
