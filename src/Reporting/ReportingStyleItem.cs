@@ -61,7 +61,7 @@ namespace PRIVARA.Reporting
                 Color = Parser.ParseColor(s, Color.Black);
             s = element.GetAttribute("backcolor");
             if (!string.IsNullOrEmpty(s))
-                BackColor = Parser.ParseColor(s, Color.White);
+                BackColor = BackColor2 = Parser.ParseColor(s, Color.White);
             s = element.GetAttribute("backcolor2");
             if (!string.IsNullOrEmpty(s))
                 BackColor2 = Parser.ParseColor(s, Color.White);

@@ -47,7 +47,8 @@ namespace PRIVARA.Reporting
             {
                 return InnerAggregation?.ToString() == partitionColumn.InnerAggregation?.ToString()
                     && Aggregation?.ToString()      == partitionColumn.Aggregation?.ToString()
-                    && Expression                   == partitionColumn.Expression;
+                    && Expression                   == partitionColumn.Expression
+                    && partitionList.SequenceEqual(partitionColumn.partitionList);
             }
             else
             {
