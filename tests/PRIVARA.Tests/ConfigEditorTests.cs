@@ -260,6 +260,10 @@ public class ConfigEditorTests
 			Assert.Equal(exported, editor.Xml);
 			editor.Do(ToolStripCommandEnum.Undo);
 			Assert.Equal("<Calendar name=\"Other\" />", Compact(editor.Xml));
+
+			File.WriteAllText(file, "<Calendar name=");   // not XML: reported, the tree stays
+			editor.Do(ToolStripCommandEnum.Import);
+			Assert.Equal("<Calendar name=\"Other\" />", Compact(editor.Xml));
 		}
 	}
 

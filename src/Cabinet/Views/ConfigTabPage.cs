@@ -650,7 +650,8 @@ namespace PRIVARA.GUI
                     };
                     if (openFileDialog.ShowDialog() == DialogResult.OK)
                     {
-                        XMLTreeNode nd = XMLTreeNode.CreateTree(XMLFile.ParseFile(openFileDialog.FileName), dtdInfo);
+                        var element = XMLFile.ParseFile(openFileDialog.FileName);
+                        XMLTreeNode nd = element == null ? null : XMLTreeNode.CreateTree(element, dtdInfo);
                         if (nd != null)
                         {
                             commandHandler.Add(new ImportCommand(this, nd));
