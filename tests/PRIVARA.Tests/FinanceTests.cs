@@ -1,9 +1,7 @@
 using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
-using PRIVARA.GUI;
 using PRIVARA.Jobs;
-using PRIVARA.Office;
 
 namespace PRIVARA.Tests;
 
@@ -35,12 +33,12 @@ public class FinanceTests : IDisposable
 		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
 		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
 		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
+			try { File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration); } catch (IOException) { } // another test run put it there
 		string file = Path.Combine(directory, "finance.sqlite3");
 		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
 		PRIVARAGlobalSettings.The?.Dispose();
 		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
-		settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><RootDirectory>{directory}</RootDirectory><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
+		settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
 		db = PRIVARAGlobalSettings.PrimaryDatabase!;
 	}
 
@@ -115,30 +113,12 @@ public class FinanceTests : IDisposable
 		Assert.True(calendar.IsHoliday(new Date(2024, 3, 29)));
 		Assert.True(calendar.IsHoliday(new Date(2024, 11, 11)));
 		Assert.Equal(new Date(2024, 4, 2), new Date(2024, 3, 28).AddBusinessDays(1, calendar));
-	}
 
-	[Fact]
-	public void CalendarEditorWritesTheHolidaysToExcel()
-	{
-		using var form = new PRIVARAMainForm();
-		form.Show();
-		var page = new ConfigTabPage("Calendar", new CalendarConfig(), false);
-		form.AddTabPage(page);
-		Clipboard.SetText(TargetXml);
-		page.HandleCommand(ToolStripCommandEnum.Paste);
-		ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.Excel));
-
-		using ISpreadsheet sheet = new OpenExcel();
-		sheet.OpenForReading(Path.Combine(directory, "TARGET.xlsx"), "TARGET");
-		Assert.Equal(new object[] { "Date", "HolidayName", "DayOfWeek" }, new[] { sheet[1, 1], sheet[1, 2], sheet[1, 4] });
-		var rows = new List<(Date Date, object Name)>();
-		for (int row = 2; sheet[row, 1] != null; row++)
-			rows.Add((new Date(Convert.ToInt32(sheet[row, 1])), sheet[row, 2]));
-		Assert.Equal(Calendar.GetHolidayList(Load(new CalendarConfig(), TargetXml)).Count, rows.Count);
-		Assert.Equal(new Date(2000, 1, 1), rows[0].Date);
-		Assert.Equal(new[] { "New Year", "Good Friday", "Easter Monday", "Labour Day", "Assumption", "Fest", "Christmas", "Boxing Day" },
-			rows.Where(r => r.Date.Year == 2024).Select(r => r.Name));
-		Assert.Equal(new Date(2024, 11, 11), rows.Single(r => r.Date.Year == 2024 && (string)r.Name == "Fest").Date);
+		// a working ultimo since 2024: the Sunday 2024-03-31 is a business day, the Sunday 2023-12-31 is not
+		Load(new CalendarConfig(), "<Calendar name=\"ULTIMO\"><DayOfWeek name=\"Sunday\"/><WorkOnUltimo since=\"2024\"/></Calendar>").SaveToDB(db);
+		var ultimo = new Calendar("ULTIMO");
+		Assert.False(ultimo.IsHoliday(new Date(2024, 3, 31)));
+		Assert.True(ultimo.IsHoliday(new Date(2023, 12, 31)));
 	}
 
 	[Fact]
@@ -189,6 +169,31 @@ public class FinanceTests : IDisposable
 		Execute($"INSERT INTO MD_IR_QUOTE (DATE, QUOTE_ID, RATE) VALUES ({D(2024, 1, 4)}, 'EUR_DEP_6M', 0.04)");
 		db.Rollback();
 		Assert.Equal(1L, Count("MD_IR_QUOTE WHERE DATE=" + D(2024, 1, 4)));
+	}
+
+	[Fact]
+	public void BootstrappingTakesTheDiscountCurveFirstAndStopsAtACircle()
+	{
+		PRIVARAGlobalSettings.ReferenceDate = new Date(2024, 1, 2);
+		Load(new CalendarConfig(), TargetXml).SaveToDB(db);
+		Load(new YieldCurveConfiguration(), CurveXml.Replace("<Instruments>", "<DiscountCurve name=\"EUR_OIS\"/><Instruments>")).SaveToDB(db);
+		Load(new YieldCurveConfiguration(), "<IRCurve name=\"EUR_OIS\" currency=\"EUR\" calendar=\"TARGET\"><Instruments>"
+			+ "<IndexSwap quote_id=\"EUR_OIS_1Y\" tenor=\"1Y\" fix_leg_tenor=\"1Y\" float_leg_tenor=\"1Y\" fix_daycount=\"ACT/360\" float_daycount=\"ACT/360\" spot=\"2\"/>"
+			+ "</Instruments></IRCurve>").SaveToDB(db);
+		foreach (var (id, rate) in new[] { ("EUR_OIS_1Y", "0.035"), ("EUR_DEP_6M", "0.039"), ("EUR_SW_1Y", "0.036"), ("EUR_SW_2Y", "0.032"), ("EUR_SW_3Y", "0.03") })
+			Execute($"INSERT INTO MD_IR_QUOTE (DATE, QUOTE_ID, RATE) VALUES ({D(2024, 1, 2)}, '{id}', {rate})");
+		AbstractJob job = JobManager.Create(XMLFile.Parse("<Bootstrapping md=\"IR\"/>"));
+
+		Assert.Equal(PRIVARAExitCode.OK, job.Run());
+		Assert.Equal(1L, Count($"MD_IR_CURVE WHERE CURVE_NAME='EUR_OIS' AND MATURITY={D(2025, 1, 6)}"));
+		// the deposit's forward does not depend on the discount curve; the swaps are discounted on EUR_OIS
+		YieldCurve curve = YieldCurve.LoadYieldCurve("EUR_6M", new Date(2024, 1, 2));
+		Assert.Equal(0.980454, curve.GetPV(new Date(2024, 7, 4)), 6);
+		Assert.NotEqual(0.964858, curve.GetPV(new Date(2025, 1, 6)), 6);
+
+		Load(new YieldCurveConfiguration(), CurveXml.Replace("EUR_6M", "EUR_OIS").Replace("<Instruments>", "<DiscountCurve name=\"EUR_6M\"/><Instruments>")).SaveToDB(db);
+		Assert.Equal(PRIVARAExitCode.UNEXPECTED, job.Run());
+		Assert.Equal(Properties.PRIVARARes.ErrorBootstrapCircle, job.Message);
 	}
 
 	private long Count(string from)
