@@ -24,13 +24,13 @@ namespace PRIVARA
                 }
                 catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
                 {
-                    hasUser32 = false;  // Mono: no user32, find the focus through the active form
+                    hasUser32 = false;  // Mono: no user32, follow the focus down from the form that holds it
                 }
             }
-            Control? control = Form.ActiveForm;
-            while (control is ContainerControl { ActiveControl: Control active })
+            Control? control = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.ContainsFocus);
+            while (control?.Controls.Cast<Control>().FirstOrDefault(child => child.ContainsFocus) is Control child)
             {
-                control = active;
+                control = child;
             }
             return control?.Handle ?? IntPtr.Zero;
         }
