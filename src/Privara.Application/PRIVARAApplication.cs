@@ -137,6 +137,8 @@ namespace PRIVARA
                     AppDomain.CurrentDomain.UnhandledException += OnThreadException2;
                     Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
 
+                    if (!string.IsNullOrEmpty(msg))
+                        Message(msg);   // before the window exists: the startup messages go into its Output tab
                     mainForm = new PRIVARAMainForm();
                     mainForm.AddTabPage(new LicenseTabPage(License));
                     if (!string.IsNullOrEmpty(messagesOnStartup))
@@ -145,8 +147,6 @@ namespace PRIVARA
                         mainForm.AddTabPage(loggingTab);
                         loggingTab.Message(messagesOnStartup);
                     }
-                    if (!string.IsNullOrEmpty(msg))
-                        Message(msg);
 
                     Application.Run(mainForm);
                 }
