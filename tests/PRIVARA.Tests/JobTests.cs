@@ -200,6 +200,19 @@ public class JobTests : IDisposable
 				Assert.Equal(new Dictionary<string, long> { ["FAILING"] = 1, ["RESCUE"] = 0, ["AFTER_FAILING"] = -128, ["UNKNOWN"] = 20, ["GOOD"] = 0, ["SPARE"] = -128 }, codes);
 				Assert.Equal("rescue", Scalar("SELECT group_concat(NAME) FROM T_DATA"));
 				Assert.True(JobRun.GetLastRun("FAILING")!.IsError);
+				// Check names the job that has no configuration
+				var texts = new List<string>();
+				using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+				{
+					timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f =>
+					{
+						texts.Add((string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(f));
+						f.Close();
+					});
+					timer.Start();
+					page.HandleCommand(ToolStripCommandEnum.Check);
+				}
+				Assert.Equal(string.Format(Properties.PRIVARARes.PlanErrorUnknownJob, "UNKNOWN"), Assert.Single(texts).Trim());
 				Assert.True(JobRun.GetAverageSuccessRunTime("GOOD") >= TimeSpan.Zero);
 
 				// mended, Start resumes the jobs in error and their successors; the play button of a job runs that job alone
