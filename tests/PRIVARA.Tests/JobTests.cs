@@ -77,13 +77,10 @@ public class JobTests : IDisposable
 	Dictionary<string, long> ExitCodes()
 	{
 		var result = new Dictionary<string, long>();
-		using Command command = db.CreateCommand("SELECT JOB, EXIT_CODE, MESSAGE FROM AUDIT_RUN ORDER BY RUN_ID");
+		using Command command = db.CreateCommand("SELECT JOB, EXIT_CODE FROM AUDIT_RUN ORDER BY RUN_ID");
 		using DataReader reader = command.ExecuteReader();
 		while (reader.Read())
-		{
 			result[reader.GetString(0)] = Convert.ToInt64(reader.Get(1));
-			Console.WriteLine(reader.GetString(0) + " " + reader.Get(1) + " " + reader.GetString(2));
-		}
 		return result;
 	}
 
