@@ -77,13 +77,10 @@ public class JobTests : IDisposable
 	Dictionary<string, long> ExitCodes()
 	{
 		var result = new Dictionary<string, long>();
-		using Command command = db.CreateCommand("SELECT JOB, EXIT_CODE, MESSAGE FROM AUDIT_RUN ORDER BY RUN_ID");
+		using Command command = db.CreateCommand("SELECT JOB, EXIT_CODE FROM AUDIT_RUN ORDER BY RUN_ID");
 		using DataReader reader = command.ExecuteReader();
 		while (reader.Read())
-		{
 			result[reader.GetString(0)] = Convert.ToInt64(reader.Get(1));
-			Console.WriteLine(reader.GetString(0) + " " + reader.Get(1) + " " + reader.GetString(2));
-		}
 		return result;
 	}
 
@@ -200,6 +197,19 @@ public class JobTests : IDisposable
 				Assert.Equal(new Dictionary<string, long> { ["FAILING"] = 1, ["RESCUE"] = 0, ["AFTER_FAILING"] = -128, ["UNKNOWN"] = 20, ["GOOD"] = 0, ["SPARE"] = -128 }, codes);
 				Assert.Equal("rescue", Scalar("SELECT group_concat(NAME) FROM T_DATA"));
 				Assert.True(JobRun.GetLastRun("FAILING")!.IsError);
+				// Check names the job that has no configuration
+				var texts = new List<string>();
+				using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+				{
+					timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f =>
+					{
+						texts.Add((string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(f));
+						f.Close();
+					});
+					timer.Start();
+					page.HandleCommand(ToolStripCommandEnum.Check);
+				}
+				Assert.Equal(string.Format(Properties.PRIVARARes.PlanErrorUnknownJob, "UNKNOWN"), Assert.Single(texts).Trim());
 				Assert.True(JobRun.GetAverageSuccessRunTime("GOOD") >= TimeSpan.Zero);
 
 				// mended, Start resumes the jobs in error and their successors; the play button of a job runs that job alone
