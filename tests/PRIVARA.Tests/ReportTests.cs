@@ -236,6 +236,9 @@ public class ReportTests : IDisposable
 			Assert.Contains("140000", sheet.ReadToEnd());
 	}
 
+	static string[] GridColumns(ReportTable table)
+		=> table.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Skip(1).Select(c => c.HeaderText).ToArray();
+
 	static string[] ColumnNames(ReportConfiguration configuration)
 		=> Enumerable.Range(1, configuration.ColumnCollection.Count - 1).Select(i => configuration.ColumnCollection[i].ToString()).ToArray();
 
@@ -248,7 +251,7 @@ public class ReportTests : IDisposable
 
 		// the user drags the header of Nominal to the right: the configuration follows the grid's order
 		page.ReportTable.Columns[1].DisplayIndex = 4;
-		string[] order = page.ReportTable.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Skip(1).Select(c => c.HeaderText).ToArray();
+		string[] order = GridColumns(page.ReportTable);
 		Assert.NotEqual("Nominal", order[0]);
 		Assert.Equal(order, ColumnNames(page.CurrentConfig));
 		Assert.True(page.IsEnabled(ToolStripCommandEnum.SaveDB));
@@ -348,8 +351,9 @@ public class ReportTests : IDisposable
 		column.IsVisible = true;
 		column.SetKey(Key.New("Double"));
 		column.DataIndex = page.ReportData.Add(column.Key, column.ContentType);
-		page.Execute(new ReportCommandInsertColumn(1, column));
+		page.Execute(new ReportCommandInsertColumn(2, column));
 		page.Execute(new ReportCommandFormulaChanged(column, new Expression("2 * Notional")));
+		Assert.Equal(new[] { "Nominal", "Double", "AvgRate", "Share", "Income" }, GridColumns(table));
 
 		int gridColumn = table.Columns.Cast<DataGridViewColumn>().Single(c => c.Tag == column).Index;
 		Assert.Equal(new double?[] { 16e6, 8e6, 8e6 }, Enumerable.Range(0, 3).Select(r => ((IContent)table[gridColumn, r].Value).ToDouble()));
@@ -358,7 +362,7 @@ public class ReportTests : IDisposable
 		page.HandleCommand(ToolStripCommandEnum.Undo);
 		page.HandleCommand(ToolStripCommandEnum.Undo);
 		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);
-		Assert.Equal(5, table.ColumnCount);
+		Assert.Equal(new[] { "Nominal", "AvgRate", "Share", "Income" }, GridColumns(table));
 		Assert.Equal(5, page.WizardWindow.WizardColumns.Controls.Count);
 	}
 

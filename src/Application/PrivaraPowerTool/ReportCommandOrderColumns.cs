@@ -30,18 +30,9 @@ namespace PRIVARA.Reporting
         }
         void Swap(int i, int j)
         {
-            if (ReportTabPage.ReportTable != InitialCaller)
-            {
-                ReportTabPage.ColumnOrderTracker.Enabled = false;
-                foreach (DataGridViewColumn column in ReportTabPage.ReportTable.Columns)
-                    if (column.DisplayIndex == i)
-                    {
-                        column.DisplayIndex = j;
-                        break;
-                    }
-                ReportTabPage.ColumnOrderTracker.Enabled = true;
-            }
             ReportTabPage.CurrentConfig.ColumnCollection.MoveColumn(i, j);
+            if (ReportTabPage.ReportTable != InitialCaller)
+                ReportTabPage.ReportTable.OrderColumnsAsConfigured();
             if (ReportTabPage.WizardWindow != null && ReportTabPage.WizardWindow != InitialCaller)
             {
                 var panels = ReportTabPage.WizardWindow.WizardColumns.Controls;

@@ -282,8 +282,8 @@ namespace PRIVARA.GUI
         {
             DataGridViewColumn col = CreateColumn(column);
             Columns.Add(col);
-            col.DisplayIndex = index;
             this.OnCalculationChanged(column);
+            OrderColumnsAsConfigured();
         }
 
         internal void Replace(ReportingColumn oldColumn, ReportingColumn newColumn)
@@ -300,11 +300,52 @@ namespace PRIVARA.GUI
                 DataGridViewColumn col = CreateColumn(newColumn);
                 Columns.RemoveAt(i);
                 Columns.Add(col);
-                col.DisplayIndex = displayIndex;
                 this.OnCalculationChanged(newColumn);
+                OrderColumnsAsConfigured();
                 break;
             }
             this.ResumeLayout();
+        }
+
+        /// <summary>
+        /// Puts the grid's columns in the order of the configuration. Mono shifts no other column when a DisplayIndex is set,
+        /// it breaks the tie of two equal display indexes by the columns' index: so the columns' index is put in order first.
+        /// </summary>
+        internal void OrderColumnsAsConfigured()
+        {
+            ColumnOrderTracker tracker = ReportTabPage.ColumnOrderTracker;
+            bool trackerEnabled = tracker.Enabled;
+            tracker.Enabled = false;
+            SuspendLayout();
+            bool moved = false;
+            int index = 0;
+            foreach (ReportingColumn reportingColumn in this.configuration.ColumnCollection)
+            {
+                foreach (DataGridViewColumn column in Columns)
+                {
+                    if (column.Tag != reportingColumn)
+                    {
+                        continue;
+                    }
+                    if (column.Index != index)
+                    {
+                        Columns.Remove(column);
+                        Columns.Insert(index, column);
+                        moved = true;
+                    }
+                    column.DisplayIndex = index++;
+                    break;
+                }
+            }
+            if (moved)
+            {
+                for (int row = 0; row < RowCount; row++)
+                {
+                    FillRowWithData(row);
+                }
+            }
+            ResumeLayout();
+            tracker.Enabled = trackerEnabled;
         }
 
         void CreateColumnsForTreeTable()
