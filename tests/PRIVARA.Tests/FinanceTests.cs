@@ -33,7 +33,7 @@ public class FinanceTests : IDisposable
 		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
 		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
 		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
+			try { File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration); } catch (IOException) { } // another test run put it there
 		string file = Path.Combine(directory, "finance.sqlite3");
 		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
 		PRIVARAGlobalSettings.The?.Dispose();
@@ -113,6 +113,12 @@ public class FinanceTests : IDisposable
 		Assert.True(calendar.IsHoliday(new Date(2024, 3, 29)));
 		Assert.True(calendar.IsHoliday(new Date(2024, 11, 11)));
 		Assert.Equal(new Date(2024, 4, 2), new Date(2024, 3, 28).AddBusinessDays(1, calendar));
+
+		// a working ultimo since 2024: the Sunday 2024-03-31 is a business day, the Sunday 2023-12-31 is not
+		Load(new CalendarConfig(), "<Calendar name=\"ULTIMO\"><DayOfWeek name=\"Sunday\"/><WorkOnUltimo since=\"2024\"/></Calendar>").SaveToDB(db);
+		var ultimo = new Calendar("ULTIMO");
+		Assert.False(ultimo.IsHoliday(new Date(2024, 3, 31)));
+		Assert.True(ultimo.IsHoliday(new Date(2023, 12, 31)));
 	}
 
 	[Fact]
@@ -165,6 +171,31 @@ public class FinanceTests : IDisposable
 		Assert.Equal(1L, Count("MD_IR_QUOTE WHERE DATE=" + D(2024, 1, 4)));
 	}
 
+	[Fact]
+	public void BootstrappingTakesTheDiscountCurveFirstAndStopsAtACircle()
+	{
+		PRIVARAGlobalSettings.ReferenceDate = new Date(2024, 1, 2);
+		Load(new CalendarConfig(), TargetXml).SaveToDB(db);
+		Load(new YieldCurveConfiguration(), CurveXml.Replace("<Instruments>", "<DiscountCurve name=\"EUR_OIS\"/><Instruments>")).SaveToDB(db);
+		Load(new YieldCurveConfiguration(), "<IRCurve name=\"EUR_OIS\" currency=\"EUR\" calendar=\"TARGET\"><Instruments>"
+			+ "<IndexSwap quote_id=\"EUR_OIS_1Y\" tenor=\"1Y\" fix_leg_tenor=\"1Y\" float_leg_tenor=\"1Y\" fix_daycount=\"ACT/360\" float_daycount=\"ACT/360\" spot=\"2\"/>"
+			+ "</Instruments></IRCurve>").SaveToDB(db);
+		foreach (var (id, rate) in new[] { ("EUR_OIS_1Y", "0.035"), ("EUR_DEP_6M", "0.039"), ("EUR_SW_1Y", "0.036"), ("EUR_SW_2Y", "0.032"), ("EUR_SW_3Y", "0.03") })
+			Execute($"INSERT INTO MD_IR_QUOTE (DATE, QUOTE_ID, RATE) VALUES ({D(2024, 1, 2)}, '{id}', {rate})");
+		AbstractJob job = JobManager.Create(XMLFile.Parse("<Bootstrapping md=\"IR\"/>"));
+
+		Assert.Equal(PRIVARAExitCode.OK, job.Run());
+		Assert.Equal(1L, Count($"MD_IR_CURVE WHERE CURVE_NAME='EUR_OIS' AND MATURITY={D(2025, 1, 6)}"));
+		// the deposit's forward does not depend on the discount curve; the swaps are discounted on EUR_OIS
+		YieldCurve curve = YieldCurve.LoadYieldCurve("EUR_6M", new Date(2024, 1, 2));
+		Assert.Equal(0.980454, curve.GetPV(new Date(2024, 7, 4)), 6);
+		Assert.NotEqual(0.964858, curve.GetPV(new Date(2025, 1, 6)), 6);
+
+		Load(new YieldCurveConfiguration(), CurveXml.Replace("EUR_6M", "EUR_OIS").Replace("<Instruments>", "<DiscountCurve name=\"EUR_6M\"/><Instruments>")).SaveToDB(db);
+		Assert.Equal(PRIVARAExitCode.UNEXPECTED, job.Run());
+		Assert.Equal(Properties.PRIVARARes.ErrorBootstrapCircle, job.Message);
+	}
+
 	private long Count(string from)
 	{
 		using Command command = db.CreateCommand("SELECT COUNT(*) FROM " + from);
@@ -173,19 +204,25 @@ public class FinanceTests : IDisposable
 		return reader.GetLong(0);
 	}
 
-	private void AddTrade(int id, string type, string detailTable, string detailValues)
+	private void AddTrade(int id, string type, string detailTable, string detailValues, string detailId = "NULL", string drilldown = "NULL", string ddId = "NULL")
 	{
 		Execute($"INSERT INTO BUS_TRADE_ID (PRIVARA_ID, SYSTEM_ID, TRADE_ID) VALUES ({id}, 'TEST', 'T{id}')");
-		Execute($"INSERT INTO BUS_TRADE (TRADE_DATE_ID, PRIVARA_ID, DATE, TRADE_TYPE) VALUES ({100 + id}, {id}, {D(2024, 3, 15)}, '{type}')");
-		Execute($"INSERT INTO {detailTable} VALUES ({100 + id}, {detailValues})");
+		Execute($"INSERT INTO BUS_TRADE (TRADE_DATE_ID, PRIVARA_ID, DATE, TRADE_TYPE, TRADE_DETAIL_ID, DRILLDOWN, DD_ID) VALUES ({100 + id}, {id}, {D(2024, 3, 15)}, '{type}', {detailId}, {drilldown}, {ddId})");
+		if (detailTable != null)
+			Execute($"INSERT INTO {detailTable} VALUES ({100 + id}, {detailValues})");
 		Execute($"INSERT INTO BUS_TRADE_FIGURE (TRADE_DATE_ID, NAME, CURRENCY, VALUE) VALUES ({100 + id}, 'BOOK_VALUE', NULL, {id}.5)");
 	}
+
+	private static string Content(Trade trade, string key)
+		=> trade.GetContentDictionaryInSingleCurrencyCase().Single(p => p.Key.ToString() == key).Value.ExpressionValue.ToString();
 
 	[Fact]
 	public void GetTradesLoadsEachStoredTradeType()
 	{
 		Load(new CalendarConfig(), TargetXml).SaveToDB(db);
-		AddTrade(1, "Cash", "BUS_CASH", "'Cash', 'EUR', 500");
+		AddTrade(1, "Cash", "BUS_CASH", "'Cash', 'EUR', 500", drilldown: "'{\"COUNTRY\":\"DE\"}'");
+		Execute("INSERT INTO BUS_DRILLDOWN (DD_ID, DRILLDOWN) VALUES (7, '{\"COUNTRY\":\"FR\"}')");
+		AddTrade(10, "Cash", null, null, detailId: "101", ddId: "7");
 		AddTrade(2, "CashFlow", "BUS_CASHFLOW", $"'Fee', 'EUR', 'Fee', {D(2024, 6, 28)}, -250");
 		AddTrade(3, "CashAccount", "BUS_CASHACCOUNT", "'Account', 'EUR', 1000000, 0.02, 'ACT/360', NULL, '3M'");
 		AddTrade(4, "MoneyMarket", "BUS_MONEYMARKET", $"'Deposit', 'EUR', 1000000, {D(2024, 1, 15)}, {D(2024, 7, 15)}, NULL, 0.03, 'ACT/360', 'TARGET'");
@@ -198,9 +235,14 @@ public class FinanceTests : IDisposable
 		List<Trade> trades = Trade.GetTrades(db, new Date(2024, 3, 15));
 
 		Assert.Equal(new[] { typeof(CashTrade), typeof(CashFlowTrade), typeof(CashAccountTrade), typeof(MoneyMarketTrade), typeof(LoanTrade),
-			typeof(BondTrade), typeof(SwapTrade), typeof(EquityTrade), typeof(FundShareTrade) }, trades.OrderBy(t => t.PRIVARA_ID).Select(t => t.GetType()));
+			typeof(BondTrade), typeof(SwapTrade), typeof(EquityTrade), typeof(FundShareTrade), typeof(CashTrade) }, trades.OrderBy(t => t.PRIVARA_ID).Select(t => t.GetType()));
 		Trade Get(int id) => trades.Single(t => t.PRIVARA_ID == id);
 		Assert.All(trades, t => Assert.Equal("TEST", t.SystemID));
+
+		// the drilldown from the row or from BUS_DRILLDOWN, the figures by the trade's own TRADE_DATE_ID, shared details
+		Assert.Equal(("DE", "1.5"), (Content(Get(1), "COUNTRY"), Content(Get(1), "BOOK_VALUE")));
+		Assert.Equal(("FR", "10.5"), (Content(Get(10), "COUNTRY"), Content(Get(10), "BOOK_VALUE")));
+		Assert.Equal(500, Get(10).Single().FlowAmount);
 
 		var account = Get(3).ToList();
 		Assert.Equal(new Date(2024, 3, 31), account[0].FlowDate);
