@@ -250,6 +250,11 @@ public class JobTests : IDisposable
 		Assert.True(query.IsOK, query.Message);
 		Assert.Equal("3,4,5,6,13,14,15,16", Scalar("SELECT group_concat(ID) FROM (SELECT ID FROM T_DATA ORDER BY ID)"));
 
+		// quoted fields may hold the separator
+		File.WriteAllLines(Path_("quoted.csv"), new[] { "\"ID\";\"NAME\"", "7;\"seven; \"\"7\"\"\"" });
+		Assert.True(Run("QUOTED", "<Import><CSV name=\"" + Path_("quoted.csv") + "\" separator=\";\" quoted=\"True\"/><IntoTable name=\"T_DATA\" append=\"True\">" + into).IsOK);
+		Assert.Equal("seven; \"7\"", Scalar("SELECT NAME FROM T_DATA WHERE ID=7"));
+
 		// dates as the CSV's dateformat gives them
 		var days = new TableConfiguration();
 		days.FromXML("<Table name=\"T_DAYS\"><ColumnDefinition name=\"DAY\" content=\"Date\"/></Table>");

@@ -497,7 +497,7 @@ namespace PRIVARA.Jobs
                 SkipLines();
                 if (specification.Header)
                 {
-                    string[] headerList = textReader.ReadLine().Split(specification.Separator, StringSplitOptions.None);
+                    string[] headerList = SplitLine(textReader.ReadLine());
                     for (int i = 0; i < headerList.Length; i++)
                     {
                         string ds = headerList[i].DeepTrim();
@@ -518,7 +518,7 @@ namespace PRIVARA.Jobs
             {
                 List<object[]> result = new List<object[]>();
                 while (!textReader.EndOfStream)
-                    result.Add(Array.ConvertAll<string, string>(textReader.ReadLine().Split(specification.Separator, StringSplitOptions.None), Tools.Trim));
+                    result.Add(Array.ConvertAll<string, string>(SplitLine(textReader.ReadLine()), Tools.Trim));
                 return result;
             }
             public void Close()
@@ -529,6 +529,32 @@ namespace PRIVARA.Jobs
                     textReader = null;
                     stream = null;
                 }
+            }
+
+            private string[] SplitLine(string line)
+            {
+                if (!specification.IsQuoted)
+                    return line.Split(specification.Separator, StringSplitOptions.None);
+                // a quoted field may hold the separator, its quotes are no part of the value ("" is one quote)
+                List<string> fields = new List<string>();
+                StringBuilder field = new StringBuilder();
+                bool inQuotes = false;
+                for (int i = 0; i < line.Length; i++)
+                {
+                    if (line[i] == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                        field.Append(line[++i]);
+                    else if (line[i] == '"')
+                        inQuotes = !inQuotes;
+                    else if (line[i] == specification.Separator && !inQuotes)
+                    {
+                        fields.Add(field.ToString());
+                        field.Clear();
+                    }
+                    else
+                        field.Append(line[i]);
+                }
+                fields.Add(field.ToString());
+                return fields.ToArray();
             }
 
             private void SkipLines()
