@@ -117,6 +117,33 @@ public class ReportTests : IDisposable
 		return page;
 	}
 
+	// runs open; the first visible form that match finds meanwhile is handed to handle
+	static void WithDialog(Action open, Func<Form, bool> match, Action<Form> handle)
+	{
+		bool handled = false;
+		void OnIdle(object? sender, EventArgs e)
+		{
+			if (!handled && Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)) is Form form)
+			{
+				handled = true;
+				handle(form);
+			}
+		}
+		Application.Idle += OnIdle;
+		try
+		{
+			open();
+		}
+		finally
+		{
+			Application.Idle -= OnIdle;
+		}
+		Assert.True(handled, "no dialog opened");
+	}
+
+	static void Click(Form form, string text)
+		=> Controls(form).OfType<System.Windows.Forms.Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+
 	static IEnumerable<Control> Controls(Control control)
 		=> control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
@@ -216,21 +243,16 @@ public class ReportTests : IDisposable
 
 		// Export (Ctrl+T) asks for the file in WinForms' Save As dialog
 		string csv = Path.Combine(dir, "report.csv");
-		void AnswerSaveAs(object? sender, EventArgs e)
+		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Export), f => f.Text == "Save As", dialog =>
 		{
-			if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Save As") is Form dialog)
-			{
-				Controls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = csv;
-				Controls(dialog).OfType<System.Windows.Forms.Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
-			}
-		}
-		Application.Idle += AnswerSaveAs;
-		page.HandleCommand(ToolStripCommandEnum.Export);
-		Application.Idle -= AnswerSaveAs;
+			Controls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = csv;
+			Click(dialog, "Save");
+		});
 		Assert.Equal(new[] { "Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome", "Total\t8000000\t0.0225\t1\t180000",
 			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
 
-		page.HandleCommand(ToolStripCommandEnum.Excel);
+		// Excel (Ctrl+E) writes the workbook into the root directory and says where
+		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
 		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "2026_12_31_Desks.xlsx")))
 		using (var sheet = new StreamReader(excel.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
 			Assert.Contains("140000", sheet.ReadToEnd());
@@ -257,19 +279,11 @@ public class ReportTests : IDisposable
 		Assert.True(page.IsEnabled(ToolStripCommandEnum.SaveDB));
 
 		// a report that is not in the database yet asks for its name
-		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.SaveDB), f => f is InputBox, box =>
 		{
-			timer.Tick += (s, e) =>
-			{
-				foreach (InputBox box in Application.OpenForms.OfType<InputBox>().ToList())
-				{
-					box.ResultControl.Text = "Saved desks";
-					box.DialogResult = DialogResult.OK;
-				}
-			};
-			timer.Start();
-			page.HandleCommand(ToolStripCommandEnum.SaveDB);
-		}
+			((InputBox)box).ResultControl.Text = "Saved desks";
+			Click(box, "OK");
+		});
 		Assert.False(page.IsEnabled(ToolStripCommandEnum.SaveDB));
 
 		ReportConfiguration saved = ReportConfiguration.GetAvailableReports().Single(r => r.Name == "Saved desks");
