@@ -5,7 +5,7 @@ using PRIVARA.GUI;
 namespace PRIVARA.PRIVARAForms;
 
 /// <summary>
-/// The program's grid: styled by TRCGUI, and it takes the command keys (Ctrl+C) before the tool bar does.
+/// The program's grid, styled by TRCGUI. The main form offers it each command key before the tool bar.
 /// </summary>
 [DesignerCategory("")]
 internal class DataGridView : System.Windows.Forms.DataGridView, ICommandKeyReceiver
@@ -24,13 +24,8 @@ internal class DataGridView : System.Windows.Forms.DataGridView, ICommandKeyRece
 		Columns.Clear();
 	}
 
-	public bool ProcessCommandKey(Keys keyData)
-	{
-		if (keyData == (Keys.Control | Keys.C) && GetClipboardContent() is DataObject content)
-		{
-			Clipboard.SetDataObject(content);
-			return true;
-		}
-		return false;
-	}
+	/// <summary>
+	/// Takes no key of its own: the tab's tool bar commands (e.g. the report's copy) and the grid's own keys handle them.
+	/// </summary>
+	public virtual bool ProcessCommandKey(Keys keyData) => false;
 }
