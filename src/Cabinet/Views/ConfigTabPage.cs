@@ -414,7 +414,7 @@ namespace PRIVARA.GUI
                         DialogResult.OK)
                     {
                         this.UpdateAvailableConfigurations();
-                        this.treeView.Nodes.Clear();
+                        this.UpdateLabelAndTreeForNewConfiguration();
                         commandHandler.Clear();
                         this.OnTreeSelection();
                         if (!this.IsInXMLMode)
@@ -650,7 +650,8 @@ namespace PRIVARA.GUI
                     };
                     if (openFileDialog.ShowDialog() == DialogResult.OK)
                     {
-                        XMLTreeNode nd = XMLTreeNode.CreateTree(XMLFile.ParseFile(openFileDialog.FileName), dtdInfo);
+                        var element = XMLFile.ParseFile(openFileDialog.FileName);
+                        XMLTreeNode nd = element == null ? null : XMLTreeNode.CreateTree(element, dtdInfo);
                         if (nd != null)
                         {
                             commandHandler.Add(new ImportCommand(this, nd));
@@ -716,7 +717,7 @@ namespace PRIVARA.GUI
                             var area = new ExcelArea("A2");
                             spreadsheet.Export(area, holidayList);
 
-                            spreadsheet.SetFormat(area.Column(1), System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
+                            spreadsheet.SetFormat(new ExcelArea(1, 2, 1, holidayList.Count + 1), System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern);
 
                             // Check weekend
                             spreadsheet[1, 4] = @"DayOfWeek";
@@ -1030,7 +1031,7 @@ namespace PRIVARA.GUI
         private void UpdateLabelAndTreeForNewConfiguration()
         {
             treeView.Nodes.Clear();
-            if (configNameCombo.SelectedItem is string name)
+            if (configuration.Name is string name)
             {
                 if (configValidFromCombo.SelectedItem is Date validFrom)
                 {
@@ -1205,7 +1206,7 @@ namespace PRIVARA.GUI
                                 string attributeName = attributeGridView[0, e.RowIndex].Value?.ToString();
                                 if (!string.IsNullOrEmpty(attributeName))
                                 {
-                                    var list = dtdInfo.GetAttributeList(node.Text);
+                                    var list = dtdInfo.GetAttributeList(node.ElementName);
                                     if (!list.Contains(attributeName))
                                     {
                                         commandHandler.Add(new EditAttributeCommand(this, node,

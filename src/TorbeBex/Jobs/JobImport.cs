@@ -129,6 +129,7 @@ namespace PRIVARA.Jobs
                 KeyContainer header = dataSource.GetHeader();
                 converter.SetHeaderAndTable(header, newTable);
                 converter.SetDecimalDot(dataSource.DecimalDot);
+                converter.SetDateFormat(dataSource.DateFormat);
 
                 List<object[]> data = dataSource.GetData();
                 dataSource.Close();
@@ -206,6 +207,7 @@ namespace PRIVARA.Jobs
             JobImport Parent { get; }
             IXML Specification { get; }
             char? DecimalDot { get; }
+            string DateFormat { get; }
             void Open();
             KeyContainer GetHeader();
             List<object[]> GetData();
@@ -227,6 +229,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specificationQuery;
             public char? DecimalDot => null;
+            public string DateFormat => null;
 
             internal SourceQuery(SpecificationQuery spec, JobImport parent)
             {
@@ -297,6 +300,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => dataSource?.DecimalDot;
+            public string DateFormat => dataSource?.DateFormat;
 
             internal SourceZip(SpecificationZip spec, JobImport parent)
             {
@@ -357,6 +361,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => null;
+            public string DateFormat => null;
 
             internal SourceExcel(SpecificationExcel spec, JobImport parent)
             {
@@ -368,7 +373,7 @@ namespace PRIVARA.Jobs
 
             public void OpenWithZipFileContent(Stream stream)
             {
-                tempFileName = Path.GetTempFileName();
+                tempFileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx"); // OpenExcel opens only .xlsx names
                 using (FileStream fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     stream.CopyTo(fileStream);
@@ -461,6 +466,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => specification.DecimalDot;
+            public string DateFormat => specification.DateFormat;
 
             internal SourceCSV(SpecificationCSV spec, JobImport parent)
             {
@@ -491,7 +497,7 @@ namespace PRIVARA.Jobs
                 SkipLines();
                 if (specification.Header)
                 {
-                    string[] headerList = textReader.ReadLine().Split(specification.Separator, StringSplitOptions.None);
+                    string[] headerList = SplitLine(textReader.ReadLine());
                     for (int i = 0; i < headerList.Length; i++)
                     {
                         string ds = headerList[i].DeepTrim();
@@ -512,7 +518,7 @@ namespace PRIVARA.Jobs
             {
                 List<object[]> result = new List<object[]>();
                 while (!textReader.EndOfStream)
-                    result.Add(Array.ConvertAll<string, string>(textReader.ReadLine().Split(specification.Separator, StringSplitOptions.None), Tools.Trim));
+                    result.Add(Array.ConvertAll<string, string>(SplitLine(textReader.ReadLine()), Tools.Trim));
                 return result;
             }
             public void Close()
@@ -523,6 +529,32 @@ namespace PRIVARA.Jobs
                     textReader = null;
                     stream = null;
                 }
+            }
+
+            private string[] SplitLine(string line)
+            {
+                if (!specification.IsQuoted)
+                    return line.Split(specification.Separator, StringSplitOptions.None);
+                // a quoted field may hold the separator, its quotes are no part of the value ("" is one quote)
+                List<string> fields = new List<string>();
+                StringBuilder field = new StringBuilder();
+                bool inQuotes = false;
+                for (int i = 0; i < line.Length; i++)
+                {
+                    if (line[i] == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                        field.Append(line[++i]);
+                    else if (line[i] == '"')
+                        inQuotes = !inQuotes;
+                    else if (line[i] == specification.Separator && !inQuotes)
+                    {
+                        fields.Add(field.ToString());
+                        field.Clear();
+                    }
+                    else
+                        field.Append(line[i]);
+                }
+                fields.Add(field.ToString());
+                return fields.ToArray();
             }
 
             private void SkipLines()
@@ -554,6 +586,7 @@ namespace PRIVARA.Jobs
 
             public IXML Specification => specification;
             public char? DecimalDot => specification.DecimalDot;
+            public string DateFormat => specification.DateFormat;
 
             internal SourceXML(SpecificationXML spec, JobImport parent)
             {
@@ -963,6 +996,17 @@ namespace PRIVARA.Jobs
                 {
                     if (item is ConverterDouble converter)
                         converter.DecimalSeparator = decimalDot;
+                }
+            }
+
+            internal void SetDateFormat(string dateFormat)
+            {
+                foreach (IConverter item in converterArray)
+                {
+                    if (item is ConverterDate date)
+                        date.DateFormat = dateFormat;
+                    else if (item is ConverterDateTime dateTime)
+                        dateTime.DateFormat = dateFormat;
                 }
             }
 
