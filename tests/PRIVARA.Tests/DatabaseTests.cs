@@ -156,6 +156,26 @@ public class DatabaseTests : IDisposable
 	}
 
 	[Fact]
+	public void PackageSQLRunsInOneTransactionOrStatementByStatement()
+	{
+		using var db = new Database("SQL", DatabaseType.SQLite, CreateDatabase("sql"));
+		string zip = Path.Combine(directory, "sql.zip");
+		using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+		{
+			void Add(string name, string content)
+			{
+				using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+				writer.Write(content);
+			}
+			Add("ValidFrom.txt", "2024-01-31");
+			Add("08_ExecuteSQL/A.xml", "<ExecuteSQL transaction=\"True\"><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Canceled', 'A')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
+			Add("08_ExecuteSQL/B.xml", "<ExecuteSQL><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Matured', 'B')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
+		}
+		ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(db, zip));
+		Assert.Equal("B", Scalar(db, "SELECT group_concat(CUSTOM_NAME) FROM BUS_STATIC_DATA_NAMES"));
+	}
+
+	[Fact]
 	public void SQLiteFunctionsRunInQueries()
 	{
 		using var db = new Database("F", DatabaseType.SQLite, Path.Combine(directory, "functions.sqlite3"));
