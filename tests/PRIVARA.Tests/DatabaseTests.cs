@@ -127,6 +127,11 @@ public class DatabaseTests : IDisposable
 		changed.SaveToDB(db);
 		Assert.Equal(TableDifference.NoDifference, db.Compare(changed, db.GetTableConfiguration("T_TEST")));
 		Assert.Equal(1L, Scalar(db, "SELECT COUNT(*) FROM T_TEST"));
+
+		// deleting the configuration drops the table and keeps its rows in BAK_T_TEST
+		changed.DeleteFromDB(db);
+		Assert.Null(db.GetTableConfiguration("T_TEST"));
+		Assert.Equal(1L, Scalar(db, "SELECT COUNT(*) FROM BAK_T_TEST"));
 	}
 
 	[Fact]
