@@ -262,6 +262,7 @@ public class ApplicationTests : IDisposable
 	{
 		string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PRIVARA-Software", "UserSettings.xml");
 		string? saved = File.Exists(settingsFile) ? File.ReadAllText(settingsFile) : null;
+		Font font = PRIVARAGlobalSettings.Font;
 		try
 		{
 			float size = PRIVARAGlobalSettings.Font.Size < 13 ? 14 : 10;
@@ -284,6 +285,7 @@ public class ApplicationTests : IDisposable
 				File.Delete(settingsFile);
 			else
 				File.WriteAllText(settingsFile, saved);
+			typeof(UserSettings).GetProperty("Font")!.SetValue(PRIVARAGlobalSettings.UserSettings, font);  // the other tests keep their font
 		}
 	}
 
