@@ -285,7 +285,7 @@ public class ApplicationTests : IDisposable
 				File.Delete(settingsFile);
 			else
 				File.WriteAllText(settingsFile, saved);
-			typeof(UserSettings).GetProperty("Font")!.SetValue(PRIVARAGlobalSettings.UserSettings, font);  // the other tests keep their font
+			typeof(UserSettings).GetProperty("Font", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(PRIVARAGlobalSettings.UserSettings, font);  // the other tests keep their font
 		}
 	}
 
