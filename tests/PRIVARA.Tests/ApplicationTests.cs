@@ -13,6 +13,7 @@ public class ApplicationTests : IDisposable
 	private static readonly string ExePath = typeof(PRIVARAApplication).Assembly.Location;
 	private readonly string folder = Path.Combine(Path.GetTempPath(), "PRIVARA.ApplicationTests." + Guid.NewGuid().ToString("N"));
 	private readonly PRIVARAMainForm mainForm;
+	private readonly Core.Date referenceDate = PRIVARAGlobalSettings.ReferenceDate;
 
 	public ApplicationTests()
 	{
@@ -52,6 +53,8 @@ public class ApplicationTests : IDisposable
 		foreach (var database in PRIVARAGlobalSettings.CurrentDatabases)
 			database.Close();
 		PRIVARAGlobalSettings.The!.Clear();
+		PRIVARAGlobalSettings.GlobalSettingsFile = null;
+		PRIVARAGlobalSettings.ReferenceDate = referenceDate;
 		try { Directory.Delete(folder, true); } catch (IOException) { }
 	}
 
