@@ -13,6 +13,7 @@ public class ApplicationTests : IDisposable
 	private static readonly string ExePath = typeof(PRIVARAApplication).Assembly.Location;
 	private readonly string folder = Path.Combine(Path.GetTempPath(), "PRIVARA.ApplicationTests." + Guid.NewGuid().ToString("N"));
 	private readonly PRIVARAMainForm mainForm;
+	private readonly Core.Date referenceDate = PRIVARAGlobalSettings.ReferenceDate;
 
 	public ApplicationTests()
 	{
@@ -52,6 +53,8 @@ public class ApplicationTests : IDisposable
 		foreach (var database in PRIVARAGlobalSettings.CurrentDatabases)
 			database.Close();
 		PRIVARAGlobalSettings.The!.Clear();
+		PRIVARAGlobalSettings.GlobalSettingsFile = null;
+		PRIVARAGlobalSettings.ReferenceDate = referenceDate;
 		try { Directory.Delete(folder, true); } catch (IOException) { }
 	}
 
@@ -262,6 +265,7 @@ public class ApplicationTests : IDisposable
 	{
 		string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PRIVARA-Software", "UserSettings.xml");
 		string? saved = File.Exists(settingsFile) ? File.ReadAllText(settingsFile) : null;
+		Font font = PRIVARAGlobalSettings.Font;
 		try
 		{
 			float size = PRIVARAGlobalSettings.Font.Size < 13 ? 14 : 10;
@@ -284,6 +288,7 @@ public class ApplicationTests : IDisposable
 				File.Delete(settingsFile);
 			else
 				File.WriteAllText(settingsFile, saved);
+			typeof(UserSettings).GetProperty("Font", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(PRIVARAGlobalSettings.UserSettings, font);  // the other tests keep their font
 		}
 	}
 
