@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Xml;
 using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
@@ -13,58 +12,9 @@ namespace PRIVARA.Tests;
 [Collection("PRIVARA")]
 public class DatabaseTests : IDisposable
 {
-	readonly string directory = Path.Combine(Path.GetTempPath(), "PRIVARA_DatabaseTests_" + Guid.NewGuid().ToString("N"));
+	readonly TestDatabase test = new();
 
-	public DatabaseTests()
-	{
-		Directory.CreateDirectory(directory);
-		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
-		string package = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip");
-		packageCopied = !File.Exists(PRIVARAApplication.InitialDatabaseConfiguration);
-		File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration, true);
-	}
-
-	readonly bool packageCopied;
-
-	public void Dispose()
-	{
-		if (packageCopied)
-			File.Delete(PRIVARAApplication.InitialDatabaseConfiguration);
-		PRIVARAGlobalSettings.The?.Dispose();
-		PRIVARAGlobalSettings.The?.Clear();
-		try { Directory.Delete(directory, true); } catch (IOException) { }
-	}
-
-	// OpenAndLoadZip reports by message boxes; they are closed as soon as they show
-	static void ClosingMessageBoxes(Action action)
-	{
-		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-		timer.Tick += (s, e) =>
-		{
-			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-				if (form.Modal) form.Close();
-		};
-		timer.Start();
-		action();
-	}
-
-	string CreateDatabase(string name)
-	{
-		string file = Path.Combine(directory, name + ".sqlite3");
-		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
-		return file;
-	}
-
-	// the global settings of a PRIVARA.xml with one SQLite entity: its database becomes the primary database
-	Database OpenAsPrimary(string file)
-	{
-		PRIVARAGlobalSettings.The?.Dispose();
-		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
-		var xml = new XmlDocument();
-		xml.LoadXml("<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>" + file + "</Connection></Entity></PRIVARAGlobalSettings>");
-		settings.FromXML(xml.DocumentElement!);
-		return PRIVARAGlobalSettings.PrimaryDatabase!;
-	}
+	public void Dispose() => test.Dispose();
 
 	static TableConfiguration Table(string xml)
 	{
@@ -85,7 +35,7 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void CreateSQLiteDBLoadsTheInitialPackage()
 	{
-		Database db = OpenAsPrimary(CreateDatabase("initial"));
+		Database db = test.Open("initial");
 
 		List<string> expected;
 		using (var zip = ZipFile.OpenRead(PRIVARAApplication.InitialDatabaseConfiguration))
@@ -103,7 +53,7 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void SavingATableConfigurationCreatesAndThenRebuildsTheTable()
 	{
-		Database db = OpenAsPrimary(CreateDatabase("save"));
+		Database db = test.Open("save");
 		Assert.Null(db.GetTableConfiguration("T_TEST"));
 
 		Table("<Table name=\"T_TEST\"><ColumnDefinition name=\"A\" content=\"Int\"/><ColumnDefinition name=\"B\" content=\"Tenor\" nullable=\"True\"/>"
@@ -137,13 +87,13 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void ExportedPackageLoadsIntoASecondDatabase()
 	{
-		Database first = OpenAsPrimary(CreateDatabase("first"));
+		Database first = test.Open("first");
 		Table("<Table name=\"T_CUSTOM\"><ColumnDefinition name=\"ID\" content=\"AutoIndex\"/><ColumnDefinition name=\"D\" content=\"Date\"/>"
 			+ "<PrimaryKey><Column name=\"ID\"/></PrimaryKey></Table>").SaveToDB(first);
 		var calendar = new CalendarConfig();
 		calendar.FromXML("<Calendar name=\"TARGET\"><DayOfWeek name=\"Saturday\"/></Calendar>");
 		calendar.SaveToDB(first);
-		string zip = Path.Combine(directory, "export.zip");
+		string zip = Path.Combine(test.Folder, "export.zip");
 		DatabasePackage.SaveCurrentConfigurations(zip);
 		using (var archive = ZipFile.OpenRead(zip))
 		{
@@ -151,8 +101,8 @@ public class DatabaseTests : IDisposable
 			Assert.Contains(archive.Entries, e => e.FullName == "Initial/01_Table/AUDIT_RUN.xml");
 		}
 
-		using var second = new Database("SECOND", DatabaseType.SQLite, CreateDatabase("second"));
-		ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(second, zip));
+		using var second = new Database("SECOND", DatabaseType.SQLite, test.Create("second"));
+		TestDatabase.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(second, zip));
 
 		Assert.Equal(TableNames(first), TableNames(second));
 		foreach (TableConfiguration table in first.GetTableConfiguration())
@@ -163,8 +113,8 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void PackageSQLRunsInOneTransactionOrStatementByStatement()
 	{
-		using var db = new Database("SQL", DatabaseType.SQLite, CreateDatabase("sql"));
-		string zip = Path.Combine(directory, "sql.zip");
+		using var db = new Database("SQL", DatabaseType.SQLite, test.Create("sql"));
+		string zip = Path.Combine(test.Folder, "sql.zip");
 		using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
 		{
 			void Add(string name, string content)
@@ -176,14 +126,14 @@ public class DatabaseTests : IDisposable
 			Add("08_ExecuteSQL/A.xml", "<ExecuteSQL transaction=\"True\"><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Canceled', 'A')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
 			Add("08_ExecuteSQL/B.xml", "<ExecuteSQL><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Matured', 'B')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
 		}
-		ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(db, zip));
+		TestDatabase.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(db, zip));
 		Assert.Equal("B", Scalar(db, "SELECT group_concat(CUSTOM_NAME) FROM BUS_STATIC_DATA_NAMES"));
 	}
 
 	[Fact]
 	public void SQLiteFunctionsRunInQueries()
 	{
-		using var db = new Database("F", DatabaseType.SQLite, Path.Combine(directory, "functions.sqlite3"));
+		using var db = new Database("F", DatabaseType.SQLite, Path.Combine(test.Folder, "functions.sqlite3"));
 		Assert.Equal((long)Parser.GetRatingID("AA"), Scalar(db, "SELECT rating('AA')"));
 		Assert.Equal("AA", Scalar(db, "SELECT ratingStr(rating('AA'))"));
 		Assert.Equal(45031L, Scalar(db, "SELECT addTenor(45000, '1M')")); // 2023-03-15 + 1M
@@ -199,12 +149,12 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void CopyAndOptimizeTheDatabase()
 	{
-		Database db = OpenAsPrimary(CreateDatabase("copy"));
+		Database db = test.Open("copy");
 		using (Command insert = db.CreateCommand("INSERT INTO BUS_STATIC_DATA_NAMES (INTERNAL_NAME, CUSTOM_NAME) VALUES ('Canceled', 'Storniert')"))
 			insert.ExecuteNonQuery();
-		Assert.Equal(new[] { Path.Combine(directory, "copy.sqlite3") }, db.Files);
+		Assert.Equal(new[] { Path.Combine(test.Folder, "copy.sqlite3") }, db.Files);
 
-		string backup = Path.Combine(directory, "backup.sqlite3");
+		string backup = Path.Combine(test.Folder, "backup.sqlite3");
 		db.BackupDatabase(backup);
 		using (var copy = new Database("COPY", DatabaseType.SQLite, backup))
 		{
@@ -219,7 +169,7 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void TransactionsNestAndAFailedWriteLeavesTheTableAsItWas()
 	{
-		using var db = new Database("T", DatabaseType.SQLite, Path.Combine(directory, "transactions.sqlite3"));
+		using var db = new Database("T", DatabaseType.SQLite, Path.Combine(test.Folder, "transactions.sqlite3"));
 		db.Rollback(); // without a transaction: nothing to do
 		TableConfiguration table = Table("<Table name=\"T_ROWS\"><ColumnDefinition name=\"ID\" content=\"AutoIndex\"/><ColumnDefinition name=\"D\" content=\"Date\"/>"
 			+ "<ColumnDefinition name=\"N\" content=\"Text\"/><PrimaryKey><Column name=\"ID\"/></PrimaryKey></Table>");
@@ -243,7 +193,7 @@ public class DatabaseTests : IDisposable
 	[Fact]
 	public void DatabaseMenuTabsOpenAndTheQueryTabShowsItsResult()
 	{
-		Database db = OpenAsPrimary(CreateDatabase("tabs"));
+		Database db = test.Open("tabs");
 		using var form = new PRIVARAMainForm();
 		form.Show();
 		var overview = new DatabaseOverviewTabPage();
@@ -269,12 +219,12 @@ public class DatabaseTests : IDisposable
 		Assert.Equal("AA", result[0, 0].Value);
 
 		// its CSV and Excel exports
-		string csv = Path.Combine(directory, "query.csv");
+		string csv = Path.Combine(test.Folder, "query.csv");
 		using (var file = new CSVFile(csv, FileMode.Create))
 			file.Export(result);
 		Assert.Equal(3, File.ReadAllLines(csv).Length);
 		Assert.Contains("AA", File.ReadAllText(csv));
-		string xlsx = Path.Combine(directory, "query.xlsx");
+		string xlsx = Path.Combine(test.Folder, "query.xlsx");
 		using (var spreadsheet = PRIVARAGlobalSettings.GetSpreadsheetObject())
 		{
 			spreadsheet.CreateNew(xlsx, "SQLQuery");

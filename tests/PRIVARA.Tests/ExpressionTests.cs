@@ -109,56 +109,35 @@ public class ExpressionTests
 	[Fact]
 	public void FormulaColumnsOfAReportShowWhatTheirExpressionsCompute()
 	{
-		string dir = Path.Combine(Path.GetTempPath(), "PRIVARA_ExpressionTests_" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(dir);
-		try
+		using var test = new TestDatabase();
+		test.Open("expression", "BANK");
+		var refDate = new Date(2026, 12, 31);
+		PRIVARAGlobalSettings.ReferenceDate = refDate;
+		int id = 0;
+		foreach (var (currency, amount) in new[] { ("EUR", 500), ("USD", 300), ("USD", 700) })
 		{
-			if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-				File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip"), PRIVARAApplication.InitialDatabaseConfiguration);
-			string file = Path.Combine(dir, "expression.sqlite3");
-			using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+			id++;
+			foreach (string sql in new[] { $"INSERT INTO BUS_TRADE_ID (PRIVARA_ID, SYSTEM_ID, TRADE_ID) VALUES ({id}, 'TEST', 'T{id}')",
+				$"INSERT INTO BUS_TRADE (TRADE_DATE_ID, PRIVARA_ID, DATE, TRADE_TYPE) VALUES ({100 + id}, {id}, {refDate.ExcelDate}, 'Cash')",
+				$"INSERT INTO BUS_CASH VALUES ({100 + id}, 'Cash', '{currency}', {amount})" })
 			{
-				// the new database is reported in a message box: close it as soon as it shows
-				timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
-				timer.Start();
-				Database.CreateSQLiteDB(file);
+				using Command command = PRIVARAGlobalSettings.PrimaryDatabase!.CreateCommand(sql);
+				command.ExecuteNonQuery();
 			}
-			PRIVARAGlobalSettings.The?.Dispose();
-			(PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings()).FromXML(XMLFile.Parse(
-				$"<PRIVARAGlobalSettings><Entity name=\"BANK\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
-			var refDate = new Date(2026, 12, 31);
-			PRIVARAGlobalSettings.ReferenceDate = refDate;
-			int id = 0;
-			foreach (var (currency, amount) in new[] { ("EUR", 500), ("USD", 300), ("USD", 700) })
-			{
-				id++;
-				foreach (string sql in new[] { $"INSERT INTO BUS_TRADE_ID (PRIVARA_ID, SYSTEM_ID, TRADE_ID) VALUES ({id}, 'TEST', 'T{id}')",
-					$"INSERT INTO BUS_TRADE (TRADE_DATE_ID, PRIVARA_ID, DATE, TRADE_TYPE) VALUES ({100 + id}, {id}, {refDate.ExcelDate}, 'Cash')",
-					$"INSERT INTO BUS_CASH VALUES ({100 + id}, 'Cash', '{currency}', {amount})" })
-				{
-					using Command command = PRIVARAGlobalSettings.PrimaryDatabase!.CreateCommand(sql);
-					command.ExecuteNonQuery();
-				}
-			}
-			var report = new ReportConfiguration();
-			report.FromXML(XMLFile.Parse("<Report name=\"Formulas\" currency=\"EUR\"><Engine><Trade/><Condition>Currency = 'EUR' OR Notional &lt; 400</Condition></Engine><Columns>"
-				+ "<SimpleColumn key=\"Notional\" agg=\"SUM\" visible=\"True\"/>"
-				+ "<FormulaColumn name=\"Twice\" agg=\"SUM\" visible=\"True\">[Notional] * 2 - 1</FormulaColumn>"
-				+ "<FormulaColumn name=\"Half\" agg=\"FORMULA\" visible=\"True\">CASE WHEN @Level = 0 THEN [Twice] / 2 ELSE -1 END</FormulaColumn></Columns></Report>"));
-
-			ReportData data = report.ProvideData();
-			ReportNode root = ReportNode.CreateRootNode(data, report);
-
-			ReportingColumn twice = report.ColumnCollection[2], half = report.ColumnCollection[3];
-			Assert.Equal(new object[] { 599.0, 999.0 }, data.ItemList.Select(line => line[twice.DataIndex].ExpressionValue).OrderBy(v => v));
-			Assert.Equal(1598.0, root.NodeLineItem[twice.NodeIndex].ExpressionValue);
-			Assert.Equal(799.0, root.NodeLineItem[half.NodeIndex].ExpressionValue);
 		}
-		finally
-		{
-			PRIVARAGlobalSettings.The?.Dispose();
-			try { Directory.Delete(dir, true); } catch (IOException) { }
-		}
+		var report = new ReportConfiguration();
+		report.FromXML(XMLFile.Parse("<Report name=\"Formulas\" currency=\"EUR\"><Engine><Trade/><Condition>Currency = 'EUR' OR Notional &lt; 400</Condition></Engine><Columns>"
+			+ "<SimpleColumn key=\"Notional\" agg=\"SUM\" visible=\"True\"/>"
+			+ "<FormulaColumn name=\"Twice\" agg=\"SUM\" visible=\"True\">[Notional] * 2 - 1</FormulaColumn>"
+			+ "<FormulaColumn name=\"Half\" agg=\"FORMULA\" visible=\"True\">CASE WHEN @Level = 0 THEN [Twice] / 2 ELSE -1 END</FormulaColumn></Columns></Report>"));
+
+		ReportData data = report.ProvideData();
+		ReportNode root = ReportNode.CreateRootNode(data, report);
+
+		ReportingColumn twice = report.ColumnCollection[2], half = report.ColumnCollection[3];
+		Assert.Equal(new object[] { 599.0, 999.0 }, data.ItemList.Select(line => line[twice.DataIndex].ExpressionValue).OrderBy(v => v));
+		Assert.Equal(1598.0, root.NodeLineItem[twice.NodeIndex].ExpressionValue);
+		Assert.Equal(799.0, root.NodeLineItem[half.NodeIndex].ExpressionValue);
 	}
 
 	[Fact]

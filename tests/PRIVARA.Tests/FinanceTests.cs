@@ -23,43 +23,16 @@ public class FinanceTests : IDisposable
 		+ "<Swap quote_id=\"EUR_SW_3Y\" tenor=\"3Y\" fix_leg_tenor=\"1Y\" float_leg_tenor=\"6M\" fix_daycount=\"30/360\" float_daycount=\"ACT/360\" spot=\"2\"/>"
 		+ "</Instruments></IRCurve>";
 
-	private readonly string directory = Path.Combine(Path.GetTempPath(), "PRIVARA_FinanceTests_" + Guid.NewGuid().ToString("N"));
+	private readonly TestDatabase test = new();
 	private readonly Date savedReferenceDate = PRIVARAGlobalSettings.ReferenceDate;
 	private readonly Database db;
 
-	public FinanceTests()
-	{
-		Directory.CreateDirectory(directory);
-		// the program reads the initial package <exe>.zip beside its executable: put the built PRIVARA.zip beside the test host
-		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
-		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			try { File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration); } catch (IOException) { } // another test run put it there
-		string file = Path.Combine(directory, "finance.sqlite3");
-		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
-		PRIVARAGlobalSettings.The?.Dispose();
-		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
-		settings.FromXML(XMLFile.Parse($"<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>"));
-		db = PRIVARAGlobalSettings.PrimaryDatabase!;
-	}
+	public FinanceTests() => db = test.Open("finance");
 
 	public void Dispose()
 	{
 		PRIVARAGlobalSettings.ReferenceDate = savedReferenceDate;
-		PRIVARAGlobalSettings.The?.Dispose();
-		try { Directory.Delete(directory, true); } catch (IOException) { }
-	}
-
-	// OpenAndLoadZip reports by message boxes; they are closed as soon as they show
-	private static void ClosingMessageBoxes(Action action)
-	{
-		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-		timer.Tick += (s, e) =>
-		{
-			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-				if (form.Modal) form.Close();
-		};
-		timer.Start();
-		action();
+		test.Dispose();
 	}
 
 	private static T Load<T>(T config, string xml) where T : AbstractConfiguration

@@ -16,49 +16,21 @@ namespace PRIVARA.Tests;
 [Collection("PRIVARA")]
 public class JobTests : IDisposable
 {
-	readonly string directory = Path.Combine(Path.GetTempPath(), "PRIVARA_JobTests_" + Guid.NewGuid().ToString("N"));
+	readonly TestDatabase test = new();
 	readonly Database db;
 
 	public JobTests()
 	{
-		Directory.CreateDirectory(directory);
-		string package = Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip");
-		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(package, PRIVARAApplication.InitialDatabaseConfiguration);
-		string file = Path.Combine(directory, "jobs.sqlite3");
-		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
-		PRIVARAGlobalSettings.The?.Dispose();
-		var settings = PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings();
-		var xml = new XmlDocument();
-		xml.LoadXml("<PRIVARAGlobalSettings><Entity name=\"TEST\"><Database type=\"SQLite\"/><Connection>" + file + "</Connection></Entity></PRIVARAGlobalSettings>");
-		settings.FromXML(xml.DocumentElement!);
-		db = PRIVARAGlobalSettings.PrimaryDatabase!;
+		db = test.Open("jobs");
 		var table = new TableConfiguration();
 		table.FromXML("<Table name=\"T_DATA\"><ColumnDefinition name=\"ID\" content=\"Int\"/><ColumnDefinition name=\"NAME\" content=\"Text\" nullable=\"True\"/>"
 			+ "<ColumnDefinition name=\"VALUE\" content=\"Double\" nullable=\"True\"/></Table>");
 		table.SaveToDB(db);
 	}
 
-	public void Dispose()
-	{
-		PRIVARAGlobalSettings.The?.Dispose();
-		try { Directory.Delete(directory, true); } catch (IOException) { }
-	}
+	public void Dispose() => test.Dispose();
 
-	// the program reports by message boxes; they are closed as soon as they show
-	static void ClosingMessageBoxes(Action action)
-	{
-		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-		timer.Tick += (s, e) =>
-		{
-			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-				if (form.Modal) form.Close();
-		};
-		timer.Start();
-		action();
-	}
-
-	string Path_(string name) => Path.Combine(directory, name);
+	string Path_(string name) => Path.Combine(test.Folder, name);
 
 	void SaveJob(string name, string jobs)
 	{
@@ -529,7 +501,7 @@ public class JobTests : IDisposable
 		{
 			RunPlan("<Plan name=\"HOLIDAY\"><Job name=\"ONE\"/></Plan>", page =>
 			{
-				ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.StartAll));
+				TestDatabase.ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.StartAll));
 				Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN"));
 				Assert.True(page.Add("ONE"));
 				WaitForRuns(1);
@@ -554,7 +526,7 @@ public class JobTests : IDisposable
 		Assert.True(copy.IsOK, copy.Message);
 		Date today = PRIVARAGlobalSettings.ReferenceDate;
 		Assert.Equal(new[] { "copy_" + today.Year.ToString("0000") + today.Month.ToString("00") + today.Day.ToString("00") + ".sqlite3", "copy_other.sqlite3" },
-			Directory.GetFiles(directory, "copy_*").Select(Path.GetFileName).OrderBy(n => n));
+			Directory.GetFiles(test.Folder, "copy_*").Select(Path.GetFileName).OrderBy(n => n));
 		Assert.True(JobRun.Execute("COPY", false).IsError);
 	}
 }

@@ -1,4 +1,3 @@
-using System.Xml;
 using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
@@ -15,37 +14,16 @@ namespace PRIVARA.Tests;
 public class ReportTests : IDisposable
 {
 	static readonly Date RefDate = new Date(2026, 12, 31);
-	readonly string dir;
+	readonly TestDatabase test = new();
 	readonly Database db;
 
 	public ReportTests()
 	{
-		dir = Path.Combine(Path.GetTempPath(), "PRIVARA_ReportTests_" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(dir);
-		// the program reads its initial package <exe>.zip beside the executable: the built PRIVARA.zip goes beside the test host
-		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Database).Assembly.Location)!, "PRIVARA.zip"), PRIVARAApplication.InitialDatabaseConfiguration);
-		string file = Path.Combine(dir, "report.sqlite3");
-		using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-		{
-			// loading the package reports by a message box: close it as it shows
-			timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList().ForEach(f => f.Close());
-			timer.Start();
-			Database.CreateSQLiteDB(file);
-		}
-		var settings = new XmlDocument();
-		settings.LoadXml($"<PRIVARAGlobalSettings><RootDirectory>{dir}</RootDirectory><Entity name=\"BANK\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");
-		PRIVARAGlobalSettings.The?.Dispose();
-		(PRIVARAGlobalSettings.The ?? new PRIVARAGlobalSettings()).FromXML(settings.DocumentElement!);
-		db = PRIVARAGlobalSettings.PrimaryDatabase!;
+		db = test.Open("report", "BANK");
 		PRIVARAGlobalSettings.ReferenceDate = RefDate;
 	}
 
-	public void Dispose()
-	{
-		PRIVARAGlobalSettings.The?.Dispose();
-		try { Directory.Delete(dir, true); } catch (IOException) { }
-	}
+	public void Dispose() => test.Dispose();
 
 	int Insert(string sql, params object[] values)
 	{
@@ -242,7 +220,7 @@ public class ReportTests : IDisposable
 		Assert.Equal(3, table.RowCount);
 
 		// Export (Ctrl+T) asks for the file in WinForms' Save As dialog
-		string csv = Path.Combine(dir, "report.csv");
+		string csv = Path.Combine(test.Folder, "report.csv");
 		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Export), f => f.Text == "Save As", dialog =>
 		{
 			Controls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = csv;
@@ -253,7 +231,7 @@ public class ReportTests : IDisposable
 
 		// Excel (Ctrl+E) writes the workbook into the root directory and says where
 		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
-		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(dir, "2026_12_31_Desks.xlsx")))
+		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(test.Folder, "2026_12_31_Desks.xlsx")))
 		using (var sheet = new StreamReader(excel.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
 			Assert.Contains("140000", sheet.ReadToEnd());
 	}
@@ -295,7 +273,7 @@ public class ReportTests : IDisposable
 		Assert.Equal(written.ToString(), read.ToString());
 
 		// the Export job of a plan writes the saved report
-		string csv = Path.Combine(dir, "job.csv");
+		string csv = Path.Combine(test.Folder, "job.csv");
 		var job = new JobExport();
 		job.FromXML(XMLFile.Parse($"<Export><Report name=\"Saved desks\"/><CSV name=\"{csv}\" header=\"True\" quoted=\"False\" append=\"False\"/></Export>"));
 		Assert.Equal(0, job.Run());
