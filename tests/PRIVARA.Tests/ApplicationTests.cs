@@ -18,9 +18,7 @@ public class ApplicationTests : IDisposable
 	public ApplicationTests()
 	{
 		Directory.CreateDirectory(folder);
-		// the program reads its package <exe>.zip beside its executable: the built PRIVARA.zip goes beside the test host
-		if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-			File.Copy(Path.ChangeExtension(ExePath, ".zip"), PRIVARAApplication.InitialDatabaseConfiguration);
+		TestDatabase.InstallPackage();
 		SetStatic("License", Core.License.LoadLicense(folder));
 		SetStatic("Version", new Version(FileVersionInfo.GetVersionInfo(ExePath).ProductVersion));
 		if (PRIVARAGlobalSettings.The is null)
@@ -78,32 +76,6 @@ public class ApplicationTests : IDisposable
 	private ToolStripItem Button(ToolStripCommandEnum command)
 		=> mainForm.ToolStrip.Items.Cast<ToolStripItem>().Single(i => command.Equals(i.Tag));
 
-	/// <summary>Runs <paramref name="open"/>; the first form that <paramref name="match"/> finds while it runs is handed to <paramref name="handle"/>.</summary>
-	private static void WithDialog(Action open, Func<Form, bool> match, Action<Form> handle)
-	{
-		bool handled = false;
-		void OnIdle(object sender, EventArgs e)
-		{
-			if (handled)
-				return;
-			Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
-			if (form is null)
-				return;
-			handled = true;
-			handle(form);
-		}
-		Application.Idle += OnIdle;
-		try
-		{
-			open();
-		}
-		finally
-		{
-			Application.Idle -= OnIdle;
-		}
-		Assert.True(handled, "no dialog opened");
-	}
-
 	private static IEnumerable<T> Find<T>(Control control) where T : Control
 	{
 		foreach (Control child in control.Controls)
@@ -120,7 +92,7 @@ public class ApplicationTests : IDisposable
 
 	/// <summary>Answers WinForms' file dialog (Save As / Open) with <paramref name="file"/>.</summary>
 	private static void WithFileDialog(Action open, string file)
-		=> WithDialog(open, f => f.Text is "Save As" or "Open", form =>
+		=> TestDialogs.WithDialog(open, f => f.Text is "Save As" or "Open", form =>
 		{
 			Find<ComboBox>(form).First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = file;
 			Click(form, form.Text == "Open" ? "Open" : "Save");
@@ -199,7 +171,7 @@ public class ApplicationTests : IDisposable
 	public void DateDatabaseSetsTheReferenceDate()
 	{
 		PRIVARAGlobalSettings.CreateInitialConfigFile(Path.Combine(folder, "PRIVARA.xml"));
-		WithDialog(Menu("App", "Date/Database ...").PerformClick, f => f is DateDatabaseDialog, dialog =>
+		TestDialogs.WithDialog(Menu("App", "Date/Database ...").PerformClick, f => f is DateDatabaseDialog, dialog =>
 		{
 			Find<DateTimePicker>(dialog).Single().Value = new DateTime(2025, 6, 30);
 			Click(dialog, "OK");
@@ -229,12 +201,12 @@ public class ApplicationTests : IDisposable
 
 		// Excel writes the log into a workbook in the root directory and says where
 		PRIVARAGlobalSettings.CreateInitialConfigFile(Path.Combine(folder, "PRIVARA.xml"));
-		WithDialog(Button(ToolStripCommandEnum.Excel).PerformClick, f => f is PRIVARAForms.Dialog, dialog => Click(dialog, "OK"));
+		TestDialogs.WithDialog(Button(ToolStripCommandEnum.Excel).PerformClick, f => f is PRIVARAForms.Dialog, dialog => Click(dialog, "OK"));
 		string workbook = Directory.GetFiles(folder, "*_Output.xlsx").Single();
 		using (var zip = System.IO.Compression.ZipFile.OpenRead(workbook))
 			Assert.Contains(zip.Entries, entry => new StreamReader(entry.Open()).ReadToEnd().Contains("second line"));
 
-		WithDialog(Button(ToolStripCommandEnum.Print).PerformClick, f => f.Text == "Print", dialog => Click(dialog, "Cancel"));
+		TestDialogs.WithDialog(Button(ToolStripCommandEnum.Print).PerformClick, f => f.Text == "Print", dialog => Click(dialog, "Cancel"));
 
 		// the hot key Ctrl+Del reaches the tab: the log is cleared
 		var message = new Message();
@@ -269,9 +241,9 @@ public class ApplicationTests : IDisposable
 		try
 		{
 			float size = PRIVARAGlobalSettings.Font.Size < 13 ? 14 : 10;
-			WithDialog(Menu("App", "User settings ...").PerformClick, f => f.GetType().Name == "UserSettingsForm", form =>
+			TestDialogs.WithDialog(Menu("App", "User settings ...").PerformClick, f => f.GetType().Name == "UserSettingsForm", form =>
 			{
-				WithDialog(() => Click(form, "Font"), f => f.Text == "Font", fontDialog =>
+				TestDialogs.WithDialog(() => Click(form, "Font"), f => f.Text == "Font", fontDialog =>
 				{
 					ListBox sizes = Find<ListBox>(fontDialog).First(l => l.Items.Cast<object>().Any(i => i.ToString() == "8"));
 					sizes.SelectedIndex = sizes.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf(size.ToString());
@@ -363,7 +335,7 @@ public class ApplicationTests : IDisposable
 		Environment.SetEnvironmentVariable("PATH", "");
 		try
 		{
-			WithDialog(Menu("Help", "SQLite").PerformClick, f => f is CannotOpenLinkDialog, dialog =>
+			TestDialogs.WithDialog(Menu("Help", "SQLite").PerformClick, f => f is CannotOpenLinkDialog, dialog =>
 			{
 				Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == "http://www.sqlite.org/lang.html");
 				Click(dialog, "OK");
@@ -378,7 +350,7 @@ public class ApplicationTests : IDisposable
 	[Fact]
 	public void AboutShowsTheVersion()
 	{
-		WithDialog(Menu("Help", "About").PerformClick, f => f is AboutDialog, dialog =>
+		TestDialogs.WithDialog(Menu("Help", "About").PerformClick, f => f is AboutDialog, dialog =>
 		{
 			Assert.Contains(Find<PRIVARAForms.Label>(dialog), label => label.Text == PRIVARAApplication.Version.ToString());
 			dialog.Close();

@@ -564,16 +564,9 @@ public class ConfigEditorTests
 			Directory = Path.Combine(Path.GetTempPath(), "PRIVARA.ConfigEditorTests", Guid.NewGuid().ToString("N"));
 			System.IO.Directory.CreateDirectory(Directory);
 			string file = Path.Combine(Directory, "PRIVARA.sqlite3");
+			TestDatabase.InstallPackage();
 			using (new ModalDialogs())
-			{
 				Database.CreateSQLiteDB(file);
-				if (!File.Exists(PRIVARAApplication.InitialDatabaseConfiguration))
-				{
-					// under the test host the program's <exe>.zip is the built PRIVARA.zip beside the tests: load it as CreateSQLiteDB does
-					using var database = new Database("Test", DatabaseType.SQLite, file);
-					DatabasePackage.OpenAndLoadZip(database, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PRIVARA.zip"));
-				}
-			}
 			// the global settings of the program's start: PRIVARA.xml naming the database
 			SettingsFile = Path.Combine(Directory, "PRIVARA.xml");
 			XMLFile.WriteToFile(SettingsFile, $"<PRIVARAGlobalSettings><RootDirectory>{Directory}</RootDirectory><Entity name=\"Test\"><Database type=\"SQLite\"/><Connection>{file}</Connection></Entity></PRIVARAGlobalSettings>");

@@ -102,7 +102,7 @@ public class DatabaseTests : IDisposable
 		}
 
 		using var second = new Database("SECOND", DatabaseType.SQLite, test.Create("second"));
-		TestDatabase.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(second, zip));
+		TestDialogs.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(second, zip));
 
 		Assert.Equal(TableNames(first), TableNames(second));
 		foreach (TableConfiguration table in first.GetTableConfiguration())
@@ -126,7 +126,7 @@ public class DatabaseTests : IDisposable
 			Add("08_ExecuteSQL/A.xml", "<ExecuteSQL transaction=\"True\"><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Canceled', 'A')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
 			Add("08_ExecuteSQL/B.xml", "<ExecuteSQL><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Matured', 'B')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
 		}
-		TestDatabase.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(db, zip));
+		TestDialogs.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(db, zip));
 		Assert.Equal("B", Scalar(db, "SELECT group_concat(CUSTOM_NAME) FROM BUS_STATIC_DATA_NAMES"));
 	}
 

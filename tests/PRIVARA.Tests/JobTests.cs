@@ -501,7 +501,7 @@ public class JobTests : IDisposable
 		{
 			RunPlan("<Plan name=\"HOLIDAY\"><Job name=\"ONE\"/></Plan>", page =>
 			{
-				TestDatabase.ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.StartAll));
+				TestDialogs.ClosingMessageBoxes(() => page.HandleCommand(ToolStripCommandEnum.StartAll));
 				Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN"));
 				Assert.True(page.Add("ONE"));
 				WaitForRuns(1);

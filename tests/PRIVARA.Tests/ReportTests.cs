@@ -95,30 +95,6 @@ public class ReportTests : IDisposable
 		return page;
 	}
 
-	// runs open; the first visible form that match finds meanwhile is handed to handle
-	static void WithDialog(Action open, Func<Form, bool> match, Action<Form> handle)
-	{
-		bool handled = false;
-		void OnIdle(object? sender, EventArgs e)
-		{
-			if (!handled && Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f)) is Form form)
-			{
-				handled = true;
-				handle(form);
-			}
-		}
-		Application.Idle += OnIdle;
-		try
-		{
-			open();
-		}
-		finally
-		{
-			Application.Idle -= OnIdle;
-		}
-		Assert.True(handled, "no dialog opened");
-	}
-
 	static void Click(Form form, string text)
 		=> Controls(form).OfType<System.Windows.Forms.Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
 
@@ -221,7 +197,7 @@ public class ReportTests : IDisposable
 
 		// Export (Ctrl+T) asks for the file in WinForms' Save As dialog
 		string csv = Path.Combine(test.Folder, "report.csv");
-		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Export), f => f.Text == "Save As", dialog =>
+		TestDialogs.WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Export), f => f.Text == "Save As", dialog =>
 		{
 			Controls(dialog).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.SelectedIndex < 0).Text = csv;
 			Click(dialog, "Save");
@@ -230,7 +206,7 @@ public class ReportTests : IDisposable
 			"    A\t4000000\t0.035\t0.5\t140000", "    B\t4000000\t0.01\t0.5\t40000" }, File.ReadAllLines(csv));
 
 		// Excel (Ctrl+E) writes the workbook into the root directory and says where
-		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
+		TestDialogs.WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
 		using (var excel = System.IO.Compression.ZipFile.OpenRead(Path.Combine(test.Folder, "2026_12_31_Desks.xlsx")))
 		using (var sheet = new StreamReader(excel.GetEntry("xl/worksheets/sheet1.xml")!.Open()))
 			Assert.Contains("140000", sheet.ReadToEnd());
@@ -257,7 +233,7 @@ public class ReportTests : IDisposable
 		Assert.True(page.IsEnabled(ToolStripCommandEnum.SaveDB));
 
 		// a report that is not in the database yet asks for its name
-		WithDialog(() => page.HandleCommand(ToolStripCommandEnum.SaveDB), f => f is InputBox, box =>
+		TestDialogs.WithDialog(() => page.HandleCommand(ToolStripCommandEnum.SaveDB), f => f is InputBox, box =>
 		{
 			((InputBox)box).ResultControl.Text = "Saved desks";
 			Click(box, "OK");

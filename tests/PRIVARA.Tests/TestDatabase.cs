@@ -38,21 +38,8 @@ sealed class TestDatabase : IDisposable
 	{
 		InstallPackage();
 		string file = Path.Combine(Folder, name + ".sqlite3");
-		ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
+		TestDialogs.ClosingMessageBoxes(() => Database.CreateSQLiteDB(file));
 		return file;
-	}
-
-	// the program reports by message boxes (a loaded package, a finished run): they are closed as soon as they show
-	internal static void ClosingMessageBoxes(Action action)
-	{
-		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-		timer.Tick += (s, e) =>
-		{
-			foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-				if (form.Modal) form.Close();
-		};
-		timer.Start();
-		action();
 	}
 
 	public void Dispose()
