@@ -95,6 +95,13 @@ public class ReportTests : IDisposable
 		return page;
 	}
 
+	// the desks' trades written and their report opened in the main window, as Reports > <report> opens it
+	ReportTabPage OpenDesks(PRIVARAMainForm mainForm)
+	{
+		AddDesks();
+		return Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+	}
+
 	static void Click(Form form, string text)
 		=> Controls(form).OfType<System.Windows.Forms.Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
 
@@ -177,9 +184,8 @@ public class ReportTests : IDisposable
 	[Fact]
 	public void CollapseAndExpandOfANodeAreUndoneAndTheTableIsExportedToCSVAndExcel()
 	{
-		AddDesks();
 		using PRIVARAMainForm mainForm = MainForm();
-		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTabPage page = OpenDesks(mainForm);
 		ReportTable table = page.ReportTable;
 		Assert.Equal(1, table.RowCount);
 
@@ -221,9 +227,8 @@ public class ReportTests : IDisposable
 	[Fact]
 	public void ReorderedColumnsAreSavedAsANewReportAndReadBack()
 	{
-		AddDesks();
 		using PRIVARAMainForm mainForm = MainForm();
-		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTabPage page = OpenDesks(mainForm);
 
 		// the user drags the header of Nominal to the right: the configuration follows the grid's order
 		page.ReportTable.Columns[1].DisplayIndex = 4;
@@ -306,9 +311,8 @@ public class ReportTests : IDisposable
 	[Fact]
 	public void AColumnInsertedByTheWizardIsComputedForEveryRowAndUndone()
 	{
-		AddDesks();
 		using PRIVARAMainForm mainForm = MainForm();
-		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTabPage page = OpenDesks(mainForm);
 		ReportTable table = page.ReportTable;
 		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
 		page.HandleCommand(ToolStripCommandEnum.Wizard);
@@ -337,9 +341,8 @@ public class ReportTests : IDisposable
 	[Fact]
 	public void ClickingAColumnHeaderSortsTheRowsAndUndoRestoresTheOrder()
 	{
-		AddDesks();
 		using PRIVARAMainForm mainForm = MainForm();
-		ReportTabPage page = Open(mainForm, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		ReportTabPage page = OpenDesks(mainForm);
 		ReportTable table = page.ReportTable;
 		page.Execute(new ReportCommandExpand(table.Root, 0, Key.New("Desk")));
 		DataGridViewColumn avgRate = table.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "AvgRate");

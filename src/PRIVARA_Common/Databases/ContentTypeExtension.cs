@@ -105,18 +105,7 @@ namespace PRIVARA.Databases {
 
       public static ContentType GetContent_Type(this Type type) {
          // field types of a DbDataReader without a content type name (SQLite: Int64, Byte[], Object)
-         switch (Type.GetTypeCode(type)) {
-         case TypeCode.SByte:
-         case TypeCode.Byte:
-         case TypeCode.Int16:
-         case TypeCode.UInt16:
-         case TypeCode.Int32:
-         case TypeCode.UInt32:
-            return ContentType.Int;
-         case TypeCode.Int64:
-         case TypeCode.UInt64:
-            return ContentType.Hash;
-         }
+         if (type.IsPrimitive) return GetContentType(Activator.CreateInstance(type));
          if (type == typeof(byte[])) return ContentType.Blob;
          if (type == typeof(object)) return ContentType.Text;
          var name = type.FullName;
