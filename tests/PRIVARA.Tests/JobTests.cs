@@ -90,16 +90,18 @@ public class JobTests : IDisposable
 		for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
 	}
 
-	// an xlsx with a header, two rows and a formula cell (its value is 4)
-	static void WriteExcel(string file)
+	// an xlsx with a header, two rows and a formula cell (its value is 4); inline: its texts are inline strings, no shared-strings part
+	static void WriteExcel(string file, bool inline = false)
 	{
 		using var document = SpreadsheetDocument.Create(file, SpreadsheetDocumentType.Workbook);
 		WorkbookPart workbook = document.AddWorkbookPart();
 		workbook.Workbook = new Workbook();
 		WorksheetPart sheet = workbook.AddNewPart<WorksheetPart>();
 		var strings = new List<string> { "ID", "NAME", "VALUE", "three", "four" };
-		workbook.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(strings.Select(t => new SharedStringItem(new Text(t))));
-		Cell Text(string r, string t) => new Cell { CellReference = r, DataType = CellValues.SharedString, CellValue = new CellValue(strings.IndexOf(t)) };
+		if (!inline)
+			workbook.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(strings.Select(t => new SharedStringItem(new Text(t))));
+		Cell Text(string r, string t) => inline ? new Cell { CellReference = r, DataType = CellValues.InlineString, InlineString = new InlineString(new Text(t)) }
+			: new Cell { CellReference = r, DataType = CellValues.SharedString, CellValue = new CellValue(strings.IndexOf(t)) };
 		static Cell Number(string r, double d) => new Cell { CellReference = r, CellValue = new CellValue(d) };
 		sheet.Worksheet = new Worksheet(new SheetData(
 			new Row(Text("A1", "ID"), Text("B1", "NAME"), Text("C1", "VALUE")) { RowIndex = 1 },
@@ -241,6 +243,16 @@ public class JobTests : IDisposable
 		File.WriteAllText(Path_("empty.csv"), "ID;NAME\n");
 		JobRun empty = Run("EMPTY", "<Import><CSV name=\"" + Path_("empty.csv") + "\" separator=\";\"/><IntoTable name=\"T_DATA\" append=\"True\">" + into);
 		Assert.True(empty.IsWarning && empty.ExitCodeAsString == "36", empty.Message);
+	}
+
+	[Fact]
+	public void ImportReadsAnExcelWithoutSharedStrings()
+	{
+		WriteExcel(Path_("inline.xlsx"), true);
+		JobRun run = Run("INLINE", "<Import><Excel name=\"" + Path_("inline.xlsx") + "\" sheet=\"Data\"/><IntoTable name=\"T_DATA\">"
+			+ "<Column name=\"ID\" into=\"ID\"/><Column name=\"NAME\" into=\"NAME\"/></IntoTable></Import>");
+		Assert.True(run.IsOK, run.Message);
+		Assert.Equal("three,four", Scalar("SELECT group_concat(NAME) FROM (SELECT NAME FROM T_DATA ORDER BY ID)"));
 	}
 
 	[Fact]

@@ -171,7 +171,7 @@ namespace PRIVARA.Office
 
         private bool IsEmpty(int row, int col)
         {
-            return cellArray[row][col] == null || cellArray[row][col].CellValue == null;
+            return cellArray[row][col] == null || cellArray[row][col].CellValue == null && cellArray[row][col].InlineString == null; // an inline string holds no CellValue
         }
 
         private bool IsRowEmpty(int row, int col1, int col2)

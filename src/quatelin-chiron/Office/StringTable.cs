@@ -18,12 +18,12 @@ namespace PRIVARA.Office
         internal StringTableContainer(WorkbookPart workbookPart)
         {
             SharedStringTablePart sharedStringTablePart = workbookPart.GetPartsOfType<SharedStringTablePart>().FirstOrDefault();
-            if (null == sharedStringTablePart)
+            if (null == sharedStringTablePart && workbookPart.OpenXmlPackage.FileOpenAccess != System.IO.FileAccess.Read)
             {
                 sharedStringTablePart = workbookPart.AddNewPart<SharedStringTablePart>();
                 sharedStringTablePart.SharedStringTable = new SharedStringTable();
             }
-            this.SharedStringTable = sharedStringTablePart.SharedStringTable;
+            this.SharedStringTable = sharedStringTablePart?.SharedStringTable ?? new SharedStringTable(); // reading needs no part
             this.dict = new Dictionary<string, int>();
             this.list = new List<string>();
             // Build the lookup and reverse lookup tables.
