@@ -423,12 +423,14 @@ public class ConfigEditorTests
 		Assert.False(second.Field<bool>("IsInXMLMode"));
 	}
 
-	[Fact]
-	public void ExcelListsTheHolidaysOfACalendar()
+	[Theory]
+	[InlineData(CalendarXml, "New Year")]
+	[InlineData("<Calendar name=\"TestCalendar\"><DayOfWeek name=\"Saturday\"/><DayOfWeek name=\"Sunday\"/></Calendar>", null)]   // no holidays: the weekdays grow the sheet by rows only
+	public void ExcelListsTheHolidaysOfACalendar(string xml, string holiday)
 	{
 		using var db = new FreshDatabase();
 		using var editor = new Editor(new CalendarConfig());
-		editor.Paste(CalendarXml);
+		editor.Paste(xml);
 		editor.Do(ToolStripCommandEnum.Excel);
 
 		string file = Path.Combine(db.Directory, "TestCalendar.xlsx");
@@ -436,7 +438,7 @@ public class ConfigEditorTests
 		using Office.ISpreadsheet sheet = PRIVARAGlobalSettings.GetSpreadsheetObject();
 		sheet.OpenForReading(file, "TestCalendar");
 		Assert.Equal("Date", sheet[1, 1]);
-		Assert.Equal("New Year", sheet[2, 2]);
+		Assert.Equal(holiday, sheet[2, 2]);
 	}
 
 	[Fact]

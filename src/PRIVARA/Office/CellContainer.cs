@@ -100,6 +100,8 @@ namespace PRIVARA.Office
             if (row > maxRow)
             {
                 Array.Resize(ref cellArray, row + 1);
+                for (int index = maxRow + 1; index <= row; index++)
+                    cellArray[index] = new Cell[maxCol + 1];
                 maxRow = row;
             }
             if (col <= maxCol)
