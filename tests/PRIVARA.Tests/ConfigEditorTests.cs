@@ -439,6 +439,10 @@ public class ConfigEditorTests
 		sheet.OpenForReading(file, "TestCalendar");
 		Assert.Equal("Date", sheet[1, 1]);
 		Assert.Equal(holiday, sheet[2, 2]);
+		// "Is Holiday" of Sunday to Saturday: boolean cells hold 1 or 0, as a strict reader wants
+		Assert.Equal(new object[] { true, false, false, false, false, false, true }, Enumerable.Range(2, 7).Select(row => sheet[row, 5]));
+		using var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(file, false);
+		Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(document).Select(error => error.Description));
 	}
 
 	[Fact]

@@ -1266,7 +1266,7 @@ namespace PRIVARA.Office
                     {
                         case PRIVARA.Databases.ContentType.Boolean:
                             cell.DataType = CellValues.Boolean;
-                            cell.CellValue = new CellValue((bool)content.ExcelValue());
+                            cell.CellValue = new CellValue((bool)content.ExcelValue() ? 1 : 0); // a cell of type b holds 1 or 0
                             break;
 
                         case PRIVARA.Databases.ContentType.Int:
@@ -1372,7 +1372,7 @@ namespace PRIVARA.Office
 
                     case TypeCode.Boolean:
                         cell.DataType = CellValues.Boolean;
-                        cell.CellValue = new CellValue((bool)obj);
+                        cell.CellValue = new CellValue((bool)obj ? 1 : 0);
                         break;
 
                     default:
