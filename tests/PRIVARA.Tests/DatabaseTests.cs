@@ -205,6 +205,16 @@ public class DatabaseTests : IDisposable
 		}
 		// the overview lists every table of the database
 		Assert.Contains(All(overview).OfType<System.Windows.Forms.DataGridView>(), grid => grid.RowCount == db.GetTableConfiguration().Count);
+		// Load data of a table, then Excel writes the shown table into a workbook in the root directory and says where
+		var tables = (System.Windows.Forms.DataGridView)typeof(DatabaseOverviewTabPage).GetField("tableGridView", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(overview);
+		typeof(System.Windows.Forms.DataGridView).GetMethod("OnCellClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+			.Invoke(tables, new object[] { new DataGridViewCellEventArgs(2, tables.Rows.Cast<DataGridViewRow>().Single(r => "CONFIG_TABLE".Equals(r.Tag)).Index) });
+		TestDialogs.WithDialog(() => overview.HandleCommand(ToolStripCommandEnum.Excel), f => f is PRIVARAForms.Dialog, f => f.Close());
+		using (var sheet = PRIVARAGlobalSettings.GetSpreadsheetObject())
+		{
+			sheet.OpenForReading(Directory.GetFiles(test.Folder, "*.xlsx").Single(), null);
+			Assert.Equal(Convert.ToInt32(Scalar(db, "SELECT COUNT(*) FROM CONFIG_TABLE")) + 1, sheet.GetAreaForTable(new Office.CellReference(1, 1)).LastRow);
+		}
 
 		All(query).OfType<TextBox>().Single(box => !box.ReadOnly).Text = "SELECT ratingStr(rating('AA')) AS R UNION ALL SELECT 'X'";
 		query.HandleCommand(ToolStripCommandEnum.Start);

@@ -368,7 +368,13 @@ internal class DatabaseOverviewTabPage : TabPage, IToolStripReceiver
                 }
 
                 using ISpreadsheet spreadsheet = PRIVARAGlobalSettings.GetSpreadsheetObject();
+                spreadsheet.CreateNew(PRIVARAGlobalSettings.GetFilename(DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss") + "_DatabaseOverview.xlsx"), "DatabaseOverview");
                 spreadsheet.Export(dataGridView);
+                spreadsheet.AutoFitColumns();
+                if (spreadsheet.Save())
+                {
+                    spreadsheet.Show();
+                }
             }
             break;
 
