@@ -108,6 +108,7 @@ public class DatabaseTests : IDisposable
 		foreach (TableConfiguration table in first.GetTableConfiguration())
 			Assert.Equal(TableDifference.NoDifference, second.Compare(table, second.GetTableConfiguration(table.Name)));
 		Assert.Contains("Saturday", (string)Scalar(second, "SELECT XML FROM CONFIG_CALENDAR WHERE NAME='TARGET'")!);
+		Assert.Equal(ContentType.Date, Table(ConfigurationInfo.GetCurrentConfigurationInfo(DocumentTypeEnum.Table, "T_CUSTOM", second)!.XML).GetColumnDefinition(1).ContentType);
 	}
 
 	[Fact]

@@ -123,7 +123,8 @@ namespace PRIVARA.Databases
                                 entryFilename = initialFileList.Contains(entryFilename) ? "Initial/" + entryFilename : "Custom/" + entryFilename;
 
                                 xml.Clear();
-                                tableConfig.ToXML(xml);
+                                // the stored configuration (content types such as Date), the schema's only where none is stored
+                                TableConfiguration.GetCurrentTableConfiguration(PRIVARAGlobalSettings.PrimaryDatabase, tableConfig.Name, TableDifference.RecreateDifference).ToXML(xml);
                                 zipFile.AddFile(entryFilename, xml);
                             }
                             break;
