@@ -126,9 +126,15 @@ public class DatabaseTests : IDisposable
 			Add("ValidFrom.txt", "2024-01-31");
 			Add("08_ExecuteSQL/A.xml", "<ExecuteSQL transaction=\"True\"><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Canceled', 'A')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
 			Add("08_ExecuteSQL/B.xml", "<ExecuteSQL><SQL>INSERT INTO BUS_STATIC_DATA_NAMES VALUES ('Matured', 'B')</SQL><SQL>INSERT INTO NO_TABLE VALUES (1)</SQL></ExecuteSQL>");
+			Add("Foo.xml", "<Foo/>");   // no document type: reported by its root
 		}
+		using var log = new StringWriter();
+		var listener = new System.Diagnostics.TextWriterTraceListener(log);
+		System.Diagnostics.Trace.Listeners.Add(listener);
 		TestDialogs.ClosingMessageBoxes(() => DatabasePackage.OpenAndLoadZip(db, zip));
+		System.Diagnostics.Trace.Listeners.Remove(listener);
 		Assert.Equal("B", Scalar(db, "SELECT group_concat(CUSTOM_NAME) FROM BUS_STATIC_DATA_NAMES"));
+		Assert.Contains(string.Format(Properties.PRIVARARes.ErrorXMLInvalidDocType, "Foo"), log.ToString());
 	}
 
 	[Fact]

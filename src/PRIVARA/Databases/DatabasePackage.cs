@@ -228,14 +228,15 @@ namespace PRIVARA.Databases
 
         private static ConfigurationInfo LoadXml(string xml, Database db)
         {
-            if (Enum.TryParse(XMLFile.Parse(xml).Name, out DocumentTypeEnum docType))
+            string root = XMLFile.Parse(xml).Name;
+            if (Enum.TryParse(root, out DocumentTypeEnum docType))
             {
                 AbstractConfiguration ac = ConfigurationInfo.GetConfiguration(docType);
                 ac.FromXML(xml);
                 return ac.SaveToDB(db);
             }
 
-            PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorXMLInvalidDocType,  docType));
+            PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorXMLInvalidDocType,  root));
             return null;
         }
 
