@@ -331,6 +331,7 @@ public class JobTests : IDisposable
 		}
 		JobRun fallback = Run("FALLBACK", "<TradeFallback system=\"KERNEL\"/>");
 		Assert.True(fallback.IsOK, fallback.Message);
+		Assert.Equal(string.Format(Properties.PRIVARARes.FallbackDateSystem, previous.ToDateTime().ToString("dd.MM.yyyy"), "KERNEL"), fallback.Message);
 		using (Command command = db.CreateCommand("SELECT COUNT(*) FROM BUS_TRADE WHERE DATE=@D"))
 		{
 			command.CreateAndAddParameter(ContentType.Date, "@D").Set(today);

@@ -210,7 +210,7 @@ namespace PRIVARA.Jobs {
 							Message="No prevoious data found for system id "+systemId;
 							return 3;
 						} else {
-							Message=string.Format(PRIVARARes.FallbackDateSystem,previous.ToString("dd.mm.yyyy"),systemId);
+							Message=string.Format(PRIVARARes.FallbackDateSystem,previous.ToString("dd.MM.yyyy"),systemId);
 						}
 						using(Command before=db.CreateCommand(
 							@"
