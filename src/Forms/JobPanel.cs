@@ -69,6 +69,8 @@ internal class JobPanel : Panel, IHiddenControl
     internal JobRun JobRun => run;
 
     private Flags flags;
+    private Flags flagsBeforePlay;
+    private string statusBeforePlay = string.Empty;
     private JobRun run;
     private readonly Label jobNameLabel;
     private readonly Label status;
@@ -230,6 +232,8 @@ internal class JobPanel : Panel, IHiddenControl
 
     internal void SetPlay()
     {
+        flagsBeforePlay = flags;
+        statusBeforePlay = status.Text;
         flags.RemoveFlags(FLAG_STOP | FLAG_SKIP);
         flags.SetFlags(FLAG_PLAY);
         if (flags.HasFlags(FLAG_SCHEDULED))
@@ -237,6 +241,18 @@ internal class JobPanel : Panel, IHiddenControl
             return;
         }
         UpdateStatus(PRIVARARes.StatusScheduled);
+    }
+
+    // taken out of the queue: the flags and the status of before SetPlay or the play button, the outdated mark kept
+    internal void ResetPlay()
+    {
+        bool outdated = flags.HasFlags(FLAG_OUTDATED);
+        flags = flagsBeforePlay;
+        if (outdated)
+        {
+            flags.SetFlags(FLAG_OUTDATED);
+        }
+        UpdateStatus(statusBeforePlay);
     }
 
     internal void SetSkip()
@@ -395,6 +411,7 @@ internal class JobPanel : Panel, IHiddenControl
 
     private void PlayClick(object sender, EventArgs e)
     {
+        Flags before = flags;
         flags.RemoveFlags(FLAG_STOP | FLAG_SKIP);
         flags.SetFlags(FLAG_PLAY);
         if (flags.HasFlags(FLAG_SCHEDULED))
@@ -408,6 +425,8 @@ internal class JobPanel : Panel, IHiddenControl
             {
                 if (tab.Add(JobName))
                 {
+                    flagsBeforePlay = before;
+                    statusBeforePlay = status.Text;
                     flags.SetFlags(FLAG_SCHEDULED);
                     UpdateStatus();
                 }

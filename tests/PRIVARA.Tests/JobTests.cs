@@ -194,6 +194,7 @@ public class JobTests : IDisposable
 				Assert.Equal(new long[] { 0, -128, 0, 20, 0 }, new[] { "FAILING", "RESCUE", "AFTER_FAILING", "UNKNOWN", "GOOD" }.Select(j => codes[j]));
 				Assert.Equal("after", Scalar("SELECT group_concat(NAME) FROM T_DATA"));
 				Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE JOB='GOOD'"));
+				Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM AUDIT_RUN WHERE JOB='RESCUE'"));   // the resume writes its skipped fallback once
 			});
 	}
 
@@ -462,8 +463,13 @@ public class JobTests : IDisposable
 		SaveJob("THIRD", "<SQL>INSERT INTO T_DATA (ID) VALUES (3)</SQL>");
 		RunPlan("<Plan name=\"STEPS\"><Job name=\"FIRST\"><Successor name=\"SECOND\"/></Job><Job name=\"SECOND\"><Successor name=\"THIRD\"/></Job><Job name=\"THIRD\"/></Plan>", page =>
 		{
+			// the jobs taken out of the queue show again the status they had before
+			JobPanel[] queued = All(page).OfType<JobPanel>().Where(p => p.JobName != "FIRST").ToArray();
+			string[] Statuses() => queued.Select(p => ((Control)typeof(JobPanel).GetField("status", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(p)!).Text).ToArray();
+			string[] before = Statuses();
 			page.HandleCommand(ToolStripCommandEnum.StartAll);
 			page.HandleCommand(ToolStripCommandEnum.Stop);
+			Assert.Equal(before, Statuses());
 			WaitForRuns(0);
 			Thread.Sleep(500);
 			WaitForRuns(0);

@@ -109,7 +109,11 @@ namespace PRIVARA.GUI
                 return true;
             }
 
-            internal void Stop() => queueOfJobNames.Clear();
+            internal void Stop()
+            {
+                while (queueOfJobNames.TryDequeue(out PlanItem? item))
+                    item.JobPanel.ResetPlay();
+            }
 
             internal void ThreadStart()
             {
@@ -454,8 +458,11 @@ namespace PRIVARA.GUI
                     foreach (PlanItem item in orderedItemList.Values)
                         if (playItems.Contains(item.JobName))
                         {
-                            jobThread.Add(item);
-                            item.JobPanel.SetPlay();
+                            if (item.FallbackOf == null) // a fallback runs with its job, as in OnStartAll
+                            {
+                                jobThread.Add(item);
+                                item.JobPanel.SetPlay();
+                            }
                             if (item.Fallback != null)
                                 playItems.Add(item.Fallback.JobName);
                             foreach (PlanItem successor in item.SuccessorList)
