@@ -261,9 +261,15 @@ public class ConfigEditorTests
 			editor.Do(ToolStripCommandEnum.Undo);
 			Assert.Equal("<Calendar name=\"Other\" />", Compact(editor.Xml));
 
-			File.WriteAllText(file, "<Calendar name=");   // not XML: reported, the tree stays
+			File.WriteAllText(file, "<Calendar name=");   // not XML: the parse error alone is reported, the tree stays
+			using var log = new StringWriter();
+			var listener = new System.Diagnostics.TextWriterTraceListener(log);
+			System.Diagnostics.Trace.Listeners.Add(listener);
 			editor.Do(ToolStripCommandEnum.Import);
+			System.Diagnostics.Trace.Listeners.Remove(listener);
 			Assert.Equal("<Calendar name=\"Other\" />", Compact(editor.Xml));
+			Assert.Contains(PRIVARARes.ErrorXMLParsing, log.ToString());
+			Assert.DoesNotContain(nameof(NullReferenceException), log.ToString());
 		}
 	}
 

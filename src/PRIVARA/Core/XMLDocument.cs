@@ -202,7 +202,8 @@ internal static class XMLFile
             using (var reader = new StreamReader(stream))
             {
                 var root = Parse(reader.ReadToEnd(), DTD);
-                TrimContentNodes(root, 1);
+                if (root != null)
+                    TrimContentNodes(root, 1);
                 return root;
             }
         }
