@@ -123,7 +123,8 @@ namespace PRIVARA.Databases
                                 entryFilename = initialFileList.Contains(entryFilename) ? "Initial/" + entryFilename : "Custom/" + entryFilename;
 
                                 xml.Clear();
-                                tableConfig.ToXML(xml);
+                                // the stored configuration (content types such as Date), the schema's only where none is stored
+                                TableConfiguration.GetCurrentTableConfiguration(PRIVARAGlobalSettings.PrimaryDatabase, tableConfig.Name, TableDifference.RecreateDifference).ToXML(xml);
                                 zipFile.AddFile(entryFilename, xml);
                             }
                             break;
@@ -227,14 +228,15 @@ namespace PRIVARA.Databases
 
         private static ConfigurationInfo LoadXml(string xml, Database db)
         {
-            if (Enum.TryParse(XMLFile.Parse(xml).Name, out DocumentTypeEnum docType))
+            string root = XMLFile.Parse(xml).Name;
+            if (Enum.TryParse(root, out DocumentTypeEnum docType))
             {
                 AbstractConfiguration ac = ConfigurationInfo.GetConfiguration(docType);
                 ac.FromXML(xml);
                 return ac.SaveToDB(db);
             }
 
-            PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorXMLInvalidDocType,  docType));
+            PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorXMLInvalidDocType,  root));
             return null;
         }
 
