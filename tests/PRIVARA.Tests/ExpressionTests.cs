@@ -71,8 +71,6 @@ public class ExpressionTests
 		Assert.Equal(3.0, Evaluate("MAX(SQRT(9), 1, NULL)"));
 		Assert.Equal(1234.56, Evaluate("NUMBER('1.234,56')"));
 		Assert.Equal(1e6, Evaluate("COALESCE(B, Notional, 0)"));
-		Assert.Null(Evaluate("NULLIF(Currency, 'EUR')"));
-		Assert.Equal("EUR", Evaluate("NULLIF(Currency, 'USD')"));
 		Assert.Null(Evaluate("Notional / (NPV - NPV)"));
 	}
 

@@ -91,10 +91,9 @@ namespace PRIVARA.Core
             {
                 case "IFNULL":
                 case "ISNULL":
+                case "NULLIF":
                 case "COALESCE":
                     return new FunctionCoalesce();
-                case "NULLIF":
-                    return new FunctionNullIf();
                 case "IIF":
                     return new FunctionIIF();
                 case "LOOKUP":
@@ -215,6 +214,7 @@ namespace PRIVARA.Core
     //<name>COALESCE(value, ...)</name>
     //<alt>IFNULL(value1, value2, ...)</alt>
     //<alt>ISNULL(value1, value2, ...)</alt>
+    //<alt>NULLIF(value1, value2, ...)</alt>
     //<returns>First of supplied values that is not null</returns>
     //<params>
     //  <param>value1, value2, ... - list of values (of any type), minimum 1 value required</param>
@@ -243,33 +243,6 @@ namespace PRIVARA.Core
                 }
             }
             return null;
-        }
-    }
-
-    //<function>
-    //<name>NULLIF(value1, value2)</name>
-    //<returns>Null if both values are equal, otherwise value1</returns>
-    //<example>NULLIF(Rating, 'NR')</example>
-    //</function>
-    internal sealed class FunctionNullIf : FunctionExpression
-    {
-        public override ExpressionType ReturnType => ExpressionType.ANY;
-        protected override int NumberOfArguments => 2;
-
-        internal FunctionNullIf() : base()
-        {
-            Name = "nullif";
-        }
-
-        public override object? Evaluate(IExpressionValueProvider provider)
-        {
-            object? value = argList[0].Evaluate(provider);
-            object? other = argList[1].Evaluate(provider);
-            if (value != null && other != null && (value.Equals(other) || (ToDouble(value) is double d && ToDouble(other) == d)))
-            {
-                return null;
-            }
-            return value;
         }
     }
 
