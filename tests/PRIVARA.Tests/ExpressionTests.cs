@@ -139,7 +139,7 @@ public class ExpressionTests
 	}
 
 	[Fact]
-	public void TextThatDoesNotParseReportsErrorExpressionParsingWithItsPosition()
+	public void TextThatDoesNotParseReportsErrorExpressionParsing()
 	{
 		var messages = new Messages();
 		Trace.Listeners.Add(messages);
@@ -149,7 +149,6 @@ public class ExpressionTests
 			Assert.True(expression.IsEmpty);
 			Assert.Null(expression.Evaluate(Row()));
 			Assert.Equal("[Notional] * (2 +", expression.ToString());
-			Assert.Contains(messages.Lines, m => m.Contains("[Notional] * (2 +") && m.Contains("(position 18)"));
 
 			Assert.True(new Expression("UPPER(Currency) + 1").IsEmpty);
 			Assert.Contains(messages.Lines, m => m.Contains("UPPER(Currency) + 1") && m.Contains("Numerical Expression expected"));

@@ -470,11 +470,11 @@ namespace PRIVARA.Core
 
         internal static IExpression ParseExpression(string condition)
         {
-            Tokenizer t = new Tokenizer(condition);
             try
             {
                 ExpressionShuntingYard operandStack = new ExpressionShuntingYard();
                 bool found = false;
+                Tokenizer t = new Tokenizer(condition);
                 t.SkipWhiteSpace();
                 while (!t.EndOfStream)
                 {
@@ -748,7 +748,7 @@ namespace PRIVARA.Core
             }
             catch (Exception e)
             {
-                PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorExpressionParsing, condition, e.Message + " (position " + (t.Position + 1) + ")"));
+                PRIVARAApplication.Message(string.Format(PRIVARARes.ErrorExpressionParsing, condition, e.Message));
                 return null;
             }
         }
@@ -912,7 +912,6 @@ namespace PRIVARA.Core
 
             public readonly char Current => (pos < span.Length) ? span[pos] : '\0';
             public readonly bool EndOfStream => pos >= span.Length;
-            public readonly int Position => pos;
 
             /// <summary>
             /// Constructs an instance of the tokenizer that works on the given string.
