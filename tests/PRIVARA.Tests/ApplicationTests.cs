@@ -140,6 +140,7 @@ public class ApplicationTests : IDisposable
 		Assert.Empty(TabControl.TabPages.OfType<LoggingTab>());
 		Assert.True(File.Exists(file));
 		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.sqlite3")));
+		Assert.True(File.Exists(Path.Combine(folder, "PRIVARA.lnk")));
 		Assert.Equal(1, messageBoxes);  // the initial package was loaded into the new database
 		Assert.Equal(file, PRIVARAGlobalSettings.GlobalSettingsFile);
 
