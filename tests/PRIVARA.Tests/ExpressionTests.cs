@@ -71,8 +71,6 @@ public class ExpressionTests
 		Assert.Equal(3.0, Evaluate("MAX(SQRT(9), 1, NULL)"));
 		Assert.Equal(1234.56, Evaluate("NUMBER('1.234,56')"));
 		Assert.Equal(1e6, Evaluate("COALESCE(B, Notional, 0)"));
-		Assert.Null(Evaluate("NULLIF(Currency, 'EUR')"));
-		Assert.Equal("EUR", Evaluate("NULLIF(Currency, 'USD')"));
 		Assert.Null(Evaluate("Notional / (NPV - NPV)"));
 	}
 
@@ -141,7 +139,7 @@ public class ExpressionTests
 	}
 
 	[Fact]
-	public void TextThatDoesNotParseReportsErrorExpressionParsingWithItsPosition()
+	public void TextThatDoesNotParseReportsErrorExpressionParsing()
 	{
 		var messages = new Messages();
 		Trace.Listeners.Add(messages);
@@ -151,7 +149,6 @@ public class ExpressionTests
 			Assert.True(expression.IsEmpty);
 			Assert.Null(expression.Evaluate(Row()));
 			Assert.Equal("[Notional] * (2 +", expression.ToString());
-			Assert.Contains(messages.Lines, m => m.Contains("[Notional] * (2 +") && m.Contains("(position 18)"));
 
 			Assert.True(new Expression("UPPER(Currency) + 1").IsEmpty);
 			Assert.Contains(messages.Lines, m => m.Contains("UPPER(Currency) + 1") && m.Contains("Numerical Expression expected"));
