@@ -1,3 +1,4 @@
+using System.Reflection;
 using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
@@ -23,7 +24,11 @@ public class ReportTests : IDisposable
 		PRIVARAGlobalSettings.ReferenceDate = RefDate;
 	}
 
-	public void Dispose() => test.Dispose();
+	public void Dispose()
+	{
+		MainFormField.SetValue(null, null);
+		test.Dispose();
+	}
 
 	int Insert(string sql, params object[] values)
 	{
@@ -85,14 +90,14 @@ public class ReportTests : IDisposable
 	static double Value(ReportNode node, ReportConfiguration configuration, string column)
 		=> ((IContent)node[configuration.ColumnCollection.GetNodeItemIndex(Key.New(column))]).ToDouble()!.Value;
 
-	// the tab page as the Reports menu creates it, in the main window; its handle loads the data,
-	// the table fills its rows when the messages run
+	// the report opened by the Reports menu's handler in the shown main window: its page loads the data and stays
+	// selected, the table fills its rows when the messages run
 	static ReportTabPage Open(PRIVARAMainForm mainForm, ReportConfiguration configuration)
 	{
-		var page = new ReportTabPage(configuration) { Text = configuration.Name };
-		mainForm.AddTabPage(page);
+		typeof(PRIVARAMainForm).GetMethod("Report_Submenue_Click", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(mainForm, new object[] { new ToolStripMenuItem { Tag = configuration }, EventArgs.Empty });
 		Application.DoEvents();
-		return page;
+		return (ReportTabPage)mainForm.Controls.OfType<EnhancedTabControl>().Single().SelectedTab;
 	}
 
 	// the desks' trades written and their report opened in the main window, as Reports > <report> opens it
@@ -108,9 +113,15 @@ public class ReportTests : IDisposable
 	static IEnumerable<Control> Controls(Control control)
 		=> control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
-	static PRIVARAMainForm MainForm()
+	static readonly FieldInfo MainFormField = typeof(PRIVARAApplication).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+	// the main window as Main shows it: the licence (none is found) on its tab, messages in its Output tab
+	PRIVARAMainForm MainForm()
 	{
+		typeof(PRIVARAApplication).GetProperty("License")!.SetValue(null, License.LoadLicense(test.Folder));
 		var mainForm = new PRIVARAMainForm();
+		MainFormField.SetValue(null, mainForm);
+		mainForm.AddTabPage(new LicenseTabPage(PRIVARAApplication.License));
 		mainForm.Show();
 		return mainForm;
 	}
@@ -136,6 +147,8 @@ public class ReportTests : IDisposable
 		// one row: the root, labelled by the report
 		Assert.Equal(1, page.ReportTable.RowCount);
 		Assert.Same(page.ReportTable.Root, page.ReportTable[0]);
+		// a second report in the same session
+		Assert.Equal(3, Open(mainForm, ReportConfiguration.DefaultTradeReport()).ReportData.ItemList.Count);
 	}
 
 	[Fact]

@@ -1120,6 +1120,7 @@ namespace PRIVARA.GUI
 				Text = PRIVARARes.Report  + " " + reportConfiguration.Name
 			};
 			enhancedTabControl.TabPages.Add(reportTabPage);
+			_ = reportTabPage.Handle;   // under Mono the handle, which loads the report, comes late: before the Selected event asks the page
 			enhancedTabControl.SelectedTab = reportTabPage;
 		}
 
