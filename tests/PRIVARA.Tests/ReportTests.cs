@@ -361,7 +361,10 @@ public class ReportTests : IDisposable
 		DataGridViewColumn avgRate = table.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "AvgRate");
 		string[] Rows() => Enumerable.Range(0, table.RowCount).Select(r => table[r].Text).ToArray();
 
-		page.Execute(new ReportCommandSort(table, avgRate, true));
+		// a left click on the header: Mono's grid reports it from its mouse click
+		Rectangle header = table.GetCellDisplayRectangle(avgRate.Index, -1, false);
+		typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(table, new object[] { new MouseEventArgs(MouseButtons.Left, 1, header.X + 5, header.Y + 5, 0) });
 		Assert.Equal(new[] { "Total", "B", "A" }, Rows());
 		Assert.Equal(SortOrder.Ascending, avgRate.HeaderCell.SortGlyphDirection);
 		page.Execute(new ReportCommandSort(table, avgRate, true));

@@ -468,7 +468,12 @@ namespace PRIVARA.GUI
                     }
                 }
             }
-            else if (eventArgs.RowIndex == -1 && eventArgs.ColumnIndex >= 0)
+        }
+
+        protected override void OnColumnHeaderMouseClick(DataGridViewCellMouseEventArgs eventArgs)
+        {
+            base.OnColumnHeaderMouseClick(eventArgs);
+            if (eventArgs.RowIndex == -1 && eventArgs.ColumnIndex >= 0)
             {
                 DataGridViewColumn clickedCol = this.Columns[eventArgs.ColumnIndex];
 
