@@ -180,6 +180,7 @@ public class ReportTests : IDisposable
 	{
 		AddDeposit("D4", "A", 1_000_000, 0.03, RefDate, new Date(2028, 12, 31));          // ends on a grid date
 		AddDeposit("D5", "B", 2_000_000, 0.02, new Date(2027, 6, 30), new Date(2028, 6, 30)); // starts inside the first year
+		AddDeposit("D6", "B", 1_000_000, 0.04, new Date(2026, 10, 31), new Date(2027, 3, 31)); // started before the reference date
 		ReportConfiguration configuration = Configuration("<Report name=\"NII\"><Engine><Trade/><HGB/><NII grid=\"Annually\"/></Engine>"
 			+ "<Columns><SimpleColumn key=\"NII_Interest\" agg=\"Sum\"/></Columns></Report>");
 
@@ -187,8 +188,8 @@ public class ReportTests : IDisposable
 		ReportNode root = ReportNode.CreateRootNode(data, configuration);
 		root.Expand(StaticDataEnum.NII_Year.ToKey(), data);
 
-		// ACT/360: D4 365 and 366 days at 3% on 1m; D5 184 days in 2027 and 182 in 2028 at 2% on 2m
-		double year2027 = 1e6 * 0.03 * 365 / 360 + 2e6 * 0.02 * 184 / 360, year2028 = 1e6 * 0.03 * 366 / 360 + 2e6 * 0.02 * 182 / 360;
+		// ACT/360: D4 365 and 366 days at 3% on 1m; D5 184 days in 2027 and 182 in 2028 at 2% on 2m; D6 90 days from the reference date at 4% on 1m
+		double year2027 = 1e6 * 0.03 * 365 / 360 + 2e6 * 0.02 * 184 / 360 + 1e6 * 0.04 * 90 / 360, year2028 = 1e6 * 0.03 * 366 / 360 + 2e6 * 0.02 * 182 / 360;
 		Assert.Equal(year2027, Value(root.Children.Single(c => c.Text == "2027"), configuration, "NII_Interest"), 6);
 		Assert.Equal(year2028, Value(root.Children.Single(c => c.Text == "2028"), configuration, "NII_Interest"), 6);
 		Assert.Equal(year2027 + year2028, Value(root, configuration, "NII_Interest"), 6);

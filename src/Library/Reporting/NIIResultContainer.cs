@@ -69,7 +69,7 @@ namespace PRIVARA.Reporting
                 interestPeriod.SetForwardCurve(marketDataContainer?.GetForwardCurve(Currency, interestPeriod.Tenor));
             periodCount++;
             int it = FirstIndex(interestPeriod.StartDate);
-            if (interestPeriod.EndDate <= Grid[it])
+            if (interestPeriod.EndDate <= Grid[it] && interestPeriod.StartDate >= Grid[it - 1])
                 Add(interestPeriod, interestPeriod.FlowAmount, it);
             else
             {
