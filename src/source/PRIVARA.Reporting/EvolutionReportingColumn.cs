@@ -34,7 +34,7 @@ namespace PRIVARA.Reporting
 
         internal EvolutionReportingColumn()
         {
-            Expression = null;
+            Expression = new Expression("NULL");
             Weight     = null;
             FromToday  = true;
             By         = Key.New("Maturity");

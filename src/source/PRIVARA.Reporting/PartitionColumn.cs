@@ -25,6 +25,7 @@ namespace PRIVARA.Reporting
             partitionList = new List<System.Tuple<Key, SortOrder>>();
             InnerAggregation = new AggregationSum();
             Aggregation      = new AggregationFirst();
+            Expression       = new Expression("NULL");
         }
         internal PartitionColumn(PartitionColumn columnToClone) : base(columnToClone)
         {

@@ -22,7 +22,7 @@ namespace PRIVARA.Reporting
             : base()
         {
             checkIf = null;
-            ok = null;
+            ok = new OK(PRIVARARes.OK, Color.Empty, PRIVARAForms.Icon.Get("OK"), new Expression("NULL"));
             warningList = [];
             error = null;
         }
