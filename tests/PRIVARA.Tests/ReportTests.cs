@@ -350,6 +350,13 @@ public class ReportTests : IDisposable
 		Assert.Equal(new double?[] { 16e6, 8e6, 8e6 }, Enumerable.Range(0, 3).Select(r => ((IContent)table[gridColumn, r].Value).ToDouble()));
 		Assert.Equal(6, page.WizardWindow.WizardColumns.Controls.Count);
 
+		// a formula that does not parse, given in the column's f(x) dialog, leaves the column as it was
+		Expression formula = column.Formula;
+		var panel = page.WizardWindow.WizardColumns.Controls.OfType<WizardColumnPanel>().Single(p => p.ReportingColumn == column);
+		TestDialogs.WithDialog(() => typeof(WizardColumnPanel).GetMethod("OnFormulaButtonClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, new object?[] { null, EventArgs.Empty }),
+			f => f.Text == "Double", dialog => { Controls(dialog).OfType<ExpressionTextBox>().Single().Text = "2 *"; Click(dialog, "OK"); });
+		Assert.Same(formula, column.Formula);
+
 		page.HandleCommand(ToolStripCommandEnum.Undo);
 		page.HandleCommand(ToolStripCommandEnum.Undo);
 		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);

@@ -27,7 +27,8 @@ namespace PRIVARA.GUI
         {
             if (string.IsNullOrWhiteSpace(Text))
                 return null;
-            return new Expression(Text);
+            var expression = new Expression(Text);
+            return expression.IsEmpty ? null : expression;   // a parse error: the parser has said why
         }
     }
 }
