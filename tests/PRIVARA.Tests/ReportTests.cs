@@ -1,3 +1,4 @@
+using System.Reflection;
 using PRIVARA.Config;
 using PRIVARA.Core;
 using PRIVARA.Databases;
@@ -23,7 +24,11 @@ public class ReportTests : IDisposable
 		PRIVARAGlobalSettings.ReferenceDate = RefDate;
 	}
 
-	public void Dispose() => test.Dispose();
+	public void Dispose()
+	{
+		MainFormField.SetValue(null, null);
+		test.Dispose();
+	}
 
 	int Insert(string sql, params object[] values)
 	{
@@ -85,14 +90,14 @@ public class ReportTests : IDisposable
 	static double Value(ReportNode node, ReportConfiguration configuration, string column)
 		=> ((IContent)node[configuration.ColumnCollection.GetNodeItemIndex(Key.New(column))]).ToDouble()!.Value;
 
-	// the tab page as the Reports menu creates it, in the main window; its handle loads the data,
-	// the table fills its rows when the messages run
+	// the report opened by the Reports menu's handler in the shown main window: its page loads the data and stays
+	// selected, the table fills its rows when the messages run
 	static ReportTabPage Open(PRIVARAMainForm mainForm, ReportConfiguration configuration)
 	{
-		var page = new ReportTabPage(configuration) { Text = configuration.Name };
-		mainForm.AddTabPage(page);
+		typeof(PRIVARAMainForm).GetMethod("Report_Submenue_Click", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(mainForm, new object[] { new ToolStripMenuItem { Tag = configuration }, EventArgs.Empty });
 		Application.DoEvents();
-		return page;
+		return (ReportTabPage)mainForm.Controls.OfType<EnhancedTabControl>().Single().SelectedTab;
 	}
 
 	// the desks' trades written and their report opened in the main window, as Reports > <report> opens it
@@ -108,9 +113,15 @@ public class ReportTests : IDisposable
 	static IEnumerable<Control> Controls(Control control)
 		=> control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
-	static PRIVARAMainForm MainForm()
+	static readonly FieldInfo MainFormField = typeof(PRIVARAApplication).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+	// the main window as Main shows it: the licence (none is found) on its tab, messages in its Output tab
+	PRIVARAMainForm MainForm()
 	{
+		typeof(PRIVARAApplication).GetProperty("License")!.SetValue(null, License.LoadLicense(test.Folder));
 		var mainForm = new PRIVARAMainForm();
+		MainFormField.SetValue(null, mainForm);
+		mainForm.AddTabPage(new LicenseTabPage(PRIVARAApplication.License));
 		mainForm.Show();
 		return mainForm;
 	}
@@ -136,6 +147,8 @@ public class ReportTests : IDisposable
 		// one row: the root, labelled by the report
 		Assert.Equal(1, page.ReportTable.RowCount);
 		Assert.Same(page.ReportTable.Root, page.ReportTable[0]);
+		// a second report in the same session
+		Assert.Equal(3, Open(mainForm, ReportConfiguration.DefaultTradeReport()).ReportData.ItemList.Count);
 	}
 
 	[Fact]
@@ -167,6 +180,7 @@ public class ReportTests : IDisposable
 	{
 		AddDeposit("D4", "A", 1_000_000, 0.03, RefDate, new Date(2028, 12, 31));          // ends on a grid date
 		AddDeposit("D5", "B", 2_000_000, 0.02, new Date(2027, 6, 30), new Date(2028, 6, 30)); // starts inside the first year
+		AddDeposit("D6", "B", 1_000_000, 0.04, new Date(2026, 10, 31), new Date(2027, 3, 31)); // started before the reference date
 		ReportConfiguration configuration = Configuration("<Report name=\"NII\"><Engine><Trade/><HGB/><NII grid=\"Annually\"/></Engine>"
 			+ "<Columns><SimpleColumn key=\"NII_Interest\" agg=\"Sum\"/></Columns></Report>");
 
@@ -174,8 +188,8 @@ public class ReportTests : IDisposable
 		ReportNode root = ReportNode.CreateRootNode(data, configuration);
 		root.Expand(StaticDataEnum.NII_Year.ToKey(), data);
 
-		// ACT/360: D4 365 and 366 days at 3% on 1m; D5 184 days in 2027 and 182 in 2028 at 2% on 2m
-		double year2027 = 1e6 * 0.03 * 365 / 360 + 2e6 * 0.02 * 184 / 360, year2028 = 1e6 * 0.03 * 366 / 360 + 2e6 * 0.02 * 182 / 360;
+		// ACT/360: D4 365 and 366 days at 3% on 1m; D5 184 days in 2027 and 182 in 2028 at 2% on 2m; D6 90 days from the reference date at 4% on 1m
+		double year2027 = 1e6 * 0.03 * 365 / 360 + 2e6 * 0.02 * 184 / 360 + 1e6 * 0.04 * 90 / 360, year2028 = 1e6 * 0.03 * 366 / 360 + 2e6 * 0.02 * 182 / 360;
 		Assert.Equal(year2027, Value(root.Children.Single(c => c.Text == "2027"), configuration, "NII_Interest"), 6);
 		Assert.Equal(year2028, Value(root.Children.Single(c => c.Text == "2028"), configuration, "NII_Interest"), 6);
 		Assert.Equal(year2027 + year2028, Value(root, configuration, "NII_Interest"), 6);
@@ -232,6 +246,11 @@ public class ReportTests : IDisposable
 
 		// the user drags the header of Nominal to the right: the configuration follows the grid's order
 		page.ReportTable.Columns[1].DisplayIndex = 4;
+		// and adds a Limit, an Evolution and a Partition column from the wizard's New item menu, without filling them in
+		page.HandleCommand(ToolStripCommandEnum.Wizard);
+		foreach (ColumnType type in new[] { ColumnType.LimitColumn, ColumnType.EvolutionColumn, ColumnType.PartitionColumn })
+			TestDialogs.WithDialog(() => typeof(WizardColumns).GetMethod("CreateNewColumn", BindingFlags.NonPublic | BindingFlags.Instance)!
+				.Invoke(page.WizardWindow!.WizardColumns, new object[] { type, Point.Empty }), f => f is InputBox, box => Click(box, "OK"));
 		string[] order = GridColumns(page.ReportTable);
 		Assert.NotEqual("Nominal", order[0]);
 		Assert.Equal(order, ColumnNames(page.CurrentConfig));
@@ -331,6 +350,13 @@ public class ReportTests : IDisposable
 		Assert.Equal(new double?[] { 16e6, 8e6, 8e6 }, Enumerable.Range(0, 3).Select(r => ((IContent)table[gridColumn, r].Value).ToDouble()));
 		Assert.Equal(6, page.WizardWindow.WizardColumns.Controls.Count);
 
+		// a formula that does not parse, given in the column's f(x) dialog, leaves the column as it was
+		Expression formula = column.Formula;
+		var panel = page.WizardWindow.WizardColumns.Controls.OfType<WizardColumnPanel>().Single(p => p.ReportingColumn == column);
+		TestDialogs.WithDialog(() => typeof(WizardColumnPanel).GetMethod("OnFormulaButtonClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(panel, new object?[] { null, EventArgs.Empty }),
+			f => f.Text == "Double", dialog => { Controls(dialog).OfType<ExpressionTextBox>().Single().Text = "2 *"; Click(dialog, "OK"); });
+		Assert.Same(formula, column.Formula);
+
 		page.HandleCommand(ToolStripCommandEnum.Undo);
 		page.HandleCommand(ToolStripCommandEnum.Undo);
 		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);
@@ -348,7 +374,10 @@ public class ReportTests : IDisposable
 		DataGridViewColumn avgRate = table.Columns.Cast<DataGridViewColumn>().Single(c => c.HeaderText == "AvgRate");
 		string[] Rows() => Enumerable.Range(0, table.RowCount).Select(r => table[r].Text).ToArray();
 
-		page.Execute(new ReportCommandSort(table, avgRate, true));
+		// a left click on the header: Mono's grid reports it from its mouse click
+		Rectangle header = table.GetCellDisplayRectangle(avgRate.Index, -1, false);
+		typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+			.Invoke(table, new object[] { new MouseEventArgs(MouseButtons.Left, 1, header.X + 5, header.Y + 5, 0) });
 		Assert.Equal(new[] { "Total", "B", "A" }, Rows());
 		Assert.Equal(SortOrder.Ascending, avgRate.HeaderCell.SortGlyphDirection);
 		page.Execute(new ReportCommandSort(table, avgRate, true));
