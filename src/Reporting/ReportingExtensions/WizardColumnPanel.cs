@@ -338,7 +338,7 @@ namespace PRIVARA.Reporting {
 					var keys = new List<Key>(ReportTabPage.CurrentConfig.ColumnCollection.Keys);
 					var input = new EvolutionForm(evolutionColumn, keys);
 					if(input.ShowDialog() == DialogResult.OK)
-						ReportTabPage.Execute(new ReportCommandEvolutionColumnChanged(evolutionColumn, input.GetExpression(), input.GetWeight(), input.GetFromToday(), input.GetBy()));
+						ReportTabPage.Execute(new ReportCommandEvolutionColumnChanged(evolutionColumn, input.GetExpression() ?? evolutionColumn.Expression, input.GetWeight(), input.GetFromToday(), input.GetBy()));
 				}
 				break;
 
@@ -869,7 +869,7 @@ namespace PRIVARA.Reporting {
 
 			internal PartitionColumn GetPartitionColumn() {
 				partitionColumn.InnerAggregation = AggregationFactory.Create(innerAggregationCombo.Text);
-				partitionColumn.Expression = expressionTextBox.GetExpression();
+				partitionColumn.Expression = expressionTextBox.GetExpression() ?? partitionColumn.Expression;
 				partitionColumn.PartitionList.Clear();
 				for(int i = 0; i < partitionList.Count; ++i) {
 					if(!string.IsNullOrEmpty(partitionList[i].Item1.Text)) {

@@ -32,6 +32,7 @@ namespace PRIVARA.Reporting
             partitionList = new List<System.Tuple<Key, SortOrder>>();
             InnerAggregation = AggregationFactory.Create(columnToClone.InnerAggregation.ToString());
             Aggregation      = AggregationFactory.Create(columnToClone.Aggregation     .ToString());
+            Expression       = columnToClone.Expression;
             foreach (var column in columnToClone.partitionList)
             {
                 partitionList.Add(column);
