@@ -111,8 +111,10 @@ namespace PRIVARA.GUI
 
             internal void Stop()
             {
+                isStartAllowed = false;   // the job thread takes no job while the queue is emptied
                 while (queueOfJobNames.TryDequeue(out PlanItem? item))
                     item.JobPanel.ResetPlay();
+                isStartAllowed = true;
             }
 
             internal void ThreadStart()
