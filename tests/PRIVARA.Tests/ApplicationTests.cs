@@ -220,6 +220,15 @@ public class ApplicationTests : IDisposable
 	}
 
 	[Fact]
+	public void AMessageShowsTheOutputPageOverTheShownTab()
+	{
+		PRIVARAApplication.Message("a message");
+		Application.DoEvents();
+		Assert.True(Assert.IsType<LoggingTab>(TabControl.SelectedTab).Visible);
+		Assert.False(TabControl.TabPages.OfType<LicenseTabPage>().Single().Visible);
+	}
+
+	[Fact]
 	public void LicenceSelectsTheOpenLicenceTabOrOpensANewOne()
 	{
 		Menu("App", "Messages").PerformClick();

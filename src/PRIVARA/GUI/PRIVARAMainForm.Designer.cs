@@ -268,7 +268,9 @@ namespace PRIVARA.GUI
 				if (loggingTab == null)
 				{
 					loggingTab = new LoggingTab();
+					var selectedIndex = enhancedTabControl.SelectedIndex;
 					enhancedTabControl.TabPages.Insert(0, loggingTab);
+					enhancedTabControl.SelectedIndex = selectedIndex + 1;   // Mono keeps the index: the shown tab moved one on
 				}
 				
 				if (loggingTab != null)
