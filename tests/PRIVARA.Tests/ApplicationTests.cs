@@ -317,12 +317,18 @@ public class ApplicationTests : IDisposable
 		var tabs = new[] { new ClosableTab(), new ClosableTab(), new ClosableTab { Veto = true } };
 		foreach (var tab in tabs)
 			mainForm.AddTabPage(tab);
+		var editor = new TextBox();
+		tabs[2].Controls.Add(editor);
+		TabControl.SelectedTab = tabs[0];   // the closed tabs were shown: the vetoing tab is shown after them
 		Menu("App", "Exit").PerformClick();
 		Assert.All(tabs, tab => Assert.True(tab.Asked));
 		Assert.Equal(new[] { tabs[2] }, TabControl.TabPages.OfType<ClosableTab>());
 		Assert.True(mainForm.Visible);
+		Assert.Same(tabs[2], TabControl.SelectedTab);
+		Assert.True(tabs[2].Visible);
 
 		tabs[2].Veto = false;
+		editor.Focus();   // a tab closed with the focus in it
 		Menu("App", "Exit").PerformClick();
 		Assert.False(mainForm.Visible);
 	}

@@ -570,6 +570,8 @@ namespace PRIVARA.GUI
 						return false;
 					}
 
+					var index = enhancedTabControl.TabPages.IndexOf(tabPage);
+					enhancedTabControl.SelectedIndex = index + 1 < enhancedTabControl.TabCount ? index + 1 : index - 1;   // Mono: the selected page removed leaves a stale selected index and the focus in it
 					enhancedTabControl.TabPages.Remove(tabPage);
 				}
 			}
