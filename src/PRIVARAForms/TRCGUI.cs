@@ -128,6 +128,9 @@ namespace PRIVARA.PRIVARAForms
 
         internal static Size SetUniquePreferredSize(params Control[] controlArray)
         {
+            // Mono answers a button's GetPreferredSize with its default size, whatever the text:
+            // the text is measured in the program's font, which the buttons get from their panel
+            static Size GetPreferredSize(Control control) => Max(control.GetPreferredSize(Size.Empty), Add(MeasureText(control.Text), control.Padding));
             if (controlArray is null || controlArray.Length == 0)
             {
                 return Size.Empty;
@@ -136,7 +139,7 @@ namespace PRIVARA.PRIVARAForms
             {
                 if (controlArray[0] is not null)
                 {
-                    controlArray[0].Size = controlArray[0].GetPreferredSize(Size.Empty);
+                    controlArray[0].Size = GetPreferredSize(controlArray[0]);
                     return controlArray[0].Size;
                 }
                 return Size.Empty;
@@ -146,7 +149,7 @@ namespace PRIVARA.PRIVARAForms
             {
                 if (controlArray[i] is not null)
                 {
-                    Size prefferedSize = controlArray[i].GetPreferredSize(Size.Empty);
+                    Size prefferedSize = GetPreferredSize(controlArray[i]);
                     size = size.IsEmpty ? prefferedSize : new(Math.Max(size.Width, prefferedSize.Width), Math.Max(size.Height, prefferedSize.Height));
                 }
             }

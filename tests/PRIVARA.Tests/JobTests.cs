@@ -396,6 +396,7 @@ public class JobTests : IDisposable
 		using var form = new PRIVARAMainForm();
 		field.SetValue(null, form);
 		var buttons = new List<string>();
+		var cutTexts = new List<string>();   // buttons narrower than their texts
 		using var timer = new System.Windows.Forms.Timer { Interval = 50 };
 		timer.Tick += (s, e) =>
 		{
@@ -403,6 +404,7 @@ public class JobTests : IDisposable
 			{
 				var choices = All(dialog).OfType<Button>().ToList();
 				buttons.Add(string.Join(",", choices.Select(b => b.DialogResult)));
+				cutTexts.AddRange(choices.Where(b => b.Width < TextRenderer.MeasureText(b.Text, b.Font).Width).Select(b => b.Text));
 				(choices.FirstOrDefault(b => b.DialogResult == DialogResult.Yes) ?? choices.Last()).PerformClick();
 			}
 		};
@@ -414,6 +416,7 @@ public class JobTests : IDisposable
 			// the same user again may only delete or cancel; the stored confirmation keeps its hash
 			Assert.Equal("32", JobRun.Execute("CONFIRM", false).ExitCodeAsString);
 			Assert.Equal(new[] { "Yes,Cancel", "No,Cancel" }, buttons);
+			Assert.Empty(cutTexts);
 			Assert.NotNull(Scalar("SELECT USERNAME_1 FROM AUDIT_CROSS_CHECK WHERE NAME='rates'"));
 		}
 		finally
