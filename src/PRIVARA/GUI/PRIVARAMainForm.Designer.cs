@@ -268,7 +268,9 @@ namespace PRIVARA.GUI
 				if (loggingTab == null)
 				{
 					loggingTab = new LoggingTab();
+					var selectedIndex = enhancedTabControl.SelectedIndex;
 					enhancedTabControl.TabPages.Insert(0, loggingTab);
+					enhancedTabControl.SelectedIndex = selectedIndex + 1;   // Mono keeps the index: the shown tab moved one on
 				}
 				
 				if (loggingTab != null)
@@ -568,6 +570,8 @@ namespace PRIVARA.GUI
 						return false;
 					}
 
+					var index = enhancedTabControl.TabPages.IndexOf(tabPage);
+					enhancedTabControl.SelectedIndex = index + 1 < enhancedTabControl.TabCount ? index + 1 : index - 1;   // Mono: the selected page removed leaves a stale selected index and the focus in it
 					enhancedTabControl.TabPages.Remove(tabPage);
 				}
 			}
