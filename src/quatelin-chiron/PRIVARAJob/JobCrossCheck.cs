@@ -248,6 +248,7 @@ namespace PRIVARA.Jobs
                 TRCGUI.SetUniquePreferredSize(this.confirmButton, this.deleteButton, this.cancelButton);
                 this.southPanel.Controls.Add(this.cancelButton);
                 this.borderLayout.SetSouth(this.southPanel, this.southPanel.GetPreferredSize(PRIVARAApplication.MainForm.Size).Height, true);
+                this.Width = Math.Max(this.Width, this.southPanel.GetPreferredSize(PRIVARAApplication.MainForm.Size).Width + this.Width - this.ClientSize.Width);   // all buttons in sight
                 this.borderLayout.SetCenter(new CenterPanel());
                 this.Controls.Add(this.borderLayout);
                 this.SetStyle(ControlStyles.ResizeRedraw, true);
