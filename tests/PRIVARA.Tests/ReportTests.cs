@@ -246,9 +246,9 @@ public class ReportTests : IDisposable
 
 		// the user drags the header of Nominal to the right: the configuration follows the grid's order
 		page.ReportTable.Columns[1].DisplayIndex = 4;
-		// and adds a Limit, an Evolution and a Partition column from the wizard's New item menu, without filling them in
+		// and adds a column of each new type from the wizard's New item menu, without filling them in
 		page.HandleCommand(ToolStripCommandEnum.Wizard);
-		foreach (ColumnType type in new[] { ColumnType.LimitColumn, ColumnType.EvolutionColumn, ColumnType.PartitionColumn })
+		foreach (ColumnType type in new[] { ColumnType.WeightedAvgColumn, ColumnType.FractionColumn, ColumnType.FormulaColumn, ColumnType.LimitColumn, ColumnType.EvolutionColumn, ColumnType.PartitionColumn })
 			TestDialogs.WithDialog(() => typeof(WizardColumns).GetMethod("CreateNewColumn", BindingFlags.NonPublic | BindingFlags.Instance)!
 				.Invoke(page.WizardWindow!.WizardColumns, new object[] { type, Point.Empty }), f => f is InputBox, box => Click(box, "OK"));
 		string[] order = GridColumns(page.ReportTable);

@@ -27,7 +27,7 @@ namespace PRIVARA.Reporting
 		{
 			this.contentType = ContentType.Blob;
 			this.Aggregation = AggregationFactory.Create("FORMULA");
-			this.Formula = null;
+			this.Formula = new Expression("NULL");
 		}
 
 		internal override void FromXML(XmlElement element)

@@ -22,7 +22,7 @@ namespace PRIVARA.Reporting
 
 		internal FractionReportingColumn()
 		{
-			this.Expression = null;
+			this.Expression = new Expression("NULL");
 		}
 
 		internal override void FromXML(XmlElement element)

@@ -25,7 +25,7 @@ namespace PRIVARA.Reporting
 		internal WeightedAvgReportingColumn()
 		{
 			this.Weight = null;
-			this.Expression = null;
+			this.Expression = new Expression("NULL");
 		}
 
 		internal override void FromXML(XmlElement element)
