@@ -232,6 +232,35 @@ public class ReportTests : IDisposable
 			Assert.Contains("140000", sheet.ReadToEnd());
 	}
 
+	[Fact]
+	public void PrintShowsThePrintDialogAndLaysOutTheHeaderAndEveryRowPageByPage()
+	{
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = OpenDesks(mainForm);
+		page.Execute(new ReportCommandExpand(page.ReportTable.Root, 0, Key.New("Desk")));
+		// the tool bar's Print (Ctrl+P) asks for the printer in the print dialog
+		TestDialogs.WithDialog(() => typeof(PRIVARAMainForm).GetMethod("HandleToolStripCommand", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(mainForm, new object[] { ToolStripCommandEnum.Print }),
+			f => f.Text == "Print", dialog => dialog.Close());
+
+		// the pages that the report's print handlers draw, two lines a page: every line of the report on them in turn
+		void Handle(string name, EventArgs e) => typeof(ReportTabPage).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, new object[] { null!, e });
+		FieldInfo remaining = typeof(ReportTabPage).GetField("stringToPrint", BindingFlags.NonPublic | BindingFlags.Instance)!;
+		Handle("OnBeginPrint", new System.Drawing.Printing.PrintEventArgs());
+		using var bitmap = new Bitmap(800, 800);
+		using Graphics graphics = Graphics.FromImage(bitmap);
+		var pages = new List<string>();
+		var pageArgs = new System.Drawing.Printing.PrintPageEventArgs(graphics, new Rectangle(0, 0, 800, (int)(2.5 * page.ReportTable.Font.GetHeight(graphics))), new Rectangle(0, 0, 800, 800), null!) { HasMorePages = true };
+		for (string before = (string)remaining.GetValue(page); pageArgs.HasMorePages; before = (string)remaining.GetValue(page))
+		{
+			Handle("OnPrintPage", pageArgs);
+			pages.Add(before.Substring(0, before.Length - ((string)remaining.GetValue(page)).Length));
+		}
+		string Row(string tree, int row) => tree + string.Concat(Enumerable.Range(1, 4).Select(c => "\t" + page.ReportTable[c, row].FormattedValue)) + Environment.NewLine;
+		Assert.Equal(new[] { "PRIVARA-Desks" + Environment.NewLine + Environment.NewLine,
+			"Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome" + Environment.NewLine + Row("Total", 0), Row("    A", 1) + Row("    B", 2) }, pages);
+		Assert.Equal("4 000 000,00", page.ReportTable[1, 1].FormattedValue);
+	}
+
 	static string[] GridColumns(ReportTable table)
 		=> table.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Skip(1).Select(c => c.HeaderText).ToArray();
 

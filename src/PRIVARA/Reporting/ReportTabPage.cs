@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Drawing.Printing;
+using System.Text;
 using System.Windows.Forms;
 using PRIVARA.Core;
 using PRIVARA.PRIVARAForms;
@@ -359,6 +361,58 @@ namespace PRIVARA.GUI
         }
         private void Print()
         {
+            PrintDocument pd = new()
+            {
+                DocumentName = "PRIVARA_" + CurrentConfig.Name,
+            };
+            pd.BeginPrint += new PrintEventHandler(OnBeginPrint);
+            pd.PrintPage += new PrintPageEventHandler(OnPrintPage);
+
+            using var dlg = new PrintDialog
+            {
+                AllowCurrentPage = true,
+                AllowSomePages = true,
+                AllowPrintToFile = false,
+                UseEXDialog = true,
+                Document = pd,
+            };
+            if (dlg.ShowDialog() == DialogResult.OK)
+            {
+                pd.PrinterSettings = dlg.PrinterSettings;
+                pd.Print();
+            }
+        }
+
+        // remaining part of the report to print; the cells of its lines, the header and the rows as they are shown; the columns' tab stops
+        string stringToPrint = null!;
+        List<string[]> printCells = null!;
+        float[]? printTabStops;
+
+        private void OnBeginPrint(object sender, PrintEventArgs eventArgs)
+        {
+            var columns = ReportTable.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToArray();
+            printCells = new() { columns.Select(c => c.HeaderText).ToArray() };
+            for (int row = 0; row < ReportTable.RowCount; row++)
+            {
+                printCells.Add(columns.Select(c => c.CellTemplate is ReportTableTreeCell
+                    ? new string(' ', 4 * ReportTable[row].Level) + ReportTable[c.Index, row].Value : ReportTable[c.Index, row].FormattedValue?.ToString() ?? "").ToArray());
+            }
+            stringToPrint = "PRIVARA-" + CurrentConfig.Name + Environment.NewLine + Environment.NewLine + string.Concat(printCells.Select(cells => string.Join("\t", cells) + Environment.NewLine));
+            printTabStops = null;
+        }
+
+        // page by page as the Output tab prints; a column is as wide as its widest text, the columns together at most as wide as the page
+        private void OnPrintPage(object sender, PrintPageEventArgs eventArgs)
+        {
+            var font = ReportTable.Font;
+            printTabStops ??= Enumerable.Range(0, printCells[0].Length).Select(i => printCells.Max(cells => eventArgs.Graphics.MeasureString(cells[i], font).Width) + font.Size).ToArray();
+            float scale = Math.Min(1F, eventArgs.MarginBounds.Width / printTabStops.Sum());
+            using var format = new StringFormat(StringFormat.GenericTypographic);
+            format.SetTabStops(0, printTabStops.Select(width => width * scale).ToArray());
+            eventArgs.Graphics.MeasureString(stringToPrint, font, eventArgs.MarginBounds.Size, format, out var charactersOnPage, out _);
+            eventArgs.Graphics.DrawString(stringToPrint, font, Brushes.Black, (RectangleF)eventArgs.MarginBounds, format);
+            stringToPrint = stringToPrint[charactersOnPage..];
+            eventArgs.HasMorePages = stringToPrint.Length > 0;
         }
 
         private void OnUserChangedColumnOrder(object? sender, ColumnOrderChangedEventArgs e)
