@@ -6,6 +6,7 @@ using PRIVARA.GUI;
 using PRIVARA.Jobs;
 using PRIVARA.PRIVARAForms;
 using PRIVARA.Reporting;
+using Sheet = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace PRIVARA.Tests;
 
@@ -259,6 +260,38 @@ public class ReportTests : IDisposable
 		Assert.Equal(new[] { "PRIVARA-Desks" + Environment.NewLine + Environment.NewLine,
 			"Desks as of 2026-12-31 in [EUR]\tNominal\tAvgRate\tShare\tIncome" + Environment.NewLine + Row("Total", 0), Row("    A", 1) + Row("    B", 2) }, pages);
 		Assert.Equal("4 000 000,00", page.ReportTable[1, 1].FormattedValue);
+	}
+
+	[Fact]
+	public void AReportsLevelStylesReachItsExcelWorkbook()
+	{
+		using PRIVARAMainForm mainForm = MainForm();
+		AddDesks();
+		ReportTabPage page = Open(mainForm, Configuration("<Report name=\"Styled\"><Engine><Trade/></Engine>"
+			+ $"<Style><LevelStyle/><LevelStyle bold=\"True\" color=\"#0000FF\" backcolor=\"#FFFF00\"/></Style>"
+			+ "<Columns><SimpleColumn name=\"Nominal\" key=\"Notional\" agg=\"Sum\" format=\"#.###,00\"/></Columns></Report>"));
+		page.Execute(new ReportCommandExpand(page.ReportTable.Root, 0, Key.New("Desk")));
+		TestDialogs.WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
+
+		using var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(Path.Combine(test.Folder, "2026_12_31_Styled.xlsx"), false);
+		var stylesheet = document.WorkbookPart!.WorkbookStylesPart!.Stylesheet;
+		var cells = document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Sheet.Cell>().ToList();
+		Sheet.CellFormat Format(string reference)
+			=> (Sheet.CellFormat)stylesheet.CellFormats!.ElementAt((int)cells.Single(c => c.CellReference == reference).StyleIndex!.Value);
+		Sheet.Font Font(string reference) => (Sheet.Font)stylesheet.Fonts!.ElementAt((int)Format(reference).FontId!.Value);
+		string BackColor(string reference) => ((Sheet.Fill)stylesheet.Fills!.ElementAt((int)Format(reference).FillId!.Value)).PatternFill!.ForegroundColor!.Rgb!;
+
+		// the desks' rows (level 1) are bold, blue on yellow; the total (level 0) keeps the plain font; the number format stays
+		foreach (string reference in new[] { "A3", "B3", "B4" })
+		{
+			Assert.NotNull(Font(reference).GetFirstChild<Sheet.Bold>());
+			Assert.Equal("FF0000FF", Font(reference).Color!.Rgb!.Value);
+			Assert.Equal("FFFFFF00", BackColor(reference));
+		}
+		Assert.Null(Font("B2").GetFirstChild<Sheet.Bold>());
+		Assert.True(Format("B3").NumberFormatId!.Value > 163);
+		Assert.Equal(1u, Format("A3").Alignment!.Indent!.Value);
+		Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(document).Select(error => error.Description));
 	}
 
 	static string[] GridColumns(ReportTable table)

@@ -466,7 +466,7 @@ namespace PRIVARA.Office
                                 if (style is not null)
                                 {
                                     area.Row(rowIndex);
-                                    ((ISpreadsheet)this).SetFormat(area.Row(rowIndex), style);
+                                    ((ISpreadsheet)this).SetFormat(area.Row(rowIndex + 1), style);
                                 }
                             }
                         }
@@ -617,7 +617,49 @@ namespace PRIVARA.Office
 
         void ISpreadsheet.SetFormat(ExcelArea excelArea, ReportingStyleItem? style)
         {
+            if (style is null || style.IsDefault)
+            {
+                return;
+            }
 
+            Stylesheet stylesheet = GetStyleSheet();
+            excelArea = ExcelArea.Intersection(excelArea, cellContainer.UsedRange);
+            foreach (CellReference pos in excelArea)
+            {
+                Cell? cell = cellContainer[pos.Row, pos.Column];
+                if (cell is null)
+                {
+                    continue;
+                }
+
+                CellFormat cellFormat;
+                int index = GetInt(cell.StyleIndex!);
+                if (index < 0)
+                {
+                    cellFormat = new CellFormat();
+                }
+                else
+                {
+                    cellFormat = stylesheet.CellFormats!.ElementAt(index).Clone() as CellFormat ?? throw new CloneNotSupportedException();
+                }
+
+                // the level's font and its solid back colour
+                Font font = new Font();
+                if (style.Bold) font.Append(new Bold());
+                if (style.Italic) font.Append(new Italic());
+                font.Append(new FontSize() { Val = style.Size }, new Color() { Rgb = style.Color.ToArgb().ToString("X8") });
+                cellFormat.FontId = GetFontIndex(stylesheet.Fonts!, font);
+                cellFormat.ApplyFont = true;
+                Fill fill = new Fill(new PatternFill(new ForegroundColor() { Rgb = style.BackColor.ToArgb().ToString("X8") })
+                {
+                    PatternType = PatternValues.Solid
+                });
+                cellFormat.FillId = GetFillIndex(stylesheet.Fills!, fill);
+                cellFormat.ApplyFill = true;
+                cell.StyleIndex = GetCellFormatIndex(stylesheet, cellFormat);
+            }
+
+            stylesheet.Save();
         }
 
         // Einrücken
