@@ -220,15 +220,18 @@ namespace PRIVARA.GUI
 
 		#region printing stuff
 
-		private void OnPrint()
+		private void OnPrint() => Print("PRIVARA_" + PRIVARARes.OutputTabTitle, OnBeginPrint, OnPrintPage);
+
+		// the print dialog, then the document printed by the given handlers (the Output tab's, a report tab's)
+		internal static void Print(string documentName, PrintEventHandler onBeginPrint, PrintPageEventHandler onPrintPage)
 		{
 			PrintDocument pd = new()
 			{
-				DocumentName = "PRIVARA_" + PRIVARARes.OutputTabTitle,
+				DocumentName = documentName,
 			};
 			pd.DefaultPageSettings.Landscape = false;
-			pd.BeginPrint += new PrintEventHandler(OnBeginPrint);
-			pd.PrintPage += new PrintPageEventHandler(OnPrintPage);
+			pd.BeginPrint += onBeginPrint;
+			pd.PrintPage += onPrintPage;
 
 			var dlg = new PrintDialog
 			{

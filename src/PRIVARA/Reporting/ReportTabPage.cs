@@ -359,29 +359,7 @@ namespace PRIVARA.GUI
             {
             }
         }
-        private void Print()
-        {
-            PrintDocument pd = new()
-            {
-                DocumentName = "PRIVARA_" + CurrentConfig.Name,
-            };
-            pd.BeginPrint += new PrintEventHandler(OnBeginPrint);
-            pd.PrintPage += new PrintPageEventHandler(OnPrintPage);
-
-            using var dlg = new PrintDialog
-            {
-                AllowCurrentPage = true,
-                AllowSomePages = true,
-                AllowPrintToFile = false,
-                UseEXDialog = true,
-                Document = pd,
-            };
-            if (dlg.ShowDialog() == DialogResult.OK)
-            {
-                pd.PrinterSettings = dlg.PrinterSettings;
-                pd.Print();
-            }
-        }
+        private void Print() => LoggingTab.Print("PRIVARA_" + CurrentConfig.Name, OnBeginPrint, OnPrintPage);
 
         // remaining part of the report to print; the cells of its lines, the header and the rows as they are shown; the columns' tab stops
         string stringToPrint = null!;
