@@ -921,7 +921,7 @@ namespace PRIVARA.GUI
                         };
                 }
 
-                Rows[row].Height = levelStyle.Font.Height + 6;
+                Rows[row].Height = levelStyle.Font.Height + Margin.Horizontal + 9;
             }
 
             for (int col = 0; col < ColumnCount; col++)
