@@ -262,15 +262,22 @@ public class ReportTests : IDisposable
 		Assert.Equal("4 000 000,00", page.ReportTable[1, 1].FormattedValue);
 	}
 
+	// the desks' report with a level style for the desks, bold italic blue on yellow, expanded by desk
+	ReportTabPage OpenStyledDesks(PRIVARAMainForm mainForm)
+	{
+		AddDesks();
+		ReportTabPage page = Open(mainForm, Configuration("<Report name=\"Styled\"><Engine><Trade/></Engine>"
+			+ "<Style><LevelStyle/><LevelStyle bold=\"True\" italic=\"True\" color=\"#0000FF\" backcolor=\"#FFFF00\"/></Style>"
+			+ "<Columns><SimpleColumn name=\"Nominal\" key=\"Notional\" agg=\"Sum\" format=\"#.###,00\"/></Columns></Report>"));
+		page.Execute(new ReportCommandExpand(page.ReportTable.Root, 0, Key.New("Desk")));
+		return page;
+	}
+
 	[Fact]
 	public void AReportsLevelStylesReachItsExcelWorkbook()
 	{
 		using PRIVARAMainForm mainForm = MainForm();
-		AddDesks();
-		ReportTabPage page = Open(mainForm, Configuration("<Report name=\"Styled\"><Engine><Trade/></Engine>"
-			+ $"<Style><LevelStyle/><LevelStyle bold=\"True\" color=\"#0000FF\" backcolor=\"#FFFF00\"/></Style>"
-			+ "<Columns><SimpleColumn name=\"Nominal\" key=\"Notional\" agg=\"Sum\" format=\"#.###,00\"/></Columns></Report>"));
-		page.Execute(new ReportCommandExpand(page.ReportTable.Root, 0, Key.New("Desk")));
+		ReportTabPage page = OpenStyledDesks(mainForm);
 		TestDialogs.WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
 
 		using var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(Path.Combine(test.Folder, "2026_12_31_Styled.xlsx"), false);
@@ -292,6 +299,28 @@ public class ReportTests : IDisposable
 		Assert.True(Format("B3").NumberFormatId!.Value > 163);
 		Assert.Equal(1u, Format("A3").Alignment!.Indent!.Value);
 		Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(document).Select(error => error.Description));
+	}
+
+	[Fact]
+	public void AStyledReportDrawsEveryValueWholeInItsLevelsFontAndColour()
+	{
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = OpenStyledDesks(mainForm);
+		Application.DoEvents();
+		ReportTable table = page.ReportTable;
+
+		// desk B's value is drawn in the level's blue on its yellow
+		using var bitmap = new Bitmap(table.Width, table.Height);
+		table.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+		Rectangle cell = table.GetCellDisplayRectangle(1, 2, false);
+		Assert.Contains(Enumerable.Range(cell.Left, cell.Width).SelectMany(x => Enumerable.Range(cell.Top, cell.Height).Select(y => bitmap.GetPixel(x, y))),
+			color => color.B > 200 && color.R < 100 && color.G < 100);
+		// every value, the widest included, fits its column in its row's font with the cell's padding
+		for (int row = 0; row < table.RowCount; row++)
+		{
+			DataGridViewCellStyle style = table[1, row].InheritedStyle;
+			Assert.True(TextRenderer.MeasureText((string)table[1, row].FormattedValue, style.Font).Width + style.Padding.Horizontal <= table.Columns[1].Width);
+		}
 	}
 
 	static string[] GridColumns(ReportTable table)

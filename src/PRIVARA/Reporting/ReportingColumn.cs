@@ -119,7 +119,11 @@ namespace PRIVARA.Reporting
                 width += cell.DataGridView.Margin.Horizontal;
             }
             else
-                width = cell.PreferredSize.Width;
+            {
+                // Mono answers a cell's PreferredSize with its text's width alone: the style's padding and the cell's border line are added
+                DataGridViewCellStyle style = cell.InheritedStyle;
+                width = Math.Max(cell.PreferredSize.Width, TextRenderer.MeasureText(cell.FormattedValue?.ToString(), style.Font).Width + style.Padding.Horizontal + 1);
+            }
 
             if (width > PreferredWidth)
                 PreferredWidth = width;
