@@ -632,16 +632,7 @@ namespace PRIVARA.Office
                     continue;
                 }
 
-                CellFormat cellFormat;
-                int index = GetInt(cell.StyleIndex!);
-                if (index < 0)
-                {
-                    cellFormat = new CellFormat();
-                }
-                else
-                {
-                    cellFormat = stylesheet.CellFormats!.ElementAt(index).Clone() as CellFormat ?? throw new CloneNotSupportedException();
-                }
+                CellFormat cellFormat = CopyOfCellFormat(stylesheet, cell);
 
                 // the level's font and its solid back colour
                 Font font = new Font();
@@ -673,16 +664,7 @@ namespace PRIVARA.Office
 
             indentLevel = Math.Clamp(indentLevel, 0, 15);
             Stylesheet stylesheet = GetStyleSheet();
-            CellFormat cellFormat;
-            int index = GetInt(cell.StyleIndex!);
-            if (index < 0)
-            {
-                cellFormat = new CellFormat();
-            }
-            else
-            {
-                cellFormat = stylesheet.CellFormats!.ElementAt(index).Clone() as CellFormat ?? throw new CloneNotSupportedException();
-            }
+            CellFormat cellFormat = CopyOfCellFormat(stylesheet, cell);
 
             cellFormat.Alignment ??= new Alignment();
             cellFormat.Alignment.Horizontal = HorizontalAlignmentValues.Left;
@@ -723,16 +705,7 @@ namespace PRIVARA.Office
             }
 
             Stylesheet stylesheet = GetStyleSheet();
-            CellFormat cellFormat;
-            int index = GetInt(cell.StyleIndex!);
-            if (index < 0)
-            {
-                cellFormat = new CellFormat();
-            }
-            else
-            {
-                cellFormat = stylesheet.CellFormats!.ElementAt(index).Clone() as CellFormat ?? throw new CloneNotSupportedException();
-            }
+            CellFormat cellFormat = CopyOfCellFormat(stylesheet, cell);
 
             // foreColor
             if (!string.IsNullOrEmpty(foreColor))
@@ -1441,6 +1414,18 @@ namespace PRIVARA.Office
         private static int GetInt(UInt32Value value)
         {
             return (int?)value?.Value ?? -1;
+        }
+
+        // a copy of the cell's CellFormat to change, or a new one for a cell without style
+        private static CellFormat CopyOfCellFormat(Stylesheet stylesheet, Cell cell)
+        {
+            int index = GetInt(cell.StyleIndex!);
+            if (index < 0)
+            {
+                return new CellFormat();
+            }
+
+            return stylesheet.CellFormats!.ElementAt(index).Clone() as CellFormat ?? throw new CloneNotSupportedException();
         }
 
         // Index des CellFormat ermitteln, ggf. anhängen; stylesheet.Save() muss aufgerufen werden.
