@@ -64,7 +64,7 @@ namespace PRIVARA.GUI
             SelectionMode = DataGridViewSelectionMode.RowHeaderSelect;
             MultiSelect = true;
             ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-            RowTemplate.Height = Font.Height + Margin.Horizontal + 9;
+            RowTemplate.Height = RowHeight(Font);
             EnableHeadersVisualStyles = false;
             ColumnHeadersDefaultCellStyle.BackColor = Color.LightGray;
             AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None;
@@ -904,6 +904,9 @@ namespace PRIVARA.GUI
             this.ResumeLayout();
         }
 
+        // a row's height for its font: room for the line inside the cells' padding
+        int RowHeight(Font font) => font.Height + Margin.Horizontal + 9;
+
         void FillRowWithData(int row)
         {
             ReportNode node = this[row];
@@ -921,7 +924,7 @@ namespace PRIVARA.GUI
                         };
                 }
 
-                Rows[row].Height = levelStyle.Font.Height + Margin.Horizontal + 9;
+                Rows[row].Height = RowHeight(levelStyle.Font);
             }
 
             for (int col = 0; col < ColumnCount; col++)
