@@ -272,7 +272,7 @@ namespace PRIVARA.PRIVARAForms
                     {
                         if (childInfo.IsAutoSize)
                         {
-                            childInfo.Height = h;
+                            childInfo.Height = h - layout.Margin.Vertical;
                         }
                     }
                 }
