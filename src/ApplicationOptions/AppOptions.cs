@@ -271,6 +271,7 @@ namespace PRIVARA
                 case FontStyle.Regular: info.AddValue(name + "FontStyle", 2); break;
                 case FontStyle.Strikeout: info.AddValue(name + "FontStyle", 3); break;
                 case FontStyle.Underline: info.AddValue(name + "FontStyle", 4); break;
+                default: info.AddValue(name + "FontStyle", -(int)((Font)pens[name]).Style); break;
             }           
         }
         private void FontDeserialize(SerializationInfo info, string name) {
@@ -282,6 +283,7 @@ namespace PRIVARA
                 case 2: style = FontStyle.Regular; break;
                 case 3: style = FontStyle.Strikeout; break;
                 case 4: style = FontStyle.Underline; break;
+                default: style = (FontStyle)(-info.GetInt32(name + "FontStyle")); break;
             }
             pens[name] = new Font(info.GetString(name + "FontName"), (float)info.GetValue(name + "FontSize", typeof(float)), style);
         }
@@ -392,11 +394,23 @@ namespace PRIVARA
             ret.img_break_on = this.img_break_on;
 
 
-            ret.pens = (Hashtable)this.pens.Clone();
+            ret.pens = CloneValues(this.pens);
             ret.colors = (Hashtable)this.colors.Clone();
-            ret.brushes = (Hashtable)this.brushes.Clone();
+            ret.brushes = CloneValues(this.brushes);
             ret.dimensions = (Hashtable)this.dimensions.Clone();
             ret.options = (Hashtable)this.options.Clone();
+            return ret;
+        }
+
+        // copy a catalog with its own copies of cloneable drawing objects
+        private static Hashtable CloneValues(Hashtable source)
+        {
+            Hashtable ret = new Hashtable();
+            foreach (DictionaryEntry e in source)
+            {
+                ICloneable c = e.Value as ICloneable;
+                ret[e.Key] = (c != null) ? c.Clone() : e.Value;
+            }
             return ret;
         }
     }
