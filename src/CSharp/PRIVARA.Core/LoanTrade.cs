@@ -38,14 +38,26 @@ namespace PRIVARA.Core
 
     internal LoanTrade(LoanTrade other) : base(other)
     {
+      Notional = other.Notional;
+      Counterparty = other.Counterparty;
+      Rating = other.Rating;
+      Calendar = other.Calendar;
+      DayCount = other.DayCount;
+      PayTenor = other.PayTenor;
+      Coupon = other.Coupon;
+      FloatFactor = other.FloatFactor;
+      FloatTenor = other.FloatTenor;
+      FloatSpread = other.FloatSpread;
+      Cap = other.Cap;
+      Floor = other.Floor;
       tradeLeg = new TradeLeg(other.tradeLeg);
-      callSchedule = new CallPutSchedule(other.callSchedule);
+      callSchedule = other.callSchedule == null ? null : new CallPutSchedule(other.callSchedule);
     }
 
 
     internal override Trade Clone(double factor)
     {
-      var other = new LoanTrade(this) { tradeLeg = factor * tradeLeg, callSchedule = factor * callSchedule };
+      var other = new LoanTrade(this) { Notional = factor * Notional, tradeLeg = factor * tradeLeg, callSchedule = callSchedule == null ? null : factor * callSchedule };
       other.ScaleKeyFigues(factor);
       return other;
     }
