@@ -95,9 +95,23 @@ namespace PRIVARA.Core
          : base(other)
       {
          bondLeg = new TradeLeg(other.bondLeg);
-         callSchedule = new CallPutSchedule(other.callSchedule);
+         callSchedule = other.callSchedule == null ? null : new CallPutSchedule(other.callSchedule);
          Poolfactor = other.Poolfactor;
          CreditSpread = other.CreditSpread;
+         Maturity = other.Maturity;
+         Notional = other.Notional;
+         PoolfactorSpecification = other.PoolfactorSpecification;
+         Issuer = other.Issuer;
+         Rating = other.Rating;
+         Calendar = other.Calendar;
+         DayCount = other.DayCount;
+         PayTenor = other.PayTenor;
+         Coupon = other.Coupon;
+         FloatFactor = other.FloatFactor;
+         FloatTenor = other.FloatTenor;
+         FloatSpread = other.FloatSpread;
+         Cap = other.Cap;
+         Floor = other.Floor;
       }
 
       /// <summary>Returns a new bond where everything is multiplied by the factor</summary>
@@ -105,7 +119,7 @@ namespace PRIVARA.Core
       /// <returns>A multiplied bond</returns>
       internal override Trade Clone(double factor)
       {
-         BondTrade result = new BondTrade(this) { bondLeg = factor * bondLeg, callSchedule = factor * callSchedule };
+         BondTrade result = new BondTrade(this) { Notional = factor * Notional, bondLeg = factor * bondLeg, callSchedule = callSchedule == null ? null : factor * callSchedule };
          result.ScaleKeyFigues(factor);
          return result;
       }
