@@ -240,7 +240,7 @@ namespace PRIVARA.Reporting
                             lineItem[maturity_id] = loan.Maturity;
                             lineItem[rating_id] = loan.Rating;
                             lineItem[short_rating_id] = loan.Rating.AsLetterRating();
-                            lineItem[crdit_quality_step_id] = new ContentDouble(loan.Rating.GetCreditQualityStep());
+                            lineItem[crdit_quality_step_id] = ContentFactory.Create(loan.Rating.GetCreditQualityStep());
                             lineItem[grade_id] = UniqueString.New(loan.Rating.IsInvestmentGrade() ? "IG" : "HY");
                             lineItem[rate_id] = new ContentDouble(loan.Coupon);
                         }
