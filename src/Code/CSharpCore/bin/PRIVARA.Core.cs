@@ -949,7 +949,22 @@ internal class SwapTrade : Trade, IInterestTrade, IMaturingTrade, ISingleCurrenc
     {
         receiverLeg = new(other.receiverLeg);
         payerLeg = new(other.payerLeg);
-        callSchedule = new(other.callSchedule!);
+        callSchedule = other.callSchedule == null ? null : new(other.callSchedule);
+        Notional = other.Notional;
+        FloatCurrentFixing = other.FloatCurrentFixing;
+        IsPayer = other.IsPayer;
+        Counterparty = other.Counterparty;
+        Rating = other.Rating;
+        Calendar = other.Calendar;
+        FixCoupon = other.FixCoupon;
+        FixDayCount = other.FixDayCount;
+        FixTenor = other.FixTenor;
+        FloatFactor = other.FloatFactor;
+        FloatTenor = other.FloatTenor;
+        FloatDayCount = other.FloatDayCount;
+        FloatSpread = other.FloatSpread;
+        Cap = other.Cap;
+        Floor = other.Floor;
     }
 
     /// <summary>
@@ -962,7 +977,8 @@ internal class SwapTrade : Trade, IInterestTrade, IMaturingTrade, ISingleCurrenc
         var t = new SwapTrade(this);
         t.receiverLeg *= factor;
         t.payerLeg *= factor;
-        t.callSchedule = t.callSchedule! * factor;
+        t.callSchedule = t.callSchedule == null ? null : t.callSchedule * factor;
+        t.Notional *= factor;
         t.ScaleKeyFigues(factor);
         return t;
     }
