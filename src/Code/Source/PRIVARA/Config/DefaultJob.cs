@@ -183,6 +183,7 @@ namespace PRIVARA.Jobs {
 		#region Execution
 		public override int Run() {
 			int ret=0;
+			bool inTransaction=false;
 			Core.Date reference=PRIVARAGlobalSettings.ReferenceDate;
 			Core.Date previous=new Core.Date();
 			Database db=PRIVARAGlobalSettings.PrimaryDatabase;
@@ -219,6 +220,8 @@ namespace PRIVARA.Jobs {
 					")) {
 							before.CreateAndAddParameter(ContentType.Date,"@D").Set(reference);
 							before.CreateAndAddParameter(ContentType.Text,"@S").Set(systemId);
+							PRIVARAGlobalSettings.PrimaryDatabase.BeginTransaction();
+							inTransaction=true;
 							before.ExecuteNonQuery();
 							before.Close();
 							using(Command copy=db.CreateCommand(
@@ -233,11 +236,16 @@ namespace PRIVARA.Jobs {
 								copy.CreateAndAddParameter(ContentType.Text,"@S").Set(systemId);
 								copy.ExecuteNonQuery();
 								copy.Close();
+								PRIVARAGlobalSettings.PrimaryDatabase.Commit();
+								inTransaction=false;
 							}
 						}
 					}
 				}
 			} catch(Exception e) {
+				if(inTransaction) {
+					PRIVARAGlobalSettings.PrimaryDatabase.Rollback();
+				}
 				Message+=e.Message+Environment.NewLine;
 				ret=1;
 			}
