@@ -587,6 +587,13 @@ internal class PlanConfiguration : AbstractConfiguration
                     currentColumn[l + 1] = restoreSpan[l];
                 }
                 currentColumn[b + 1] = restoreSpan[a];
+                for (int x = a; x <= b + 1; x++)
+                {
+                    if (currentColumn[x] != null)
+                    {
+                        currentColumn[x].Y = x;
+                    }
+                }
             }
         }
 
