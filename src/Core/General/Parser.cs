@@ -375,6 +375,7 @@ namespace PRIVARA.Core
                 {
                     attributeType = DTDAttributeType.IsFixed;
                     t.Move(6);
+                    t.SkipWhiteSpace();
                 }
                 else throw new ArgumentException("#REQUIRED, #IMPLIED or #FIXED expected!");
             }
@@ -864,6 +865,8 @@ namespace PRIVARA.Core
 
             internal bool IsContextCast()
             {
+                //the cast subject may be an expression: complete it first up to the bracket-like operator
+                while (operatorStack.Count > 0 && operatorStack.Peek().Priority > int.MinValue) PopOperator();
                 return operatorStack.Count > 0 && operatorStack.Peek() is OperatorCast;
             }
 
