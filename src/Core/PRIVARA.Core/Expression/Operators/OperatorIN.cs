@@ -109,7 +109,7 @@ internal sealed class OperatorIN : ExpressionOperator
                     }
                 case int i:
                     {
-                        if (i.Equals(value))
+                        if (i.Equals(value) || (value is double dv && dv == i))
                         {
                             return true;
                         }
@@ -117,7 +117,7 @@ internal sealed class OperatorIN : ExpressionOperator
                     }
                 case double d:
                     {
-                        if (d.Equals(value))
+                        if (d.Equals(value) || (value is int iv && d == iv))
                         {
                             return true;
                         }
