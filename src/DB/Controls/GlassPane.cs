@@ -76,7 +76,7 @@ internal class GlassPane : Form
         }
 
         Point p = control.PointToScreen(Point.Empty);
-        Point pControl = control.PointToScreen(new(control.Right, control.Bottom));
+        Point pControl = control.PointToScreen(new(control.Width, control.Height));
 
         Location = p;
         Size = new Size(pControl.X - p.X, pControl.Y - p.Y);
