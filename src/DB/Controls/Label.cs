@@ -178,14 +178,14 @@ internal class Label : Control
 					label.imageLocation = new(left, top);
 
 					if (TRCGUI.IsLeft(label.imageAlign))
-						bounds = new(left + label.image.Width + label.Padding.Horizontal, bounds.Top, bounds.Width - left - label.Padding.Horizontal, bounds.Bottom);
+						bounds = new(left + label.image.Width + label.Padding.Horizontal, bounds.Top, bounds.Right - left - label.image.Width - label.Padding.Horizontal, bounds.Height);
 					else if (TRCGUI.IsRight(label.imageAlign))
 						bounds = new(bounds.Left, bounds.Top, left - label.Padding.Horizontal, bounds.Bottom);
 
 					if (TRCGUI.IsTop(label.imageAlign))
-						bounds = new(bounds.Left, bounds.Top + top + label.Padding.Vertical, bounds.Width, bounds.Bottom - top - label.Padding.Vertical);
+						bounds = new(bounds.Left, top + label.image.Height + label.Padding.Vertical, bounds.Width, bounds.Bottom - top - label.image.Height - label.Padding.Vertical);
 					else if (TRCGUI.IsBottom(label.imageAlign))
-						bounds = new(bounds.Left, bounds.Top, bounds.Width, bounds.Bottom - top - label.Padding.Vertical);
+						bounds = new(bounds.Left, bounds.Top, bounds.Width, top - bounds.Top - label.Padding.Vertical);
 				}
 
 				if (!string.IsNullOrEmpty(label.Text))
