@@ -69,6 +69,8 @@ internal sealed class RetrieveFileDialog
 					result = ResultEnum.Abort;
 				}
 			}
+			else if (result != ResultEnum.FileAction)
+				resultFileName = string.Empty;
 		}
 		catch (Exception)
 		{
@@ -103,7 +105,10 @@ internal sealed class RetrieveFileDialog
 			bool fileSelected = FolderAreEqual(e.Folder, Path.GetDirectoryName(targetFileName));
 			bool targetFileExists = false;
 			if (!string.IsNullOrEmpty(e.FileName))
-				targetFileExists = File.Exists(Path.Combine(e.Folder, e.FileName));
+			{
+				resultFileName = Path.Combine(e.Folder, e.FileName);
+				targetFileExists = File.Exists(resultFileName);
+			}
 			foreach (CommonFileDialogControl c in d.Controls)
 			{
 				c.Enabled = targetFileExists;
