@@ -30,7 +30,9 @@ internal static class Icon
 		if (resourceStream == null)
 			return null;
 
-		Bitmap bitmap = new(resourceStream);
+		using Bitmap source = new(resourceStream);
+		Bitmap bitmap = new(source);
+		bitmap.SetResolution(source.HorizontalResolution, source.VerticalResolution);
 		bitmap.Tag = key;
 		value = (Bitmap)GetScaledIcon(bitmap, TRCGUI.IconSize);
 		dict.Add(key, value);
