@@ -886,7 +886,7 @@ namespace PRIVARA
 			// nynimto na¨ñ´ñte celý tabl o velikosti list_k1 x list_k2 x ... pomoci indexu 0,0,0,0,... a9,9,9,9
 			System.Data.DataRow r;
 			
-			// nastavit jeste unikatniho klice, to je 
+			// sloupce pro kontrolu unikatnosti radku, to je 
 			System.Data.DataColumn[] cols = new DataColumn[ answ.Columns.Count ];
 			for( int i = 0; i < answ.Columns.Count; i++ )
 			{
@@ -894,7 +894,6 @@ namespace PRIVARA
 			}
 
 			// ten uz nebudu chtit!
-			answ.PrimaryKey = cols;
 			
 			// ukaz vyhledavani
 			if( mode == ExpTree.EvalMode.TRACE_MODE )
@@ -923,7 +922,7 @@ namespace PRIVARA
 						}
 					}
 
-					if( !answ.Rows.Contains( r.ItemArray ) )
+					if( !ContainsRow( answ, cols, r ) )
 					{
 						answ.Rows.Add( r );
 						// ukaz evaulation process
@@ -947,6 +946,27 @@ namespace PRIVARA
 				}
 			}
 			return answ;
+		}
+		
+		private static bool ContainsRow( DataTable tbl, DataColumn[] cols, DataRow r )
+		{
+			foreach( DataRow row in tbl.Rows )
+			{
+				bool same = true;
+				foreach( DataColumn c in cols )
+				{
+					if( !object.Equals( row[ c ], r[ c ] ) )
+					{
+						same = false;
+						break;
+					}
+				}
+				if( same )
+				{
+					return true;
+				}
+			}
+			return false;
 		}
 		
 		public System.Data.DataTable EvalQuery( ExpTree.EvalMode mode )
