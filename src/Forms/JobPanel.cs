@@ -443,7 +443,7 @@ internal class JobPanel : Panel, IHiddenControl
     {
         flags.RemoveFlags(FLAG_PLAY | FLAG_STOP);
         flags.ToggleFlags(FLAG_SKIP);
-        UpdateStatus(PRIVARARes.StatusSkip);
+        UpdateStatus();
     }
 
     private void UpdateWarning()
