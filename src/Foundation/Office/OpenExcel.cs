@@ -350,11 +350,18 @@ namespace PRIVARA.Office
                                 case PRIVARA.Databases.ContentType.TreeText:
                                     {
                                         // TreeText -> indentation and style
-                                        firstTreeTextColumn = i;
+                                        firstTreeTextColumn = col;
                                         int colIndex = i + 1;
-                                        for (rowIndex = 0; rowIndex < table.RowCount; rowIndex++)
+                                        rowIndex = -1;
+                                        for (int gridRow = 0; gridRow < table.RowCount; gridRow++)
                                         {
-                                            if (table[col, rowIndex].Value is TreeText treeText)
+                                            if (!table.Rows[gridRow].Visible)
+                                            {
+                                                continue;
+                                            }
+
+                                            rowIndex++;
+                                            if (table[col, gridRow].Value is TreeText treeText)
                                             {
                                                 ((ISpreadsheet)this).Indent(rowIndex + 2, colIndex, treeText.Level);
                                             }
@@ -366,9 +373,16 @@ namespace PRIVARA.Office
                                 case PRIVARA.Databases.ContentType.LimitText:
                                     {
                                         int colIndex = i + 1;
-                                        for (rowIndex = 0; rowIndex < table.RowCount; rowIndex++)
+                                        rowIndex = -1;
+                                        for (int gridRow = 0; gridRow < table.RowCount; gridRow++)
                                         {
-                                            if (table[col, rowIndex].Value is LimitText limitText)
+                                            if (!table.Rows[gridRow].Visible)
+                                            {
+                                                continue;
+                                            }
+
+                                            rowIndex++;
+                                            if (table[col, gridRow].Value is LimitText limitText)
                                             {
                                                 if (limitText.Color.IsEmpty)
                                                 {
@@ -416,7 +430,7 @@ namespace PRIVARA.Office
                                                 {
                                                     string color2 = limitText.Color.GetBrightness() <= 0.5 ? "FFFFFFFF" : "FF000000";
                                                     ((ISpreadsheet)this).SetColors(rowIndex + 2, colIndex,
-                                                        limitText.Color.ToString(), color2);
+                                                        limitText.Color.ToArgb().ToString("X8"), color2);
                                                 }
                                             }
                                         }
@@ -458,9 +472,16 @@ namespace PRIVARA.Office
                     // reporting table: styles
                     if (firstTreeTextColumn >= 0 && table.ReportingStyle.HasStyle())
                     {
-                        for (rowIndex = 0; rowIndex < table.RowCount; rowIndex++)
+                        rowIndex = -1;
+                        for (int gridRow = 0; gridRow < table.RowCount; gridRow++)
                         {
-                            if (table[firstTreeTextColumn, rowIndex].Value is TreeText cell)
+                            if (!table.Rows[gridRow].Visible)
+                            {
+                                continue;
+                            }
+
+                            rowIndex++;
+                            if (table[firstTreeTextColumn, gridRow].Value is TreeText cell)
                             {
                                 ReportingStyleItem? style = table.ReportingStyle.GetStyle(cell.Level);
                                 if (style is not null)
@@ -1351,6 +1372,12 @@ namespace PRIVARA.Office
 
                     case TypeCode.Int64:
                     case TypeCode.UInt64:
+                        if (obj is ulong uv && uv > long.MaxValue)
+                        {
+                            SetStringValue(cell, uv.ToString("X"));
+                            break;
+                        }
+
                         long lv = Convert.ToInt64(obj);
                         if (lv > int.MaxValue || lv < int.MinValue)
                         {
@@ -1382,7 +1409,7 @@ namespace PRIVARA.Office
 
                     case TypeCode.DateTime:
                         cell.DataType = CellValues.Number;
-                        cell.CellValue = new CellValue((DateTime)obj);
+                        cell.CellValue = new CellValue(((DateTime)obj).ToOADate());
                         break;
 
                     case TypeCode.Boolean:
