@@ -285,7 +285,7 @@ namespace PRIVARA.Jobs {
 			int colIndex=0;
 			sql.Append("DELETE FROM ").Append(table).Append(" WHERE ");
 			foreach(Key key in keys) {
-				sql.Append('[').Append(key).Append(']').Append("=@K").Append(colIndex).Append(" AND ");
+				sql.Append("([").Append(key).Append("]=@K").Append(colIndex).Append(" OR ([").Append(key).Append("] IS NULL AND @K").Append(colIndex).Append(" IS NULL)) AND ");
 				colIndex++;
 			}
 			sql.Length-=5;
@@ -302,7 +302,7 @@ namespace PRIVARA.Jobs {
 			sql.Length--;
 			sql.Append(" FROM ").Append(table).Append(" WHERE ");
 			foreach(Key key in keys) {
-				sql.Append('[').Append(key).Append(']').Append("=@K").Append(colIndex).Append(" AND ");
+				sql.Append("([").Append(key).Append("]=@K").Append(colIndex).Append(" OR ([").Append(key).Append("] IS NULL AND @K").Append(colIndex).Append(" IS NULL)) AND ");
 				colIndex++;
 			}
 			sql.Length-=5;
