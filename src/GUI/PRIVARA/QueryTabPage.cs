@@ -212,9 +212,17 @@ class QueryTabPage : TabPage, IToolStripReceiver {
                 }
             }
         } catch(Exception ex) {
-            Invoke(new Action(() => WriteMessage(Color.DarkRed, ex.Message)));
+            InvokeIfAlive(new Action(() => WriteMessage(Color.DarkRed, ex.Message)));
         } finally {
-            Invoke(new Action(SQLThreadDone));
+            InvokeIfAlive(new Action(SQLThreadDone));
+        }
+    }
+
+    void InvokeIfAlive(Action action) {
+        try {
+            if(!IsDisposed && IsHandleCreated) Invoke(action);
+        } catch(ObjectDisposedException) {
+        } catch(InvalidOperationException) {
         }
     }
 
