@@ -124,7 +124,7 @@ namespace PRIVARA.Reporting
             {
                 do
                     --i;
-                while (d < Grid[i]);
+                while (d < Grid[i - 1]);
             }
             return i;
         }
