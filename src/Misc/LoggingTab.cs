@@ -145,7 +145,7 @@ namespace PRIVARA.GUI
 				case ToolStripCommandEnum.Cut:
 				if (string.IsNullOrEmpty(textBox.SelectedText))
 				{
-					Clipboard.SetText(textBox.Text);
+					if (textBox.Text.Length > 0) Clipboard.SetText(textBox.Text);
 					textBox.Text = "";
 				}
 				else
@@ -158,7 +158,7 @@ namespace PRIVARA.GUI
 				case ToolStripCommandEnum.CopyItem:
 				if (string.IsNullOrEmpty(textBox.SelectedText))
 				{
-					Clipboard.SetText(textBox.Text);
+					if (textBox.Text.Length > 0) Clipboard.SetText(textBox.Text);
 				}
 				else
 				{
