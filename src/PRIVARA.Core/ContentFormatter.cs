@@ -190,7 +190,7 @@ internal class CSVFile : IDisposable
 					case Databases.ContentType.Tenor:
 					case Databases.ContentType.Rating:
 					case Databases.ContentType.XML:
-						builder.Append('"').Append(fields[i].ToString()).Append('"');
+						builder.Append('"').Append(fields[i].ToString().Replace("\"", "\"\"")).Append('"');
 						break;
 
 					case Databases.ContentType.TreeText:
@@ -270,7 +270,7 @@ internal class CSVFile : IDisposable
 								}
 								else if (value is DateTime dateTime)
 								{
-									builder.Append(dateTime.ToString(DateTimeFormat ?? "yyyy-MM-dd hh:mm:ss"));
+									builder.Append(dateTime.ToString(DateTimeFormat ?? "yyyy-MM-dd HH:mm:ss"));
 								}
 								else if (value is double d)
 								{
@@ -344,14 +344,14 @@ internal class ContentFormatter : IFormatProvider
 	internal static IFormatProvider DefaultDateFormat = new DateTimeFormatInfo()
 	{
 		ShortDatePattern = "dd.MM.yyyy",
-		FullDateTimePattern = "dd.MM.yyyy hh:mm:ss",
+		FullDateTimePattern = "dd.MM.yyyy HH:mm:ss",
 		ShortTimePattern = "hh:mm:ss"
 	};
 
 	internal static IFormatProvider DefaultDateTimeFormat = new DateTimeFormatInfo()
 	{
 		ShortDatePattern = "dd.MM.yyyy",
-		FullDateTimePattern = "dd.MM.yyyy hh:mm:ss",
+		FullDateTimePattern = "dd.MM.yyyy HH:mm:ss",
 		ShortTimePattern = "hh:mm:ss"
 	};
 
@@ -411,7 +411,7 @@ internal class ContentFormatter : IFormatProvider
 
 	internal static ContentFormatter GetDefaultDateTimeFormatter()
 	{
-		return new ContentFormatter("dd.MM.yyyy hh:mm:ss");
+		return new ContentFormatter("dd.MM.yyyy HH:mm:ss");
 	}
 
 	private ContentFormatter(string formatString)
@@ -537,6 +537,10 @@ internal class ContentFormatter : IFormatProvider
 
 	private string FormatInt(int value)
 	{
+		if (NumberFormat == null)
+		{
+			return value.ToString("N", DefaultIntFormat);
+		}
 		string result;
 		switch (value.CompareTo(0))
 		{
@@ -557,6 +561,10 @@ internal class ContentFormatter : IFormatProvider
 
 	private string FormatLong(long value)
 	{
+		if (NumberFormat == null)
+		{
+			return value.ToString("N", DefaultIntFormat);
+		}
 		string result;
 		switch (value.CompareTo(0))
 		{
