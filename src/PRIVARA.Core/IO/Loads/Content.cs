@@ -983,12 +983,12 @@ namespace PRIVARA.Core
         //Comparison operations purposely omit limit error, wich is not an Enumeration element
         public static bool operator ==(LimitText a, LimitText b)
         {
-            return ReferenceEquals(a, b) || a.LimitResult == b.LimitResult;
+            return ReferenceEquals(a, b) || (!ReferenceEquals(a, null) && !ReferenceEquals(b, null) && a.LimitResult == b.LimitResult);
         }
 
         public static bool operator !=(LimitText a, LimitText b)
         {
-            return !ReferenceEquals(a, b) && a.LimitResult != b.LimitResult;
+            return !ReferenceEquals(a, b) && (ReferenceEquals(a, null) || ReferenceEquals(b, null) || a.LimitResult != b.LimitResult);
         }
     }
 
