@@ -268,6 +268,12 @@ namespace PRIVARA.GUI
 			preferredSizeDict.Clear();
 		}
 
+		protected override void OnLayout(LayoutEventArgs levent)
+		{
+			preferredSizeDict.Clear();
+			base.OnLayout(levent);
+		}
+
 		//getPreferredSize does 3 things:
 		//- 1. add the width/height of each child
 		//- 2. determine the maximal height/width of all childs
