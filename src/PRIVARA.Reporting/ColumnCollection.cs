@@ -146,7 +146,7 @@ namespace PRIVARA.Reporting
             while (i < orderedList.Count)
             {
                 HashSet<Key>? keys = orderedList[i].GetRequiredKeys();
-                if (keys is not null && keys.Contains(modifiedColumn.Key))
+                if (keys is not null && columns.Exists(c => keys.Contains(c.Key)))
                 {
                     columns.Add(orderedList[i]);
                 }
