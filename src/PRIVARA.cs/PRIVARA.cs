@@ -49,7 +49,7 @@ namespace PRIVARA
                 {
                     try
                     {
-                        double tmp = double.Parse(Sdata);
+                        double tmp = double.Parse(Sdata.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
                         node_type = DataType.NUMBER;
                         Ndata = tmp;
                     }
