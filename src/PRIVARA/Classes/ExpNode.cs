@@ -294,10 +294,11 @@ namespace PRIVARA
             else
             {
                 y_pos = halfheight + ((int)gprops.dimensions["Vertical dist"] + (int)gprops.dimensions["Node max halfheight"] * 2) * level + (int)gprops.dimensions["Y offset"];
-                x_pos = right.x_pos;
-                if (x_pos - halfwidth < right.x_pos - right.halfwidth)
+                ExpNode child = right ?? left;
+                x_pos = child.x_pos;
+                if (x_pos - halfwidth < child.x_pos - child.halfwidth)
                 {
-                    x_pos = right.x_pos - right.halfwidth + halfwidth;
+                    x_pos = child.x_pos - child.halfwidth + halfwidth;
                     return x_pos + halfwidth + (int)gprops.dimensions["Vertical dist"];
                 }
                 else
