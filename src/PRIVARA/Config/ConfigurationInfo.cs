@@ -484,10 +484,12 @@ namespace PRIVARA.Config
 						if (PRIVARAGlobalSettings.PrimaryDatabase.Compare(table, tableConfiguration) != 0)
 						{
 							// report the latest version as an unsaved version;
+							XMLBuilder xmlBuilder = new XMLBuilder();
+							table.ToXML(xmlBuilder);
 							ConfigurationInfo configurationInfo = new ConfigurationInfo(DocumentTypeEnum.Table)
 							{
 								IsCurrentVersion = true,
-								XML = list[i].XML // HashOK is not set: this is an unsaved version
+								XML = xmlBuilder.ToString() // HashOK is not set: this is an unsaved version
 							};
 							list.Add(configurationInfo);
 						}
