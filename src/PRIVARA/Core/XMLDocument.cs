@@ -202,8 +202,6 @@ internal static class XMLFile
             using (var reader = new StreamReader(stream))
             {
                 var root = Parse(reader.ReadToEnd(), DTD);
-                if (root != null)
-                    TrimContentNodes(root, 1);
                 return root;
             }
         }
@@ -322,7 +320,8 @@ internal static class XMLFile
                 throw new XmlException(string.Format(PRIVARARes.ErrorXMLAnyIsEmpty, root.Name));
         }
         else foreach (var child in root.ChildNodes)
-            CheckAnyIsNotEmpty((XmlElement)child, dtdRoot);                    
+            if (child is XmlElement childElement)
+                CheckAnyIsNotEmpty(childElement, dtdRoot);
     }
 
     private const char LastNewLineChar = '\n';
