@@ -36,6 +36,8 @@ namespace PRIVARA.Core
             {
                 if (N > 0)
                     yieldCurvePoint[lastIndex] = new YieldCurvePoint(yieldCurvePoint[lastIndex].TimeToDate, value);
+                else
+                    Append_(ReferenceDate.ExcelDate + 1, value, tenorArray[0]);
             }
         }
         internal int Count { get => N; }
@@ -169,7 +171,7 @@ namespace PRIVARA.Core
         {
             for (int i = 0; i < N; ++i)
             {
-                if (tenorArray[i].CompareTo(upToTenor) > 1)
+                if (tenorArray[i].CompareTo(upToTenor) > 0)
                     break;    // Note that the comparison operator returns 2 if the values can't be compared
                 yieldCurvePoint[i] += zeroSpread;
             }
