@@ -360,8 +360,21 @@ namespace PRIVARA.Databases
                 if (old != null)
                 {
                     string columns = ColumnList(table.Columns.Select(c => c.ColumnID).Where(c => old.GetColumnDefinition(c) != null));
+                    bool identityInsert = Type == DatabaseType.SQLServer && table.Columns.Any(c => c.ContentType == ContentType.AutoIndex && old.GetColumnDefinition(c.ColumnID) != null);
                     if (columns.Length > 0)
-                        Execute("INSERT INTO " + Quote(table.Name) + " (" + columns + ") SELECT " + columns + " FROM " + Quote("BAK_" + table.Name));
+                    {
+                        if (identityInsert)
+                            Execute("SET IDENTITY_INSERT " + Quote(table.Name) + " ON");
+                        try
+                        {
+                            Execute("INSERT INTO " + Quote(table.Name) + " (" + columns + ") SELECT " + columns + " FROM " + Quote("BAK_" + table.Name));
+                        }
+                        finally
+                        {
+                            if (identityInsert)
+                                Execute("SET IDENTITY_INSERT " + Quote(table.Name) + " OFF");
+                        }
+                    }
                 }
                 Commit();
             }
