@@ -315,15 +315,16 @@ namespace PRIVARA.Databases
         private static string TimeString(double time)
         {
             StringBuilder sb = new StringBuilder(10);
-            time = Split(24.0 * time, out int timeH);
+            int totalS = Math.Min((int)Math.Round(86400.0 * time), 86399);
+            int timeH = totalS / 3600;
             if (timeH < 10) sb.Append('0');
             sb.Append(timeH);
             sb.Append(':');
-            time = Split(60.0 * time, out int timeM);
+            int timeM = totalS / 60 % 60;
             if (timeM < 10) sb.Append('0');
             sb.Append(timeM);
             sb.Append(':');
-            _ = Split(60.0 * time, out int timeS);
+            int timeS = totalS % 60;
             if (timeS < 10) sb.Append('0');
             sb.Append(timeS);
             return sb.ToString();
