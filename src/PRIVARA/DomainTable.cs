@@ -58,6 +58,8 @@ namespace PRIVARA
 		{
 			DataTable dt_1 = GetDTable(dom_1);
 			DataTable dt_2 = GetDTable(dom_2);
+			if (dt_1 == null || dt_2 == null)
+				return false;
 			if (dt_1.Columns.Count != dt_2.Columns.Count)
 			{
 				ApplicationErrors.error(ApplicationErrors.ErrorName.E_QUERY_INCOMPATIBLE_REL_SCHEMA, dom_1 + "' and '" + dom_2);
@@ -509,7 +511,9 @@ namespace PRIVARA
 				if (iterators[idx].MoveNext() == false)
 				{
 					idx++;
-					if ((idx < iterators.Count) && (iterators[idx].MoveNext()))
+					while ((idx < iterators.Count) && (iterators[idx].MoveNext() == false))
+						idx++;
+					if (idx < iterators.Count)
 					{
 						parentdtable.actual_domains[variable_idx] = idx;
 						return true;
