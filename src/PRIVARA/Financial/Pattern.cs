@@ -235,7 +235,8 @@ namespace PRIVARA.Core
                     }
                 }
                 init[0] = true;
-                init[1] = type[0] == TokenType.Star;    // Star can match no data
+                for (int i = 0; i < pattern.Length && type[i] == TokenType.Star; i++)
+                    init[i + 1] = true;    // Star can match no data
             }
 
             public bool Matches(string s)
@@ -249,6 +250,8 @@ namespace PRIVARA.Core
                 if (s.Length < minLength)
                     return false;
                 Array.Copy(init, last, init.Length);
+                if (s.Length == 0)
+                    return init[init.Length - 1];
                 curr[0] = true;
                 // For the string: for (i < 0..pattern.length), j(0..matchString.length),
                 // last[i] means the first i characters in pattern matches the first j
