@@ -142,7 +142,7 @@ namespace PRIVARA.Core
             if (dict != null)
             {
                 if (ddd == null)
-                    ddd = dict;
+                    ddd = new DrillDownDictionary(dict);
                 else
                     ddd.UnionWith(dict, keysToDelete);
             }
