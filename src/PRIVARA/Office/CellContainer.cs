@@ -54,6 +54,7 @@ namespace PRIVARA.Office
                     ExcelArea area = new ExcelArea(mergedCell.Reference);
                     if (area.IsValid)
                     {
+                        EnsureCapacity(area.LastRow, area.LastColumn);
                         Cell firstCell = cellArray[area.FirstRow][area.FirstColumn];
                         foreach (CellReference cr in area)
                         {
