@@ -182,7 +182,7 @@ namespace PRIVARA.PRIVARAForms {
                 Cursor = Cursors.Default;
                 return true;
             }
-            return false;
+            return base.ProcessDialogKey(key);
         }
 
         private void PaintMovingMouseBar(object? sender, PaintEventArgs e) {
