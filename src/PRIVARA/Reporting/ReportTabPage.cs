@@ -88,13 +88,10 @@ namespace PRIVARA.GUI
                 case ToolStripCommandEnum.CopyItem:
                     {
                         var activeControl = FindForm()!.ActiveControl;
-                        if (Clipboard.ContainsText())
+                        if (activeControl is TextBoxBase textBox)
                         {
-                            if (activeControl is TextBoxBase textBox)
-                            {
-                                textBox.Copy();
-                                return;
-                            }
+                            textBox.Copy();
+                            return;
                         }
                         if (activeControl is WizardColumnPanel panel)
                             panel.Copy();
