@@ -109,7 +109,7 @@ namespace PRIVARA.GUI
                 left += IconSize;
                 if (value != null)
                 {
-                    Rectangle r = new(left, cellBounds.Top, cellBounds.Width - left, cellBounds.Height);
+                    Rectangle r = new(left, cellBounds.Top, cellBounds.Right - left, cellBounds.Height);
                     graphics.DrawString(value.ToString(), cellStyle.Font, brush, r, stringFormat);
                 }
             }
