@@ -41,6 +41,9 @@ namespace PRIVARA.Core
             if (argList[1].Evaluate(provider) is not object y)
                 return x;
 
+            if (string.IsNullOrEmpty(y.ToString()))
+                return x;
+
             object? z = null;
             if (argList.Count == 3)
                 z = argList[2].Evaluate(provider);
