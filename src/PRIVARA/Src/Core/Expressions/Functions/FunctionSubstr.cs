@@ -44,12 +44,16 @@ namespace PRIVARA.Core
 
             if (ToInt(argList[1].Evaluate(provider)) is int start)
             {
+                string? text = x.ToString();
+                if (text is null)
+                    return null;
+                int from = Math.Clamp(start - 1, 0, text.Length);
                 if (argList.Count == 3 && ToInt(argList[2].Evaluate(provider)) is int length)
                 {
-                    return x.ToString()?.Substring(start - 1, length);
+                    return text.Substring(from, Math.Min(length, text.Length - from));
                 }
 
-                return x.ToString()?.Substring(start - 1);
+                return text.Substring(from);
             }
             return null;
         }
