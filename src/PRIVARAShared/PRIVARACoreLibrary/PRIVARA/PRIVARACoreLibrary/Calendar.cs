@@ -256,7 +256,7 @@ namespace PRIVARA.Core
                                                 lud = lud.PreviousDay();
                                                 hud = hud.NextDay();
                                             }
-                                            if ((d - lud) < (hud - d))
+                                            if (dayOfWeekHoliday[(int)hud.DayOfWeek])
                                             {
                                                 d = lud;
                                             }
