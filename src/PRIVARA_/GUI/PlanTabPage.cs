@@ -52,13 +52,14 @@ namespace PRIVARA.GUI
         {
             private volatile bool isInBulkExcecution;
             private volatile bool isStartAllowed;
+            private volatile bool isExecuting;
             private readonly ConcurrentQueue<PlanItem> queueOfJobNames;
             private readonly Thread thread;
             private readonly CancellationToken cancellationToken;
             private readonly PlanTabPage planTabPage;
             private readonly HashSet<PlanItem> doNotStartInBulkSet;
 
-            internal bool IsActive => !queueOfJobNames.IsEmpty;
+            internal bool IsActive => !queueOfJobNames.IsEmpty || isExecuting;
             internal bool IsInBulkExcecution => isInBulkExcecution;
 
             internal JobThread(PlanTabPage planTabPage, CancellationToken cancellationToken)
@@ -80,7 +81,7 @@ namespace PRIVARA.GUI
             {
                 if (cancellationToken.IsCancellationRequested)
                     return false;
-                if (queueOfJobNames.IsEmpty)
+                if (!IsActive)
                 {
                     isStartAllowed = false;
                     isInBulkExcecution = true;
@@ -123,6 +124,7 @@ namespace PRIVARA.GUI
                 {
                     if (isStartAllowed && queueOfJobNames.TryDequeue(out PlanItem? item))
                     {
+                        isExecuting = true;
                         if (doNotStartInBulkSet.Contains(item))
                         {
                             item.JobPanel.ClearStatus();
@@ -180,6 +182,12 @@ namespace PRIVARA.GUI
                             }
                         }
 
+                        if (queueOfJobNames.IsEmpty)
+                        {
+                            isInBulkExcecution = false;
+                            doNotStartInBulkSet.Clear();
+                        }
+                        isExecuting = false;
                         try
                         {
                             if (!planTabPage.IsDisposed && !cancellationToken.IsCancellationRequested &&
@@ -188,11 +196,6 @@ namespace PRIVARA.GUI
                         }
                         catch (Exception)
                         {
-                        }
-                        if (queueOfJobNames.IsEmpty)
-                        {
-                            isInBulkExcecution = false;
-                            doNotStartInBulkSet.Clear();
                         }
                     }
 
