@@ -113,6 +113,7 @@ namespace PRIVARA.GUI {
          if (e.Button == System.Windows.Forms.MouseButtons.Left && e.X < left && e.X > left - base.Indent)
             if (e.Node is TripleTreeNode node)
                node.ToggleState();
+         base.OnNodeMouseClick(e);
       }
 
       protected override void OnKeyPress(System.Windows.Forms.KeyPressEventArgs e) {
