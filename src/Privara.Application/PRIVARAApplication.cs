@@ -576,10 +576,14 @@ namespace PRIVARA
                 {
                     try
                     {
-                        RootDirectory = Path.GetDirectoryName(root.OwnerDocument.InnerText);
+                        string uri = root.OwnerDocument.BaseURI;
+                        RootDirectory = string.IsNullOrEmpty(uri) ? null : Path.GetDirectoryName(new Uri(uri).LocalPath);
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        RootDirectory = null;
+                        PRIVARAApplication.Message(ex);
+                    }
                 }
             }
             if(RootDirectory is null)
