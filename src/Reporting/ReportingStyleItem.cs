@@ -87,7 +87,7 @@ namespace PRIVARA.Reporting
                 properties.Add("color", ColorDictionary.ToString(Color));
             if (BackColor != parent.BackColor)
                 properties.Add("backcolor", ColorDictionary.ToString(BackColor));
-            if (BackColor != BackColor2 && parent.IsDefault)
+            if (BackColor != BackColor2)
                 properties.Add("backcolor2", ColorDictionary.ToString(BackColor2));
             if (Font.Bold != parent.Font.Bold)
                 properties.Add("bold", Font.Bold.ToString());
