@@ -89,7 +89,7 @@ internal class EnhancedDataGridView<T> : DataGridView
 			}
 		}
 
-		RowCount = dataList!.Count;
+		RowCount = dataList!.Count + (AllowUserToAddRows ? 1 : 0);
 		for (int row = 0; row < dataList.Count; row++)
 		{
 			Rows[row].Visible = (dataList[row].FilterFlagValue == 0);
