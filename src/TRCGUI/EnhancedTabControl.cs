@@ -59,7 +59,7 @@ public class EnhancedTabControl : TabControl
 		TabPage page = TabPages[e.Index];
 
 		// Background & Name
-		if (e.State == DrawItemState.Selected)
+		if ((e.State & DrawItemState.Selected) == DrawItemState.Selected)
 		{
 			// Background
 			Rectangle rec = new(e.Bounds.X + 4, e.Bounds.Y + 2, e.Bounds.Width - 8, e.Bounds.Height - 4);
