@@ -201,6 +201,12 @@ namespace PRIVARA
 			comTblNameTextBox.Focus();
 			return;
 		}
+		if (comTblNameTextBox.Text=="")
+		{
+			MessageBox.Show("Enter correct value for Table Name!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+			comTblNameTextBox.Focus();
+			return;
+		}
 		if (!fTestUniqueTblName(comTblNameTextBox.Text.ToUpper(),vTables, vEditTableName,vModify))
 		{
 			MessageBox.Show("Enter unique value for Table Name!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
