@@ -22,7 +22,7 @@ namespace PRIVARA.Core
                     zipFileStream = new FileStream(zipFileName, FileMode.Create);
                     break;
                 case ZipArchiveMode.Read:
-                    zipFileStream = new FileStream(zipFileName, FileMode.Open);
+                    zipFileStream = new FileStream(zipFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     break;
                 case ZipArchiveMode.Update:
                     zipFileStream = new FileStream(zipFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);

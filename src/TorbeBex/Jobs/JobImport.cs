@@ -486,7 +486,7 @@ namespace PRIVARA.Jobs
                 {
                     string filename = Parent.GetFilenameToOpen(specification.FileSpec);
                     if (File.Exists(filename))
-                        stream = new FileStream(filename, FileMode.Open);
+                        stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     else throw new ArgumentException(string.Format(PRIVARARes.ErrorFileNotFound, filename));
                 }
             }
@@ -666,6 +666,7 @@ namespace PRIVARA.Jobs
             }
             private void ReadData(List<object[]> list, XmlElement element, ref bool modified, ref object[] currentDataset)
             {
+                bool isTextValue = false;
                 if (specification.DataTags.Contains(element.Name))
                 {
                     if (specification.DataTags.GetValueFor(element.Name))
@@ -680,15 +681,15 @@ namespace PRIVARA.Jobs
                         int i = header.IndexOf(Key.New(element.Name));
                         currentDataset[i] = element.InnerText;
                         modified = true;
+                        isTextValue = true;
                     }
                 }
-                if (element.HasChildNodes)
-                {
-                    foreach (var node in element.ChildNodes)
-                        if (node is XmlElement childElement)
-                            ReadData(list, childElement, ref modified, ref currentDataset);
-                }
-                else
+                int rowCount = list.Count;
+                foreach (var node in element.ChildNodes)
+                    if (node is XmlElement childElement)
+                        ReadData(list, childElement, ref modified, ref currentDataset);
+                // a row ends with the innermost element that brought new data, a text value is a field of it
+                if (!isTextValue && modified && list.Count == rowCount)
                 {
                     list.Add(currentDataset);
                     currentDataset = (object[])currentDataset.Clone();
@@ -755,6 +756,7 @@ namespace PRIVARA.Jobs
 
             internal void SetHeaderAndTable(KeyContainer sourceHeader, TableConfiguration destinationTable)
             {
+                List<ConverterItem> definitionList = this.definitionList.ConvertAll(d => new ConverterItem { Name = d.Name, Id = d.Id, As = d.As, Like = d.Like, Into = d.Into, Column = d.Column });
                 IndexedList<Key, ColumnDefinition> destinationColumns = new();
                 foreach (ColumnDefinition column in destinationTable.Columns)
                 {
@@ -1298,7 +1300,7 @@ namespace PRIVARA.Jobs
                     DrillDownDictionary result = new();
                     foreach (var item in columnList)
                     {
-                        object child = dataRow[item.Value];
+                        object child = item.Value < dataRow.Length ? dataRow[item.Value] : null;
                         if (child != null)
                         {
                             if (child is DrillDownDictionary ddchild)
@@ -1334,7 +1336,7 @@ namespace PRIVARA.Jobs
                     {
                         foreach (int index in ColumnIndexList)
                         {
-                            var v = dataRow[index];
+                            var v = index < dataRow.Length ? dataRow[index] : null;
                             if (v != null)
                             {
                                 if (v is double d)
@@ -1356,7 +1358,7 @@ namespace PRIVARA.Jobs
                 internal int ColumnIndex { get; set; }
                 public object Convert(object[] dataRow)
                 {
-                    switch (dataRow[ColumnIndex])
+                    switch (ColumnIndex < dataRow.Length ? dataRow[ColumnIndex] : null)
                     {
                         case null: return Default;
                         case long lv: return lv;
