@@ -133,7 +133,7 @@ namespace PRIVARA.Core
             double df = System.Math.Exp(-rate * mat);
             double dfPlus = df * System.Math.Exp(-0.0001 * mat);
             return new System.Tuple<double, double, double, double>(
-                accreuedAmount * df, accreuedAmount * dfPlus, mat, 0.0);
+                accreuedAmount * df, accreuedAmount * (dfPlus - df), mat, 0.0);
         }
 
 
