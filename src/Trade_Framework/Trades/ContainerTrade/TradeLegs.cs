@@ -367,9 +367,10 @@ internal class OneInterestPeriodTradeLeg : ITradeLeg
     {
         YieldCurve F = marketData.GetForwardCurve(Currency, InterestPeriod.Tenor);
         YieldCurve D = marketData.GetDiscountCurve(Currency);
-        double npv = InterestPeriod.GetNPV(F, D);
-        double upNPV = InterestPeriod.GetNPV(F+10E-5, D + 10E-5);
-        double downNPV = InterestPeriod.GetNPV(F - 10E-5, D - 10E-5);
+        double capital = CapitalFlow?.FlowAmount ?? 0.0;
+        double npv = InterestPeriod.GetNPV(F, D) + capital * D.GetNPV(InterestPeriod.FlowDate);
+        double upNPV = InterestPeriod.GetNPV(F+10E-5, D + 10E-5) + capital * (D + 10E-5).GetNPV(InterestPeriod.FlowDate);
+        double downNPV = InterestPeriod.GetNPV(F - 10E-5, D - 10E-5) + capital * (D - 10E-5).GetNPV(InterestPeriod.FlowDate);
         double bpv = 0.5*(upNPV - downNPV);
         double cvnx = (upNPV + downNPV - 2.0 * npv);
         double duration = -bpv / npv;
