@@ -29,7 +29,10 @@ namespace PRIVARA.Office
             // Build the lookup and reverse lookup tables.
             foreach (SharedStringItem item in this.SharedStringTable.Elements<SharedStringItem>())
             {
-                this.dict.Add(item.InnerText, this.list.Count);
+                if (!this.dict.ContainsKey(item.InnerText))
+                {
+                    this.dict.Add(item.InnerText, this.list.Count);
+                }
                 this.list.Add(item.InnerText);
             }
         }
