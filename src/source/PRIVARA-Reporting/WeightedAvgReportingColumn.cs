@@ -204,6 +204,8 @@ namespace PRIVARA.Reporting
 
 						// evaluate the weight
 						object eval = this.Weight.Evaluate(itemList[i]);
+						if (eval is int intEval)
+							eval = (double)intEval;
 						if (eval is double weightEval)
 						{
 							// only add weight if != 0.0
