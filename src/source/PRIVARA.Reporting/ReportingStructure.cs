@@ -246,7 +246,7 @@ namespace PRIVARA.Reporting
         }
         internal void ComputeReportingStructureFor(DataLineItem item)
         {
-            ReportLevelRoot.ComputeReportingStructureFor(item, 0, 1);
+            ReportLevelRoot?.ComputeReportingStructureFor(item, 0, 1);
         }
         internal void Expand(ReportNode root, ReportData data)
         {
