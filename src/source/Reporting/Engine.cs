@@ -277,11 +277,11 @@ namespace PRIVARA.Reporting
                 for (int k = 0; k < previousTrades.TradeCount; k++)
                 {
                     Trade trade = previousTrades[k];
-                    if (dict.ContainsKey(trade.PRIVARA_ID))
+                    if (currentQuantityDict.TryGetValue(trade.PRIVARA_ID, out double currentQuantity))
                     {
-                        dict[trade.PRIVARA_ID] = GetTradeStatusByQuantity(trade.TradeStatusQuantity, currentQuantityDict[trade.PRIVARA_ID]);
+                        dict[trade.PRIVARA_ID] = GetTradeStatusByQuantity(trade.TradeStatusQuantity, currentQuantity);
                     }
-                    else
+                    else if (!dict.ContainsKey(trade.PRIVARA_ID))
                     {
                         if (trade is IMaturingTrade
                             && ((IMaturingTrade)trade).Maturity <= refDate)
