@@ -33,6 +33,7 @@ namespace PRIVARA.Reporting
                 case HGBCategory.HGBCategoryEnum.Umlaufvermoegen:
                 case HGBCategory.HGBCategoryEnum.Anlagevermoegen:
                 case HGBCategory.HGBCategoryEnum.Bewertungseinheiten:
+                case HGBCategory.HGBCategoryEnum.SonstigeAktiv:
                     value = HGBAktivPassivEnum.Aktiv;
                     break;
                 case HGBCategory.HGBCategoryEnum.Kundeneinlagen:
@@ -44,6 +45,7 @@ namespace PRIVARA.Reporting
                 case HGBCategory.HGBCategoryEnum.Inhaberschuldverschreibungen:
                 case HGBCategory.HGBCategoryEnum.NachrangigeVerbindlichkeiten:
                 case HGBCategory.HGBCategoryEnum.Eigenkapital:
+                case HGBCategory.HGBCategoryEnum.SonstigePassiv:
                     value = HGBAktivPassivEnum.Passiv;
                     break;
                 default:
