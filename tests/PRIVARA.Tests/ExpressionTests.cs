@@ -47,6 +47,7 @@ public class ExpressionTests
 	[InlineData("1 + CASE Maturity WHEN 46387 THEN CASE WHEN NPV > 0 THEN 20 ELSE 10 END ELSE 0 END", 11.0)]
 	[InlineData("1 + CAST('2' AS INT)", 3.0)]
 	[InlineData("CAST(Notional AS TEXT)", "1000000")]
+	[InlineData("CAST(Notional + 1 AS TEXT)", "1000001")]
 	[InlineData("CAST('2026-12-31' AS DATE) = Maturity", true)]
 	public void EachOperatorFamilyEvaluatesAgainstATradeLine(string text, object expected)
 	{
@@ -60,6 +61,8 @@ public class ExpressionTests
 		Assert.Equal("R", Evaluate("SUBSTR(Currency, LEN(Currency))"));
 		Assert.Equal(3, Evaluate("INSTR(Rating, '-')"));
 		Assert.Equal("aa+", Evaluate("LOWER(REPLACE(Rating, '-', '+'))"));
+		Assert.Equal("UR", Evaluate("SUBSTR(Currency, 2, 10)"));   // a length past the end gives the rest
+		Assert.Equal("EUR", Evaluate("REPLACE(Currency, '', '+')"));   // nothing to replace
 		Assert.Equal("x", Evaluate("TRIM('  x ')"));
 	}
 
