@@ -74,6 +74,7 @@ public class FinanceTests : IDisposable
 		Assert.Equal(expected, HolidaysOf(config, 2024));
 		// 2021-08-15 is a Sunday: the nearest working day is the Monday; 2021-11-09 a Tuesday stays
 		Assert.Contains(new Date(2021, 8, 16), HolidaysOf(config, 2021));
+		Assert.Contains(new Date(2020, 8, 14), HolidaysOf(config, 2020));   // a Saturday: the Friday before
 		Assert.Contains(new Date(2021, 11, 9), HolidaysOf(config, 2021));
 		Assert.DoesNotContain(new Date(2019, 8, 15), HolidaysOf(config, 2019));
 
