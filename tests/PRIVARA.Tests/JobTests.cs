@@ -230,6 +230,12 @@ public class JobTests : IDisposable
 		Assert.True(Run("QUOTED", "<Import><CSV name=\"" + Path_("quoted.csv") + "\" separator=\";\" quoted=\"True\"/><IntoTable name=\"T_DATA\" append=\"True\">" + into).IsOK);
 		Assert.Equal("seven; \"7\"", Scalar("SELECT NAME FROM T_DATA WHERE ID=7"));
 
+		// XML data in the text of its tags: a row for each element that holds them
+		File.WriteAllText(Path_("text.xml"), "<Rows><Row><ID>8</ID><NAME>eight</NAME></Row><Row><ID>9</ID><NAME>nine</NAME></Row></Rows>");
+		Assert.True(Run("TEXT_XML", "<Import><XML name=\"" + Path_("text.xml") + "\"><Datatag name=\"ID\" attributedata=\"False\"/><Datatag name=\"NAME\" attributedata=\"False\"/></XML>"
+			+ "<IntoTable name=\"T_DATA\" append=\"True\">" + into).IsOK);
+		Assert.Equal("eight,nine", Scalar("SELECT group_concat(NAME) FROM (SELECT NAME FROM T_DATA WHERE ID > 7 AND ID < 10 ORDER BY ID)"));
+
 		// dates as the CSV's dateformat gives them
 		var days = new TableConfiguration();
 		days.FromXML("<Table name=\"T_DAYS\"><ColumnDefinition name=\"DAY\" content=\"Date\"/></Table>");
@@ -244,6 +250,18 @@ public class JobTests : IDisposable
 		File.WriteAllText(Path_("empty.csv"), "ID;NAME\n");
 		JobRun empty = Run("EMPTY", "<Import><CSV name=\"" + Path_("empty.csv") + "\" separator=\";\"/><IntoTable name=\"T_DATA\" append=\"True\">" + into);
 		Assert.True(empty.IsWarning && empty.ExitCodeAsString == "36", empty.Message);
+	}
+
+	// Merge takes the rows whose key is NULL together, as it groups them
+	[Fact]
+	public void RemoveDuplicatesMergesTheRowsOfANullKey()
+	{
+		using (Command command = db.CreateCommand("INSERT INTO T_DATA VALUES (1, NULL, 1.5), (1, NULL, 2.5), (2, 'two', 1)"))
+			command.ExecuteNonQuery();
+		JobRun merge = Run("MERGE", "<RemoveDuplicates table=\"T_DATA\" action=\"Merge\"><KeyColumn name=\"NAME\"/><NumericalColumn name=\"VALUE\" agg=\"SUM\"/></RemoveDuplicates>");
+		Assert.True(merge.IsOK, merge.Message);
+		Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM T_DATA"));
+		Assert.Equal(4.0, Scalar("SELECT VALUE FROM T_DATA WHERE NAME IS NULL"));
 	}
 
 	[Fact]
