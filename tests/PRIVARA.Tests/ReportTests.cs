@@ -301,6 +301,24 @@ public class ReportTests : IDisposable
 		Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(document).Select(error => error.Description));
 	}
 
+	// a limit's own colour reaches the workbook as an ARGB value, as the other colours do
+	[Fact]
+	public void ALimitsColourReachesItsExcelWorkbook()
+	{
+		AddDesks();
+		using PRIVARAMainForm mainForm = MainForm();
+		ReportTabPage page = Open(mainForm, Configuration("<Report name=\"Limits\"><Engine><Trade/></Engine><Columns><SimpleColumn key=\"Notional\" agg=\"Sum\"/>"
+			+ "<LimitColumn name=\"Size\"><OK comment=\"fine\" color=\"#0000FF\">Notional &lt;= 9000000</OK><Error comment=\"too big\"/></LimitColumn></Columns></Report>"));
+		TestDialogs.WithDialog(() => page.HandleCommand(ToolStripCommandEnum.Excel), f => f is Dialog, dialog => Click(dialog, "OK"));
+
+		using var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(Path.Combine(test.Folder, "2026_12_31_Limits.xlsx"), false);
+		var stylesheet = document.WorkbookPart!.WorkbookStylesPart!.Stylesheet;
+		var cell = document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Sheet.Cell>().Single(c => c.CellReference == "C2");
+		var font = (Sheet.Font)stylesheet.Fonts!.ElementAt((int)((Sheet.CellFormat)stylesheet.CellFormats!.ElementAt((int)cell.StyleIndex!.Value)).FontId!.Value);
+		Assert.Equal("FF0000FF", font.Color!.Rgb!.Value);
+		Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(document).Select(error => error.Description));
+	}
+
 	[Fact]
 	public void AStyledReportDrawsEveryValueWholeInItsLevelsFontAndColour()
 	{
