@@ -409,6 +409,11 @@ public class ReportTests : IDisposable
 		Assert.Equal(new[] { "A", "A" }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Desk));
 		Assert.Equal(new double?[] { 1_000_000, null }, lines.Where(l => l.Trade == "KEPT").Select(l => l.Notional).OrderByDescending(n => n));
 		Assert.Equal(1_000_000 + 3_000_000 + 4_000_000, data.ItemList.Sum(i => i[data.GetDataIndex(Key.New("DATE_1_Notional"))]?.ToDouble() ?? 0));
+
+		// a trade held in two lines on the previous date only is canceled in both
+		AddDeposit("TWICE", "B", 5_000_000, 0.02, previous, new Date(2027, 12, 31), previous, previous);
+		data = configuration.ProvideData();
+		Assert.Equal(new[] { "Canceled", "Canceled" }, data.ItemList.Where(i => i[trade].ToString() == "TWICE").Select(i => i[status].ToString()));
 	}
 
 	[Fact]
