@@ -7,7 +7,7 @@ using ZipFile = System.IO.Compression.ZipFile;
 
 namespace PRIVARA.Tests;
 
-// The data layer (issue 3): SQLite databases made by PRIVARA.Databases.Database, the initial package PRIVARA.zip,
+// The data layer: SQLite databases made by PRIVARA.Databases.Database, the initial package PRIVARA.zip,
 // table configurations, packages, the SQLite functions and the DB menu's tabs.
 [Collection("PRIVARA")]
 public class DatabaseTests : IDisposable

@@ -5,7 +5,7 @@ using PRIVARA.Jobs;
 
 namespace PRIVARA.Tests;
 
-// The finance core (issue 6): day counts, calendars, the IR curve configuration, the curve assignment, the bootstrapping
+// The finance core: day counts, calendars, the IR curve configuration, the curve assignment, the bootstrapping
 // job and the trades the report engines load, each on a fresh SQLite database made by Database.CreateSQLiteDB.
 [Collection("PRIVARA")]
 public class FinanceTests : IDisposable

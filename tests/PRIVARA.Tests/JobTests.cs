@@ -11,7 +11,7 @@ using Control = System.Windows.Forms.Control;
 
 namespace PRIVARA.Tests;
 
-// Jobs and plans (issue 8): job configurations made by JobConfiguration and the JobManager, plans run by PlanTabPage and JobRun
+// Jobs and plans: job configurations made by JobConfiguration and the JobManager, plans run by PlanTabPage and JobRun
 // on a fresh SQLite database with the initial package, every run in AUDIT_RUN.
 [Collection("PRIVARA")]
 public class JobTests : IDisposable
