@@ -223,18 +223,18 @@ namespace PRIVARA
 
 
             dimensions = new Hashtable();
-            dimensions["Node min halfheight"] = (int)13;
-            dimensions["Node min halfwidth"] = (int)17;
-            dimensions["Node max halfheight"] = (int)13;
-            dimensions["Node max halfwidth"] = (int)100;
-            dimensions["Node size step"] = (int)10;
-            dimensions["Vertical dist"] = (int)10;
-            dimensions["Horizontal dist"] = (int)8;
-            dimensions["X offset"] = (int)10;
-            dimensions["Y offset"] = (int)10;
-            dimensions["Hit tolerance"] = (int)0;
-            dimensions["FormHeight"] = (int)740;
-            dimensions["FormWidth"] = (int)940;
+            dimensions["Node min halfheight"] = 13;
+            dimensions["Node min halfwidth"] = 17;
+            dimensions["Node max halfheight"] = 13;
+            dimensions["Node max halfwidth"] = 100;
+            dimensions["Node size step"] = 10;
+            dimensions["Vertical dist"] = 10;
+            dimensions["Horizontal dist"] = 8;
+            dimensions["X offset"] = 10;
+            dimensions["Y offset"] = 10;
+            dimensions["Hit tolerance"] = 0;
+            dimensions["FormHeight"] = 740;
+            dimensions["FormWidth"] = 940;
             
             options = new Hashtable();
             options["Antialiasing"] = true;

@@ -92,7 +92,7 @@ namespace PRIVARA.GUI
       foreach (ToolStripItem toolItem in receiver.ToolStrip.Items)
       {
         if (toolItem.Tag is ToolStripCommandEnum p && p == command)
-          return receiver.ToolStrip.PointToScreen(new Point(toolItem.Bounds.Location.X, toolItem.Bounds.Location.Y + (int)toolItem.Height));
+          return receiver.ToolStrip.PointToScreen(new Point(toolItem.Bounds.Location.X, toolItem.Bounds.Location.Y + toolItem.Height));
       }
       return Point.Empty;
     }

@@ -739,7 +739,7 @@ namespace PRIVARA.Jobs
                                 if (this.columnFormat[i] != null)
                                 {
                                     ExcelArea ea = this.excelArea.Column(i);
-                                    this.spreadSheet.SetFormat(ea, (ContentFormatter)this.columnFormat[i]!);
+                                    this.spreadSheet.SetFormat(ea, this.columnFormat[i]!);
                                 }
                             }
                         }

@@ -32,7 +32,7 @@ namespace PRIVARA.GUI
         {
             TRCGUI.Initialize(this);
             borderLayout = new();
-            commandHandler = new() { PostCommandAction = () => ((IToolStripReceiver)this).RefreshToolBar() };
+            commandHandler = new() { PostCommandAction = () => this.RefreshToolBar() };
             originalConfig = reportConfig;
             SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(ControlStyles.ResizeRedraw, true);
@@ -140,7 +140,7 @@ namespace PRIVARA.GUI
                 case ToolStripCommandEnum.NewItem:
                     if (WizardWindow != null)
                     {
-                        var point = ((IToolStripReceiver)this).GetPosition(ToolStripCommandEnum.NewItem);
+                        var point = this.GetPosition(ToolStripCommandEnum.NewItem);
                         WizardWindow.WizardColumns.NewColumn(point);
                     }
                     break;
@@ -341,7 +341,7 @@ namespace PRIVARA.GUI
             int row = ReportTable.GetSelectedRowIndex();
             if (row >= 0)
             {
-                var point = ((IToolStripReceiver)this).GetPosition(ToolStripCommandEnum.InsertItem);
+                var point = this.GetPosition(ToolStripCommandEnum.InsertItem);
                 ReportTable.OpenDrillDownMenu(row, point);
             }
         }

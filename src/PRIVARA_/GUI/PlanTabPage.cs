@@ -192,7 +192,7 @@ namespace PRIVARA.GUI
                         {
                             if (!planTabPage.IsDisposed && !cancellationToken.IsCancellationRequested &&
                                 planTabPage.Invoke(() => GetSelectedTab()) == planTabPage)
-                                ((IToolStripReceiver)planTabPage).RefreshToolBar();
+                                planTabPage.RefreshToolBar();
                         }
                         catch (Exception)
                         {

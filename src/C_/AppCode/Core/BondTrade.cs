@@ -265,15 +265,15 @@ namespace PRIVARA.Core
             {
                if (reader.Read())
                {
-                  Name = (string)reader.GetString(0);
-                  currency = (string)reader.GetString(1);
+                  Name = reader.GetString(0);
+                  currency = reader.GetString(1);
                   Notional = reader.GetDouble(2);
                   Maturity = reader.GetDate(3);
                   if (reader.IsNull(4)) Poolfactor = 1;
                   else Poolfactor = reader.GetDouble(4);
                   if (reader.IsNull(5)) PoolfactorSpecification = null;
                   else PoolfactorSpecification = reader.GetString(5);
-                  Issuer = (string)reader.GetString(6);
+                  Issuer = reader.GetString(6);
                   Rating = reader.GetRating(7);
                   Calendar = new Calendar(reader.GetString(8));
                   DayCount = DayCountConvention.CreateFromName(reader.GetString(9), Calendar);
