@@ -339,6 +339,7 @@ namespace PRIVARA.Office
                 if (dataGridView is ReportTable table)
                 {
                     ExcelArea area = new ExcelArea(1, 1, columnIndices.Length, rowIndex);
+                    List<int> visibleRows = Enumerable.Range(0, table.RowCount).Where(row => table.Rows[row].Visible).ToList();   // the exported rows
                     int firstTreeTextColumn = -1;
                     for (int i = 0; i < columnIndices.Length; i++)
                     {
@@ -352,15 +353,9 @@ namespace PRIVARA.Office
                                         // TreeText -> indentation and style
                                         firstTreeTextColumn = col;
                                         int colIndex = i + 1;
-                                        rowIndex = -1;
-                                        for (int gridRow = 0; gridRow < table.RowCount; gridRow++)
+                                        for (rowIndex = 0; rowIndex < visibleRows.Count; rowIndex++)
                                         {
-                                            if (!table.Rows[gridRow].Visible)
-                                            {
-                                                continue;
-                                            }
-
-                                            rowIndex++;
+                                            int gridRow = visibleRows[rowIndex];
                                             if (table[col, gridRow].Value is TreeText treeText)
                                             {
                                                 ((ISpreadsheet)this).Indent(rowIndex + 2, colIndex, treeText.Level);
@@ -373,15 +368,9 @@ namespace PRIVARA.Office
                                 case PRIVARA.Databases.ContentType.LimitText:
                                     {
                                         int colIndex = i + 1;
-                                        rowIndex = -1;
-                                        for (int gridRow = 0; gridRow < table.RowCount; gridRow++)
+                                        for (rowIndex = 0; rowIndex < visibleRows.Count; rowIndex++)
                                         {
-                                            if (!table.Rows[gridRow].Visible)
-                                            {
-                                                continue;
-                                            }
-
-                                            rowIndex++;
+                                            int gridRow = visibleRows[rowIndex];
                                             if (table[col, gridRow].Value is LimitText limitText)
                                             {
                                                 if (limitText.Color.IsEmpty)
@@ -472,15 +461,9 @@ namespace PRIVARA.Office
                     // reporting table: styles
                     if (firstTreeTextColumn >= 0 && table.ReportingStyle.HasStyle())
                     {
-                        rowIndex = -1;
-                        for (int gridRow = 0; gridRow < table.RowCount; gridRow++)
+                        for (rowIndex = 0; rowIndex < visibleRows.Count; rowIndex++)
                         {
-                            if (!table.Rows[gridRow].Visible)
-                            {
-                                continue;
-                            }
-
-                            rowIndex++;
+                            int gridRow = visibleRows[rowIndex];
                             if (table[firstTreeTextColumn, gridRow].Value is TreeText cell)
                             {
                                 ReportingStyleItem? style = table.ReportingStyle.GetStyle(cell.Level);
