@@ -225,9 +225,9 @@ internal class JobRun
         const string sql = "UPDATE AUDIT_RUN SET END_TIME=@T, EXIT_CODE=@E, MESSAGE=@M WHERE RUN_ID=@R";
         using Command command = PRIVARAGlobalSettings.PrimaryDatabase.CreateCommand(sql);
         command.CreateAndAddParameter(ContentType.DateTime, "@T").Set(EndTime);
-        command.CreateAndAddParameter(ContentType.Date, "@E").Set(ExitCode);
+        command.CreateAndAddParameter(ContentType.Int, "@E").Set(ExitCode);
         command.CreateAndAddParameter(ContentType.Text, "@M").Set(Message);
-        command.CreateAndAddParameter(ContentType.Date, "@R").Set(RunID);
+        command.CreateAndAddParameter(ContentType.AutoIndex, "@R").Set(RunID);
         command.ExecuteNonQuery();
     }
     private void CreateSkipEntryInAuditRun()
