@@ -476,6 +476,11 @@ public class ReportTests : IDisposable
 		Assert.Equal(5, page.CurrentConfig.ColumnCollection.Count);
 		Assert.Equal(new[] { "Nominal", "AvgRate", "Share", "Income" }, GridColumns(table));
 		Assert.Equal(5, page.WizardWindow.WizardColumns.Controls.Count);
+
+		// the tree column renamed on a table that has no rows yet, before its deferred load
+		var unloaded = new ReportTable(page, page.ReportData, Configuration($"<Report name=\"Desks\"><Engine><Trade/></Engine>{Columns}</Report>"));
+		unloaded.SetRootText("Desks");
+		Assert.Equal(0, unloaded.RowCount);
 	}
 
 	[Fact]

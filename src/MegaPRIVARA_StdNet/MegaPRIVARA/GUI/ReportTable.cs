@@ -113,11 +113,11 @@ namespace PRIVARA.GUI
 
         internal void SetRootText(string text)
         {
-            Root.SetText(text);
             if (this.RowCount == 0)
             {
                 return;
             }
+            Root.SetText(text);
 
             int rootRowIndex = IsParentFirst ? 0 : this.RowCount - 1;
             this[0, rootRowIndex].Value = Root.Text;
